@@ -1,0 +1,7 @@
+using CovertAction.Msc;
+
+namespace CovertAction.Persistence.Dgroup;
+
+public static partial class GameDgroup
+{
+}
