@@ -9,7 +9,9 @@ public enum OpenMode
     /// bits.
     /// </summary>
     Read = 0,
+    ReadOnly = Read,
     Write = 1,
+    WriteOnly = Write,
     ReadWrite = 2,
     Create = 0x100,
     Truncate = 0x200,

@@ -138,4 +138,26 @@ public static class CStr
                     "only ASCII; other bytes are written as numbers", nameof(text));
         return bytes;
     }
+    /// Writes value's digits in radix, zero-terminated. Only radix 10 writes a
+    /// sign; in any other radix the word counts as unsigned.
+    public static void Itoa(short value, Span<byte> buffer, int radix)
+    {
+        bool negative = radix == 10 && value < 0;
+        uint rest = negative ? (uint)-value : (ushort)value;
+        Span<byte> digits = stackalloc byte[17];
+        int count = 0;
+        do
+        {
+            uint digit = rest % (uint)radix;
+            digits[count++] = (byte)(digit < 10 ? '0' + digit : 'a' + digit - 10);
+            rest /= (uint)radix;
+        } while (rest != 0);
+        int length = count + (negative ? 1 : 0) + 1;
+        if (length > buffer.Length)
+            throw new MemoryOverrunException($"itoa: {length} bytes into a buffer of {buffer.Length}");
+        int index = 0;
+        if (negative) buffer[index++] = (byte)'-';
+        while (count > 0) buffer[index++] = digits[--count];
+        buffer[index] = 0;
+    }
 }
