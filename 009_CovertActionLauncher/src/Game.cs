@@ -290,7 +290,7 @@ public sealed class Game
         switch (shared.NextModule)
         {
             case Campaign:
-                this._sound.AmigaBank = AmigaBank.Campaign;
+                this._sound.AmigaBank = AmigaBank.Game;
                 this.PlayCampaign(shared);
                 break;
             case FollowCar or VariantChase or Followed or PracticeChase:
@@ -298,7 +298,7 @@ public sealed class Game
                 this.PlayChase(shared);
                 break;
             case DecodeMessage or Cryptography:
-                this._sound.AmigaBank = AmigaBank.Crypto;
+                this._sound.AmigaBank = AmigaBank.Code;
                 this.PlayCrypto(shared);
                 break;
             case MenusFresh or MenusBack or MenusAfterCase:
@@ -307,7 +307,7 @@ public sealed class Game
                 this.PlayMenus(shared);
                 break;
             case BreakInRaid or EscapeRaid or JailbreakRaid or AmbushRaid or PracticeRaid:
-                this._sound.AmigaBank = AmigaBank.Raid;
+                this._sound.AmigaBank = AmigaBank.Tac;
                 this.PlayRaid(shared);
                 break;
             case Wiretap or CarTracerTap or PracticeWiretap:
