@@ -1,8 +1,5 @@
-using CovertAction.Core.Bug;
 using CovertAction.Core.Electronics;
 using CovertAction.Persistence.Layout;
-using CovertAction.Persistence.Layout.Fields;
-using CovertAction.Persistence.Text;
 
 namespace CovertAction.Persistence.Dgroup;
 
