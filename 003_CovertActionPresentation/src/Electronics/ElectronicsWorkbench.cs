@@ -485,7 +485,7 @@ public sealed class ElectronicsWorkbench
     {
         switch (pointed.Action)
         {
-            case PointerAction.Move:
+            case PointerAction.Point:
             case PointerAction.Accept:
                 if (pointed.Choice >= 0)
                 {

@@ -1,5 +1,4 @@
 using CovertAction.Core.Campaign;
-using CovertAction.Core.Identifiers;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
 using CovertAction.Msc;

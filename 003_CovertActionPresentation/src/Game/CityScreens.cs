@@ -685,9 +685,9 @@ public sealed class CityScreens
             {
                 keypress = Screens.Input.PollJoystickKey();
                 if (keypress == NoOne) pointer = Screens.Input.ReadPointer(DestinationAt);
-            } while (keypress == NoOne && pointer.Action == Library.PointerAction.Nothing && World.Input.NoKeyWaiting());
-            keyNotPress = pointer.Action == Library.PointerAction.Nothing && World.Input.NoKeyWaiting();
-            if (!keyNotPress && pointer.Action == Library.PointerAction.Nothing) keypress = Screens.Input.ReadKey();
+            } while (keypress == NoOne && pointer.Action == Library.PointerAction.None && World.Input.NoKeyWaiting());
+            keyNotPress = pointer.Action == Library.PointerAction.None && World.Input.NoKeyWaiting();
+            if (!keyNotPress && pointer.Action == Library.PointerAction.None) keypress = Screens.Input.ReadKey();
             switch (pointer.Action)
             {
                 case Library.PointerAction.Point:

@@ -1,6 +1,5 @@
 namespace CovertAction.Presentation.Game;
 
-using CovertAction.Core.Board;
 using CovertAction.Core.Campaign;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
@@ -129,9 +128,9 @@ public sealed class ClueScreens
                     pointer = screens.Input.ReadPointer(ClueRowAt);
                 }
             }
-            while (key == -1 && pointer.Action == PointerAction.Nothing && world.Input.NoKeyWaiting());
+            while (key == -1 && pointer.Action == PointerAction.None && world.Input.NoKeyWaiting());
 
-            if (pointer.Action == PointerAction.Nothing && !world.Input.NoKeyWaiting())
+            if (pointer.Action == PointerAction.None && !world.Input.NoKeyWaiting())
             {
                 // A waiting keyboard key replaces any joystick value when the pointer did nothing.
                 key = screens.Input.ReadKey();

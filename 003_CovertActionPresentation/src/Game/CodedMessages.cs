@@ -1,7 +1,6 @@
 namespace CovertAction.Presentation.Game;
 
 using CovertAction.Core;
-using CovertAction.Core.Board;
 using CovertAction.Core.Campaign;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;

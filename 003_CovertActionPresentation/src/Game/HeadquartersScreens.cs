@@ -4,9 +4,6 @@ using CovertAction.Core.Campaign;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
 using CovertAction.Msc;
-using BuildingKind = CovertAction.Core.Records.FacadeBuilding;
-using SynopsisClue = CovertAction.Core.Records.SynopsisClue;
-using SynopsisDisclosure = CovertAction.Core.Records.SynopsisDisclosure;
 
 namespace CovertAction.Presentation.Game;
 
@@ -16,6 +13,14 @@ namespace CovertAction.Presentation.Game;
 /// </summary>
 public sealed class HeadquartersScreens
 {
+    // A person's clues (the Clues bits PlotEngine announces), the face's male bit, the decoded bit
+    // of a message's clues, and the flag a building is identified by.
+    private const int PhotoKnown = 1;
+    private const int OrgKnown = 4;
+    private const int Participant = 16;
+    private const int MaleBit = 1;
+    private const int MessageDecoded = 0x8000;
+    private const int BuildingIdentified = 4;
     private const int DecodeMessage = 2;
     private const int PlayerAgency = 1;
     private const int BackOut = -1;
@@ -340,7 +345,7 @@ public sealed class HeadquartersScreens
         int hinted;
         w = state.HeadquartersWords;
         world.Graphics.SetColorMaps(state.ChiefColorMap, state.ChiefColorMap);
-        bool femaleAgent = ((Attitude)state.Status & Attitude.GenderFemale) != 0;
+        bool femaleAgent = (state.Status & Options.Female) != 0;
         screens.Menus.StartAnimation(femaleAgent ? w.OfficeSceneOfFemaleAgent : w.OfficeSceneOfMaleAgent, 168, 0);
         // Script variable 0 tells the animation which agent is shown: -1 for female, 1 for male.
         screens.Animation.SetScriptVar(0, femaleAgent ? -1 : 1);
@@ -458,7 +463,7 @@ public sealed class HeadquartersScreens
 
     private bool HintedBuildingIsTapped(int hinted)
     {
-        int building = BuildingGlue.FindOrAddLink(state, state.Ps[hinted].Org, 1, (int)BuildingKind.Met);
+        int building = BuildingGlue.FindOrAddLink(state, state.Ps[hinted].Org, 1, BuildingIdentified);
         return building != -1 && state.Lc[building].Tapped != 0;
     }
 
@@ -492,7 +497,7 @@ public sealed class HeadquartersScreens
         {
             Synopsis syn = state.Sn[index];
             int person = syn.Data;
-            if (syn.Type != (int)SynopsisDisclosure.ClueOrPerson)
+            if (syn.Type != PlotRules.MessageOfEvent)
             {
                 continue;
             }
@@ -514,7 +519,7 @@ public sealed class HeadquartersScreens
             }
 
             // SawHead
-            if ((syn.Clues & (int)SynopsisClue.DisguiseSeen) != 0)
+            if ((syn.Clues & MessageDecoded) != 0)
             {
                 continue;
             }
@@ -546,7 +551,7 @@ public sealed class HeadquartersScreens
         for (int p = 0; p < state.Nperson; p++)
         {
             Person person = state.Ps[p];
-            if ((person.Clues & (int)PersonClue.Accused) == 0)
+            if ((person.Clues & Participant) == 0)
             {
                 continue;
             }
@@ -563,8 +568,8 @@ public sealed class HeadquartersScreens
             // low 15 bits of Rknown set 5. The comparison is strict, so on a tie the earlier
             // person, or the message, stays picked.
             int rp = 0;
-            rp += (person.Clues & (int)PersonClue.AppearanceSeen) != 0 ? 1 : 0;
-            rp += (person.Clues & (int)PersonClue.Connected) != 0 ? 1 : 0;
+            rp += (person.Clues & PhotoKnown) != 0 ? 1 : 0;
+            rp += (person.Clues & OrgKnown) != 0 ? 1 : 0;
             rp += person.Loc == state.InCity ? 2 : 0;
             rp += (person.Rknown & 32767) != 0 ? 5 : 0;
             if (rp > score)
@@ -590,11 +595,11 @@ public sealed class HeadquartersScreens
         // has only been seen. Otherwise it names the city where the person is.
         if (head.Loc == state.InCity)
         {
-            state.Txt.Text += (head.Face & (int)FaceProperty.GenderMale) != 0 ? w.He : w.She;
+            state.Txt.Text += (head.Face & MaleBit) != 0 ? w.He : w.She;
             state.Txt.Text += w.RightHereInCity;
             state.Txt.Text += state.Ct[state.InCity].Name;
             state.Txt.Text += w.FullStop;
-            if ((head.Clues & (int)PersonClue.Connected) != 0)
+            if ((head.Clues & OrgKnown) != 0)
             {
                 if (BuildingGlue.FindOrAddLink(state, head.Org, state.InCity, 0) != -1)
                 {
@@ -607,7 +612,7 @@ public sealed class HeadquartersScreens
             }
             else
             {
-                screens.LoadProseText((head.Clues & (int)PersonClue.Seen) != 0 ? w.AdviceSeenKey : w.AdviceUnseenKey, 32, "", 0);
+                screens.LoadProseText((head.Clues & PhotoKnown) != 0 ? w.AdviceSeenKey : w.AdviceUnseenKey, 32, "", 0);
             }
         }
         else

@@ -4,8 +4,6 @@ using CovertAction.Core.Campaign;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
 using CovertAction.Msc;
-using CovertAction.Platform.Graphics;
-using CovertAction.Platform.Input;
 
 namespace CovertAction.Presentation.Game;
 

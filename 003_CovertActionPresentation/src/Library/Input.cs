@@ -72,10 +72,6 @@ public static class PointerHit
 // A pointer press on a screen: the button pressed and the logical coordinates of the pointer.
 public readonly record struct PointerClick(bool Right, int X, int Y);
 
-// What a screen's pointer handling asked for: a command to run as if its key had been pressed, or the
-// setting of one of the control registers directly.
-public enum PointerAction { None, Command, HPort, NetsPres }
-
 public readonly record struct PointerEvent(PointerAction Action, int Choice)
 {
     /// <summary>

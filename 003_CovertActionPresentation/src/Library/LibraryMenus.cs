@@ -632,7 +632,7 @@ public sealed class LibraryMenus
 	{
 		int key = -1;
 		pointed = PointerEvent.Nothing;
-		while (this.world.Input.NoKeyWaiting() && key == -1 && pointed.Action == PointerAction.Nothing)
+		while (this.world.Input.NoKeyWaiting() && key == -1 && pointed.Action == PointerAction.None)
 		{
 			// A null result from the no-player fallback counts as finished, so without a player
 			// the flag drops on the first poll.

@@ -113,7 +113,7 @@ public sealed class BuildingRaid
     private const int AwakeStun = 24;
     private const int OutStun = 999;
     private const int LyingStun = 32;
-    private const TileFlags WorthALook = TileFlags.Buggable | TileFlags.Photographable | TileFlags.Door | TileFlags.Codes;
+    private const TileFlags WorthALook = TileFlags.Buggable | TileFlags.Photo | TileFlags.Door | TileFlags.Terminal;
     private const int NameKnown = 2;
     private const int OrgKnown = 4;
     private const int CityKnown = 8;
@@ -401,7 +401,7 @@ public sealed class BuildingRaid
                     // otherwise.
                     DrawSprite(_raid.Move8Y[me.Dir] == -1 ? GuardDownUp : GuardDown, spriteX, spriteY);
                 }
-                else if ((me.Status & ActorFlags.Hidden) == 0)
+                else if ((me.Status & ActorFlags.Alert) == 0)
                 {
                     int className = actor != 0 ? GuardPictures : PlayerPictureBase();
                     int actorFrame = PicturesPerFacing * me.Dir + frame - PicturesPerFacing;
@@ -444,7 +444,7 @@ public sealed class BuildingRaid
             frame = FrameAiming;
         }
 
-        if ((actor.Status & ActorFlags.Sneaking) != 0)
+        if ((actor.Status & ActorFlags.Sneak) != 0)
         {
             frame = FrameSneaking;
         }
@@ -555,7 +555,7 @@ public sealed class BuildingRaid
                     // a bugged room, or always on a jailbreak. Hidden guards show only at Diff 0.
                     if ((((_raid.Equip & MotionDetector) != 0 ? DetectorRange : NearRange) > distance ||
                         (_raid.Rm[me.Room].Status & RoomStatus.Bugged) != 0 || _raid.GameMode == 2) &&
-                        ((me.Status & ActorFlags.Hidden) == 0 || _raid.Diff == 0))
+                        ((me.Status & ActorFlags.Alert) == 0 || _raid.Diff == 0))
                     {
                         // On CGA the guard dots are drawn black on odd frames, so they blink.
                         bool flicker = _raid.CGA && (_raid.Rtime & 1) != 0;
@@ -584,7 +584,7 @@ public sealed class BuildingRaid
                 if (me.Fire == 0)
                 {
                     frame = me.Pose;
-                    if ((me.Status & ActorFlags.Sneaking) != 0)
+                    if ((me.Status & ActorFlags.Sneak) != 0)
                     {
                         me.Pose = FrameSneaking;
                     }
@@ -732,7 +732,7 @@ public sealed class BuildingRaid
 
             if (kind == 1)
             {
-                _raid.Rm[blastRoom].Status |= RoomStatus.Gassed;
+                _raid.Rm[blastRoom].Status |= RoomStatus.Gas;
                 DrawMinimap(RadarLeft, RadarTop);
             }
 
@@ -788,7 +788,7 @@ public sealed class BuildingRaid
                 // count LineBlockedCount returns. A standing target with a count of 0 gives 3, so
                 // a frag grenade kills within 13 (40 / 3), and a stun grenade at distance 40 stuns
                 // for at least (160 − 40) / 3 = 40.
-                int walls = (me.Status & ActorFlags.Sneaking) != 0 ? 2 : 1;
+                int walls = (me.Status & ActorFlags.Sneak) != 0 ? 2 : 1;
                 walls += 2 - GuardRules.LineBlockedCount(_raid, (int)grenade.Px, (int)grenade.Py, (int)me.Px, (int)me.Py);
                 if (kind == 0 && 40 / walls > distance)
                 {
@@ -902,7 +902,7 @@ public sealed class BuildingRaid
         _world.Graphics.CopyRect(_raid.RpBack, deadX, deadY, 2, 2, _raid.Rp1, deadX, deadY);
         // Stun becomes Dead (9999), the body flags the room, and one alarm is added.
         _raid.BodiesHere++;
-        _raid.Rm[defeated.Room].Status |= RoomStatus.BodyAlarm;
+        _raid.Rm[defeated.Room].Status |= RoomStatus.Bodies;
         _raid.Alarm++;
         defeated.Stun = Dead;
     }
@@ -1052,7 +1052,7 @@ public sealed class BuildingRaid
         }
 
         _world.Graphics.SetColorMaps(_raid.CgaMapGame, _raid.CgaMapGame);
-        _raid.Rm[0].Status |= RoomStatus.Known;
+        _raid.Rm[0].Status |= RoomStatus.Visited;
         DrawMinimap(RadarLeft, RadarTop);
         _raid.Rp1.BPen = 1;
         _raid.Px = 328;
@@ -1146,12 +1146,12 @@ public sealed class BuildingRaid
                 Door door = _raid.Dr[d];
                 if (door.Room1 == _raid.MacGuff)
                 {
-                    _raid.Rm[door.Room2].Status |= RoomStatus.Known;
+                    _raid.Rm[door.Room2].Status |= RoomStatus.Visited;
                 }
 
                 if (door.Room2 == _raid.MacGuff)
                 {
-                    _raid.Rm[door.Room1].Status |= RoomStatus.Known;
+                    _raid.Rm[door.Room1].Status |= RoomStatus.Visited;
                 }
             }
         }
@@ -1239,7 +1239,7 @@ public sealed class BuildingRaid
     {
         GuardRules.FindFrontCell(_raid);
         byte frontTile = _raid.CellMap[RaidState.Cell(_raid.FrontCellX, _raid.FrontCellY)];
-        if (frontTile != 255 && (TileBits(frontTile & 63) & TileFlags.Codes) != 0)
+        if (frontTile != 255 && (TileBits(frontTile & 63) & TileFlags.Terminal) != 0)
         {
             PasswordPrompt();
         }
@@ -1630,9 +1630,9 @@ public sealed class BuildingRaid
 
         // A room flagged for bodies or open pieces raises the alarm once a guard is in it; during
         // an alert it only restarts the countdown at 240.
-        if ((_raid.Rm[room].Status & RoomStatus.BodyAlarm) != 0)
+        if ((_raid.Rm[room].Status & RoomStatus.Bodies) != 0)
         {
-            _raid.Rm[room].Status &= ~RoomStatus.BodyAlarm;
+            _raid.Rm[room].Status &= ~RoomStatus.Bodies;
             if (_raid.Eseen == 0)
             {
                 GuardRules.RaiseAlert(_raid, room, CrimeAlarm);
@@ -1817,13 +1817,13 @@ public sealed class BuildingRaid
             // only while they neither see him nor fire.
             if (_raid.GuardSees != 0 || me.Fire != 0 || _raid.Eseen == 0 || _raid.ToRoom != _raid.InRoom)
             {
-                me.Status &= ~ActorFlags.Hidden;
+                me.Status &= ~ActorFlags.Alert;
                 return;
             }
 
             if ((_raid.Rtime & 3) == 0)
             {
-                me.Status |= ActorFlags.Hidden;
+                me.Status |= ActorFlags.Alert;
             }
         }
     }
@@ -1832,7 +1832,7 @@ public sealed class BuildingRaid
     {
         // Gas adds 2 and recovery takes 1, so stun climbs one a frame. Guards 4 and 8 (id & 3 ==
         // 0) are not affected.
-        if ((_raid.Rm[me.Room].Status & RoomStatus.Gassed) != 0 && (guard & 3) != 0)
+        if ((_raid.Rm[me.Room].Status & RoomStatus.Gas) != 0 && (guard & 3) != 0)
         {
             me.Stun = C16.Int(me.Stun + 2);
         }
@@ -1844,7 +1844,7 @@ public sealed class BuildingRaid
             if (me.Stun > LyingStun)
             {
                 me.Sighting = 0;
-                me.Status |= ActorFlags.Sneaking;
+                me.Status |= ActorFlags.Sneak;
                 return false;
             }
         }
@@ -1853,10 +1853,10 @@ public sealed class BuildingRaid
         // blocked count to the alert cell, plus CoverBits' low bit, is 2 or more.
         if (me.Room == _raid.ToRoom && _raid.ToRoom == _raid.InRoom && _raid.Eseen != 0 && (_raid.Rtime & 7) == 0)
         {
-            me.Status |= ActorFlags.Sneaking;
+            me.Status |= ActorFlags.Sneak;
             if (_raid.AlertCellX != 0 && SightToAlertCell(me.Px, me.Py) >= 2)
             {
-                me.Status &= ~ActorFlags.Sneaking;
+                me.Status &= ~ActorFlags.Sneak;
             }
         }
 
@@ -1886,7 +1886,7 @@ public sealed class BuildingRaid
             }
 
             me.Pause = 9;
-            me.Status &= ~ActorFlags.Sneaking;
+            me.Status &= ~ActorFlags.Sneak;
         }
     }
 
@@ -1951,7 +1951,7 @@ public sealed class BuildingRaid
 
             // If nothing is found, or an alert is on elsewhere, or the room is gassed, the guard
             // heads for the door to the next room and is flagged Leaving.
-            if (!found || (_raid.Eseen != 0 && room != _raid.ToRoom) || (area.Status & RoomStatus.Gassed) != 0)
+            if (!found || (_raid.Eseen != 0 && room != _raid.ToRoom) || (area.Status & RoomStatus.Gas) != 0)
             {
                 int next = GuardRules.ChooseNextRoom(_raid, room, guard);
                 BuildingRules.FindDoorCell(_raid, room, next, ref destX, ref destY);
@@ -2037,7 +2037,7 @@ public sealed class BuildingRaid
         {
             if (me.Dir == facing)
             {
-                bool crouched = (me.Status & ActorFlags.Sneaking) != 0;
+                bool crouched = (me.Status & ActorFlags.Sneak) != 0;
                 me.Px = C16.Int(me.Px + (crouched ? _raid.Move8X[facing] : _raid.MoveX[facing]));
                 me.Py = C16.Int(me.Py + (crouched ? _raid.Move8Y[facing] : _raid.MoveY[facing]));
             }
@@ -2049,7 +2049,7 @@ public sealed class BuildingRaid
                 me.Dir = (short)((me.Dir - 1 & 7) + 1);
                 if (me.Dir != facing)
                 {
-                    me.Status &= ~ActorFlags.Sneaking;
+                    me.Status &= ~ActorFlags.Sneak;
                 }
             }
         }
@@ -2656,7 +2656,7 @@ public sealed class BuildingRaid
         {
             for (int room = 0; room <= _raid.Nroom; room++)
             {
-                _raid.Rm[room].Status |= RoomStatus.Known;
+                _raid.Rm[room].Status |= RoomStatus.Visited;
             }
         }
 
@@ -2691,7 +2691,7 @@ public sealed class BuildingRaid
         }
 
         Person suspect = _raid.Ps[_raid.Who];
-        bool incriminating = (_raid.ResultBits & RaidResults.Incriminating) != 0;
+        bool incriminating = (_raid.ResultBits & RaidResults.Incriminated) != 0;
         if ((suspect.Role & evidence) == 0 ||
             (incriminating && (suspect.Rknown & evidence) != 0))
         {
@@ -2714,7 +2714,7 @@ public sealed class BuildingRaid
             text.Text = _raid.StrIncriminating;
             AppendPersonName(_raid.Who);
             text.Text += _raid.StrIntoDoubleAgent;
-            _raid.ResultBits |= RaidResults.Incriminating;
+            _raid.ResultBits |= RaidResults.Incriminated;
         }
 
         if (text[0] == 0)
@@ -2813,7 +2813,7 @@ public sealed class BuildingRaid
         // A raid starts with six rounds and three spare clips whatever the kit.
         _raid.Bullets = Rounds;
         _raid.Clips = SpareClips;
-        _raid.Rm[0].Status |= RoomStatus.Known;
+        _raid.Rm[0].Status |= RoomStatus.Visited;
         DrawMinimap(RadarLeft, RadarTop);
         if (!chooseKit)
         {
@@ -3003,12 +3003,12 @@ public sealed class BuildingRaid
             // vanishes.
             if (tile == TileInformation)
             {
-                if ((_raid.ResultBits & RaidResults.InformationTaken) != 0)
+                if ((_raid.ResultBits & RaidResults.InformationFound) != 0)
                 {
                     return;
                 }
 
-                _raid.ResultBits |= RaidResults.InformationTaken;
+                _raid.ResultBits |= RaidResults.InformationFound;
                 if (_raid.Who != -1)
                 {
                     _raid.Ps[_raid.Who].Rknown |= _raid.Ps[_raid.Who].Role;
@@ -3084,14 +3084,14 @@ public sealed class BuildingRaid
             text.Text += _raid.StrCanBug;
         }
 
-        if ((flags & TileFlags.Photographable) != 0)
+        if ((flags & TileFlags.Photo) != 0)
         {
             text.Text += _raid.StrCanPhoto;
         }
 
         // A terminal shows one password letter the first time it is used, and is then marked with
         // bit 64.
-        if ((flags & TileFlags.Codes) != 0 && (_raid.CellMap[cell] & 64) == 0)
+        if ((flags & TileFlags.Terminal) != 0 && (_raid.CellMap[cell] & 64) == 0)
         {
             _raid.CellMap[cell] |= 64;
             RevealPasswordLetter();
@@ -3137,7 +3137,7 @@ public sealed class BuildingRaid
         bool picTaken = false;
         TextBuffer message = _raid.MessageText;
         message.Text = _raid.StrNothingToPhotograph;
-        if (facing != 255 && (TileBits(pieceType) & TileFlags.Photographable) != 0)
+        if (facing != 255 && (TileBits(pieceType) & TileFlags.Photo) != 0)
         {
             // Bit 64 marks a piece already photographed.
             if ((facing & 64) != 0)
@@ -3305,7 +3305,7 @@ public sealed class BuildingRaid
         int at = RaidState.Cell(column, row);
         Room room = _raid.Rm[_raid.RoomAtCell[at]];
         // Unknown rooms stay blank unless the floor plan (item 15) is carried.
-        if ((room.Status & RoomStatus.Known) == 0 && (_raid.Equip & (1 << FloorPlan)) == 0)
+        if ((room.Status & RoomStatus.Visited) == 0 && (_raid.Equip & (1 << FloorPlan)) == 0)
         {
             return;
         }
@@ -3325,7 +3325,7 @@ public sealed class BuildingRaid
 
         // Empty cells are cyan in a room and black outside; gas paints them red.
         Output.FillRectCorners(dotX, dotY, dotX + 2, dotY + 2, _raid.RoomAtCell[at] != 0 ? Cyan : 0);
-        if ((room.Status & RoomStatus.Gassed) != 0)
+        if ((room.Status & RoomStatus.Gas) != 0)
         {
             Output.FillRectCorners(dotX, dotY, dotX + 2, dotY + 2, Red);
         }
@@ -3729,7 +3729,7 @@ public sealed class BuildingRaid
         // while it is clear, a disguise shows. Every other case shows the clock.
         if ((_raid.Rtime & 4) != 0)
         {
-            if ((_raid.Rm[_raid.InRoom].Status & RoomStatus.Gassed) != 0)
+            if ((_raid.Rm[_raid.InRoom].Status & RoomStatus.Gas) != 0)
             {
                 Output.DrawTextFlag0(_raid.StrGas, 132, 2, Red);
                 return;
@@ -3973,7 +3973,7 @@ public sealed class BuildingRaid
             {
                 if ((_raid.Lc[location].Seen & 1u << room) != 0)
                 {
-                    _raid.Rm[room].Status |= RoomStatus.Known;
+                    _raid.Rm[room].Status |= RoomStatus.Visited;
                 }
             }
         }
@@ -4026,7 +4026,7 @@ public sealed class BuildingRaid
         _shared.Value = C16.Char(_raid.Alarm != 0 ? GameLibrary.Clamp(_raid.Alarm * 10 + 20, 0, _raid.GuardsLeft * 10) : 0);
         _shared.Result = (sbyte)_raid.ResultBits;
         _shared.Wounds = C16.Char(_raid.Wounds);
-        _shared.NotHurt = (sbyte)((_raid.ResultBits & RaidResults.Incriminating) == 0 ? 1 : 0);
+        _shared.NotHurt = (sbyte)((_raid.ResultBits & RaidResults.Incriminated) == 0 ? 1 : 0);
         // Rtime / 60, so 1800 frames hand back 30.
         _shared.Elapsed = C16.Char(C16.Div(_raid.Rtime, 60));
         // Keeps the speed chosen with f, d or s for the next raid, in Skills' bits 8 and 9.
@@ -4036,7 +4036,7 @@ public sealed class BuildingRaid
         {
             for (int room = 0; room <= _raid.Nroom; room++)
             {
-                if ((_raid.Rm[room].Status & RoomStatus.Known) != 0)
+                if ((_raid.Rm[room].Status & RoomStatus.Visited) != 0)
                 {
                     _raid.Lc[location].Seen |= 1u << room;
                 }
@@ -4304,9 +4304,9 @@ public sealed class BuildingRaid
         {
             _world.Input.SetNumLock(true);
             Room roomDrawn = _raid.Rm[GameLibrary.RandomBelow(_raid.Random, 24)];
-            if ((roomDrawn.Status & RoomStatus.Gassed) != 0)
+            if ((roomDrawn.Status & RoomStatus.Gas) != 0)
             {
-                roomDrawn.Status &= ~RoomStatus.Gassed;
+                roomDrawn.Status &= ~RoomStatus.Gas;
                 DrawMinimap(RadarLeft, RadarTop);
             }
         }
@@ -4320,7 +4320,7 @@ public sealed class BuildingRaid
         {
             // Bodies and open doors left behind raise the alarm when the guards find them.
             Room left = _raid.Rm[_raid.InRoom];
-            left.Status &= ~RoomStatus.BodyAlarm;
+            left.Status &= ~RoomStatus.Bodies;
             // Each guard from 1 to 7 who is out in the room left is taken off the building and
             // flags that room.
             for (int guard = 1; guard < 8; guard++)
@@ -4329,13 +4329,13 @@ public sealed class BuildingRaid
                 if (me.Status != 0 && me.Stun > OutStun)
                 {
                     me.Status = 0;
-                    left.Status |= RoomStatus.BodyAlarm;
+                    left.Status |= RoomStatus.Bodies;
                 }
             }
 
             if (_raid.OpenDoorCount > 0 || _raid.BodiesHere != 0)
             {
-                left.Status |= RoomStatus.BodyAlarm;
+                left.Status |= RoomStatus.Bodies;
             }
         }
 
@@ -4356,16 +4356,16 @@ public sealed class BuildingRaid
 
         DrawRoomView(_raid.InRoom);
         Room room = _raid.Rm[_raid.InRoom];
-        room.Status |= RoomStatus.Known;
+        room.Status |= RoomStatus.Visited;
         DrawMinimap(RadarLeft, RadarTop);
         if (_raid.InRoom == _raid.MacGuff && _raid.Who != -1 && !_raid.Disguised)
         {
             GuardRules.RaiseAlert(_raid, _raid.InRoom, CrimeAlarm);
         }
 
-        // BodiesHere starts from the room's BodyAlarm flag: nonzero when bodies or open pieces
+        // BodiesHere starts from the room's Bodies flag: nonzero when bodies or open pieces
         // were left there.
-        _raid.BodiesHere = (short)(room.Status & RoomStatus.BodyAlarm);
+        _raid.BodiesHere = (short)(room.Status & RoomStatus.Bodies);
         return true;
     }
 
@@ -4439,7 +4439,7 @@ public sealed class BuildingRaid
             }
         }
 
-        short newGassed = (short)(_raid.Rm[_raid.InRoom].Status & RoomStatus.Gassed);
+        short newGassed = (short)(_raid.Rm[_raid.InRoom].Status & RoomStatus.Gas);
         if (newGassed != _raid.GasShown)
         {
             _raid.GasShown = newGassed;
@@ -4463,7 +4463,7 @@ public sealed class BuildingRaid
         }
 
         // Gas hurts the agent unless he wears the gas mask.
-        if ((_raid.Rm[_raid.InRoom].Status & RoomStatus.Gassed) != 0 && (_raid.Equip & GasMask) == 0)
+        if ((_raid.Rm[_raid.InRoom].Status & RoomStatus.Gas) != 0 && (_raid.Equip & GasMask) == 0)
         {
             // Net of the recovery below, stun rises one a frame in gas.
             player.Stun = C16.Int(player.Stun + 2);
@@ -4477,7 +4477,7 @@ public sealed class BuildingRaid
             if (player.Stun > LyingDown)
             {
                 player.Sighting = 0;
-                player.Status |= ActorFlags.Sneaking;
+                player.Status |= ActorFlags.Sneak;
                 _raid.Running = true;
                 while (!_world.Input.NoKeyWaiting())
                 {
@@ -4566,7 +4566,7 @@ public sealed class BuildingRaid
         player.Mode = _raid.PlayerState;
         player.Pose = _raid.PlayerPose;
         player.Room = _raid.InRoom;
-        player.Status &= ~ActorFlags.Sneaking;
+        player.Status &= ~ActorFlags.Sneak;
         player.Status = (ActorFlags)(short)((int)player.Status + ((_raid.Running ? 1 : 0) << 2));
         if (_raid.FireTimer != 0)
         {
@@ -4694,7 +4694,7 @@ public sealed class BuildingRaid
             case KeyRun:
                 _raid.PlayerState = Standing;
                 _raid.Running = !_raid.Running;
-                _raid.Bg[0].Status &= ~ActorFlags.Sneaking;
+                _raid.Bg[0].Status &= ~ActorFlags.Sneak;
                 _raid.Bg[0].Status |= (ActorFlags)(short)((_raid.Running ? 1 : 0) << 2);
                 return;
             case KeyEnter:
@@ -4900,7 +4900,7 @@ public sealed class BuildingRaid
             else
             {
                 TileFlags flags = TileBits(tile & 63);
-                if ((flags & TileFlags.Blocking) != 0)
+                if ((flags & TileFlags.Tall) != 0)
                 {
                     break;
                 }
@@ -5089,7 +5089,7 @@ public sealed class BuildingRaid
         // Taking a body away counts it off; the last one clears the room's flag.
         if (guard.Stun > OutStun && --_raid.BodiesHere == 0)
         {
-            _raid.Rm[_raid.InRoom].Status &= ~RoomStatus.BodyAlarm;
+            _raid.Rm[_raid.InRoom].Status &= ~RoomStatus.Bodies;
         }
 
         guard.Status = 0;
