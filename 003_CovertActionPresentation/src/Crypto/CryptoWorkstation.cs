@@ -92,7 +92,7 @@ public sealed class CryptoWorkstation
         while (_state.CODEQuit == 0);
 
         // The option picks both the next module and the disk-check argument.
-        bool delayed = _state.CODEstatus.HasFlag(Options.Option0x20);
+        bool delayed = _state.CODEstatus.HasFlag(Options.Practice);
         _shared.Value = _state.CODESuccess ? (sbyte)1 : (sbyte)0;
         _shared.Elapsed = (sbyte)_state.CODERtime;
         _shared.NextModule = delayed ? MenusPart : CampaignPart;
@@ -408,7 +408,7 @@ public sealed class CryptoWorkstation
             // clock.
             case 0x3B00: HintScanAnimation(); CryptoRules.RevealHintLetter(_state); RedrawGuesses(); _state.ElapsedSeconds += HintCostSeconds; break;
             case 0x1000: AskToQuit(); break;
-            case 0x1F00: _state.CODEstatus ^= Options.HintHolder; break;
+            case 0x1F00: _state.CODEstatus ^= Options.Sound; break;
             case 0x1900: Pause(); break;
             // 97 is 'a', so this is the letter index; PointerKey encodes a clicked cipher letter
             // the same way.

@@ -291,13 +291,13 @@ public sealed class ElectronicsWorkbench
                 {
                     Output.DoSound(29); // PhoneCutSound
                 }
-                if (state.Mode == ElectronicsMode.Wiretapping)
+                if (state.Mode == ElectronicsMode.PhoneTaps)
                 {
                     Draw(alarm ? 34 : 50);
                     // Finding a new phone that's working (and no alarm even)
                     // may show a bit of intelligence.
                     if (!alarm && CountDeadPhone()
-                        && (state.Status & Options.NoBugWinClues) == 0)
+                        && (state.Status & Options.Practice) == 0)
                     {
                         WiretapRevealClue(8);
                     }
@@ -344,10 +344,10 @@ public sealed class ElectronicsWorkbench
         TextBuffer text = state.MessageText;
         if (state.TimeLeft != 0)
         {
-            if (state.Mode == ElectronicsMode.Wiretapping)
+            if (state.Mode == ElectronicsMode.PhoneTaps)
             {
                 // Everything done, safely - the tap's reward.
-                if ((state.Status & Options.NoBugWinClues) == 0)
+                if ((state.Status & Options.Practice) == 0)
                 {
                     // The full-tap reward: BaseLevel 2 gives strength 32, against 8 per newly
                     // working phone.
@@ -364,7 +364,7 @@ public sealed class ElectronicsWorkbench
         else
         {
             text.Text = state.StrTimeExpired;
-            if (state.Mode == ElectronicsMode.Wiretapping)
+            if (state.Mode == ElectronicsMode.PhoneTaps)
             {
                 // Ran out of time mid-tap: count what actually got bugged.
                 text.Text = text.Text + state.PhonesOk + state.StrPhonesTapped;
@@ -597,7 +597,7 @@ public sealed class ElectronicsWorkbench
         bool pumping = false;
         // A held joystick button acts as Enter. Flushing stops buffered keys from also being
         // handled this step.
-        if ((state.Status & Options.ArrowKeyInput) != 0)
+        if ((state.Status & Options.Joystick) != 0)
         {
             int joyX = 0, joyY = 0;
             arrow = Input.ReadJoystickDir(ref joyX, ref joyY);
@@ -1216,7 +1216,7 @@ public sealed class ElectronicsWorkbench
         {
             PuzzleInputStep();
         } while (state.DoneFlag == 0);
-        bool returnToMenus = (state.Status & Options.NoBugWinClues) != 0;
+        bool returnToMenus = (state.Status & Options.Practice) != 0;
         // The hand-off fields are sbytes. Ten terminals give at most 50.
         shared.Person = (sbyte)(5 * state.ResultPhones);
         shared.Value = (sbyte)state.AlarmCount;

@@ -345,7 +345,7 @@ namespace CovertAction.Presentation.Final
             // Practice kinds map to module 13 + kind, so kind 0 is RaidPart (13).
             _shared.NextModule = (sbyte)(practiceKind + 13);
             _shared.Entered = 1;
-            _state.Status |= Options.TitleLoaded;
+            _state.Status |= Options.Practice;
             _state.Skills = 0x0555;
             // The location is drawn from 4..15 and the city from 0..15; the same ranges are used
             // for org and city picks elsewhere.
@@ -705,7 +705,7 @@ namespace CovertAction.Presentation.Final
             // The faces test is skipped once BriefingSkippedOnce has been set and at least one
             // case is done.
             var facesText = _state.Pl.Ncase != 0
-                && _state.Status.HasFlag(Options.BriefingSkippedOnce)
+                && _state.Status.HasFlag(Options.Cleared)
                 || BriefingFacesText();
             if (!facesText)
             {
@@ -717,7 +717,7 @@ namespace CovertAction.Presentation.Final
                 Animation.SetScriptVar(BriefingSceneVariable, SceneCaseBegins);
                 text = _state.Pl.Ncase == 0 ? briefing[12] : "";
                 text += briefing[13] + briefing[14];
-                _state.Status |= Options.BriefingSkippedOnce;
+                _state.Status |= Options.Cleared;
             }
             _state.Txt.Text = text;
             _world.Graphics.SetColorMaps(
@@ -788,7 +788,7 @@ namespace CovertAction.Presentation.Final
                 }
                 int joyX = 0, joyY = 0;
                 var direction = Input.ReadJoystickDir(ref joyX, ref joyY);
-                if (_state.Status.HasFlag(Options.JoystickInUse)
+                if (_state.Status.HasFlag(Options.Joystick)
                     && Input.JoystickButtonDown(0))
                 {
                     direction = 13;
@@ -1023,9 +1023,9 @@ namespace CovertAction.Presentation.Final
             var placeName = _state.VacationPlaceNames[place];
             images[0] = LoadVacationPicture(placeName + texts[6]);
 
-            var outcome = _state.Status.HasFlag(Options.CaseUnfinished)
-                ? VacationText.Unfinished
-                : VacationText.Finished;
+            var outcome = _state.Status.HasFlag(Options.Female)
+                ? VacationText.FemaleHand
+                : VacationText.MaleHand;
             images[1] = LoadVacationPicture(placeName + texts[7] + texts[(int)outcome]);
             Output.DoSound(place + BriefingColumns);
             // Slot 6 holds the optional layer between the base and the outcome picture, drawn for
@@ -1049,9 +1049,9 @@ namespace CovertAction.Presentation.Final
             {
                 if (row[step] != UnusedRecord)
                 {
-                    var result = _state.Status.HasFlag(Options.CaseUnfinished)
-                        ? VacationText.UnfinishedPercentage
-                        : VacationText.WithPercentage;
+                    var result = _state.Status.HasFlag(Options.Female)
+                        ? VacationText.Babe
+                        : VacationText.Dude;
                     _state.DigitsVacation.Text = row[step].ToString(System.Globalization.CultureInfo.InvariantCulture);
                     images[1 + step] = LoadVacationPicture(
                         placeName
@@ -1270,8 +1270,8 @@ namespace CovertAction.Presentation.Final
         public void RetirementScreen()
         {
             Output.DoSound(ThemeTune);
-            var right = _state.Status.HasFlag(Options.CaseUnfinished);
-            // Options.CaseUnfinished puts the dark panel on the left (x 0) with the name at x 260.
+            var right = _state.Status.HasFlag(Options.Female);
+            // Options.Female puts the dark panel on the left (x 0) with the name at x 260.
             // Otherwise the panel is at x 97 and the name at x 56. Both are 223 pixels wide.
             var panelX = right ? 0 : 97;
             Pictures.LoadPictureSwapped(_state.RetirementPicture, PicturePage);
@@ -1808,7 +1808,7 @@ namespace CovertAction.Presentation.Final
             var state = _state;
             // BetweenCases makes a later load resume at the debriefing stage; LoadSavedGame
             // returns AfterCase for it.
-            state.Status |= Options.BetweenCases;
+            state.Status |= Options.SavedInFinal;
             state.Gtime = 0;
             state.InCity = 1;
             Saves.SelectSaveFile();
@@ -1904,7 +1904,7 @@ namespace CovertAction.Presentation.Final
                 entry.Level = _state.Diff;
                 // This level bit is stored with the entry and comes back as bit 32768 of the
                 // scores ShowHallOfFame returns.
-                if (_state.Status.HasFlag(Options.CaseUnfinished))
+                if (_state.Status.HasFlag(Options.Female))
                 {
                     entry.Level |= FemaleLevelBit;
                 }
@@ -1948,10 +1948,10 @@ namespace CovertAction.Presentation.Final
                 }
 
                 var score = scores[key - 49];
-                _state.Status &= ~Options.CaseUnfinished;
+                _state.Status &= ~Options.Female;
                 if ((score & FemaleScoreBit) != 0)
                 {
-                    _state.Status |= Options.CaseUnfinished;
+                    _state.Status |= Options.Female;
                 }
                 // The low 15 bits hold the score. It maps to a vacation row the same way as after
                 // a case: 1500 gives row 10.
@@ -2447,7 +2447,7 @@ namespace CovertAction.Presentation.Final
             // The incoming module code has now been consumed. Resetting it to -1 keeps later
             // checks from seeing it again.
             shared.NextModule = NoChoice;
-            state.Status &= ~Options.TitleLoaded;
+            state.Status &= ~Options.Practice;
             if (state.EntryMode == FirstEntry)
             {
                 SetUpPlayersDevices();
@@ -2460,7 +2460,7 @@ namespace CovertAction.Presentation.Final
             if (state.EntryMode == ReturnEntry)
             {
                 HandOff.ReadEnvState(state.TitleHandOffFiles[1]);
-                state.Status |= Options.SkipPreLandingDelay;
+                state.Status |= Options.Animation;
                 DebriefWrapup();
                 start = Start.AfterCase;
             }
@@ -2483,16 +2483,16 @@ namespace CovertAction.Presentation.Final
         void SetUpPlayersDevices()
         {
             var state = _state;
-            state.Status |= Options.SkipPreLandingDelay | Options.StereoSound;
+            state.Status |= Options.Animation | Options.Sound;
             // Stereo is turned off when the sound driver letter is 'N'.
             if (_shared.SndDriver == NoSoundLetter)
             {
-                state.Status &= ~Options.StereoSound;
+                state.Status &= ~Options.Sound;
             }
             if (_shared.Joystick != 0)
             {
                 _world.Input.CalibrateJoystick();
-                state.Status |= Options.JoystickInUse;
+                state.Status |= Options.Joystick;
                 foreach (var promptIndex in new[] { 0, SceneCaseBegins })
                 {
                     state.Txt.Text = state.TitleTexts[promptIndex];
@@ -2577,10 +2577,10 @@ namespace CovertAction.Presentation.Final
 
             // The joystick bit stays as it was before the load; every other status bit comes from
             // the save.
-            state.Status = previousStatus & Options.JoystickInUse
-                | state.Status & ~Options.JoystickInUse;
+            state.Status = previousStatus & Options.Joystick
+                | state.Status & ~Options.Joystick;
 
-            if (state.Status.HasFlag(Options.BetweenCases))
+            if (state.Status.HasFlag(Options.SavedInFinal))
             {
                 return Start.AfterCase;
             }
@@ -2658,11 +2658,11 @@ namespace CovertAction.Presentation.Final
             _world.Graphics.CopyRect(
                 state.RpBack, 0, 0, ScreenWidth, ScreenHeight, state.Rp1, 0, 0);
             state.Txt.Text = state.TitleTexts[7];
-            // Choice 1 sets Options.CaseUnfinished, which later picks the retirement panel side,
+            // Choice 1 sets Options.Female, which later picks the retirement panel side,
             // the vacation outcome texts and the fame level bit.
             if (MenuChoice(state.Txt, GenderBoxX, GenderBoxY) == 1)
             {
-                state.Status |= Options.CaseUnfinished;
+                state.Status |= Options.Female;
             }
             AskCodeName();
 
@@ -2836,8 +2836,8 @@ namespace CovertAction.Presentation.Final
 
             var person = member.Who;
             var personRecord = _state.Ps[person];
-            // A hidden member's face and identity are shown only once they are arrested or turned.
-            if (!((CastPlacement)member.Status).HasFlag(CastPlacement.Hidden)
+            // The mastermind's face and identity are shown only once they are arrested or turned.
+            if (!((CastPlacement)member.Status).HasFlag(CastPlacement.Mastermind)
                 || personRecord.Alert == Arrested
                 || personRecord.Alert == Turned)
             {

@@ -270,7 +270,7 @@ public sealed class BuildingScreens
                 world.Graphics.SetColorMaps(state.HeadquartersColorMap, state.HeadquartersColorMap);
                 // If the headquarters scene cannot start, the briefing flag is cleared.
                 if (!screens.Menus.StartAnimation(words.HeadquartersScene, 168, 0))
-                    state.Status &= ~Options.BriefingActive;
+                    state.Status &= ~Options.Animation;
                 // Only when Diff is 0 does the arrival text and the chief's advice appear.
                 if (state.Diff == 0)
                 {

@@ -82,7 +82,7 @@ public sealed class CampaignPart
             shared.Entered = 1;
             state.EntryMode = NewCase;
             state.AtLoc = AgentsOrg;
-            state.Status |= Options.StatusBit2 | Options.BriefingActive;
+            state.Status |= Options.Sound | Options.Animation;
         }
         else
         {

@@ -47,8 +47,8 @@ public sealed class CampaignScreens
         Messages = new CodedMessages(state, this, this.behaviour);
         ClueLists = new ClueScreens(state, world, this);
         Animation = new Library.LibraryAnimation(state, state.Pan, world, Output, Input, Pictures, behaviour);
-        Menus = new Library.LibraryMenus(state, shared ?? new SharedState(), world, Output, Input, saveAction: null, animateForget: null,
-            drawPlaceClock: DrawPlaceClock, animation: Animation, drawPortrait: Screens.DrawFace);
+        Menus = new Library.LibraryMenus(state, shared ?? new SharedState(), world, Output, Input, doSound: null, readKey: null,
+            refreshAnimationArea: DrawPlaceClock, player: Animation, drawBackdropFace: Screens.DrawFace);
     }
 
     public Library.LibraryOutput Output { get; }
@@ -98,7 +98,7 @@ public sealed class CampaignScreens
         Output.DrawLine(6, y + 4, 6, y + 11, Light);
         Output.DrawLine(156, y + 3, 156, y + 11, PanelColour);
 
-        var city = state.Ct[state.InCity.Value];
+        var city = state.Ct[state.InCity];
         Text.DrawTextCentered(city.Name + state.StrPlaceSeparator + city.Name2, Icons, y + 4, Lettering);
         world.Graphics.FillRect(state.Rp1, 15, y + 14, 130, 9, PanelColour);
         Output.DrawLine(13, y + 14, 15, y + 14, PanelColour);
@@ -134,8 +134,8 @@ public sealed class CampaignScreens
         // All tokens are replaced before wrapping, so line breaks reflect the final names.
         CampaignTexts.ReplaceInTextBuffer(state, state.ProseReplacementToken, replacement);
         CampaignTexts.ReplaceInTextBuffer(state, state.ProseNameToken, state.HeroName);
-        CampaignTexts.ReplaceInTextBuffer(state, state.ProseCityToken, state.Ct[state.InCity.Value].Name);
-        CampaignTexts.ReplaceInTextBuffer(state, state.ProseOrgToken, state.Orgs[state.AtLoc.Value].Name);
+        CampaignTexts.ReplaceInTextBuffer(state, state.ProseCityToken, state.Ct[state.InCity].Name);
+        CampaignTexts.ReplaceInTextBuffer(state, state.ProseOrgToken, state.Orgs[state.AtLoc].Name);
         CampaignTexts.ReplaceInTextBuffer(state, state.ProseAgencyToken, state.Orgs[PlayerAgency].Name);
         LibraryTexts.WrapTextBuffer(state.Txt, width, state.LineEnd);
     }
@@ -151,15 +151,15 @@ public sealed class CampaignScreens
     {
         state.VariableValues[0] = state.Pl.Object.Text;
         state.VariableValues[6] = state.Pl.Object2.Text;
-        var victim = state.Ps[state.Ac[state.Ev[happening].Act].Who.Value];
-        state.VariableValues[1] = state.Orgs[victim.Org.Value].Name;
-        state.VariableValues[3] = state.Ct[victim.Loc.Value].Name;
-        LibraryTexts.LoadMessageText(state.MessageTag, state.MessageTemplate, state.TheCrime.Value,
+        var victim = state.Ps[state.Ac[state.Ev[happening].Act].Who];
+        state.VariableValues[1] = state.Orgs[victim.Org].Name;
+        state.VariableValues[3] = state.Ct[victim.Loc].Name;
+        LibraryTexts.LoadMessageText(state.MessageTag, state.MessageTemplate, state.TheCrime,
             happening >= 0 ? state.Ev[happening].Synch : happening);
         Text.ReadTextWithVars(state.TextFileName, state.MessageTag.Text, happening >= 0
             ? LibraryTexts.EntriesBeforeEventText(state.Ev, state.NEVENT, happening, behaviour) : 0);
         // Describing an event sets bit 0 of the victim organisation's clue flags.
-        state.Orgs[victim.Org.Value].Clues |= 1;
+        state.Orgs[victim.Org].Clues |= 1;
     }
 
     public void ShowActivityReport()
@@ -196,8 +196,8 @@ public sealed class CampaignScreens
     {
         // Saves the left 192 columns so each frame can restore what the plane covered.
         world.Graphics.CopyRect(state.Rp1, 0, 0, 192, 200, state.RpBack, 0, 0);
-        var startX = state.Ct[fromCity].GeoX;
-        var startY = state.Ct[fromCity].GeoY;
+        int startX = state.Ct[fromCity].GeoX;
+        int startY = state.Ct[fromCity].GeoY;
         var endX = state.Ct[toCity].GeoX;
         var endY = state.Ct[toCity].GeoY;
         const int Bounces = 8;
@@ -271,7 +271,7 @@ public sealed class CampaignScreens
     {
         // Without expanded memory, or if disk 4 is unavailable, the right part from x is blanked
         // instead. Both paths put the default disk back.
-        if (!state.Status.HasFlag(Options.ExpandMemory) || Menus.CheckForDisk(4, 0) == 0)
+        if (!state.Status.HasFlag(Options.Animation) || Menus.CheckForDisk(4, 0) == 0)
         {
             world.Graphics.SetColorMaps(state.ColorMapA, state.ColorMapB);
             world.Graphics.FillRect(state.Rp1, x, 0, ScreenWidth - x, ScreenHeight, PanelColour);
@@ -424,7 +424,7 @@ public sealed class CampaignScreens
                 // Only subjects whose high byte is 1 get a portrait. Portraits step 40 pixels
                 // down, clamped so portrait and tag stay on screen.
                 if (candidate.Info1 >> 8 != 1) continue;
-                Screens.DrawPortrait(state.Ps[state.Ac[candidate.Act].Who.Value].Face, 264, GameLibrary.Clamp(portraitRow, 0, 150));
+                Screens.DrawPortrait(state.Ps[state.Ac[candidate.Act].Who].Face, 264, GameLibrary.Clamp(portraitRow, 0, 150));
                 Output.DrawImage(state.Sprite, 108, 299, GameLibrary.Clamp(portraitRow + 24, 0, 176));
                 portraitRow += 40;
             }

@@ -507,7 +507,7 @@ public sealed class CityScreens
                     break;
                 case HotelChoice.Save:
                     // The ask-to-save flag is cleared before the save screen runs.
-                    State.Status &= ~Options.AskUserToSave;
+                    State.Status &= ~Options.SavedInFinal;
                     Shared.LevelCopy = State.Diff;
                     SaveScreens.SelectSaveFile();
                     break;
@@ -517,7 +517,7 @@ public sealed class CityScreens
                         SaveScreens.SelectLoadFile();
                         // The music bit keeps its value from before the load, and every other
                         // status bit comes from the loaded game.
-                        State.Status     = (options & Options.MusicEnabled) | (State.Status & ~Options.MusicEnabled);
+                        State.Status     = (options & Options.Joystick) | (State.Status & ~Options.Joystick);
                         Plot.PassTime(Walking);
                     }
                     break;

@@ -420,7 +420,7 @@ public sealed class PlotEngine
         bool hidden = false;
         bool crisis = false;
         int snitch;
-        while ((snitch = PlotRules.TryHide(campaign, ready, hidden, ref crisis)) != CleanScreen)
+        while ((snitch = PlotRules.TryHide(campaign, ready, hidden, out crisis)) != CleanScreen)
         {
             // The bulletin appears only for someone the player holds a clue on, but the hiding
             // message is always queued.

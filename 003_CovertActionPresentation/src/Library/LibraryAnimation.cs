@@ -572,7 +572,7 @@ public sealed class LibraryAnimation
         the.Parent = (short) (parent - 1);
         the.OffsetX = (short) offsetX;
         the.OffsetY = (short) offsetY;
-        bool onStage = the.Parent == (short) PanSprite.Parents.Stage;
+        bool onStage = the.Parent == PanSprite.NoParent;
 
         // A sprite with its own position on the stage starts there; a child starts at its offset, which its
         // parent newly adds.
@@ -671,7 +671,7 @@ public sealed class LibraryAnimation
     public void SpriteScreenPos(int sprite, ref int? x, ref int? y)
     {
         PanSprite the = pan.Sprites[sprite + 1];
-        if (the.Parent == (short) PanSprite.Parents.Stage)
+        if (the.Parent == PanSprite.NoParent)
         {
             x = the.X;
             y = the.Y;
@@ -786,8 +786,8 @@ public sealed class LibraryAnimation
                 case SpriteOp.StartOver:
                     // StartOver restores everything InitSprite set from the script. Rewind only
                     // resets the pc and loops, keeping position and speed.
-                    the.X = the.Parent == (short) PanSprite.Parents.Stage ? the.OffsetX : (short) 0;
-                    the.Y = the.Parent == (short) PanSprite.Parents.Stage ? the.OffsetY : (short) 0;
+                    the.X = the.Parent == PanSprite.NoParent ? the.OffsetX : (short) 0;
+                    the.Y = the.Parent == PanSprite.NoParent ? the.OffsetY : (short) 0;
                     the.Speed = the.StartSpeed;
                     the.Credit = 255;
                     the.LoopDepth = 0;

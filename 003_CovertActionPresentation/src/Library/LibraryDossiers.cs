@@ -118,7 +118,7 @@ public sealed class LibraryDossiers( //
             // shows on this screen.
             if (revealMembers) person.Clues |= MemberFacts; // Knowing the members reveals the org's and the city.
 
-            buf.Truncate();
+            buf.Truncate(0);
 
             CampaignLibrary.AppendPersonName(buf, campaign.Ps, campaign.Orgs, texts.Names, n);
 
@@ -146,7 +146,7 @@ public sealed class LibraryDossiers( //
         screens.DrawScreenFrame(texts.MasterPlan, PersonnelFileField);
 
         int h = 32;
-        buf.Truncate();
+        buf.Truncate(0);
         for (int i = 0; i < 5; i++) buf.Text += texts.Secret;
 
         output.DrawTextFlag0(buf.Text, LightRed, SubjectCastMember, Yellow);
@@ -172,7 +172,7 @@ public sealed class LibraryDossiers( //
             if ((agent.Clues & (PhotoKnown | PhotoForgotten)) != PhotoForgotten)
                 screens.DrawPortrait(agent.Face, x, h); // agent's photo, unless you've forgotten him
 
-            buf.Truncate();
+            buf.Truncate(0);
             switch (agent.Alert)
             {
                 case Arrested: buf.Text = texts.Arrested; break;
@@ -307,7 +307,7 @@ public sealed class LibraryDossiers( //
     private void DrawDossierFrame(int person)
     {
         var buf = state.MessageText;
-        buf.Truncate();
+        buf.Truncate(0);
         CampaignLibrary.AppendPersonName(buf, campaign.Ps, campaign.Orgs, texts.Names, person);
         screens.DrawScreenFrame(buf.Text, DossierField);
     }
@@ -423,7 +423,7 @@ public sealed class LibraryDossiers( //
         if (!NextMessage(person, compact, ref synGot, false)) return;
         for (; ; )
         {
-            buf.Truncate();
+            buf.Truncate(0);
 
             CampaignLibrary.AppendMsgLogEntry(buf, campaign, texts.Names, texts.Words, texts.NumberText, synGot);
             y = text.DrawWrappedText(37, x, y, BlueGrey);
@@ -451,7 +451,7 @@ public sealed class LibraryDossiers( //
                 }
                 if (kind is PartlyKnownA or PartlyKnownB)
                 {
-                    buf.Truncate();
+                    buf.Truncate(0);
 
                     LoadEventText(eventNo);
 
@@ -524,9 +524,9 @@ public sealed class LibraryDossiers( //
                         // A news event: its date, then what happened.
                         output.DrawTextFlag0(formatGameTime((int)campaign.Sn[n].Time).Substring(DateInClockText), 8, y, Grey);
                         y += 8;
-                        buf.Truncate();
+                        buf.Truncate(0);
                         describeEvent(campaign.Sn[n].Data);
-                        y = text.DrawWrappedText(36, 12, y);
+                        y = text.DrawWrappedText(36, 12, y, LightRed);
                     }
                     else if (campaign.Sn[n].Clues != 0 && chronology)
                     {
@@ -555,7 +555,7 @@ public sealed class LibraryDossiers( //
                             output.DrawTextFlag0(texts.MeetingNoted, 8, y, Grey);
                             y += 8;
 
-                            buf.Truncate();
+                            buf.Truncate(0);
                             describeEvent(campaign.Sn[n].Data);
 
                             LibraryTexts.KeepMarkedWords(buf, campaign.Sn[n].Clues, MessageWordPeriod, texts.Ellipsis);
@@ -660,7 +660,7 @@ public sealed class LibraryDossiers( //
 
         var parsed = new System.Collections.Generic.List<string>();
         parsed.AddRange(values.Take(ClueVariables));
-        text.ReadClearedText(texts.CluesFile, tag.Text, texts.ClueTokens, new FunctionParameter<string>(parsed), ClueVariables);
+        text.ReadClearedText(texts.CluesFile, tag.Text, texts.ClueTokens, parsed, ClueVariables);
 
         // Low four bits of the first header character: '3' (0x33) gives method 3.
         texts.ClueMethod = (short)(buf[i] & 0x0F);
@@ -714,7 +714,7 @@ public sealed class LibraryDossiers( //
 
         var parsed = new List<string>();
         parsed.AddRange(textState.VariableValues.Take(ClueVariables));
-        text.ReadClearedText(texts.CluesFile, tag.Text, texts.ClueTokens, new FunctionParameter<string>(parsed), ClueVariables);
+        text.ReadClearedText(texts.CluesFile, tag.Text, texts.ClueTokens, parsed, ClueVariables);
 
         buf.Truncate(i);
         // A decoy has no clue type of its own; the low four bits of the second character of its
@@ -868,7 +868,7 @@ public sealed class LibraryDossiers( //
 
                         if ((match != 0 && clue.Info1 == other.Info1) || (match == 0 && clue.Key1 == other.Key1))
                         {
-                            buf.Truncate();
+                            buf.Truncate(0);
                             // Panels start at a random x from 4 to 15, so stacked entries look
                             // staggered.
                             int nx = GameLibrary.RandomBelow(random, 12) + 4;
@@ -885,7 +885,7 @@ public sealed class LibraryDossiers( //
                             buf.Text += texts.ReportNewline;
                             related = true;
 
-                            h = text.DrawWrappedText(32, nx + 8, h) + 4;
+                            h = text.DrawWrappedText(32, nx + 8, h, 0) + 4;
 
                             if (Sar(other.Info1, 8) == 1)
                             {

@@ -102,7 +102,7 @@ public sealed class LibraryInput
         while (!_world.Input.NoKeyWaiting()) ReadKey();
 
         // This busy-waits while either button is held, and exits at once when the option is off.
-        do { } while (((_state.Status & Options.AllowMouseRead) != 0) && (JoystickButtonDown(0) || JoystickButtonDown(1)));
+        do { } while (((_state.Status & Options.Joystick) != 0) && (JoystickButtonDown(0) || JoystickButtonDown(1)));
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ public sealed class LibraryInput
     /// </summary>
     public int PollJoystickKey()
     {
-        if ((_state.Status & Options.AllowMouseRead) == 0) return -1;
+        if ((_state.Status & Options.Joystick) == 0) return -1;
         var dirx = 0;
         var diry = 0;
         // Only the direction code is used here; the axis values are thrown away.
@@ -133,7 +133,7 @@ public sealed class LibraryInput
     /// </summary>
     public int ReadJoystickDir(ref int dx, ref int dy)
     {
-        if ((_state.Status & Options.AllowMouseRead) == 0) return -1;
+        if ((_state.Status & Options.Joystick) == 0) return -1;
         // The low byte is the x axis and the high byte the y axis, each a signed byte; the raw
         // word is also stored in the state.
         var word = _state.Input.JoystickRaw = (short)_world.Input.ReadJoystickAxes();

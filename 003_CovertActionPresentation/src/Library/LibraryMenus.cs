@@ -174,7 +174,7 @@ public sealed class LibraryMenus
 		AnimationState a = this.state.Animation;
 		// The briefing pan skips the disk check. Any other name needs disk 4's file, and a miss
 		// also makes CheckForDisk prompt for the default disk before this returns false.
-		bool use = this.state.Status.HasFlag(Options.SubtitlesOff) &&
+		bool use = this.state.Status.HasFlag(Options.Animation) &&
 			(name == a.BriefingPanName || this.CheckForDisk(4, 0) != 0);
 		if (!use)
 		{
@@ -499,35 +499,35 @@ public sealed class LibraryMenus
 			{
 				switch (ch == -1 ? this.ReadKey() : ch)
 				{
-					case MscMacros.KeyDown:
+					case Keys.Down:
 						// Up and Down stop at the ends and never wrap.
 						if (selected < m.MenuItemCount - 1) ++selected;
 						break;
-					case MscMacros.KeyUp:
+					case Keys.Up:
 						if (selected > 0) --selected;
 						break;
 					case 0x1E00: // Alt-A
-						this.SwitchOption(Options.SubtitlesOff, before);
+						this.SwitchOption(Options.Animation, before);
 						break;
 					case 0x1F00: // Alt-S
-						this.SwitchOption(Options.SoundOff, before);
+						this.SwitchOption(Options.Sound, before);
 						break;
 					case 0x2400: // Alt-J
-						this.SwitchOption(Options.JoystickOff, before);
+						this.SwitchOption(Options.Joystick, before);
 						break;
-					case MscMacros.KeyAltQ:
+					case Keys.AltQ:
 						this.AskToQuit(x, y);
 						// This is reached only when quitting is declined, because a confirmed quit
 						// never returns. The box then closes with -1.
 						selected = -1;
 						done = true;
 						break;
-					case MscMacros.KeyEscape:
+					case Keys.Esc:
 						selected = -1;
 						done = true;
 						break;
-					case MscMacros.KeyReturn:
-					case MscMacros.KeySpace:
+					case Keys.Return:
+					case Keys.Space:
 					case 0x3B00: // F1
 						done = true;
 						break;
@@ -589,7 +589,7 @@ public sealed class LibraryMenus
 		// && binds first. Preparation is skipped when there is no animation, in pause mode, or
 		// when SubtitlesOff is clear and there is no backdrop face.
 		if (!animation.AnimationActive || this.state.Menu.MenuPauseMode ||
-			!this.state.Status.HasFlag(Options.SubtitlesOff) && animation.BackdropCode == -1)
+			!this.state.Status.HasFlag(Options.Animation) && animation.BackdropCode == -1)
 		{
 			return false;
 		}
@@ -663,13 +663,13 @@ public sealed class LibraryMenus
 				if (pointed.Choice >= 0)
 				{
 					selected = pointed.Choice;
-					return MscMacros.KeyReturn;
+					return Keys.Return;
 				}
 				// In a box with choices, a click away from every choice is ignored. In a box
 				// without choices it closes the box as Return would.
-				return this.HasChoiceToTake() ? -1 : MscMacros.KeyReturn;
+				return this.HasChoiceToTake() ? -1 : Keys.Return;
 			case PointerAction.Cancel:
-				return MscMacros.KeyEscape;
+				return Keys.Esc;
 			default:
 				return -1;
 		}
@@ -707,15 +707,15 @@ public sealed class LibraryMenus
 	private void SwitchOption(Options option, Options before)
 	{
 		// Exactly one bit flips, so comparing the old and new flags tells set from cleared. A set
-		// bit plays OPEN_SOUND and a cleared bit plays CLOSE_SOUND.
+		// bit plays OptionOn and a cleared bit plays OptionOff.
 		this.state.Status ^= option;
 		// Calibration runs only when the JoystickOff bit ends up set.
-		if (option == Options.JoystickOff && this.state.Status.HasFlag(Options.JoystickOff))
+		if (option == Options.Joystick && this.state.Status.HasFlag(Options.Joystick))
 		{
 			this.world.Input.CalibrateJoystick();
 		}
 		// The sound goes through DoSound after the toggle, so it follows the new SoundOff state.
-		this.DoSound(before < this.state.Status ? MscMacros.OPEN_SOUND : MscMacros.CLOSE_SOUND);
+		this.DoSound(before < this.state.Status ? Sounds.OptionOn : Sounds.OptionOff);
 	}
 
 	private void AskToQuit(int x, int y)

@@ -29,7 +29,7 @@ public sealed class LibraryOutput
 	public void DoSound(int effect)
 	{
 		// Sound plays only while the SoundOff bit is set.
-		if (this.state.Status.HasFlag(Options.SoundOff)) this.world.Sound.PlaySound(effect);
+		if (this.state.Status.HasFlag(Options.Sound)) this.world.Sound.PlaySound(effect);
 	}
 
 	/// <summary>

@@ -70,8 +70,8 @@ public sealed class LibrarySaves
         {
             // The prompt is rebuilt every round, so a letter key shows the newly chosen drive; the
             // prompt's last character gives way to the drive letter.
-            line = Text(Saves.Loading ? SaveText.InsertLoad : SaveText.InsertSave);
-            state.MessageText.Text = line[..^1] + (char)('A' + drive) + Text(SaveText.DriveSuffix) + Text(SaveText.Cancel);
+            line = Text(Saves.Loading ? SaveText.DriveQuestionLoad : SaveText.DriveQuestionSave);
+            state.MessageText.Text = line[..^1] + (char)('A' + drive) + Text(SaveText.DriveInstruction) + Text(SaveText.DriveCancel);
             state.Menu.MenuPauseMode = true;
             menuChoice(state.MessageText, DriveBoxX, DriveBoxY);
             key = input.ReadKey();
@@ -93,7 +93,7 @@ public sealed class LibrarySaves
 
         if (drive != CannotOpen && !LibraryDisks.DriveReady(world.Files, drive))
         {
-            string text = Text(SaveText.InsertDisk);
+            string text = Text(SaveText.NoDisk);
             // Keeps the last two characters of the no-disk text and puts the drive letter in place
             // of the third from last.
             state.MessageText.Text = text[..^3] + (char)('A' + drive) + text[^2..];
@@ -116,7 +116,7 @@ public sealed class LibrarySaves
             return CannotOpen;
         }
 
-        state.MessageText.Text = Text(SaveText.Header);
+        state.MessageText.Text = Text(SaveText.SelectLoadFile);
         // Only slots found whole in this listing may be loaded, so the mask starts empty.
         Saves.SlotExistsMask = 0;
         for (int slot = 0; slot < 4; slot++)
@@ -160,12 +160,13 @@ public sealed class LibrarySaves
     public bool ListSaveSlot(bool describe)
     {
         // Everything from position 6 on is replaced, so the extension is set again for both uses.
-        SetPathExtension(Text(SaveText.CampaignExtension));
+        SetPathExtension(Text(SaveText.ListExtension));
         if (!describe)
         {
             loadGame(Saves.SavePath);
-            // A freshly loaded campaign must not keep a game-over flag from the game it replaces.
-            state.Status &= ~Options.GameOver;
+            // A freshly loaded campaign must not keep the Cleared flag, so its next briefing asks the
+            // faces test again.
+            state.Status &= ~Options.Cleared;
             return true;
         }
 
@@ -180,13 +181,13 @@ public sealed class LibrarySaves
         {
             // The plot record comes right after the 1008-byte first block that HoldsWholeCampaign
             // checked.
-            files.Seek(Saves.SlotFileHandle, 1008, SeekOrigin.Set);
+            files.Seek(Saves.SlotFileHandle, 1008, 0);
             files.Read(Saves.SlotFileHandle, Saves.SlotBlock);
             Plot telephone = new();
             CampaignLayouts.Plot.Load(Saves.SlotBlock, telephone);
 
             Span<byte> bytes = stackalloc byte[2];
-            files.Seek(Saves.SlotFileHandle, 42, SeekOrigin.Set);
+            files.Seek(Saves.SlotFileHandle, 42, 0);
             files.Read(Saves.SlotFileHandle, bytes);
             // Two bytes at offset 42, low byte first: 02 00 gives level 2.
             Saves.SlotLevel = (short)(bytes[0] | (bytes[1] << 8));
@@ -194,11 +195,11 @@ public sealed class LibrarySaves
             // Ncase counts months from 1990 and Date is in minutes, so Ncase 27 with Date 4320
             // reads as month index 3, day 4, 1992. A level outside 0-3 adds no word. Each Number
             // call overwrites the digits buffer, but its text is used at once.
-            buffer.Text += Text(SaveText.CampaignStarted) + telephone.Handle + Text(SaveText.CampaignMunicipality) + Number(telephone.Rank) + Text(SaveText.CampaignName) + telephone.City.Text + Text(SaveText.CampaignDate) + state.MonthNames[telephone.Ncase % MonthsPerYear] + Text(SaveText.CampaignDay) + Number(telephone.Date / MinutesPerDay + 1) + Text(SaveText.CampaignYear) + Number(telephone.Ncase / MonthsPerYear + FirstYear) + Saves.SlotLevel switch { 0 => Text(SaveText.LevelRookie), 1 => Text(SaveText.LevelAgent), 2 => Text(SaveText.LevelSpecial), 3 => Text(SaveText.LevelCovert), _ => "" } + Text(SaveText.CampaignClose);
+            buffer.Text += Text(SaveText.SlotNameStart) + telephone.Handle + Text(SaveText.SlotNameEnd) + Number(telephone.Rank) + Text(SaveText.SlotRankEnd) + telephone.City.Text + Text(SaveText.ColonSpace) + state.MonthNames[telephone.Ncase % MonthsPerYear] + Text(SaveText.Space) + Number(telephone.Date / MinutesPerDay + 1) + Text(SaveText.CommaSpace) + Number(telephone.Ncase / MonthsPerYear + FirstYear) + Saves.SlotLevel switch { 0 => Text(SaveText.LevelLocal), 1 => Text(SaveText.LevelNational), 2 => Text(SaveText.LevelRegional), 3 => Text(SaveText.LevelGlobal), _ => "" } + Text(SaveText.SlotEnd);
         }
         else
         {
-            buffer.Text += Text(SaveText.CannotOpen);
+            buffer.Text += Text(SaveText.SlotEmpty);
         }
 
         files.Close(Saves.SlotFileHandle);
@@ -213,9 +214,9 @@ public sealed class LibrarySaves
         // A file shorter than this block counts as not whole.
         byte[] block = new byte[1008];
         int read = files.Read(handle, block);
-        long length = files.Seek(handle, 0, SeekOrigin.End);
+        long length = files.Seek(handle, 0, 2);
         // Measuring the length moved to the end, so the file is put back at its start.
-        files.Seek(handle, 0, SeekOrigin.Set);
+        files.Seek(handle, 0, 0);
         return read == block.Length && SaveFileCodec.IsWhole(block, length);
     }
 
@@ -242,7 +243,7 @@ public sealed class LibrarySaves
         Saves.SaveError = 0;
         if (AskSaveDrive() != CannotOpen)
         {
-            state.MessageText.Text = Text(SaveText.HeaderSave);
+            state.MessageText.Text = Text(SaveText.SelectSaveFile);
             for (int slot = 0; slot < 4; slot++)
             {
                 SetPathChar(SlotDigitAt, (char)('0' + slot));
@@ -270,18 +271,18 @@ public sealed class LibrarySaves
                 {
                     // Any error gets the reporting lead-in. Only the denied and disk-full errors
                     // add a sentence of their own.
-                    state.MessageText.Text = Saves.SaveError == 0 ? Text(SaveText.ReportOk) : Text(SaveText.Reporting);
+                    state.MessageText.Text = Saves.SaveError == 0 ? Text(SaveText.GameSaved) : Text(SaveText.GameNotSaved);
                     if (Saves.SaveError == DeniedError)
                     {
-                        state.MessageText.Text += Text(SaveText.ReportDenied);
+                        state.MessageText.Text += Text(SaveText.WriteDenied);
                     }
 
                     if (Saves.SaveError == DiskFullError)
                     {
-                        state.MessageText.Text += Text(SaveText.ReportFull);
+                        state.MessageText.Text += Text(SaveText.DiskFull);
                     }
 
-                    state.MessageText.Text += Text(SaveText.ReportContinue);
+                    state.MessageText.Text += Text(SaveText.PressKey);
                     menuChoice(state.MessageText, ListBoxX, ReportBoxY);
                 }
             }

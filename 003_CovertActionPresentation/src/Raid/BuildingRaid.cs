@@ -2886,7 +2886,7 @@ public sealed class BuildingRaid
         do
         {
             key = -1;
-            if ((_raid.Status & Options.UseJoystick) != 0 && !_world.Input.Kbhit())
+            if ((_raid.Status & Options.Joystick) != 0 && !_world.Input.Kbhit())
             {
                 int dx = 0;
                 int dy = 0;
@@ -4545,7 +4545,7 @@ public sealed class BuildingRaid
 
         _raid.WalkHold--;
         // Keys queued during the frame are dropped, except while joystick button A is held.
-        if ((_raid.Status & Options.UseJoystick) == 0 || !Input.JoystickButtonDown(ButtonA))
+        if ((_raid.Status & Options.Joystick) == 0 || !Input.JoystickButtonDown(ButtonA))
         {
             Input.FlushInput();
         }
@@ -4587,7 +4587,7 @@ public sealed class BuildingRaid
     private int ReadJoystickKey()
     {
         // The stick is read only when no key is waiting.
-        if ((_raid.Status & Options.UseJoystick) == 0 || !_world.Input.NoKeyWaiting())
+        if ((_raid.Status & Options.Joystick) == 0 || !_world.Input.NoKeyWaiting())
         {
             return -1;
         }
@@ -4792,8 +4792,8 @@ public sealed class BuildingRaid
                 RestoreFullScreen();
                 return;
             case KeyJoystick:
-                _raid.Status ^= Options.UseJoystick;
-                if ((_raid.Status & Options.UseJoystick) != 0)
+                _raid.Status ^= Options.Joystick;
+                if ((_raid.Status & Options.Joystick) != 0)
                 {
                     _world.Input.CalibrateJoystick();
                 }
