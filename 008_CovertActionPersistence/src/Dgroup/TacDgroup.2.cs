@@ -26,11 +26,11 @@ public static partial class TacDgroup
 
         /* ── room and object types, movement tables ── */
         Records<RoomType>(layout, 178, RoomTypeSize, GrenadeSize, "rms",
-            RoomTypeLayout, s => s.RoomTypes);
+            RoomTypeLayout, s => s.Rms);
         // The object types start at 398 and MoveX starts at 1638, so the 62 records have 1240
         // bytes. They only fit while ObjectTypeSize is at most 20.
         Records<ObjectType>(layout, 398, ObjectTypeSize, 62, "ob",
-            ObjectTypeLayout, s => s.ObjectTypes);
+            ObjectTypeLayout, s => s.Ob);
 
         // Each Int16Array takes two bytes per entry. The nine-entry tables sit 18 bytes apart
         // (1638, 1656, 1674, 1692) and the five-entry tables sit 10 bytes apart. The last one ends
@@ -43,46 +43,46 @@ public static partial class TacDgroup
             .Int16Array(1720, 5, "DS:06b8 Mve4Y", s => s.Mve4Y);
 
         /* The raster ports and the pointers that refer to them. */
-        layout.Part(1730, "DS:06c2 tile sheet port", RasterPortLayout.Layout, s => s.TileSheetPort)
-            .Pointer(1748, "DS:06d4 RpSprite", s => s.TileSheetPort,
-                (s, v2) => s.TileSheetPort = v2,
-                [(1730, s => s.TileSheetPort)])
-            .Part(1750, "DS:06d6 people picture port", RasterPortLayout.Layout, s => s.PeoplePictPort)
-            .Pointer(1768, "DS:06e8 RpGuys", s => s.PeoplePictPort,
-                (s, v2) => s.PeoplePictPort = v2,
-                [(1750, s => s.PeoplePictPort)])
-            .Part(1770, "DS:06ea saved screen port", RasterPortLayout.Layout, s => s.SavedScreenPort)
-            .Pointer(1788, "DS:06fc saved_screen", s => s.SavedScreenPort,
-                (s, v2) => s.SavedScreenPort = v2,
-                [(1770, s => s.SavedScreenPort)]);
+        layout.Part(1730, "DS:06c2 tile sheet port", RasterPortLayout.Layout, s => s.RpSpriteX)
+            .Pointer(1748, "DS:06d4 RpSprite", s => s.RpSprite,
+                (s, v2) => s.RpSprite = v2,
+                [(1730, s => s.RpSpriteX)])
+            .Part(1750, "DS:06d6 people picture port", RasterPortLayout.Layout, s => s.RpGuysX)
+            .Pointer(1768, "DS:06e8 RpGuys", s => s.RpGuys,
+                (s, v2) => s.RpGuys = v2,
+                [(1750, s => s.RpGuysX)])
+            .Part(1770, "DS:06ea saved screen port", RasterPortLayout.Layout, s => s.SavedScreenX)
+            .Pointer(1788, "DS:06fc saved_screen", s => s.SavedScreen,
+                (s, v2) => s.SavedScreen = v2,
+                [(1770, s => s.SavedScreenX)]);
 
         /* ── the person records ── */
         Records<Core.Records.Person>(layout, 1790, 16, 64, "ps",
-            CampaignLayouts.Person, s => s.People);
+            CampaignLayouts.Person, s => s.Ps);
 
         /* ── back buffer port and raid texts ── */
-        layout.Part(6868, "DS:1ad4 RpBackX", RasterPortLayout.Layout, s => s.BackPort)
-            .Pointer(6886, "DS:1ae6 RpBack", s => s.BackPort,
-                (s, v2) => s.BackPort = v2,
-                [(6868, s => s.BackPort), (14238, s => s.Rp1Port)])
-            .Text(7559, 4, "DS:1d87 \"GAS\"", s => s.TokenText, (s, v2) => s.TokenText = v2)
-            .Text(7563, 9, "DS:1d8b \"Disguise\"", s => s.DisguisePhrase, (s, v2) => s.DisguisePhrase = v2)
-            .Int16(7114, "DS:1bca building_kind_mask", s => s.BuildingMask, (s, v2) => s.BuildingMask = v2)
+        layout.Part(6868, "DS:1ad4 RpBackX", RasterPortLayout.Layout, s => s.RpBackX)
+            .Pointer(6886, "DS:1ae6 RpBack", s => s.RpBack,
+                (s, v2) => s.RpBack = v2,
+                [(6868, s => s.RpBackX), (14238, s => s.Rp1X)])
+            .Text(7559, 4, "DS:1d87 \"GAS\"", s => s.StrGas, (s, v2) => s.StrGas = v2)
+            .Text(7563, 9, "DS:1d8b \"Disguise\"", s => s.StrDisguise, (s, v2) => s.StrDisguise = v2)
+            .Int16(7114, "DS:1bca building_kind_mask", s => s.BuildingKindMask, (s, v2) => s.BuildingKindMask = v2)
             .Int16(7234, "DS:1c42 player_facing", s => s.PlayerFacing, (s, v2) => s.PlayerFacing = v2)
-            .Bytes(8176, 16, "DS:1ff0 wall_tile_table", s => s.WallTileMap)
+            .Bytes(8176, 16, "DS:1ff0 wall_tile_table", s => s.WallTileTable)
             .Int16(8242, "DS:2032 alert_cached_room", s => s.AlertCachedRoom,
                 (s, v2) => s.AlertCachedRoom = v2)
             .Chars(13900, 8, "DS:364c clock_text", s => s.ClockText);
 
         /* ── second raster port and guard state ── */
-        layout.Part(14238, "DS:379e Rp1X", RasterPortLayout.Layout, s => s.Rp1Port)
-            .Pointer(14256, "DS:37b0 Rp1", s => s.Rp1Port,
-                (s, v2) => s.Rp1Port = v2,
+        layout.Part(14238, "DS:379e Rp1X", RasterPortLayout.Layout, s => s.Rp1X)
+            .Pointer(14256, "DS:37b0 Rp1", s => s.Rp1,
+                (s, v2) => s.Rp1 = v2,
                 [
-                    (14238, s => s.Rp1Port),
-                    (6868, s => s.BackPort)
+                    (14238, s => s.Rp1X),
+                    (6868, s => s.RpBackX)
                 ])
-            .UInt32(16422, "DS:4026 holdrand", s => s.HoldRand, (s, v2) => s.HoldRand = v2)
+            .UInt32(16422, "DS:4026 holdrand", s => s.Random.State, (s, v2) => s.Random.State = v2)
             .Int16(17162, "DS:430a bodies_here", s => s.BodiesHere, (s, v2) => s.BodiesHere = v2)
             .Int16Array(17236, 24, "DS:4354 room_door_count", s => s.RoomDoorCount);
 
@@ -100,22 +100,21 @@ public static partial class TacDgroup
             layout.Bytes(o, 1280, $"DS:{o:x4} path_dist[{n}]",
                 s => s.PathDist[n]);
         }
-        // Txt fills 36314 up to 37337, so it ends just before alarm_guards_prev at 37338. The
-        // two-byte value at 36304 is read and written through TxtLen, whatever its label says.
-        layout.Int16(36304, "DS:8dd0 shared_alert", s => s.TxtLen, (s, v2) => s.TxtLen = v2)
-            .Bytes(36314, 1024, "DS:8dda Txt", s => s.Txt)
+        // Txt fills 36314 up to 37337, so it ends just before alarm_guards_prev at 37338.
+        layout.Int16(36304, "DS:8dd0 shared_alert", s => s.SharedAlert, (s, v2) => s.SharedAlert = v2)
+            .Bytes(36314, 1024, "DS:8dda Txt", s => s.MessageText.Bytes)
             .Flag(37340, "DS:91dc Disguised", s => s.Disguised, (s, v2) => s.Disguised = v2)
-            .Flag(37342, "DS:91de Night", s => s.IsNight, (s, v2) => s.IsNight = v2)
+            .Flag(37342, "DS:91de Night", s => s.Night, (s, v2) => s.Night = v2)
             .Int16(37344, "DS:91e0 Diff", s => s.Diff, (s, v2) => s.Diff = v2)
-            .Int16(37352, "DS:91e8 Gtime", s => s.GameTime, (s, v2) => s.GameTime = v2)
-            .Int16(37354, "DS:91ea Eseen", s => s.ESeen, (s, v2) => s.ESeen = v2)
+            .Int16(37352, "DS:91e8 Gtime", s => s.Gtime, (s, v2) => s.Gtime = v2)
+            .Int16(37354, "DS:91ea Eseen", s => s.Eseen, (s, v2) => s.Eseen = v2)
             .Bytes(37358, 1280, "DS:91ee cell_map", s => s.CellMap)
             .Int16(38638, "DS:96ee Guard", s => s.Guard, (s, v2) => s.Guard = v2)
             .Int16(38644, "DS:96f4 fire_timer", s => s.FireTimer, (s, v2) => s.FireTimer = v2)
             .Int16(39782, "DS:9b66 random_seed", s => s.RandomSeed, (s, v2) => s.RandomSeed = v2);
 
         /* ── the 5-byte door record (Door type = DoorLayout) ── */
-        Records<Door>(layout, 38648, 5, 96, "dr", DoorLayout, s => s.Doors);
+        Records<Door>(layout, 38648, 5, 96, "dr", DoorLayout, s => s.Dr);
 
         // alert_cell_x at 41018 sits directly after PhotosTaken at 41016, which is registered
         // further down. item_icons is placed at 41020, and alert_cell_y at 41052 comes directly
@@ -125,22 +124,22 @@ public static partial class TacDgroup
 
         /* ── the 24 room records (Room type = RoomLayout) ── */
         Records<Core.Raid.Room>(layout, 41054, RoomSize, 24,
-            "rm", RoomLayout, s => s.Rooms);
+            "rm", RoomLayout, s => s.Rm);
 
         // room_last_visit at 41390 leaves 41390 - 41054 = 336 bytes for the 24 room records above.
         // They fit only while RoomSize is at most 14.
         layout.Int16(41016, "DS:a038 PhotosTaken", s => s.PhotosTaken, (s, v2) => s.PhotosTaken = v2)
             .Int16Array(41390, 24, "DS:a1ae room_last_visit", s => s.RoomLastVisit)
             .Int16(41444, "DS:a1e4 GameMode", s => s.GameMode, (s, v2) => s.GameMode = v2)
-            .Int16(43244, "DS:a8ec Rtime", s => s.RTime, (s, v2) => s.RTime = v2)
+            .Int16(43244, "DS:a8ec Rtime", s => s.Rtime, (s, v2) => s.Rtime = v2)
             .Int16(46072, "DS:b3f8 guard_sees", s => s.GuardSees, (s, v2) => s.GuardSees = v2)
-            .Int16(46074, "DS:b3fa nroom", s => s.NRoom, (s, v2) => s.NRoom = v2)
-            .Int16(46076, "DS:b3fc Cx", s => s.CX, (s, v2) => s.CX = v2)
+            .Int16(46074, "DS:b3fa nroom", s => s.Nroom, (s, v2) => s.Nroom = v2)
+            .Int16(46076, "DS:b3fc Cx", s => s.Cx, (s, v2) => s.Cx = v2)
             .Int16(46086, "DS:b406 front_cell_x", s => s.FrontCellX, (s, v2) => s.FrontCellX = v2)
-            .Int16(46088, "DS:b408 Cy", s => s.CY, (s, v2) => s.CY = v2)
+            .Int16(46088, "DS:b408 Cy", s => s.Cy, (s, v2) => s.Cy = v2)
             .Bytes(46090, 1280, "DS:b40a room_at_cell", s => s.RoomAtCell)
             .Int16(47372, "DS:b90c front_cell_y", s => s.FrontCellY, (s, v2) => s.FrontCellY = v2)
-            .Int16(47378, "DS:b912 MacGuff", s => s.MacGuffin, (s, v2) => s.MacGuffin = v2)
+            .Int16(47378, "DS:b912 MacGuff", s => s.MacGuff, (s, v2) => s.MacGuff = v2)
             .Int16Array(47386, 24, "DS:b91a exit_dist", s => s.ExitDist)
             .Flag(47968, "DS:bb60 running", s => s.Running, (s, v2) => s.Running = v2)
             .Flag(47978, "DS:bb6a MacHere", s => s.MacHere, (s, v2) => s.MacHere = v2)
@@ -152,11 +151,11 @@ public static partial class TacDgroup
             .Int16(51310, "DS:c86e ToRoom", s => s.ToRoom, (s, v2) => s.ToRoom = v2);
 
         /* ── the nine guard records (BadGuy type = BadGuyLayout) ── */
-        Records<BadGuy>(layout, 51312, BadGuySize, 9, "bg", BadGuyLayout, s => s.Badguys);
+        Records<BadGuy>(layout, 51312, BadGuySize, 9, "bg", BadGuyLayout, s => s.Bg);
 
         /* the four MacGuffin records */
         Records<Core.Records.MacGuffins>(layout, 51614, 18, 4,
-            "mc", CampaignLayouts.MacGuffins, s => s.MacGuffinRoster);
+            "mc", CampaignLayouts.MacGuffins, s => s.Mc);
 
         /* ── palette sets ── */
         for (int i = 0; i < 5; i++)
@@ -175,30 +174,30 @@ public static partial class TacDgroup
 
         /* ── item/icon grids ── */
         Records<Core.Raid.EquipNeighbour>(layout, 8448, 8, 12,
-            "equip_neighbour", NeighbourLayout, s => s.NeighbourTable);
+            "equip_neighbour", NeighbourLayout, s => s.EquipNeighbours);
         // Point records take 4 bytes and area records take 8. The neighbour table runs from 8448
         // for 12 × 8 = 96 bytes and ends at 8544, where these eight points begin.
         Records<ScreenPoint>(layout, 8544, 4, 8, "equip_icon_pos",
-            PointLayout, s => s.IconPositions);
+            PointLayout, s => s.EquipIconPos);
         // This starts at 8596, right after the two round icon points registered below (8588 + 2 ×
         // 4). The 15 areas then end at 8716.
         Records<ScreenArea>(layout, 8596, 8, 15, "equip_src_rect",
-            AreaLayout, s => s.SourceRectangles);
+            AreaLayout, s => s.EquipSourceAreas);
         // The 12 screen areas take 8716 up to 8811.
         Records<ScreenArea>(layout, 8716, 8, 12, "equip_rect",
-            AreaLayout, s => s.ScreenRectangles);
+            AreaLayout, s => s.EquipAreas);
         // The icon positions end at 8544 + 8 × 4 = 8576. These three points take 8576 up to 8587,
         // even though they are registered after the areas.
         Records<ScreenPoint>(layout, 8576, 4, 3, "ammo_bar_pos",
-            PointLayout, s => s.AmmoBarPositions);
+            PointLayout, s => s.AmmoBarPos);
         // The round icon points take 8588 up to 8595, which closes the gap before the source areas
         // at 8596.
         Records<ScreenPoint>(layout, 8588, 4, 2, "round_icon_pos",
-            PointLayout, s => s.RoundIconPositions);
+            PointLayout, s => s.RoundIconPos);
 
         /* ── thrown-grenade table (Grenade type = GrenadeLayout) ── */
         Records<Grenade>(layout, 40312, GrenadeSize, 16, "gr", GrenadeLayout,
-            s => s.Grenades);
+            s => s.Gr);
 
         /* ── inventory ── */
         layout.Int16(36310, "DS:8dd6 Clips", s => s.Clips, (s, v2) => s.Clips = v2)
@@ -207,16 +206,16 @@ public static partial class TacDgroup
             .Int16(39794, "DS:9b72 Equip", s => s.Equip, (s, v2) => s.Equip = v2)
             .Int16(40310, "DS:9d76 Gtype", s => s.Gtype, (s, v2) => s.Gtype = v2)
             .ImageArray(41020, 15, "DS:a03c item_icons", s => s.ItemIcons,
-                s => s.OverlayRegister);
+                s => s.Images);
 
         /* ── grenades, bugs and image handles ── */
         layout.Int16(43240, "DS:a8e8 throw_timer", s => s.ThrowTimer, (s, v2) => s.ThrowTimer = v2)
-            .Int16Array(47436, 3, "DS:b94c Grenades", s => s.Grenades_)
-            .ImageArray(48012, 120, "DS:bb8c icon_handles", s => s.SpriteHandles,
-                s => s.OverlayRegister)
+            .Int16Array(47436, 3, "DS:b94c Grenades", s => s.Grenades)
+            .ImageArray(48012, 120, "DS:bb8c icon_handles", s => s.IconHandles,
+                s => s.Images)
             .Int16(47982, "DS:bb6e Bugs", s => s.Bugs, (s, v2) => s.Bugs = v2)
-            .ImageArray(48252, 176, "DS:bc7c sprite_handles", s => s.OverlayHandles,
-                s => s.OverlayRegister);
+            .ImageArray(48252, 176, "DS:bc7c sprite_handles", s => s.SpriteHandles,
+                s => s.Images);
 
         /* ── player world position and password ── */
         layout.Int16(50682, "DS:c5fa BaseX", s => s.BaseX, (s, v2) => s.BaseX = v2)
@@ -225,22 +224,22 @@ public static partial class TacDgroup
             .Chars(51596, 12, "DS:c98c password_mask", s => s.PasswordMask);
 
         /* ── sheet names and menu texts ── */
-        layout.Text(8009, 9, "DS:1f49 text_dta_name", s => s.DtaSheetName, (s, v2) => s.DtaSheetName = v2)
-            .Int16(7204, "DS:1c24 page buffer", s => s.BuildingIndex, (s, v2) => s.BuildingIndex = v2)
+        layout.Text(8009, 9, "DS:1f49 text_dta_name", s => s.TextDtaName, (s, v2) => s.TextDtaName = v2)
+            .Int16(7204, "DS:1c24 page buffer", s => s.PageBuffer, (s, v2) => s.PageBuffer = v2)
             .Int16(47970, "DS:bb62 hour", s => s.Hour, (s, v2) => s.Hour = v2)
             .Text(116, 11, "DS:0074 balloon sheet name", s => s.BalloonSheetName, (s, v2) => s.BalloonSheetName = v2)
-            .Text(127, GrenadeSize, "DS:007f status bar name", s => s.StatusBarName, (s, v2) => s.StatusBarName = v2)
-            .Text(137, GrenadeSize, "DS:0089 ambush status bar name", s => s.AmbushBarName, (s, v2) => s.AmbushBarName = v2)
-            .Text(147, 11, "DS:0093 raid screen name (female)", s => s.RaidScreenNameFemale, (s, v2) => s.RaidScreenNameFemale = v2)
-            .Text(158, 12, "DS:009e raid screen name (male)", s => s.RaidScreenNameMale, (s, v2) => s.RaidScreenNameMale = v2)
-            .Text(12044, 11, "DS:2f0c women's faces sheet name", s => s.WomenFacesName, (s, v2) => s.WomenFacesName = v2)
-            .Text(12055, GrenadeSize, "DS:2f17 men's faces sheet name", s => s.MenFacesName, (s, v2) => s.MenFacesName = v2)
-            .Text(8199, 13, "DS:2007 sprites sheet name (female)", s => s.SpritesNameFemale, (s, v2) => s.SpritesNameFemale = v2)
-            .Text(8212, 12, "DS:2014 sprites sheet name (male)", s => s.SpritesNameMale, (s, v2) => s.SpritesNameMale = v2)
-            .Text(8405, 11, "DS:20d5 equipment sheet name", s => s.EquipSheetName, (s, v2) => s.EquipSheetName = v2)
-            .Text(7207, 16, "DS:1c27 \"Which door?\" menu title", s => s.WhichDoorTitle, (s, v2) => s.WhichDoorTitle = v2)
-            .Text(7223, 7, "DS:1c37 \"Door #\"", s => s.DoorLine, (s, v2) => s.DoorLine = v2)
-            .Text(7230, 3, "DS:1c3e door line end", s => s.DoorLineEnd, (s, v2) => s.DoorLineEnd = v2)
+            .Text(127, GrenadeSize, "DS:007f status bar name", s => s.GuardSheetName, (s, v2) => s.GuardSheetName = v2)
+            .Text(137, GrenadeSize, "DS:0089 ambush status bar name", s => s.AmbushGuardSheetName, (s, v2) => s.AmbushGuardSheetName = v2)
+            .Text(147, 11, "DS:0093 raid screen name (female)", s => s.RaidScreenFemaleName, (s, v2) => s.RaidScreenFemaleName = v2)
+            .Text(158, 12, "DS:009e raid screen name (male)", s => s.RaidScreenMaleName, (s, v2) => s.RaidScreenMaleName = v2)
+            .Text(12044, 11, "DS:2f0c women's faces sheet name", s => s.FacesWomenName, (s, v2) => s.FacesWomenName = v2)
+            .Text(12055, GrenadeSize, "DS:2f17 men's faces sheet name", s => s.FacesMenName, (s, v2) => s.FacesMenName = v2)
+            .Text(8199, 13, "DS:2007 sprites sheet name (female)", s => s.SpritesFemaleName, (s, v2) => s.SpritesFemaleName = v2)
+            .Text(8212, 12, "DS:2014 sprites sheet name (male)", s => s.SpritesMaleName, (s, v2) => s.SpritesMaleName = v2)
+            .Text(8405, 11, "DS:20d5 equipment sheet name", s => s.EquipmentSheetName, (s, v2) => s.EquipmentSheetName = v2)
+            .Text(7207, 16, "DS:1c27 \"Which door?\" menu title", s => s.StrWhichDoor, (s, v2) => s.StrWhichDoor = v2)
+            .Text(7223, 7, "DS:1c37 \"Door #\"", s => s.StrDoorNumber, (s, v2) => s.StrDoorNumber = v2)
+            .Text(7230, 3, "DS:1c3e door line end", s => s.StrDoorLineEnd, (s, v2) => s.StrDoorLineEnd = v2)
             .Text(8028, 11, "DS:1f5c password dots", s => s.PasswordDots, (s, v2) => s.PasswordDots = v2)
             .Int16(52140, "DS:cbac Wounds", s => s.Wounds, (s, v2) => s.Wounds = v2)
             .Int16(52146, "DS:cbb2 sound_mode", s => s.SoundMode, (s, v2) => s.SoundMode = v2)
@@ -251,34 +250,34 @@ public static partial class TacDgroup
 
         /* ── campaign records ── */
         Records<City>(layout, 40472, 34, 16, "ct",
-            CampaignLayouts.City, s => s.Cities);
+            CampaignLayouts.City, s => s.Ct);
         // The cities above take 40472 + 16 × 34 = 41016 and end where PhotosTaken begins. The
         // organisations take 50692 + 16 × 36 = 51268 and leave two bytes before password_word at
         // 51270.
         Records<Org>(layout, 50692, 36, 16, "org",
-            CampaignLayouts.Org, s => s.Orgs);
+            CampaignLayouts.Org, s => s.Org);
 
         /* ── message / result text regions ── */
-        layout.Text(7313, 46, "DS:1c91 trap menu", s => s.TrapMenu, (s, v2) => s.TrapMenu = v2)
-            .Text(7513, 9, "DS:1d59 \" bugged.\"", s => s.BuggedMessage, (s, v2) => s.BuggedMessage = v2)
-            .Text(7522, 21, "DS:1d62 \"Room already bugged.\"", s => s.AlreadyBuggedMessage, (s, v2) => s.AlreadyBuggedMessage = v2)
-            .Text(7543, 16, "DS:1d77 \"Nothing to bug.\"", s => s.NothingToBug, (s, v2) => s.NothingToBug = v2)
-            .Text(7572, 39, "DS:1d94 gas end text", s => s.GasEnding, (s, v2) => s.GasEnding = v2)
-            .Text(7611, 51, "DS:1dbb wounds end text", s => s.WoundsEnding, (s, v2) => s.WoundsEnding = v2)
-            .Text(7662, 57, "DS:1dee prisoner end text", s => s.PrisonerEnding, (s, v2) => s.PrisonerEnding = v2)
-            .Text(7719, 42, "DS:1e27 enemies end text", s => s.EnemiesEnding, (s, v2) => s.EnemiesEnding = v2)
-            .Text(7761, 39, "DS:1e51 slip-out end text", s => s.SlipOutEnding, (s, v2) => s.SlipOutEnding = v2)
+        layout.Text(7313, 46, "DS:1c91 trap menu", s => s.StrSetTrap, (s, v2) => s.StrSetTrap = v2)
+            .Text(7513, 9, "DS:1d59 \" bugged.\"", s => s.StrBugged, (s, v2) => s.StrBugged = v2)
+            .Text(7522, 21, "DS:1d62 \"Room already bugged.\"", s => s.StrRoomAlreadyBugged, (s, v2) => s.StrRoomAlreadyBugged = v2)
+            .Text(7543, 16, "DS:1d77 \"Nothing to bug.\"", s => s.StrNothingToBug, (s, v2) => s.StrNothingToBug = v2)
+            .Text(7572, 39, "DS:1d94 gas end text", s => s.StrOvercomeByGas, (s, v2) => s.StrOvercomeByGas = v2)
+            .Text(7611, 51, "DS:1dbb wounds end text", s => s.StrOvercomeByWounds, (s, v2) => s.StrOvercomeByWounds = v2)
+            .Text(7662, 57, "DS:1dee prisoner end text", s => s.StrPrisonerReleased, (s, v2) => s.StrPrisonerReleased = v2)
+            .Text(7719, 42, "DS:1e27 enemies end text", s => s.StrEnemiesEliminated, (s, v2) => s.StrEnemiesEliminated = v2)
+            .Text(7761, 39, "DS:1e51 slip-out end text", s => s.StrSlipOut, (s, v2) => s.StrSlipOut = v2)
             .Int16(51686, "DS:c9e6 result_value", s => s.ResultValue, (s, v2) => s.ResultValue = v2)
             .Int16(43242, "DS:a8ea BugsPlanted", s => s.BugsPlanted, (s, v2) => s.BugsPlanted = v2)
             .Int16(47960, "DS:bb58 BugVal", s => s.BugVal, (s, v2) => s.BugVal = v2)
             .Int16Array(8224, 9, "DS:2020 dir_from_signs", s => s.DirFromSigns);
 
         /* ── guard movement state ── */
-        layout.Int16(17204, "DS:4334 willy", s => s.Xsign, (s, v2) => s.Xsign = v2)
-            .Int16(17206, "DS:4336 willyW", s => s.Dx, (s, v2) => s.Dx = v2)
-            .Int16(17208, "DS:4338 willyX", s => s.Dy, (s, v2) => s.Dy = v2)
+        layout.Int16(17204, "DS:4334 willy", s => s.Willy, (s, v2) => s.Willy = v2)
+            .Int16(17206, "DS:4336 willyW", s => s.WillyW, (s, v2) => s.WillyW = v2)
+            .Int16(17208, "DS:4338 willyX", s => s.WillyX, (s, v2) => s.WillyX = v2)
             .Int16(28814, "DS:708e last_search_frame", s => s.LastSearchFrame, (s, v2) => s.LastSearchFrame = v2)
-            .Int16(37338, "DS:91da alarm_guards_prev", s => s.AlarmGuardsPrevious, (s, v2) => s.AlarmGuardsPrevious = v2)
+            .Int16(37338, "DS:91da alarm_guards_prev", s => s.AlarmGuardsPrev, (s, v2) => s.AlarmGuardsPrev = v2)
             .Int16(38640, "DS:96f0 alarm_guards", s => s.AlarmGuards, (s, v2) => s.AlarmGuards = v2)
             .Int16(41438, "DS:a1de open_door_count", s => s.OpenDoorCount, (s, v2) => s.OpenDoorCount = v2)
             .Int16(46068, "DS:b3f4 max_seen", s => s.MaxSeen, (s, v2) => s.MaxSeen = v2)
@@ -286,7 +285,7 @@ public static partial class TacDgroup
             .Int16(48002, "DS:bb82 disguise_stare", s => s.DisguiseStare, (s, v2) => s.DisguiseStare = v2)
             .Int16(52138, "DS:cbaa guards_not_gone", s => s.GuardsNotGone, (s, v2) => s.GuardsNotGone = v2)
             .Int16Array(52156, 16, "DS:cbbc active", s => s.Active)
-            .Int16(53058, "DS:cf42 diff", s => s.GuardsDifficulty, (s, v2) => s.GuardsDifficulty = v2)
+            .Int16(53058, "DS:cf42 diff", s => s.CampaignDiff, (s, v2) => s.CampaignDiff = v2)
             .Flag(53060, "DS:cf44 player_acted", s => s.PlayerActed, (s, v2) => s.PlayerActed = v2);
 
         // wall_flags has the same 1280-byte length as the path grids, cell_map and room_at_cell.
@@ -298,74 +297,74 @@ public static partial class TacDgroup
             .Int16(54410, "DS:d48a AtLoc", s => s.AtLoc, (s, v2) => s.AtLoc = v2);
 
         /* ── message buffers and balloon state ── */
-        layout.Bytes(51690, 256, "DS:c9ea token_tail_buf", s => s.TokenScratch)
+        layout.Bytes(51690, 256, "DS:c9ea token_tail_buf", s => s.TokenTail.Bytes)
             .Text(11846, 47, "DS:2e46 clearance notice", s => s.ClearanceNotice, (s, v2) => s.ClearanceNotice = v2)
-            .Text(11837, 2, "DS:2e3d line separator", s => s.BlankLine, (s, v2) => s.BlankLine = v2)
-            .Bytes(7048, 16, "DS:1b88 photo colour map", s => s.PhotoColourMap)
+            .Text(11837, 2, "DS:2e3d line separator", s => s.LineSeparator, (s, v2) => s.LineSeparator = v2)
+            .Bytes(7048, 16, "DS:1b88 photo colour map", s => s.PhotoColorMap)
             .Int16(37346, "DS:91e2 balloon_x", s => s.BalloonX, (s, v2) => s.BalloonX = v2)
             .Int16(37350, "DS:91e6 balloon_y", s => s.BalloonY, (s, v2) => s.BalloonY = v2)
-            .Bytes(29364, GrenadeSize, "DS:72b4 itoa_buf", s => s.ItoaBuf)
-            .Bytes(29396, 9, "DS:72d4 msg_tag_buf", s => s.MsgTagBuf)
-            .Int16(47990, "DS:bb76 clue_method", s => s.ClueMethod, (s, v2) => s.ClueMethod = v2)
-            .Int16(43246, "DS:a8ee announce_flag", s => s.AnnounceFlag, (s, v2) => s.AnnounceFlag = v2)
-            .ImageArray(39790, 2, "DS:9b6e balloon_bg, balloon_pic", s => s.Background,
-                s => s.OverlayRegister);
+            .Bytes(29364, GrenadeSize, "DS:72b4 itoa_buf", s => s.Dossier.NumberText.Bytes)
+            .Bytes(29396, 9, "DS:72d4 msg_tag_buf", s => s.Dossier.MessageTag.Bytes)
+            .Int16(47990, "DS:bb76 clue_method", s => s.Dossier.ClueMethod, (s, v2) => s.Dossier.ClueMethod = v2)
+            .Int16(43246, "DS:a8ee announce_flag", s => s.Dossier.CodedFlag, (s, v2) => s.Dossier.CodedFlag = v2)
+            .ImageArray(39790, 2, "DS:9b6e balloon_bg, balloon_pic", s => s.BalloonImages,
+                s => s.Images);
 
         /* message variable tables */
         TextTable(layout, 11792, "DS:2e10 message variable names",
-            VariableNameTexts, s => s.MessageNames);
+            VariableNameTexts, s => s.VariableNameTexts);
         // This table starts 14 bytes after the names table at 11792. Each table is placed by its
         // own (offset, length) list, not by this start offset.
         TextTable(layout, 11806, "DS:2e1e message variable values",
-            VariableValueTexts, s => s.MessageValues);
+            VariableValueTexts, s => s.VariableValueTexts);
 
         // This is called before the item names and building sheet names, so its entries join the
         // same layout ahead of them.
         AddDossierTexts(layout);
 
         /* ── lit text regions ── */
-        layout.Bytes(9634, 32, "DS:25a2 popcount4", s => s.PopCount4)
-            .Text(9404, 23, "DS:24bc coded message heading", s => s.CodedHeading, (s, v2) => s.CodedHeading = v2)
-            .Text(9427, 23, "DS:24d3 meeting notes heading", s => s.MeetingHeading, (s, v2) => s.MeetingHeading = v2)
-            .Text(9450, 24, "DS:24ea \"NEW INFORMATION\"", s => s.NewInformation, (s, v2) => s.NewInformation = v2)
-            .Text(9474, BadGuySize, "DS:2502 \"ADDITIONAL INFORMATION\"", s => s.AdditionalInformation, (s, v2) => s.AdditionalInformation = v2)
-            .Text(9502, 2, "DS:251e \" \"", s => s.Space2, (s, v2) => s.Space2 = v2)
-            .Text(9504, 6, "DS:2520 \"\\n... \"", s => s.RowPad6, (s, v2) => s.RowPad6 = v2)
-            .Text(9510, 4, "DS:2526 \"on \"", s => s.On4, (s, v2) => s.On4 = v2)
-            .Text(9514, 2, "DS:252a \" \"", s => s.Space2A, (s, v2) => s.Space2A = v2)
-            .Text(9516, 8, "DS:252c \"of the \"", s => s.OfThe8, (s, v2) => s.OfThe8 = v2)
-            .Text(9524, 4, "DS:2534 \"in \"", s => s.In4, (s, v2) => s.In4 = v2)
-            .Text(9528, 2, "DS:2538 \"\\n\"", s => s.Newline2, (s, v2) => s.Newline2 = v2)
-            .Text(9530, 1, "DS:253a \"\"", s => s.Empty1, (s, v2) => s.Empty1 = v2)
-            .Text(9531, 2, "DS:253b \" \"", s => s.Space2AA, (s, v2) => s.Space2AA = v2)
-            .Text(9533, 5, "DS:253d \" in \"", s => s.In5, (s, v2) => s.In5 = v2)
-            .Char(47994, "DS:bb7a result_bits", s => s.ResultBits, (s, v2) => s.ResultBits = v2)
+        layout.Bytes(9634, 32, "DS:25a2 popcount4", s => s.PopCount)
+            .Text(9404, 23, "DS:24bc coded message heading", s => s.StrCodedMessage, (s, v2) => s.StrCodedMessage = v2)
+            .Text(9427, 23, "DS:24d3 meeting notes heading", s => s.StrMeetingNotes, (s, v2) => s.StrMeetingNotes = v2)
+            .Text(9450, 24, "DS:24ea \"NEW INFORMATION\"", s => s.StrNewInformation, (s, v2) => s.StrNewInformation = v2)
+            .Text(9474, BadGuySize, "DS:2502 \"ADDITIONAL INFORMATION\"", s => s.StrAdditionalInformation, (s, v2) => s.StrAdditionalInformation = v2)
+            .Text(9502, 2, "DS:251e \" \"", s => s.StrNotesSpace, (s, v2) => s.StrNotesSpace = v2)
+            .Text(9504, 6, "DS:2520 \"\\n... \"", s => s.StrNotesEllipsis, (s, v2) => s.StrNotesEllipsis = v2)
+            .Text(9510, 4, "DS:2526 \"on \"", s => s.StrOn, (s, v2) => s.StrOn = v2)
+            .Text(9514, 2, "DS:252a \" \"", s => s.StrDateSpace, (s, v2) => s.StrDateSpace = v2)
+            .Text(9516, 8, "DS:252c \"of the \"", s => s.StrOfThe, (s, v2) => s.StrOfThe = v2)
+            .Text(9524, 4, "DS:2534 \"in \"", s => s.StrIn, (s, v2) => s.StrIn = v2)
+            .Text(9528, 2, "DS:2538 \"\\n\"", s => s.StrNotesEnd, (s, v2) => s.StrNotesEnd = v2)
+            .Text(9530, 1, "DS:253a \"\"", s => s.StrHintEmpty, (s, v2) => s.StrHintEmpty = v2)
+            .Text(9531, 2, "DS:253b \" \"", s => s.StrHintFace, (s, v2) => s.StrHintFace = v2)
+            .Text(9533, 5, "DS:253d \" in \"", s => s.StrHintIn, (s, v2) => s.StrHintIn = v2)
+            .Char(47994, "DS:bb7a result_bits", s => (sbyte)s.ResultBits, (s, v2) => s.ResultBits = (RaidResults)v2)
             .Int16Array(7990, 8, "DS:1f36 item_pick", s => s.ItemPick)
-            .Text(7800, 18, "DS:1e78 \"The CIA agent in\"", s => s.CiaAgentIn18, (s, v2) => s.CiaAgentIn18 = v2)
-            .Text(7818, RoomTypeSize, "DS:1e8a \" is a double agent!!\"", s => s.CiaAgentIn22, (s, v2) => s.CiaAgentIn22 = v2)
-            .Text(7840, 9, "DS:1ea0 \" now in \"", s => s.NowIn9, (s, v2) => s.NowIn9 = v2)
-            .Text(7849, 3, "DS:1ea9 \"!\"", s => s.Bang3, (s, v2) => s.Bang3 = v2)
-            .Text(7852, GrenadeSize, "DS:1eac \"You find\"", s => s.YouFind12, (s, v2) => s.YouFind12 = v2)
-            .Text(7862, 3, "DS:1eb6 \"!\"", s => s.Bang3A, (s, v2) => s.Bang3A = v2)
-            .Text(7865, 1, "DS:1eb9 \"\"", s => s.Empty1A, (s, v2) => s.Empty1A = v2)
-            .Text(7866, 52, "DS:1eba participant text", s => s.ParticipantText, (s, v2) => s.ParticipantText = v2)
-            .Text(7918, 49, "DS:1eee incriminating evidence text", s => s.IncriminatingText, (s, v2) => s.IncriminatingText = v2)
-            .Text(7967, 23, "DS:1f1f \"into a double agent!\"", s => s.IntoDoubleAgent, (s, v2) => s.IntoDoubleAgent = v2)
+            .Text(7800, 18, "DS:1e78 \"The CIA agent in\"", s => s.StrCiaAgentIn, (s, v2) => s.StrCiaAgentIn = v2)
+            .Text(7818, RoomTypeSize, "DS:1e8a \" is a double agent!!\"", s => s.StrIsDoubleAgent, (s, v2) => s.StrIsDoubleAgent = v2)
+            .Text(7840, 9, "DS:1ea0 \" now in \"", s => s.StrNowIn, (s, v2) => s.StrNowIn = v2)
+            .Text(7849, 3, "DS:1ea9 \"!\"", s => s.StrObjectEnd, (s, v2) => s.StrObjectEnd = v2)
+            .Text(7852, GrenadeSize, "DS:1eac \"You find\"", s => s.StrYouFind, (s, v2) => s.StrYouFind = v2)
+            .Text(7862, 3, "DS:1eb6 \"!\"", s => s.StrItemEnd, (s, v2) => s.StrItemEnd = v2)
+            .Text(7865, 1, "DS:1eb9 \"\"", s => s.StrEvidenceEmpty, (s, v2) => s.StrEvidenceEmpty = v2)
+            .Text(7866, 52, "DS:1eba participant text", s => s.StrParticipant, (s, v2) => s.StrParticipant = v2)
+            .Text(7918, 49, "DS:1eee incriminating evidence text", s => s.StrIncriminating, (s, v2) => s.StrIncriminating = v2)
+            .Text(7967, 23, "DS:1f1f \"into a double agent!\"", s => s.StrIntoDoubleAgent, (s, v2) => s.StrIntoDoubleAgent = v2)
             .Bytes(7080, 16, "DS:1ba8 cga_map_game", s => s.CgaMapGame)
             .Flag(47974, "DS:bb66 faces_on", s => s.FacesOn, (s, v2) => s.FacesOn = v2)
-            .Int16(36306, "DS:8dd2 PhotoVal", s => s.PhotoValue, (s, v2) => s.PhotoValue = v2)
-            .Text(7360, 1, "DS:1cc0 \"\"", s => s.Empty1B, (s, v2) => s.Empty1B = v2)
-            .Text(7361, 23, "DS:1cc1 \"Do you want to arrest \"", s => s.ArrestMenu, (s, v2) => s.ArrestMenu = v2)
-            .Text(7384, 12, "DS:1cd8 \"? Yes No\"", s => s.YesNoMenu, (s, v2) => s.YesNoMenu = v2)
-            .Text(7396, 9, "DS:1ce4 \" ... bug\"", s => s.BugMenu, (s, v2) => s.BugMenu = v2)
-            .Text(7405, 11, "DS:1ced \" ... photo\"", s => s.PhotoMenu, (s, v2) => s.PhotoMenu = v2)
-            .Text(7416, 9, "DS:1cf8 \" closed.\"", s => s.ClosedMenu, (s, v2) => s.ClosedMenu = v2)
-            .Text(7425, 23, "DS:1d01 \"Nothing to photograph.\"", s => s.NothingToPhoto, (s, v2) => s.NothingToPhoto = v2)
-            .Text(7448, RoomTypeSize, "DS:1d18 \"Already photographed.\"", s => s.AlreadyPhotographed, (s, v2) => s.AlreadyPhotographed = v2)
-            .Text(7470, 15, "DS:1d2e \" photographed.\"", s => s.PhotographedMenu, (s, v2) => s.PhotographedMenu = v2)
-            .Text(7485, 6, "DS:1d3d \"Open \"", s => s.OpenMenu, (s, v2) => s.OpenMenu = v2)
-            .Text(7491, 8, "DS:1d43 \" first.\"", s => s.FirstMenu, (s, v2) => s.FirstMenu = v2)
-            .Text(7499, 13, "DS:1d4b \"Out of film.\"", s => s.OutOfFilm, (s, v2) => s.OutOfFilm = v2)
+            .Int16(36306, "DS:8dd2 PhotoVal", s => s.PhotoVal, (s, v2) => s.PhotoVal = v2)
+            .Text(7360, 1, "DS:1cc0 \"\"", s => s.StrUseEmpty, (s, v2) => s.StrUseEmpty = v2)
+            .Text(7361, 23, "DS:1cc1 \"Do you want to arrest \"", s => s.StrArrestQuestion, (s, v2) => s.StrArrestQuestion = v2)
+            .Text(7384, 12, "DS:1cd8 \"? Yes No\"", s => s.StrArrestChoices, (s, v2) => s.StrArrestChoices = v2)
+            .Text(7396, 9, "DS:1ce4 \" ... bug\"", s => s.StrCanBug, (s, v2) => s.StrCanBug = v2)
+            .Text(7405, 11, "DS:1ced \" ... photo\"", s => s.StrCanPhoto, (s, v2) => s.StrCanPhoto = v2)
+            .Text(7416, 9, "DS:1cf8 \" closed.\"", s => s.StrClosed, (s, v2) => s.StrClosed = v2)
+            .Text(7425, 23, "DS:1d01 \"Nothing to photograph.\"", s => s.StrNothingToPhotograph, (s, v2) => s.StrNothingToPhotograph = v2)
+            .Text(7448, RoomTypeSize, "DS:1d18 \"Already photographed.\"", s => s.StrAlreadyPhotographed, (s, v2) => s.StrAlreadyPhotographed = v2)
+            .Text(7470, 15, "DS:1d2e \" photographed.\"", s => s.StrPhotographed, (s, v2) => s.StrPhotographed = v2)
+            .Text(7485, 6, "DS:1d3d \"Open \"", s => s.StrOpen, (s, v2) => s.StrOpen = v2)
+            .Text(7491, 8, "DS:1d43 \" first.\"", s => s.StrFirst, (s, v2) => s.StrFirst = v2)
+            .Text(7499, 13, "DS:1d4b \"Out of film.\"", s => s.StrOutOfFilm, (s, v2) => s.StrOutOfFilm = v2)
             .Int16Array(17126, 9, "DS:42e6 actor_sprite_x", s => s.ActorSpriteX)
             .Int16Array(17144, 9, "DS:42f8 actor_sprite_y", s => s.ActorSpriteY)
             .Int16Array(17090, 9, "DS:42c2 actor_radar_x", s => s.ActorRadarX)
@@ -381,8 +380,8 @@ public static partial class TacDgroup
             .Int16(47374, "DS:b90e player_state", s => s.PlayerState, (s, v2) => s.PlayerState = v2)
             .Int16(7236, "DS:1c44 wanted_facing", s => s.WantedFacing, (s, v2) => s.WantedFacing = v2)
             .Int16(7112, "DS:1bc8 game_speed", s => s.GameSpeed, (s, v2) => s.GameSpeed = v2)
-            .Bytes(7238, 8, "DS:1c46 pause_text", s => s.PauseText)
-            .Bytes(7246, 41, "DS:1c4e quit_text", s => s.QuitText)
+            .Bytes(7238, 8, "DS:1c46 pause_text", s => s.PauseText.Bytes)
+            .Bytes(7246, 41, "DS:1c4e quit_text", s => s.QuitText.Bytes)
             .Int16Array(7288, 9, "DS:1c78 joy_scancode", s => s.JoyScancode)
             .Int16(17168, "DS:4310 walk_hold", s => s.WalkHold, (s, v2) => s.WalkHold = v2)
             .Int16(17170, "DS:4312 last_key", s => s.LastKey, (s, v2) => s.LastKey = v2)
@@ -395,25 +394,25 @@ public static partial class TacDgroup
             .Int16(47382, "DS:b916 room_top", s => s.RoomTop, (s, v2) => s.RoomTop = v2)
             .Int16(39786, "DS:9b6a room_right", s => s.RoomRight, (s, v2) => s.RoomRight = v2)
             .Int16(39796, "DS:9b74 room_bottom", s => s.RoomBottom, (s, v2) => s.RoomBottom = v2)
-            .Text(8192, 7, "DS:2000 \"Street\"", s => s.StreetLabel, (s, v2) => s.StreetLabel = v2)
+            .Text(8192, 7, "DS:2000 \"Street\"", s => s.StrStreet, (s, v2) => s.StrStreet = v2)
             .Bytes(7064, 16, "DS:1b98 cga_map_input_box", s => s.CgaMapInputBox)
-            .Text(8039, 16, "DS:1f67 \"Enter PassWord:\"", s => s.PasswordPrompt, (s, v2) => s.PasswordPrompt = v2)
-            .Text(8055, 1, "DS:1f77 \"\"", s => s.Empty1C, (s, v2) => s.Empty1C = v2)
-            .Text(8056, 17, "DS:1f78 \"Access CONFIRMED\"", s => s.AccessConfirmed, (s, v2) => s.AccessConfirmed = v2)
-            .Text(8073, RoomSize, "DS:1f89 \"Access DENIED\"", s => s.AccessDenied, (s, v2) => s.AccessDenied = v2)
-            .Text(8087, 12, "DS:1f97 \"Search for:\"", s => s.SearchFor, (s, v2) => s.SearchFor = v2)
-            .Text(8099, 6, "DS:1fa3 \" has\"", s => s.Has6, (s, v2) => s.Has6 = v2)
-            .Text(8105, 2, "DS:1fa9 \"a\"", s => s.A2, (s, v2) => s.A2 = v2)
-            .Text(8107, RoomSize, "DS:1fab \"no operatives\"", s => s.NoOperatives, (s, v2) => s.NoOperatives = v2)
-            .Text(8121, 5, "DS:1fb9 \"in \"", s => s.In52, (s, v2) => s.In52 = v2)
-            .Text(8126, 2, "DS:1fbe line end", s => s.LineEnd3, (s, v2) => s.LineEnd3 = v2)
-            .Text(8128, 19, "DS:1fc0 \" has no operatives\"", s => s.HasNoOperatives, (s, v2) => s.HasNoOperatives = v2)
-            .Text(8147, 5, "DS:1fd3 \"in \"", s => s.In5B, (s, v2) => s.In5B = v2)
-            .Text(8152, 2, "DS:1fd8 line end", s => s.LineEnd3A, (s, v2) => s.LineEnd3A = v2)
-            .Text(8154, 9, "DS:1fda \" now in \"", s => s.NowIn9A, (s, v2) => s.NowIn9A = v2)
-            .Text(8163, 3, "DS:1fe3 \"!\"", s => s.Bang3B, (s, v2) => s.Bang3B = v2)
-            .Text(8166, 1, "DS:1fe6 \"\"", s => s.Empty1D, (s, v2) => s.Empty1D = v2)
-            .Text(8167, 8, "DS:1fe7 \"No Data\"", s => s.NoData, (s, v2) => s.NoData = v2);
+            .Text(8039, 16, "DS:1f67 \"Enter PassWord:\"", s => s.StrEnterPassword, (s, v2) => s.StrEnterPassword = v2)
+            .Text(8055, 1, "DS:1f77 \"\"", s => s.StrPasswordEmpty, (s, v2) => s.StrPasswordEmpty = v2)
+            .Text(8056, 17, "DS:1f78 \"Access CONFIRMED\"", s => s.StrAccessConfirmed, (s, v2) => s.StrAccessConfirmed = v2)
+            .Text(8073, RoomSize, "DS:1f89 \"Access DENIED\"", s => s.StrAccessDenied, (s, v2) => s.StrAccessDenied = v2)
+            .Text(8087, 12, "DS:1f97 \"Search for:\"", s => s.StrSearchFor, (s, v2) => s.StrSearchFor = v2)
+            .Text(8099, 6, "DS:1fa3 \" has\"", s => s.StrSearchHas, (s, v2) => s.StrSearchHas = v2)
+            .Text(8105, 2, "DS:1fa9 \"a\"", s => s.StrSearchA, (s, v2) => s.StrSearchA = v2)
+            .Text(8107, RoomSize, "DS:1fab \"no operatives\"", s => s.StrNoOperatives, (s, v2) => s.StrNoOperatives = v2)
+            .Text(8121, 5, "DS:1fb9 \"in \"", s => s.StrSearchCityIn, (s, v2) => s.StrSearchCityIn = v2)
+            .Text(8126, 2, "DS:1fbe line end", s => s.StrSearchCityEnd, (s, v2) => s.StrSearchCityEnd = v2)
+            .Text(8128, 19, "DS:1fc0 \" has no operatives\"", s => s.StrHasNoOperatives, (s, v2) => s.StrHasNoOperatives = v2)
+            .Text(8147, 5, "DS:1fd3 \"in \"", s => s.StrSearchOrgIn, (s, v2) => s.StrSearchOrgIn = v2)
+            .Text(8152, 2, "DS:1fd8 line end", s => s.StrSearchOrgEnd, (s, v2) => s.StrSearchOrgEnd = v2)
+            .Text(8154, 9, "DS:1fda \" now in \"", s => s.StrSearchNowIn, (s, v2) => s.StrSearchNowIn = v2)
+            .Text(8163, 3, "DS:1fe3 \"!\"", s => s.StrSearchObjectEnd, (s, v2) => s.StrSearchObjectEnd = v2)
+            .Text(8166, 1, "DS:1fe6 \"\"", s => s.StrSearchEmpty, (s, v2) => s.StrSearchEmpty = v2)
+            .Text(8167, 8, "DS:1fe7 \"No Data\"", s => s.StrNoData, (s, v2) => s.StrNoData = v2);
 
         /* ── item names and building sheet names ── */
         var itemTable = new[]
@@ -443,8 +442,8 @@ public static partial class TacDgroup
             // therefore labelled "building kind 1".
             layout.Text(r.Item1, r.Item2,
                 $"DS:{r.Item1:x4} building kind {l + 1}",
-                s => s.BuildingSheetNames[l],
-                (s, v2) => s.BuildingSheetNames[l] = v2);
+                s => s.BuildingKinds[l],
+                (s, v2) => s.BuildingKinds[l] = v2);
         }
 
         /* ── campaign copy members ── */

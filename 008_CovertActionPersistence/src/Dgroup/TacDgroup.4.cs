@@ -1,6 +1,4 @@
 using CovertAction.Core.Raid;
-using CovertAction.Data;
-using CovertAction.Msc.Generated;
 using CovertAction.Persistence.Layout;
 
 namespace CovertAction.Persistence.Dgroup;
