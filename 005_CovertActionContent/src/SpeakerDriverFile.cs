@@ -38,6 +38,10 @@ public sealed class SpeakerDriverFile
         return new SpeakerDriverFile(image[start..]);
     }
 
+    /// <summary>A data segment already cut out of its driver, laid out as ISOUND.CA's: the Tandy driver's
+    /// (<see cref="TandyDriverFile.Segment"/>).</summary>
+    public static SpeakerDriverFile FromSegment(byte[] segment) => new(segment);
+
     public ushort Word(int offset)
     {
         if (offset < 0 || offset + 2 > this._data.Length)

@@ -1,9 +1,7 @@
-using CovertAction.Content.Data;
-
 namespace CovertAction.Audio;
 
 /// <summary>
-/// Plays one compiled <see cref="SoundProgramInfo"/>. One instance owns a
+/// Plays one compiled sound program. One instance owns a
 /// program's playback state (current command stream, Markov chains, timer
 /// divisor, speaker note, aux word) — all of it driven from the program
 /// timer interrupt. The runtime creates one for the SDS program (music)
