@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using CovertAction.Resources;
 using CovertAction.Settings.Drawing;
 
 namespace CovertAction.Settings;

@@ -1016,7 +1016,7 @@ internal sealed class LauncherScreen
             // Each pair shows as the original's key = the key it sends.
             y = Status(y, (_model.KeyMap.Count == 0
                 ? "No key remapped."
-                : $"{_model.KeyMap.Count} key(s) remapped: {string.Join(", ", _model.KeyMap.Select(p => KeyBindings.Find(p.Original).Label + " = " + KeyBindings.Find(p.Sends).Label))}", Note));
+                : $"{_model.KeyMap.Count} key(s) remapped: {string.Join(", ", _model.KeyMap.Select(p => KeyBindings.Find(p.Original).Label + " = " + KeyBindings.Find(p.Physical).Label))}", Note));
             // The gamepad: the key each of its other buttons sends (the stick,
             // the directions and the face buttons stay the joystick).
             y = Add("Gamepad buttons", y);
@@ -1031,7 +1031,7 @@ internal sealed class LauncherScreen
             y += RowHeight;
             y = Status(y, (_model.PadMap.Count == 0
                 ? "No button sends a key."
-                : $"{string.Join(", ", _model.PadMap.Select(p => KeyBindings.FindPad(p.Pad).Label + " = " + KeyBindings.Find(p.Sends).Label))}", Note));
+                : $"{string.Join(", ", _model.PadMap.Select(p => KeyBindings.FindPad(p.Physical).Label + " = " + KeyBindings.Find(p.Key).Label))}", Note));
         }
         else if (_cut)
         {

@@ -1,0 +1,8 @@
+namespace CovertAction.Settings;
+
+/// <summary>The registry hive a key is read from.</summary>
+internal enum RegistryRoot
+{
+    LocalMachine,
+    CurrentUser,
+}
