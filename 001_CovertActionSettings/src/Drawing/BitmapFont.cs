@@ -55,12 +55,17 @@ internal sealed class BitmapFont(byte[] glyphs)
             var glyph = Codes[c] * CellHeight;
             for (var row = 0; row < CellHeight; row++)
             {
-                var bits = glyphs[glyph + row];
-                for (var column = 0; column < CellWidth; column++)
+                // Nine columns, the ninth for bold's spill past the cell; each run of set pixels is filled at once.
+                var bits = glyphs[glyph + row] << 1;
+                if (bold) bits |= bits >> 1;
+                for (var column = 0; column < CellWidth + 1; column++)
                 {
-                    if ((bits & (0x80 >> column)) != 0)
+                    var run = column;
+                    while (run < CellWidth + 1 && (bits & (0x100 >> run)) != 0) run++;
+                    if (run > column)
                     {
-                        canvas.Fill(new Rect(x + column * scale, y + row * scale, bold ? 2 * scale : scale, scale), colour);
+                        canvas.Fill(new Rect(x + column * scale, y + row * scale, (run - column) * scale, scale), colour);
+                        column = run;
                     }
                 }
             }

@@ -12,7 +12,15 @@ internal sealed class Canvas(int width, int height)
 
     public void Clear(uint colour) => Array.Fill(Pixels, Opaque | colour);
 
-    public void Fill(Rect area, uint colour) => Paint(area, (_, _) => colour);
+    public void Fill(Rect area, uint colour)
+    {
+        var left = Math.Max(area.X, 0);
+        var width = Math.Min(area.Right, Width) - left;
+        for (var y = Math.Max(area.Y, 0); y < Math.Min(area.Bottom, Height) && width > 0; y++)
+        {
+            Pixels.AsSpan(y * Width + left, width).Fill(Opaque | colour);
+        }
+    }
 
     /// <summary>A border <paramref name="thickness"/> pixels wide just inside <paramref name="area"/>.</summary>
     public void Frame(Rect area, int thickness, uint colour)
