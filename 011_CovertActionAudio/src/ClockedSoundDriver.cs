@@ -26,8 +26,11 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
     private readonly Action<SoundDeviceEvent>? _watch;
     private readonly object _lock = new();
 
-    /// <summary>The timer's count, 65536 (the BIOS's) until the program sets its own.</summary>
+    /// <summary>The count of the period in progress, 65536 (the BIOS's) until the program sets its own.</summary>
     private int _divisor = 0x10000;
+
+    /// <summary>The count last set, which the timer takes up as the period in progress ends, as the PIT does.</summary>
+    private int _nextDivisor = 0x10000;
 
     /// <summary>Timer counts since the last interrupt, times the sample rate, so frames add them exactly.</summary>
     private long _elapsed;
@@ -112,6 +115,7 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
             {
                 // The rest carries into the next period, so the rate holds on average.
                 _elapsed -= period;
+                _divisor = _nextDivisor;
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTick));
                 Program.TimerInterrupt();
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTickEnd));
@@ -119,13 +123,14 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
         }
     }
 
-    /// <summary>The timer the program programs; a divisor of 0 counts as 65536.</summary>
+    /// <summary>The timer the program programs; a divisor of 0 counts as 65536. A new divisor takes effect
+    /// from the next interrupt on.</summary>
     private sealed class Timer(ClockedSoundDriver driver) : ISoundTimer
     {
         public void SetInterruptDivisor(int divisor)
         {
             driver._watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerRate, divisor));
-            driver._divisor = divisor == 0 ? 0x10000 : divisor;
+            driver._nextDivisor = divisor == 0 ? 0x10000 : divisor;
         }
     }
 }
