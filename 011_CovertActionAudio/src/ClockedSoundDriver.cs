@@ -22,6 +22,7 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
 
     private readonly int _sampleRate;
     private readonly IClock _clock;
+    private readonly ISoundProgram _program;
     private readonly ISoundSynth _synth;
     private readonly Action<SoundDeviceEvent>? _watch;
     private readonly object _lock = new();
@@ -45,17 +46,13 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
     public ClockedSoundDriver(int sampleRate, IClock clock, Func<ISoundTimer, (ISoundProgram, ISoundSynth)> build,
         Action<SoundDeviceEvent>? watch)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         _sampleRate = sampleRate;
         _clock = clock;
         _watch = watch;
-        (Program, _synth) = build(new Timer(this));
+        (_program, _synth) = build(new Timer(this));
         _lastTime = clock.PreciseMilliseconds;
-        Program.Start();
+        _program.Start();
     }
-
-    /// <summary>The program the requests go to.</summary>
-    public ISoundProgram Program { get; }
 
     public void PlaySound(int effect) => PlaySound(effect, 0, 0);
 
@@ -66,7 +63,7 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
         lock (_lock)
         {
             KeepTime();
-            Program.Play(effect, mode, variant);
+            _program.Play(effect, mode, variant);
         }
     }
 
@@ -117,7 +114,7 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
                 _elapsed -= period;
                 _divisor = _nextDivisor;
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTick));
-                Program.TimerInterrupt();
+                _program.TimerInterrupt();
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTickEnd));
             }
         }
