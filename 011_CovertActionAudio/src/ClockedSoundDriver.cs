@@ -22,12 +22,16 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
 
     private readonly int _sampleRate;
     private readonly IClock _clock;
+    private readonly ISoundProgram _program;
     private readonly ISoundSynth _synth;
     private readonly Action<SoundDeviceEvent>? _watch;
     private readonly object _lock = new();
 
-    /// <summary>The timer's count, 65536 (the BIOS's) until the program sets its own.</summary>
+    /// <summary>The count of the period in progress, 65536 (the BIOS's) until the program sets its own.</summary>
     private int _divisor = 0x10000;
+
+    /// <summary>The count last set, which the timer takes up as the period in progress ends, as the PIT does.</summary>
+    private int _nextDivisor = 0x10000;
 
     /// <summary>Timer counts since the last interrupt, times the sample rate, so frames add them exactly.</summary>
     private long _elapsed;
@@ -42,17 +46,13 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
     public ClockedSoundDriver(int sampleRate, IClock clock, Func<ISoundTimer, (ISoundProgram, ISoundSynth)> build,
         Action<SoundDeviceEvent>? watch)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         _sampleRate = sampleRate;
         _clock = clock;
         _watch = watch;
-        (Program, _synth) = build(new Timer(this));
+        (_program, _synth) = build(new Timer(this));
         _lastTime = clock.PreciseMilliseconds;
-        Program.Start();
+        _program.Start();
     }
-
-    /// <summary>The program the requests go to.</summary>
-    public ISoundProgram Program { get; }
 
     public void PlaySound(int effect) => PlaySound(effect, 0, 0);
 
@@ -63,7 +63,7 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
         lock (_lock)
         {
             KeepTime();
-            Program.Play(effect, mode, variant);
+            _program.Play(effect, mode, variant);
         }
     }
 
@@ -112,20 +112,22 @@ public sealed class ClockedSoundDriver : ISoundDriver, IPcmSource
             {
                 // The rest carries into the next period, so the rate holds on average.
                 _elapsed -= period;
+                _divisor = _nextDivisor;
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTick));
-                Program.TimerInterrupt();
+                _program.TimerInterrupt();
                 _watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerTickEnd));
             }
         }
     }
 
-    /// <summary>The timer the program programs; a divisor of 0 counts as 65536.</summary>
+    /// <summary>The timer the program programs; a divisor of 0 counts as 65536. A new divisor takes effect
+    /// from the next interrupt on.</summary>
     private sealed class Timer(ClockedSoundDriver driver) : ISoundTimer
     {
         public void SetInterruptDivisor(int divisor)
         {
             driver._watch?.Invoke(new SoundDeviceEvent(SoundDeviceEventKind.TimerRate, divisor));
-            driver._divisor = divisor == 0 ? 0x10000 : divisor;
+            driver._nextDivisor = divisor == 0 ? 0x10000 : divisor;
         }
     }
 }
