@@ -72,6 +72,12 @@ public static class PointerHit
 // A pointer press on a screen: the button pressed and the logical coordinates of the pointer.
 public readonly record struct PointerClick(bool Right, int X, int Y);
 
+#if SECOND_COPIES // A second PointerAction: the callers' copy is PointerAction.cs, and this one stays out of the build.
+// What a screen's pointer handling asked for: a command to run as if its key had been pressed, or the
+// setting of one of the control registers directly.
+public enum PointerAction { None, Command, HPort, NetsPres }
+#endif
+
 public readonly record struct PointerEvent(PointerAction Action, int Choice)
 {
     /// <summary>
