@@ -507,7 +507,7 @@ public sealed class CityScreens
                     break;
                 case HotelChoice.Save:
                     // The ask-to-save flag is cleared before the save screen runs.
-                    State.Status &= ~Options.AskUserToSave;
+                    State.Status &= ~Options.SavedInFinal;
                     Shared.LevelCopy = State.Diff;
                     SaveScreens.SelectSaveFile();
                     break;
@@ -517,7 +517,7 @@ public sealed class CityScreens
                         SaveScreens.SelectLoadFile();
                         // The music bit keeps its value from before the load, and every other
                         // status bit comes from the loaded game.
-                        State.Status     = (options & Options.MusicEnabled) | (State.Status & ~Options.MusicEnabled);
+                        State.Status     = (options & Options.Joystick) | (State.Status & ~Options.Joystick);
                         Plot.PassTime(Walking);
                     }
                     break;
@@ -685,9 +685,9 @@ public sealed class CityScreens
             {
                 keypress = Screens.Input.PollJoystickKey();
                 if (keypress == NoOne) pointer = Screens.Input.ReadPointer(DestinationAt);
-            } while (keypress == NoOne && pointer.Action == Library.PointerAction.Nothing && World.Input.NoKeyWaiting());
-            keyNotPress = pointer.Action == Library.PointerAction.Nothing && World.Input.NoKeyWaiting();
-            if (!keyNotPress && pointer.Action == Library.PointerAction.Nothing) keypress = Screens.Input.ReadKey();
+            } while (keypress == NoOne && pointer.Action == Library.PointerAction.None && World.Input.NoKeyWaiting());
+            keyNotPress = pointer.Action == Library.PointerAction.None && World.Input.NoKeyWaiting();
+            if (!keyNotPress && pointer.Action == Library.PointerAction.None) keypress = Screens.Input.ReadKey();
             switch (pointer.Action)
             {
                 case Library.PointerAction.Point:

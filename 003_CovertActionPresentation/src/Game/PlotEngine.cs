@@ -4,8 +4,6 @@ using CovertAction.Core.Campaign;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
 using CovertAction.Msc;
-using CovertAction.Platform.Graphics;
-using CovertAction.Platform.Input;
 
 namespace CovertAction.Presentation.Game;
 
@@ -422,7 +420,7 @@ public sealed class PlotEngine
         bool hidden = false;
         bool crisis = false;
         int snitch;
-        while ((snitch = PlotRules.TryHide(campaign, ready, hidden, ref crisis)) != CleanScreen)
+        while ((snitch = PlotRules.TryHide(campaign, ready, hidden, out crisis)) != CleanScreen)
         {
             // The bulletin appears only for someone the player holds a clue on, but the hiding
             // message is always queued.
