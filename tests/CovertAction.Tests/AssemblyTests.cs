@@ -1,5 +1,8 @@
 using System.Buffers.Binary;
+using CovertAction.Audio;
 using CovertAction.Content;
+using CovertAction.Launcher;
+using CovertAction.Platform;
 
 namespace CovertAction.Tests;
 
@@ -45,5 +48,119 @@ public class AssemblyTests
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read([.. head, .. Words(0), .. Image(3, 1, 1, 32), .. "AMPG"u8]));
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read([.. head, .. Words(0), .. Image(250, 1, 1, 1), .. "AMPG"u8]));
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read(file[..100]));
+    }
+
+    /// <summary>An MZ file whose image carries the driver's name at 16 and its data segment at
+    /// paragraph 3, as the 005 driver files read them.</summary>
+    static byte[] DriverFile(string name, byte[] segment)
+    {
+        byte[] image = [.. new byte[48], .. segment];
+        System.Text.Encoding.ASCII.GetBytes(name).CopyTo(image, 16);
+        image[42] = 3;
+        var file = new byte[32 + image.Length];
+        file[0] = (byte)'M'; file[1] = (byte)'Z';
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(2), (ushort)(file.Length % 512));
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(4), (ushort)((file.Length + 511) / 512));
+        file[8] = 2;
+        image.CopyTo(file, 32);
+        return file;
+    }
+
+    /// <summary>A game folder with the speaker's driver (the theme a noise note at 1134, the door a
+    /// sweep at 708), and the AdLib's and the MT-32's with empty data.</summary>
+    static GameFolder SoundFolder()
+    {
+        string path = Directory.CreateTempSubdirectory("sound").FullName;
+        var speaker = new byte[2048];
+        foreach (var (at, words) in new[] { (1134, new[] { 1, 20, 1, 1000, 0 }), (708, new[] { 1, 20, 1000, 900, 0 }) })
+            for (int i = 0; i < words.Length; i++)
+                BinaryPrimitives.WriteUInt16LittleEndian(speaker.AsSpan(at + 2 * i), (ushort)words[i]);
+        File.WriteAllBytes(Path.Combine(path, "ISOUND.CA"), DriverFile("CovertActIBM10-12-90", speaker));
+        File.WriteAllBytes(Path.Combine(path, "ASOUND.CA"), DriverFile("Covert Adlib10-18-90", new byte[9000]));
+        File.WriteAllBytes(Path.Combine(path, "RSOUND.CA"), DriverFile("RolandMT-32g15-10-90", new byte[0x2da0]));
+        return new GameFolder(path);
+    }
+
+    sealed class Output : IPcmOutput
+    {
+        public IPcmSource? Source;
+        public int Starts;
+        public int SampleRate => 22050;
+        public long FramesPlayed => 0;
+        public int LatencyFrames => 0;
+        public void Start(IPcmSource source) { Source = source; Starts++; }
+        public void Dispose() { }
+        public short[] Play(int frames) { var samples = new short[frames * 2]; Source!.Render(samples); return samples; }
+    }
+
+    sealed class Host(Output audio) : IHost, IClock
+    {
+        public IVideo Video => throw new NotSupportedException();
+        public IInput Input => throw new NotSupportedException();
+        public IPcmOutput Audio => audio;
+        public IClock Clock => this;
+        public long Milliseconds => 0;
+        public long UnixSeconds => 0;
+        public void Sleep(int milliseconds) { }
+    }
+
+    static SoundDriverChoice Choice(Output output, List<SoundDeviceEventKind> kinds, List<string> warnings,
+        char? music = null, char? effects = null, string? roms = null)
+    {
+        var choice = new SoundDriverChoice(SoundFolder(), new Host(output), warnings.Add, roms, music, effects, null, false, false);
+        choice.DeviceEvent += written => kinds.Add(written.Kind);
+        return choice;
+    }
+
+    [Fact]
+    public void SoundRequestBecomesPcmOnTheChosenCard()
+    {
+        var (output, kinds, warnings, requests) = (new Output(), new List<SoundDeviceEventKind>(), new List<string>(), new List<int[]>());
+        var sound = Choice(output, kinds, warnings);
+        sound.Requested += requests.Add;
+        Assert.Equal(1, output.Starts);
+        sound.PlaySound(2);
+        Assert.All(output.Play(2205), sample => Assert.Equal(0, sample));
+        sound.Choose('I');
+        sound.PlaySound(2, 5, 1);
+        Assert.Contains(output.Play(2205), sample => sample != 0);
+        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
+        Assert.Equal(new[] { 2, 5, 1 }, requests[^1]);
+        Assert.Equal(1, output.Starts);
+    }
+
+    [Fact]
+    public void MusicAndEffectsLettersRouteEachRequestToItsCard()
+    {
+        var (output, kinds, warnings) = (new Output(), new List<SoundDeviceEventKind>(), new List<string>());
+        var sound = Choice(output, kinds, warnings, music: 'I', effects: 'A');
+        sound.Choose('N');
+        kinds.Clear();
+        // The door is an effect: the AdLib's, not the speaker's.
+        sound.PlaySound(13);
+        output.Play(2205);
+        Assert.DoesNotContain(SoundDeviceEventKind.SpeakerTone, kinds);
+        sound.PlaySound(2);
+        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
+        // The Amiga's music without its files: the chosen card plays it, and a warning says so.
+        kinds.Clear();
+        sound = Choice(output, kinds, warnings, music: 'G', effects: 'N');
+        sound.Choose('I');
+        sound.PlaySound(2);
+        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
+        Assert.Single(warnings);
+    }
+
+    [Fact]
+    public void RolandWithoutRomsPlaysOnTheAdlib()
+    {
+        var (output, kinds, warnings) = (new Output(), new List<SoundDeviceEventKind>(), new List<string>());
+        var sound = Choice(output, kinds, warnings, roms: Directory.CreateTempSubdirectory("roms").FullName);
+        sound.Choose('R');
+        sound.PlaySound(2);
+        output.Play(2205);
+        Assert.Single(warnings);
+        Assert.Contains(SoundDeviceEventKind.OplRegister, kinds);
+        Assert.DoesNotContain(SoundDeviceEventKind.MidiByte, kinds);
     }
 }

@@ -39,12 +39,12 @@ public class SettingsTests
     public void PictureDrawsEachTabAndItsPngReadsBack()
     {
         var found = Context(GameFolder());
-        var tabs = Enumerable.Range(0, 4).Select(tab => Launcher.Picture(found, tab: tab).Pixels).ToList();
+        var tabs = Enumerable.Range(0, 4).Select(tab => Settings.Launcher.Picture(found, tab: tab).Pixels).ToList();
         // Each tab draws its own rows over the same desk.
         Assert.Equal(4, tabs.Select(p => string.Join(",", p.Where((_, i) => i % 97 == 0))).Distinct().Count());
         Assert.True(tabs[0].Distinct().Count() > 10);
 
-        var canvas = Launcher.Picture(Context(null, LauncherReason.GameNotFound));
+        var canvas = Settings.Launcher.Picture(Context(null, LauncherReason.GameNotFound));
         Assert.NotEqual(tabs[0], canvas.Pixels);
         var read = Png.Read(Png.Write(new Image(canvas.Width, canvas.Height, canvas.Pixels)));
         Assert.Equal((1280, 720), (read.Width, read.Height));
@@ -81,7 +81,7 @@ public class SettingsTests
         var tab = new KeyPressed(LauncherKey.Tab, Control: true);
         var down = new KeyPressed(LauncherKey.Down);
 
-        var result = new Launcher().Run(context, new Script(
+        var result = new Settings.Launcher().Run(context, new Script(
             [new PointerPressed(soundX, soundY)],
             // Controls, then down to "Sent by" (key repeat, arrow keys, mouse, original key, sent by): Q sends Up.
             [tab, tab, tab, down, down, down, down, new KeyPressed(LauncherKey.Enter), new KeyPressed(LauncherKey.Other, Scancode: 20)],
