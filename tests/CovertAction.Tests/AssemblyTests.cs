@@ -50,6 +50,25 @@ public class AssemblyTests
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read(file[..100]));
     }
 
+    [Fact]
+    public void AmigaPictureReplacesTheGamesWhereItsFileIs()
+    {
+        string folder = Directory.CreateTempSubdirectory("amiga").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "disk2"));
+        // One palette, 2 x 1: colours 1 (red) and 2 (green), two pixels to a byte.
+        byte[] pix = [1, 0, .. Words(2, 1, 0, 0xF00, 0x0F0), .. new byte[26], .. AmigaStream(0x21)];
+        File.WriteAllBytes(Path.Combine(folder, "disk2", "faces.pix"), pix);
+        var reports = new List<string>();
+        var source = AmigaPictureSource.Open(new CovertAction.Drivers.PictureColours(new byte[768]), folder, null, reports.Add)!;
+        Assert.Equal(new byte[] { 128, 129 }, source.Find("FACES.PIC", 2, 1)!.Value.Pixels);
+        // Another size, or a picture without its Amiga file, stays the game's own.
+        Assert.Null(source.Find("faces.pic", 4, 1));
+        Assert.Null(source.Find("icons.pic", 2, 1));
+        Assert.Contains("picture files are not around", Assert.Single(reports));
+        Assert.Null(AmigaPictureSource.Open(new CovertAction.Drivers.PictureColours(new byte[768]),
+            Directory.CreateTempSubdirectory("none").FullName, null, reports.Add));
+    }
+
     /// <summary>An MZ file whose image carries the driver's name at 16 and its data segment at
     /// paragraph 3, as the 005 driver files read them.</summary>
     static byte[] DriverFile(string name, byte[] segment)
