@@ -19,13 +19,16 @@ public enum DriveResult
 public static class ChaseDriving
 {
 	/// <summary>Frames the quarry may stay out of every pursuer's view before the track is lost.</summary>
-	public const int LostLimit = 90;
+	public const int LostLimit = 120;
 
 	/// <summary>Units (x plus y) within which a car is close enough to stop or catch another.</summary>
 	public const int CatchDistance = 8;
 
-	/// <summary>A pursuer seen within this many units, or close by, draws the quarry's notice.</summary>
+	/// <summary>A pursuer seen within this many units, or right behind, draws the quarry's notice.</summary>
 	public const int NoticeRange = TileUnits * 3;
+
+	/// <summary>Within this many units a pursuer keeps track of car 0 out of line of sight too.</summary>
+	public const int TrackingRange = TileUnits * 2;
 
 	/// <summary>Alert ratios (percent of AlertLimit) at which the quarry grows wary, and notices.</summary>
 	public const int WarnRatio = 50;
@@ -131,9 +134,9 @@ public static class ChaseDriving
 	}
 
 	/// <summary>
-	/// One frame of watching: a pursuer that has car 0 in line of sight, or close by, marks where
-	/// it is; one seen within NoticeRange or close by draws its notice, by one plus the car's
-	/// conspicuousness. WatchCount counts the frames no pursuer has car 0 in view, and AlertRatio
+	/// One frame of watching: a pursuer that has car 0 in line of sight, or within TrackingRange,
+	/// marks where it is; one seen within NoticeRange or within a tile draws its notice, by one
+	/// plus the car's conspicuousness. WatchCount counts the frames no pursuer has car 0 in view, and AlertRatio
 	/// is the most noticed pursuer's alert in percent of AlertLimit. Returns whether car 0 is in
 	/// view.
 	/// </summary>
@@ -146,13 +149,13 @@ public static class ChaseDriving
 		{
 			var pursuer = state.Cars[car];
 			int sight = ChaseRules.SightDistance(state, car);
-			bool close = Distance(pursuer, quarry) <= TileUnits;
-			if ((sight > 0) || close)
+			int distance = Distance(pursuer, quarry);
+			if ((sight > 0) || (distance <= TrackingRange))
 			{
 				seen = true;
 				pursuer.MarkX = quarry.X;
 				pursuer.MarkY = quarry.Y;
-				if (close || (sight <= NoticeRange))
+				if ((distance <= TileUnits) || ((sight > 0) && (sight <= NoticeRange)))
 				{
 					pursuer.Alert = (short)(pursuer.Alert + 1 + pursuer.Conspicuousness);
 				}

@@ -29,8 +29,8 @@ public static class ChaseMap
 	private const int First = 1;
 	private const int Last = MapTiles - 2;
 
-	// One side in this many of those left out of the spanning tree is opened as well, so the
-	// streets form loops and not a maze.
+	// Of the sides left out of the spanning tree all but one in this many are opened as well, so
+	// the streets form a grid with loops and not a maze.
 	private const int ExtraRoadIn = 3;
 
 	// Locations keep at least this many tiles apart (x plus y), as long as room allows.
@@ -106,7 +106,7 @@ public static class ChaseMap
 			{
 				set[a] = b;
 			}
-			else if (GameLibrary.RandomBelow(state.Random, ExtraRoadIn) != 0)
+			else if (GameLibrary.RandomBelow(state.Random, ExtraRoadIn) == 0)
 			{
 				continue;
 			}
