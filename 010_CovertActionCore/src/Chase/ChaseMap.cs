@@ -132,11 +132,16 @@ public static class ChaseMap
 			{
 				x = First + GameLibrary.RandomBelow(state.Random, Last - First + 1);
 				y = First + GameLibrary.RandomBelow(state.Random, Last - First + 1);
-			} while (++tries < PlacementTries && TooClose(state, location, x, y));
+			} while (++tries < PlacementTries && (TooClose(state, location, x, y) || !OnStreet(state, x, y)));
 			state.LocX[location] = (short)(x * TileUnits);
 			state.LocY[location] = (short)(y * TileUnits);
 		}
 	}
+
+	// A car leaves a location up or down (ChaseRules.InitCars), so a location lies on a street
+	// that runs both ways.
+	private static bool OnStreet(ChaseState state, int x, int y)
+		=> ChaseRules.CanMove(state, x, y, Directions.Up) && ChaseRules.CanMove(state, x, y, Directions.Down);
 
 	private static bool TooClose(ChaseState state, int placed, int x, int y)
 	{
