@@ -701,7 +701,30 @@ public sealed class CarChase
 			}
 		}
 		y += LineHeight;
-		Output.DrawText(_state.MessageText.Text, 4, y, TextColor);
+		DrawMessage(_state.MessageText.Text, y);
+	}
+
+	// The message, broken at spaces into lines that fit the gauge's width.
+	private void DrawMessage(string message, int y)
+	{
+		int width = 0, lineStart = 0, lastSpace = -1;
+		for (int i = 0; i < message.Length; i++)
+		{
+			if (message[i] == ' ')
+			{
+				lastSpace = i;
+			}
+			width += _world.Graphics.CharWidth(SmallFont, message[i]);
+			if (width > ScreenWidth - 8 && lastSpace > lineStart)
+			{
+				Output.DrawText(message[lineStart..lastSpace], 4, y, TextColor);
+				y += LineHeight;
+				lineStart = lastSpace + 1;
+				i = lastSpace;
+				width = 0;
+			}
+		}
+		Output.DrawText(message[lineStart..], 4, y, TextColor);
 	}
 
 	// Hands the result back: shared.Value, the suspicion in shared.Result, the minutes, and the
