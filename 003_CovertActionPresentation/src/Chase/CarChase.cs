@@ -208,6 +208,7 @@ public sealed class CarChase
 	/// <summary>One frame: the player's input, the cars' moves, who sees whom, and the screen.</summary>
 	public void ChaseTick()
 	{
+		_state.ViewFrame = StraightView;
 		TakeInput();
 		if (_state.DoneFlag != ChaseState.Running)
 		{
@@ -400,7 +401,6 @@ public sealed class CarChase
 
 	private void DriveCars()
 	{
-		_state.ViewFrame = StraightView;
 		for (int i = 0; i < ChaseState.CarCount; i++)
 		{
 			Car car = _state.Cars[i];
