@@ -228,6 +228,10 @@ public sealed class CarChase
 		{
 			TakeKey(Input.ReadKey());
 		}
+		if (_state.DoneFlag != ChaseState.Running)
+		{
+			return;
+		}
 		int dx = 0, dy = 0;
 		if (Input.ReadJoystickDir(ref dx, ref dy) != -1)
 		{
