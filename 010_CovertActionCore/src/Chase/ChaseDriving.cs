@@ -21,7 +21,7 @@ public static class ChaseDriving
 	/// <summary>Frames the quarry may stay out of every pursuer's view before the track is lost.</summary>
 	public const int LostLimit = 120;
 
-	/// <summary>Units (x plus y) within which a car is close enough to stop or catch another.</summary>
+	/// <summary>Closer than this many units (x plus y), a car can stop or catch another.</summary>
 	public const int CatchDistance = 8;
 
 	/// <summary>A pursuer seen within this many units, or right behind, draws the quarry's notice.</summary>
