@@ -385,18 +385,7 @@ public sealed class CarChase
 			return;
 		}
 		Car car = Mine;
-		bool entered;
-		try
-		{
-			entered = ChaseRules.CheckLocationEntry(_state, _shared, car.X, car.Y, _behaviour);
-		}
-		catch (UninitialisedReadException)
-		{
-			// The original compares a stack leftover here when location 1 is unknown; taken as
-			// too far to enter.
-			entered = false;
-		}
-		if (entered)
+		if (ChaseRules.CheckLocationEntry(_state, _shared, car.X, car.Y, _behaviour))
 		{
 			_value = LostTrack;
 			_state.DoneFlag = ChaseState.DoneNormal;
