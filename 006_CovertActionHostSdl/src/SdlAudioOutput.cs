@@ -177,7 +177,7 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         // write 44.1 kHz 16-bit stereo and SDL converts.
         bool native = m == SdlAudioMode.Native;
         // The asked-for block, before anything opens that waits on it.
-        if (!SdlNative.SDL_InitSubSystem(SdlNative.SDL_INIT_AUDIO)) { error = SdlNative.GetErrorText(); return null; }
+        if (!SdlNative.SDL_InitSubSystem(SdlNative.InitAudio)) { error = SdlNative.GetErrorText(); return null; }
         // Set before the device opens, since the hint is read when it opens.
         SdlNative.SDL_SetHint("SDL_AUDIO_DEVICE_SAMPLE_FRAMES", AskedFrames.ToString(System.Globalization.CultureInfo.InvariantCulture));
         SdlNative.SdlAudioSpec spec = new()
@@ -188,7 +188,7 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         };
         // The default device's format is read before opening; only Native mode uses it, and only
         // when known is true.
-        bool known = SdlNative.SDL_GetAudioDeviceFormat(SdlNative.SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, out SdlNative.SdlAudioSpec device, out int deviceFrames);
+        bool known = SdlNative.SDL_GetAudioDeviceFormat(SdlNative.AudioDeviceDefaultPlayback, out SdlNative.SdlAudioSpec device, out int deviceFrames);
         if (native && known)
         {
             spec.Freq = device.Freq > 0 ? device.Freq : 44100;
@@ -200,14 +200,14 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         // constructor returns writes nothing.
         SdlNative.AudioStreamCallback? callback = m == SdlAudioMode.Queue ? null : (_, stream, additional, _) => output?.Pull(stream, additional);
         nint stream = SdlNative.SDL_OpenAudioDeviceStream(
-            SdlNative.SDL_AUDIO_DEVICE_DEFAULT_PLAYBACK, ref spec,
+            SdlNative.AudioDeviceDefaultPlayback, ref spec,
             callback is null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(callback), IntPtr.Zero);
         if (stream == IntPtr.Zero)
         {
             error = SdlNative.GetErrorText();
             // Only the audio subsystem is shut down, undoing the init above and leaving video to
             // the host.
-            SdlNative.SDL_QuitSubSystem(SdlNative.SDL_INIT_AUDIO);
+            SdlNative.SDL_QuitSubSystem(SdlNative.InitAudio);
             return null;
         }
         // What the opened device actually runs at, for the note.
@@ -362,7 +362,7 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         // Waits at most 500 ms for the feeder.
         _feeder?.Join(500); // the feeder is out before the stream goes
         SdlNative.SDL_DestroyAudioStream(_stream);
-        SdlNative.SDL_QuitSubSystem(SdlNative.SDL_INIT_AUDIO);
+        SdlNative.SDL_QuitSubSystem(SdlNative.InitAudio);
         // Freed only after the stream is destroyed, so nothing is written into freed memory.
         Marshal.FreeHGlobal(_staging);
         _record?.Dispose();

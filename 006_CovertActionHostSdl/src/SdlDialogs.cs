@@ -22,6 +22,52 @@ internal static class SdlDialogs
     /// </summary>
     internal static string? Location(string start) => Directory.Exists(start) ? $"{start.TrimEnd('/', '\\')}{Path.DirectorySeparatorChar}" : start;
 
+    /// <summary>
+    /// Opens SDL's folder dialog over the window and pumps SDL's events until it is done: the
+    /// folder chosen, or null where none was. A dialog that fails throws NotSupportedException
+    /// with SDL's reason.
+    /// </summary>
+    internal static string? PickFolder(nint window, string title, string start)
+    {
+        int generation;
+        lock (Lock)
+        {
+            generation = ++_generation;
+            _result = (generation, false, null, null);
+        }
+        uint properties = SdlNative.SDL_CreateProperties();
+        try
+        {
+            SdlNative.SDL_SetPointerProperty(properties, "SDL.filedialog.window", window);
+            SdlNative.SDL_SetStringProperty(properties, "SDL.filedialog.title", title);
+            if (Location(start) is { Length: > 0 } location)
+                SdlNative.SDL_SetStringProperty(properties, "SDL.filedialog.location", location);
+            unsafe
+            {
+                delegate* unmanaged[Cdecl]<nint, nint, int, void> chosen = &Chosen;
+                SdlNative.SDL_ShowFileDialogWithProperties(SdlNative.FileDialogOpenFolder, (nint)chosen, generation, properties);
+            }
+        }
+        finally
+        {
+            SdlNative.SDL_DestroyProperties(properties);
+        }
+        while (true)
+        {
+            lock (Lock)
+            {
+                if (_result.Done)
+                {
+                    if (_result.Error is { } error) throw new NotSupportedException(error);
+                    return _result.File;
+                }
+            }
+            // The dialog's answer comes through the event loop.
+            SdlNative.SDL_PumpEvents();
+            SdlNative.SDL_DelayNS(10_000_000UL);
+        }
+    }
+
     /// <remarks>
     /// The native callback: the desktop's dialog is modal, so this can run nested inside Pump's
     /// own call — it writes only its own generation's result.

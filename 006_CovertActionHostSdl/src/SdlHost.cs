@@ -11,7 +11,7 @@ namespace CovertAction.Host.Sdl;
 /// IHost over an SDL 3 window: the 320×200 picture and the 720×400 text screen, placed and
 /// scaled by SDL's renderer, with the keyboard, the mouse, a joystick, the sound and the clock.
 /// </summary>
-internal sealed class SdlHost : IHost, IVideo, IInput, IClock
+internal sealed class SdlHost : IHost, IVideo, IInput, IClock, IDisposable
 {
     private const int ScreenWidth = 320;
     private const int ScreenHeight = 200;
@@ -80,11 +80,11 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
         _systemRepeat = options.SystemKeyRepeat;
         _remap = options.Remap ?? KeyRemap.None;
         _pointer = options.Mouse ? new PointerLatch() : null;
-        if (!SdlNative.SDL_Init(SdlNative.SDL_INIT_VIDEO | SdlNative.SDL_INIT_EVENTS))
+        if (!SdlNative.SDL_Init(SdlNative.InitVideo | SdlNative.InitEvents))
             throw new SdlHostException("SDL_Init failed: " + SdlNative.GetErrorText());
         // Keycodes as the keys are, without SDL's keycode options — HOST § 2.
         SdlNative.SDL_SetHint("SDL_KEYCODE_OPTIONS", "none");
-        ulong flags = SdlNative.SDL_WINDOW_RESIZABLE | SdlNative.SDL_WINDOW_HIGH_PIXEL_DENSITY | (options.Fullscreen != false ? SdlNative.SDL_WINDOW_FULLSCREEN : 0ul);
+        ulong flags = SdlNative.WindowResizable | SdlNative.WindowHighPixelDensity | (options.Fullscreen != false ? SdlNative.WindowFullscreen : 0ul);
         _window = SdlNative.CreateCentredWindow(title, options.Width, options.Height, flags, 0);
         if (_window == IntPtr.Zero) throw new SdlHostException("SDL_CreateWindow failed: " + SdlNative.GetErrorText());
         _renderer = SdlNative.SDL_CreateRenderer(_window, null);
@@ -95,16 +95,16 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
         _software = SdlNative.Text(SdlNative.SDL_GetRendererName(_renderer)) == "software";
         // The system cursor shows only where the game takes the mouse.
         if (_pointer is null) SdlNative.SDL_HideCursor(); else SdlNative.SDL_ShowCursor();
-        _texture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.SDL_PIXELFORMAT_ARGB8888, SdlNative.SDL_TEXTUREACCESS_STREAMING, ScreenWidth, ScreenHeight);
+        _texture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.PixelFormatArgb8888, SdlNative.TextureAccessStreaming, ScreenWidth, ScreenHeight);
         Scale(_texture, options.Scaling, fallback: 0);
         // No blending, so the copy replaces what is under it and the palette's alpha plays no
         // part.
-        SdlNative.SDL_SetTextureBlendMode(_texture, SdlNative.SDL_BLENDMODE_NONE);
+        SdlNative.SDL_SetTextureBlendMode(_texture, SdlNative.BlendModeNone);
         // The text mode's image is 720×400.
-        _textTexture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.SDL_PIXELFORMAT_ARGB8888, SdlNative.SDL_TEXTUREACCESS_STREAMING,
+        _textTexture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.PixelFormatArgb8888, SdlNative.TextureAccessStreaming,
             TextWidth, TextHeight);
         Scale(_textTexture, options.Scaling, fallback: 1);
-        SdlNative.SDL_SetTextureBlendMode(_textTexture, SdlNative.SDL_BLENDMODE_NONE);
+        SdlNative.SDL_SetTextureBlendMode(_textTexture, SdlNative.BlendModeNone);
         // The sound, or silence where SDL cannot open it; docs/SOUND.adoc § 5.
         SdlAudioOutput? sound = SdlAudioOutput.TryOpen(out _);
         Audio = (IPcmOutput?)sound ?? new SilentPcmOutput();
@@ -146,7 +146,7 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
     {
         long tick = Stopwatch.GetTimestamp();
         if (milliseconds > 0) SdlNative.SDL_DelayNS((ulong)milliseconds * 1_000_000UL);
-        _trace?.Slept(milliseconds, tick, precise: false);
+        _trace?.Slept(milliseconds, tick, frame: false);
     }
     public void WaitUntil(double deadline)
     {
@@ -156,7 +156,7 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
         if (remaining > 0) SdlNative.SDL_DelayPrecise((ulong)(remaining * 1e6));
         // What one frame pauses for is the difference between the number written here and
         // the time measured — the pairs carry both, if a file was asked for.
-        _trace?.Slept(Math.Max(0d, remaining), tick, precise: true);
+        _trace?.Slept(Math.Max(0d, remaining), tick, frame: true);
     }
 
     public void Present(ReadOnlySpan<byte> pixels, ReadOnlySpan<uint> palette)
@@ -197,10 +197,10 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
         {
             switch (e.Type)
             {
-                case SdlNative.SDL_EVENT_QUIT:
+                case SdlNative.EventQuit:
                     QuitRequested = true;
                     break;
-                case SdlNative.SDL_EVENT_KEY_DOWN:
+                case SdlNative.EventKeyDown:
                     // SDL's own repeats are ignored unless asked for: the BIOS's typematic
                     // repeat is reproduced below.
                     if (e.Keyboard.Repeat != 0 && !_systemRepeat) break;
@@ -214,23 +214,23 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
                     _nextRepeat = PreciseMilliseconds + _typematicDelay;
                     if (gameKey != 0) Type(gameKey, e.Keyboard.Timestamp);
                     break;
-                case SdlNative.SDL_EVENT_KEY_UP:
+                case SdlNative.EventKeyUp:
                     // Releasing any key other than the held one leaves the repeat going.
                     if (e.Keyboard.Scancode == _heldScancode) _heldScancode = -1;
                     break;
-                case SdlNative.SDL_EVENT_MOUSE_MOTION:
+                case SdlNative.EventMouseMotion:
                     if (_pointer is not null) MovePointer(e.Motion.X, e.Motion.Y);
                     break;
-                case SdlNative.SDL_EVENT_MOUSE_BUTTON_DOWN or SdlNative.SDL_EVENT_MOUSE_BUTTON_UP:
+                case SdlNative.EventMouseButtonDown or SdlNative.EventMouseButtonUp:
                     if (_pointer is not null && GameButton(e.Button.Button) is { } button)
                     {
                         MovePointer(e.Button.X, e.Button.Y); // wherever the press and release are, not a leftover of the motion
-                        if (e.Type == SdlNative.SDL_EVENT_MOUSE_BUTTON_DOWN) _pointer.Press(button); else _pointer.Release(button);
+                        if (e.Type == SdlNative.EventMouseButtonDown) _pointer.Press(button); else _pointer.Release(button);
                     }
                     break;
-                case SdlNative.SDL_EVENT_WINDOW_MOUSE_LEAVE:
+                case SdlNative.EventWindowMouseLeave:
                     // A pointer that leaves the window is out of the game's view.
-                    _pointer?.MoveTo(0, 0, inView: false);
+                    _pointer?.MoveTo(0, 0, inside: false);
                     break;
                 case var t when SdlJoystick.IsDeviceEvent(t):
                     // A stick added or removed: the joystick is looked for again.
@@ -271,8 +271,8 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
     /// <summary>The game's two buttons, left and right; any other button is not the game's.</summary>
     private static int? GameButton(byte button) => button switch
     {
-        SdlNative.SDL_BUTTON_LEFT => 0,
-        SdlNative.SDL_BUTTON_RIGHT => 1,
+        SdlNative.MouseButtonLeft => 0,
+        SdlNative.MouseButtonRight => 1,
         _ => null,
     };
 
@@ -331,10 +331,10 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock
     /// </summary>
     private static void Scale(nint texture, PictureScaling scaling, int fallback)
     {
-        if (scaling == PictureScaling.Nearest) { SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.SDL_SCALEMODE_NEAREST); return; }
-        if (scaling == PictureScaling.Smooth) { SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.SDL_SCALEMODE_LINEAR); return; }
+        if (scaling == PictureScaling.Nearest) { SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.ScaleModeNearest); return; }
+        if (scaling == PictureScaling.Smooth) { SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.ScaleModeLinear); return; }
         // SDL returns false where the renderer has no pixel-art mode.
-        if (!SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.SDL_SCALEMODE_PIXELART)) SdlNative.SDL_SetTextureScaleMode(texture, fallback);
+        if (!SdlNative.SDL_SetTextureScaleMode(texture, SdlNative.ScaleModePixelArt)) SdlNative.SDL_SetTextureScaleMode(texture, fallback);
     }
 
     private SdlNative.SdlRect PicturePlace()

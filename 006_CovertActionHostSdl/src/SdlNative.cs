@@ -55,7 +55,7 @@ internal static class SdlNative
 	/// Resolver for the "SDL3" import name. Any other name returns zero, and the runtime then falls
 	/// back to its default probing. The first candidate that both loads and exports
 	/// SDL_CreateWindowWithProperties wins. Order therefore matters: explicit path, then
-	/// COVERT_SDL3_PATH, then the app directory, then bare names. If no candidate qualifies, zero
+	/// COVERT_SDL3_PATH, then the app directory and its runtimes folder, then bare names. If no candidate qualifies, zero
 	/// is returned and the runtime's own search decides, which is where an unresolved import
 	/// surfaces.
 	/// </summary>
@@ -102,6 +102,9 @@ internal static class SdlNative
 		yield return Path.Combine(AppContext.BaseDirectory, "SDL3.dll");
 		yield return "SDL3.dll";
 		yield return Path.Combine(AppContext.BaseDirectory, "libSDL3.so.0");
+		// The ppy.SDL3-CS package's library, under runtimes/<rid>/native/ beside the program.
+		yield return Path.Combine(AppContext.BaseDirectory, "runtimes", RuntimeInformation.RuntimeIdentifier, "native",
+			OperatingSystem.IsWindows() ? "SDL3.dll" : OperatingSystem.IsMacOS() ? "libSDL3.dylib" : "libSDL3.so");
 		yield return "libSDL3.so.0";
 		yield return "libSDL3.so";
 		yield return "libSDL3.dylib";
