@@ -30,7 +30,8 @@ internal sealed class CommandLine
         game folder        your copy of the game (the folder with COVERT.EXE, INTRO.EXE, FINAL.EXE, MGRAPHIC.EXE, FONTS.CV
                            and the other files); else COVERT_GAME_DIR, else the settings file, else the program's folder,
                            the one above it, or the current folder
-        --saves <folder>   where saved games and the Hall of Fame go (default: CovertAction\Saves in local application data)
+        --saves <folder>   where saved games and the Hall of Fame go (default: Saves beside the program, else
+                           CovertAction\Saves in local application data)
         --scale <n>        window pixels per game pixel, 1..8 (the window is 320x240 times n; default 3)
         --window <WxH>     any window size, e.g. 1280x960
         --fullscreen       fill the screen

@@ -496,7 +496,7 @@ internal static class SettingsFile
           "gameFolder": "",
 
           // Where your saved games (CV0.SVE .. CV3.SVE) and the Hall of Fame go; the game folder itself is never changed.
-          // "": CovertAction\Saves in your local application data. Command line: --saves <folder>.
+          // "": Saves beside the program, else CovertAction\Saves in your local application data. Command line: --saves <folder>.
           "savesFolder": "",
 
           "display": {
