@@ -13,7 +13,7 @@ internal static class Program
 {
     private const string Title = "Covert Action";
 
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         var cli = CommandLine.Parse(args);
         if (cli.Error is not null)
