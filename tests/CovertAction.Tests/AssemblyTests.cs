@@ -50,6 +50,19 @@ public class AssemblyTests
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read(file[..100]));
     }
 
+    /// <summary>A game on the sound folder, with blank fonts and a graphics driver of black.</summary>
+    static Game GameOn(Output output, GameOptions options)
+    {
+        var folder = SoundFolder();
+        var fonts = new byte[112 + (96 * 2 * 8)];
+        fonts[0] = 3; fonts[2] = fonts[4] = fonts[6] = 112;
+        Array.Fill(fonts, (byte)6, 8, 96);
+        new byte[] { 32, 127, 2, 0, 8, 1, 1 }.CopyTo(fonts, 104);
+        File.WriteAllBytes(Path.Combine(folder.Path, "FONTS.CV"), fonts);
+        File.WriteAllBytes(Path.Combine(folder.Path, "MGRAPHIC.EXE"), DriverFile("MGRAPHIC.EXE", new byte[512]));
+        return new Game(folder, new Host(output), null, options);
+    }
+
     [Fact]
     public void AmigaPictureReplacesTheGamesWhereItsFileIs()
     {
@@ -58,15 +71,19 @@ public class AssemblyTests
         // One palette, 2 x 1: colours 1 (red) and 2 (green), two pixels to a byte.
         byte[] pix = [1, 0, .. Words(2, 1, 0, 0xF00, 0x0F0), .. new byte[26], .. AmigaStream(0x21)];
         File.WriteAllBytes(Path.Combine(folder, "disk2", "faces.pix"), pix);
-        var reports = new List<string>();
-        var source = AmigaPictureSource.Open(new CovertAction.Drivers.PictureColours(new byte[768]), folder, null, reports.Add)!;
+        var output = new Output();
+        var source = GameOn(output, new GameOptions(AmigaPictures: true, AmigaFolder: folder)).AmigaPictures!;
         Assert.Equal(new byte[] { 128, 129 }, source.Find("FACES.PIC", 2, 1)!.Value.Pixels);
         // Another size, or a picture without its Amiga file, stays the game's own.
         Assert.Null(source.Find("faces.pic", 4, 1));
         Assert.Null(source.Find("icons.pic", 2, 1));
-        Assert.Contains("picture files are not around", Assert.Single(reports));
+        // The game started the host's output once; without --amiga-pictures the game's own show.
+        Assert.Equal(1, output.Starts);
+        Assert.Null(GameOn(output, new GameOptions(AmigaFolder: folder)).AmigaPictures);
+        var reports = new List<string>();
         Assert.Null(AmigaPictureSource.Open(new CovertAction.Drivers.PictureColours(new byte[768]),
             Directory.CreateTempSubdirectory("none").FullName, null, reports.Add));
+        Assert.Contains("faces.pix is not in", Assert.Single(reports));
     }
 
     /// <summary>An MZ file whose image carries the driver's name at 16 and its data segment at
