@@ -1,8 +1,8 @@
 // A STAND-IN for the MT-32 emulator binding (namespace Mt32emu) that 007's Mt32Synth calls. The emulator
 // library and its binding can't be had here, and the synthesizer is a device, so this holds only the members
-// Mt32Synth calls. It emulates nothing: OpenSynth always fails, without ROMs as the emulator does and with
-// them because no emulator stands behind it, so Mt32Synth.TryOpen returns null and the Roland choice falls
-// back to the AdLib.
+// Mt32Synth calls. It emulates nothing: without a control and a PCM ROM OpenSynth fails as the emulator does,
+// so Mt32Synth.TryOpen returns null and the Roland choice falls back to the AdLib; with them it opens, takes
+// the MIDI messages and renders silence.
 namespace Mt32emu;
 
 /// <summary>How the emulator shapes its analog output.</summary>
@@ -72,10 +72,11 @@ public sealed class Mt32Context(IMt32ReportHandler reports) : IDisposable
     {
         if (_roms.Count < 2)
             throw new Mt32EmuException("no control and PCM ROMs added");
-        throw new Mt32EmuException("no MT-32 emulator in this build (stand-in)");
     }
 
-    public Mt32RomInfo GetRomInfo() => throw new Mt32EmuException("the synth is not open");
+    public Mt32RomInfo GetRomInfo() => _roms.Count < 2
+        ? throw new Mt32EmuException("the synth is not open")
+        : new Mt32RomInfo(Path.GetFileName(_roms[0]), Path.GetFileName(_roms[1]));
 
     public void PlayMessage(uint message)
     {
