@@ -16,6 +16,9 @@ public static class Segments
     /// <summary>Where the texts that pointers name are put: past every field of the state.</summary>
     const int PoolAlignment = 16;
 
+    /// <summary>Placeholder words are kept short, so that a line of them fits a box on the screen.</summary>
+    const int LongestPlaceholder = 20;
+
     /// <summary>
     /// The data segment of a state: every text field holds placeholder words that fit it, <paramref name="set"/>
     /// then sets the names, texts and numbers the part needs, the layout stores the state, and the text pointers
@@ -27,7 +30,7 @@ public static class Segments
         var image = new byte[Size];
         foreach (LayoutField field in TextFields(layout))
         {
-            Encoding.Latin1.GetBytes(Placeholder(field.Length - 1), image.AsSpan(field.Offset));
+            Encoding.Latin1.GetBytes(Placeholder(Math.Min(field.Length - 1, LongestPlaceholder)), image.AsSpan(field.Offset));
         }
         layout.Load(image, state);
         set(state);

@@ -26,6 +26,11 @@ public static class StandInGameFolder
         {
             ("INTRO.EXE", Parts.Intro(files)),
             ("FINAL.EXE", Parts.Final(files)),
+            ("GAME.EXE", Parts.Campaign(files)),
+            ("CODE.EXE", Parts.Crypto(files)),
+            ("CHASE.EXE", Parts.Chase(files)),
+            ("TAC.EXE", Parts.Raid(files)),
+            ("BUG.EXE", Parts.Electronics(files)),
         })
         {
             files.Add(program, Formats.PartProgram(segment));
