@@ -35,6 +35,7 @@ public static class StandInGameFolder
         {
             files.Add(program, Formats.PartProgram(segment));
         }
+        World.Write(files);
         foreach ((string name, byte[] contents) in Sound.Drivers())
         {
             files.Add(name, contents);
