@@ -829,7 +829,8 @@ namespace CovertAction.Presentation.Final
 
             graphics.FillRect(_state.Rp1, 0, 0, ScreenWidth, ScreenHeight, ScreenBlack);
             graphics.SetPalette(_state.EgaPalette);
-            return true;
+            // Passed only when the cell picked holds the named mastermind's face.
+            return cursorCell == wrong;
         }
 
         static (int Column, int Row, bool Picked) MoveFaceCursor(
