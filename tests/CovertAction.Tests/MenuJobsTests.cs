@@ -1,5 +1,8 @@
 using System.Text.RegularExpressions;
+using CovertAction.Content;
+using CovertAction.Core.Shared;
 using CovertAction.Host.Sdl;
+using CovertAction.Launcher;
 using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
@@ -15,7 +18,37 @@ public class MenuJobsTests
     /// after a pause (the menus drop the keys pressed before they show); <c>wN</c> waits N ms more,
     /// <c>part</c> waits for the next part; the script's end ends the run.
     /// </summary>
-    static Run Play(string keys, string[]? arguments = null)
+    static Run Play(string keys, string[]? arguments = null) =>
+        InRun(keys, (folder, saves) => Program.Main([folder, "--no-launcher", "--saves", saves, .. arguments ?? []]));
+
+    /// <summary>
+    /// Runs Game as the program joins it, with the keys given as <see cref="Play"/> takes them: where the
+    /// campaign is about to take a new agent's case over, the shared state is handed to the menus as a
+    /// finished case leaves it (code 9); the next hand-off to the campaign ends the run.
+    /// </summary>
+    static Run AfterCase(string keys) => InRun(NewAgent + " " + keys, (folder, saves) =>
+    {
+        using var host = new SdlHost("test", 1);
+        var game = new Game(new GameFolder(folder), host, saves);
+        var shared = new SharedState();
+        int cases = 0;
+        game.PartStarting += code =>
+        {
+            if (code == 0 && cases++ == 0) shared.NextModule = 9;
+            host.PartStarting(shared.NextModule);
+            if (code == 0 && cases > 1) throw new OperationCanceledException();
+        };
+        try
+        {
+            game.Main(shared);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        return shared.NextModule;
+    });
+
+    static Run InRun(string keys, Func<string, string, int> run)
     {
         string root = Directory.CreateTempSubdirectory("menujobs").FullName;
         string folder = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
@@ -33,14 +66,14 @@ public class MenuJobsTests
         int code;
         try
         {
-            code = Program.Main([folder, "--no-launcher", "--saves", saves, .. arguments ?? []]);
+            code = run(folder, saves);
         }
         finally
         {
             foreach (string name in variables.Keys) Environment.SetEnvironmentVariable(name, null);
         }
-        string[] parts = [.. File.ReadAllLines(trace).Select(line => Regex.Match(line, @"^# [\d.]+ part (\d+)$"))
-            .Where(m => m.Success).Select(m => m.Groups[1].Value)];
+        string[] parts = File.Exists(trace) ? [.. File.ReadAllLines(trace).Select(line => Regex.Match(line, @"^# [\d.]+ part (\d+)$"))
+            .Where(m => m.Success).Select(m => m.Groups[1].Value)] : [];
         return new Run(code, parts, saves);
     }
 
@@ -56,5 +89,26 @@ public class MenuJobsTests
         Assert.Equal(0, run.Code);
         // A face check failed would have sent the agent to practice instead of the campaign (part 0).
         Assert.Equal(["11", "0"], run.Parts[..2]);
+    }
+
+    // The main menu's practice, the first level, the skill's line (driving 1, cryptography 2), the practice
+    // given up with Esc: the part runs, then the menus again (17).
+    [Theory]
+    [InlineData("Down", "14")]
+    [InlineData("Down Down", "15")]
+    public void APracticeRunsAndGoesBackToTheMenus(string skill, string part)
+    {
+        Run run = Play($"Down Down Enter Enter {skill} Enter part w3000 Escape part");
+        Assert.Equal(0, run.Code);
+        Assert.Equal(["11", part, "17"], run.Parts);
+    }
+
+    [Fact]
+    public void TheHallOfFameShowsAndGoesBackToTheMainMenu()
+    {
+        // The hall of fame, left with a key; then the main menu takes the practice of codes.
+        Run run = Play("Down Down Down Enter w3000 Enter Down Down Enter Enter Down Down Enter part");
+        Assert.Equal(0, run.Code);
+        Assert.Equal(["11", "15"], run.Parts);
     }
 }
