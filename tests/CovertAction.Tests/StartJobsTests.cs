@@ -1,0 +1,141 @@
+using System.Runtime.InteropServices;
+using CovertAction.Host.Sdl;
+using CovertAction.Settings;
+
+namespace CovertAction.Tests;
+
+/// <summary>The program's start holds process-wide state (the environment, the console, the current folder,
+/// SDL): its runs take turns, alone.</summary>
+[CollectionDefinition(nameof(ProgramStart), DisableParallelization = true)]
+public sealed class ProgramStart;
+
+/// <summary>The program run as a user runs it, headless: SDL's offscreen video and dummy audio.</summary>
+internal static class Start
+{
+    /// <summary>A folder holding the game's required files, empty.</summary>
+    public static string NamesOnlyGame()
+    {
+        string folder = Temp("game");
+        foreach (string name in GameFolderSearch.RequiredFiles) File.WriteAllBytes(Path.Combine(folder, name), []);
+        return folder;
+    }
+
+    public static string Temp(string name) => Directory.CreateTempSubdirectory("covert-" + name + "-").FullName;
+
+    /// <summary>Program.Main with the environment variables given (null unsets), what it printed, and its
+    /// exit code; SDL's hints, which SDL reads from the native environment, are set as hints.</summary>
+    public static (int Code, string Out, string Error) Run(IReadOnlyDictionary<string, string?>? environment, params string[] args)
+    {
+        SdlNative.ConfigureLibrary(null);
+        SdlNative.SDL_SetHint("SDL_VIDEO_DRIVER", "offscreen");
+        SdlNative.SDL_SetHint("SDL_AUDIO_DRIVER", "dummy");
+        var variables = new Dictionary<string, string?>
+        {
+            ["COVERT_GAME_DIR"] = null, ["COVERT_MT32_ROMS"] = null, ["COVERT_KEY_REPEAT"] = null, ["COVERT_SCRIPT"] = null,
+            ["COVERT_FRAME_TRACE"] = null, ["COVERT_AUDIO_RECORD"] = null, ["COVERT_AUDIO_MODE"] = null,
+        };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string?>()) variables[name] = value;
+        var before = variables.Keys.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        var (output, error, stdout, stderr) = (new StringWriter(), new StringWriter(), Console.Out, Console.Error);
+        try
+        {
+            foreach (var (name, value) in variables) Environment.SetEnvironmentVariable(name, value);
+            Console.SetOut(output);
+            Console.SetError(error);
+            int code = Program.Main(args);
+            return (code, output.ToString(), error.ToString());
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
+            foreach (var (name, value) in before) Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    public static (int Code, string Out, string Error) Run(params string[] args) => Run(null, args);
+
+    /// <summary>The launcher's picture as the program draws it with these arguments.</summary>
+    public static byte[] Screenshot(params string[] args)
+    {
+        string png = Path.Combine(Temp("shot"), "launcher.png");
+        var (code, output, _) = Run([.. args, "--launcher-screenshot", png]);
+        Assert.Equal((0, "Launcher: drawn into " + png), (code, output.Trim()));
+        return File.ReadAllBytes(png);
+    }
+
+    /// <summary>A key as SDL hands it over.</summary>
+    public static SdlNative.SdlEvent Key(int key, int scancode = 0, int mod = 0, bool up = false)
+    {
+        var e = new SdlNative.SdlEvent();
+        e.Keyboard.Type = up ? SdlNative.EventKeyUp : SdlNative.EventKeyDown;
+        e.Keyboard.Key = key;
+        e.Keyboard.Scancode = scancode;
+        e.Keyboard.Mod = (ushort)mod;
+        e.Keyboard.Down = (byte)(up ? 0 : 1);
+        return e;
+    }
+
+    /// <summary>A path dropped on the window; the text stays allocated for the run.</summary>
+    public static SdlNative.SdlEvent Drop(string path)
+    {
+        var e = new SdlNative.SdlEvent { Type = SdlNative.EventDropFile };
+        e.DropData = Marshal.StringToCoTaskMemUTF8(path);
+        return e;
+    }
+
+    /// <summary>Pushes the events into SDL's queue once the program has started SDL, each after the wait
+    /// before it (milliseconds), as a user's keys come.</summary>
+    public static Thread Push(params (int Wait, SdlNative.SdlEvent Event)[] events)
+    {
+        var thread = new Thread(() =>
+        {
+            var first = events[0].Event;
+            while (!SdlNative.SDL_PushEvent(ref first)) Thread.Sleep(5);
+            foreach (var (wait, e) in events.Skip(1))
+            {
+                Thread.Sleep(wait);
+                var pushed = e;
+                SdlNative.SDL_PushEvent(ref pushed);
+            }
+        }) { IsBackground = true };
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Keys pushed one after another with no wait.</summary>
+    public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
+}
+
+[Collection(nameof(ProgramStart))]
+public class StartJobsTests
+{
+    [Fact]
+    public void CommandLineHelpErrorsAndEveryOptionReachesTheLauncher()
+    {
+        var (code, output, _) = Start.Run("--help");
+        Assert.Equal(0, code);
+        Assert.Contains("--launcher-screenshot-tab", output);
+        (code, _, string error) = Start.Run("--scale", "9");
+        Assert.Equal(2, code);
+        Assert.Contains("--scale needs a whole number from 1 to 8", error);
+        Assert.Contains("--launcher-screenshot-tab", error);
+
+        // Each option changes what the launcher shows on its tab, where the start's settings reach it.
+        string settings = Path.Combine(Start.Temp("settings"), "none.json"), game = Start.NamesOnlyGame();
+        string[][] general = [["--scale", "2"], ["--window", "800x600"], ["--fullscreen"], ["--scaling", "smooth"],
+            ["--sound", "tandy"], ["--controls", "keyboard"], ["--saves", Start.Temp("saves")]];
+        string[][] controls = [["--key-repeat", "windows"], ["--arrow-keys-walk"], ["--mouse"]];
+        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")]]), ("controls", controls) })
+        {
+            byte[] plain = Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", tab);
+            foreach (string[] option in options)
+                Assert.False(plain.AsSpan().SequenceEqual(Start.Screenshot([game, "--settings", settings, "--launcher-screenshot-tab", tab, .. option])), string.Join(" ", option));
+        }
+        // The car chase's mouse shows beside the menus' mouse.
+        Assert.False(Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", "controls", "--mouse").AsSpan()
+            .SequenceEqual(Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", "controls", "--mouse", "--mouse-chase")));
+        // The game folder given, and none.
+        Assert.False(Start.Screenshot(game, "--settings", settings).AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
+    }
+}
