@@ -138,4 +138,61 @@ public class StartJobsTests
         // The game folder given, and none.
         Assert.False(Start.Screenshot(game, "--settings", settings).AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
     }
+
+    static SdlNative.SdlEvent Down => Start.Key(SdlNative.KeyDown);
+    static SdlNative.SdlEvent Escape => Start.Key(SdlNative.KeyEscape);
+
+    [Fact]
+    public void SettingsFileFoundReadOutrankedThenWrittenFromTheTemplateAndEdited()
+    {
+        // Found in the user's folder; its problems told; the environment outranks it and the command line both.
+        string home = Start.Temp("config"), fromFile = Start.Temp("file"), fromEnvironment = Start.Temp("env"), given = Start.Temp("given");
+        Directory.CreateDirectory(Path.Combine(home, SettingsFile.AppDataFolder));
+        File.WriteAllText(Path.Combine(home, SettingsFile.AppDataFolder, SettingsFile.FileName),
+            $$"""{ "gameFolder": "{{fromFile}}", "display": { "scale": 9 } }""");
+        foreach (var (variable, args, named) in new (string?, string[], string)[] { (null, [], fromFile), (fromEnvironment, [], fromEnvironment), (fromEnvironment, [given], given) })
+        {
+            var (code, _, error) = Start.Run(new Dictionary<string, string?> { ["XDG_CONFIG_HOME"] = home, ["COVERT_GAME_DIR"] = variable }, [.. args, "--no-launcher"]);
+            Assert.Equal(1, code);
+            Assert.Contains("display.scale", error);
+            Assert.Contains("CovertAction: no game in " + named + " ", error);
+        }
+
+        // The launcher's first change writes the template with it; the next edits it, keeping both.
+        string game = Start.NamesOnlyGame(), path = Path.Combine(Start.Temp("settings"), "new", "covert.json");
+        Start.Keys(Down, Down, Down, Start.Key(SdlNative.KeyRight), Escape);
+        Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
+        Start.Keys(Down, Down, Down, Down, Start.Key(SdlNative.KeyReturn), Escape);
+        Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
+        string text = File.ReadAllText(path);
+        Assert.StartsWith(SettingsFile.Template[..200], text);
+        var load = SettingsFile.Parse(text);
+        Assert.Empty(load.Problems);
+        Assert.Equal((true, null), (load.Settings.Fullscreen, load.Settings.GameFolder));
+        Assert.NotEqual(StartSettings.DefaultScale, load.Settings.Scale ?? StartSettings.DefaultScale);
+    }
+
+    [Fact]
+    public void GameFolderSearchedForElseTheLauncherSaysWhy()
+    {
+        string game = Start.NamesOnlyGame(), empty = Start.Temp("empty"), settings = Path.Combine(empty, "none.json");
+        string current = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = game;
+            byte[] found = Start.Screenshot("--settings", settings);
+            Environment.CurrentDirectory = empty;
+            Assert.False(found.AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
+            var (code, _, error) = Start.Run("--settings", settings, "--no-launcher");
+            Assert.Equal(1, code);
+            Assert.Contains("CovertAction: no game folder found", error);
+            // Without --no-launcher the launcher opens on it; Esc leaves.
+            Start.Keys(Escape);
+            Assert.Equal(0, Start.Run("--settings", settings).Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+    }
 }
