@@ -195,4 +195,93 @@ public class StartJobsTests
             Environment.CurrentDirectory = current;
         }
     }
+
+    [DllImport("SDL3")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    static extern bool SDL_SetClipboardText([MarshalAs(UnmanagedType.LPUTF8Str)] string text);
+
+    /// <summary>The launcher's rows in the order Down walks them, from PLAY round.</summary>
+    static readonly LauncherScreen.Item[] Rows = [.. new[]
+    {
+        "GameFolder", "GameChange", "Window", "Fullscreen", "Scaling", "Sound", "Test", "Controls", "Saves", "SavesChange", "Roms", "RomsChange",
+        "AmigaFiles", "AmigaChange", "AmigaOriginalOnly", "AmigaPictures", "Music", "MixTest", "Effects", "FixOriginalBugs", "FixCampaignBugs",
+        "CutCapturedDossier", "CutStandaloneChase", "CutHardestCircuit", "CutFillerTexts", "CutChaseGrounds", "CutHomeRooms",
+        "KeyRepeat", "ArrowKeysWalk", "Mouse", "KeyPick", "KeyBind", "KeyClear", "KeysReset", "PadPick", "PadKey", "PadReset", "Save", "Play",
+    }.Select(Enum.Parse<LauncherScreen.Item>)];
+
+    /// <summary>Down to each row from PLAY, then the keys given there.</summary>
+    static SdlNative.SdlEvent[] Walk(params (LauncherScreen.Item Row, SdlNative.SdlEvent[] Keys)[] steps)
+    {
+        var keys = new List<SdlNative.SdlEvent>();
+        int at = Array.IndexOf(Rows, LauncherScreen.Item.Play);
+        foreach (var (row, then) in steps)
+        {
+            for (; Rows[at] != row; at = (at + 1) % Rows.Length) keys.Add(Down);
+            keys.AddRange(then);
+        }
+        return [.. keys];
+    }
+
+    [Fact]
+    public void LauncherRowsChangedAreSavedToTheSettingsFile()
+    {
+        // The game found in the current folder and in a Steam library; the file names a third.
+        string home = Start.Temp("home"), current = Environment.CurrentDirectory, inFile = Start.NamesOnlyGame();
+        string steam = Path.Combine(home, ".steam", "steam", "steamapps", "common", "Sid Meiers Covert Action");
+        Directory.CreateDirectory(Path.GetDirectoryName(steam)!);
+        Directory.Move(Start.NamesOnlyGame(), steam);
+        string path = Path.Combine(Start.Temp("settings"), "covert.json"), saves = Start.Temp("saves"), roms = Start.Temp("roms"), amiga = Start.Temp("amiga");
+        File.WriteAllText(path, $$"""{ "gameFolder": "{{inFile}}" }""");
+        var environment = new Dictionary<string, string?> { ["HOME"] = home };
+        var (right, enter, q) = (Start.Key(SdlNative.KeyRight), Start.Key(SdlNative.KeyReturn), Start.Key(SdlNative.KeyQ, 20));
+        SdlNative.SdlEvent[] Enter(int times) => [.. Enumerable.Repeat(enter, times)];
+        var keys = Walk(
+            (LauncherScreen.Item.GameFolder, [right, right]), (LauncherScreen.Item.Window, [right]), (LauncherScreen.Item.Fullscreen, [enter]),
+            (LauncherScreen.Item.Scaling, [right]), (LauncherScreen.Item.Sound, [right]), (LauncherScreen.Item.Controls, [right]),
+            (LauncherScreen.Item.Saves, [Start.Drop(saves)]), (LauncherScreen.Item.Roms, [Start.Key(SdlNative.KeyV, 25, SdlNative.KeyModLeftCtrl)]),
+            (LauncherScreen.Item.AmigaFiles, [Start.Drop(amiga)]), (LauncherScreen.Item.AmigaOriginalOnly, [enter]), (LauncherScreen.Item.AmigaPictures, [enter]),
+            (LauncherScreen.Item.Music, [right]), (LauncherScreen.Item.Effects, [right, right]), (LauncherScreen.Item.FixOriginalBugs, [enter]),
+            (LauncherScreen.Item.FixCampaignBugs, [enter]), (LauncherScreen.Item.CutCapturedDossier, [enter]), (LauncherScreen.Item.CutStandaloneChase, [enter]),
+            (LauncherScreen.Item.CutHardestCircuit, [enter]), (LauncherScreen.Item.CutFillerTexts, [enter]), (LauncherScreen.Item.CutChaseGrounds, [enter]),
+            (LauncherScreen.Item.CutHomeRooms, [enter]), (LauncherScreen.Item.KeyRepeat, [right]), (LauncherScreen.Item.ArrowKeysWalk, [enter]),
+            (LauncherScreen.Item.Mouse, [enter, enter]),
+            // Q sends Up; the next key gets W, then loses it again.
+            (LauncherScreen.Item.KeyBind, [enter, q]), (LauncherScreen.Item.PadKey, [right]), (LauncherScreen.Item.Save, []),
+            (LauncherScreen.Item.KeyPick, [right]), (LauncherScreen.Item.KeyBind, [enter, Start.Key('w', 26)]), (LauncherScreen.Item.KeyClear, [enter]),
+            (LauncherScreen.Item.Save, [enter]));
+        try
+        {
+            Environment.CurrentDirectory = Start.NamesOnlyGame();
+            SetClipboardOnceUp(roms);
+            Start.Keys(keys);
+            Assert.Equal(0, Start.Run(environment, "--settings", path, "--setup").Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+        var saved = SettingsFile.Load(path);
+        Assert.Empty(saved.Problems);
+        var s = saved.Settings;
+        Assert.Equal((steam, saves, roms, amiga), (s.GameFolder, s.SavesFolder, s.Mt32Roms, s.AmigaFiles));
+        Assert.NotEqual(StartSettings.DefaultScale, s.Scale ?? StartSettings.DefaultScale);
+        Assert.Equal((true, "nearest", "mt32", "keyboard"), (s.Fullscreen, s.Scaling, s.SoundCard, s.Controls));
+        Assert.Equal((true, true, "none", "speaker"), (s.AmigaOriginalOnly, s.AmigaPictures, s.MusicCard, s.EffectsCard));
+        bool?[] toggles = [s.FixOriginalBugs, s.FixCampaignBugs, s.CutCapturedDossier, s.CutStandaloneChase, s.CutHardestCircuit,
+            s.CutFillerTexts, s.CutChaseGrounds, s.CutHomeRooms, s.ArrowKeysWalk, s.Mouse, s.MouseChase];
+        Assert.All(toggles, toggle => Assert.True(toggle));
+        Assert.Equal(("windows", "Q=Up"), (s.KeyRepeat, Assert.Single(s.KeyMap!)));
+        Assert.Single(s.PadMap!);
+
+        // Reset: no key remapped, no button sending one.
+        Start.Keys(Walk((LauncherScreen.Item.KeysReset, [enter]), (LauncherScreen.Item.PadReset, [enter]), (LauncherScreen.Item.Save, [enter])));
+        Assert.Equal(0, Start.Run(environment, "--settings", path, "--setup").Code);
+        Assert.Equal(0, SettingsFile.Load(path).Settings.KeyMap!.Count + SettingsFile.Load(path).Settings.PadMap!.Count);
+    }
+
+    /// <summary>Puts the text on SDL's clipboard once the program has started SDL.</summary>
+    static void SetClipboardOnceUp(string text) => new Thread(() =>
+    {
+        while (!SDL_SetClipboardText(text)) Thread.Sleep(5);
+    }) { IsBackground = true }.Start();
 }
