@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using CovertAction.Host.Sdl;
 using CovertAction.Settings;
+using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
@@ -284,4 +285,50 @@ public class StartJobsTests
     {
         while (!SDL_SetClipboardText(text)) Thread.Sleep(5);
     }) { IsBackground = true }.Start();
+
+    /// <summary>The frame trace's frame lines: the keys the game took in each.</summary>
+    static int KeysTaken(string trace) => File.ReadLines(trace).Where(line => !line.StartsWith('#'))
+        .Sum(line => int.Parse(line.Split(' ')[9]));
+
+    [Fact]
+    public void GameWindowShowsThePictureInFourByThreeAndTakesRemappedRepeatingKeys()
+    {
+        string root = Start.Temp("window"), game = Path.Combine(root, "game"), frames = Path.Combine(root, "frames"), trace = Path.Combine(root, "trace");
+        StandInGameFolder.Write(game);
+        Directory.CreateDirectory(frames);
+        string settings = Path.Combine(root, "settings.json");
+        // Print Screen, which the game never sees, sends the down arrow.
+        File.WriteAllText(settings, """{ "input": { "keyMap": ["PrintScreen=Down"] } }""");
+        string current = Environment.CurrentDirectory;
+        // SDL's offscreen video writes each frame shown into the current folder, drawn without a GPU.
+        foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
+            SdlNative.SDL_SetHint(hint, value);
+        int code;
+        try
+        {
+            Environment.CurrentDirectory = frames;
+            // Held for a second and a half in the menus, then the window closed.
+            var held = Start.Key(0x40000046, 70);
+            var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
+            Start.Push((0, new SdlNative.SdlEvent { Type = SdlNative.EventUser }), (4500, held), (1500, quit));
+            code = Start.Run(new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace },
+                game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves")).Code;
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
+        }
+        Assert.Equal(0, code);
+        int taken = KeysTaken(trace);
+        Assert.InRange(taken, 5, 20);
+        // The text screen's blue band in 4:3 in the middle of the wide window, black bars beside it.
+        byte[] bmp = File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
+        Assert.Equal((96, 48), (BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22)));
+        (byte B, byte G, byte R) Pixel(int x, int y) => (bmp[54 + (47 - y) * 288 + x * 3], bmp[55 + (47 - y) * 288 + x * 3], bmp[56 + (47 - y) * 288 + x * 3]);
+        Assert.Equal((0, 0, 0), Pixel(8, 5));
+        Assert.Equal((0, 0, 0), Pixel(88, 5));
+        Assert.True(Pixel(48, 5) is { B: > 100, R: < 50 }, Pixel(48, 5).ToString());
+        Directory.Delete(root, true);
+    }
 }
