@@ -24,7 +24,7 @@ public class AudioTests
 
     /// <summary>A driver file: an MZ executable whose image names the driver at byte 16 and holds its data
     /// segment from paragraph 4 on.</summary>
-    static byte[] DriverFile(string name, byte[] segment)
+    internal static byte[] DriverFile(string name, byte[] segment)
     {
         var file = new byte[32 + 64 + segment.Length];
         file[0] = (byte)'M'; file[1] = (byte)'Z';
@@ -37,7 +37,7 @@ public class AudioTests
         return file;
     }
 
-    static void Words(byte[] segment, int at, params ushort[] words)
+    internal static void Words(byte[] segment, int at, params ushort[] words)
     {
         foreach (var word in words)
         {

@@ -104,6 +104,32 @@ internal static class Start
         return thread;
     }
 
+    public static SdlNative.SdlEvent Down => Key(SdlNative.KeyDown);
+    public static SdlNative.SdlEvent Escape => Key(SdlNative.KeyEscape);
+    public static SdlNative.SdlEvent Enter => Key(SdlNative.KeyReturn);
+
+    /// <summary>The launcher's rows in the order Down walks them, from PLAY round.</summary>
+    public static readonly LauncherScreen.Item[] Rows = [.. new[]
+    {
+        "GameFolder", "GameChange", "Window", "Fullscreen", "Scaling", "Sound", "Test", "Controls", "Saves", "SavesChange", "Roms", "RomsChange",
+        "AmigaFiles", "AmigaChange", "AmigaOriginalOnly", "AmigaPictures", "Music", "MixTest", "Effects", "FixOriginalBugs", "FixCampaignBugs",
+        "CutCapturedDossier", "CutStandaloneChase", "CutHardestCircuit", "CutFillerTexts", "CutChaseGrounds", "CutHomeRooms",
+        "KeyRepeat", "ArrowKeysWalk", "Mouse", "KeyPick", "KeyBind", "KeyClear", "KeysReset", "PadPick", "PadKey", "PadReset", "Save", "Play",
+    }.Select(Enum.Parse<LauncherScreen.Item>)];
+
+    /// <summary>Down to each row from PLAY, then the keys given there.</summary>
+    public static SdlNative.SdlEvent[] Walk(params (LauncherScreen.Item Row, SdlNative.SdlEvent[] Keys)[] steps)
+    {
+        var keys = new List<SdlNative.SdlEvent>();
+        int at = Array.IndexOf(Rows, LauncherScreen.Item.Play);
+        foreach (var (row, then) in steps)
+        {
+            for (; Rows[at] != row; at = (at + 1) % Rows.Length) keys.Add(Key(SdlNative.KeyDown));
+            keys.AddRange(then);
+        }
+        return [.. keys];
+    }
+
     /// <summary>Keys pushed one after another with no wait.</summary>
     public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
 }
@@ -140,9 +166,6 @@ public class StartJobsTests
         Assert.False(Start.Screenshot(game, "--settings", settings).AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
     }
 
-    static SdlNative.SdlEvent Down => Start.Key(SdlNative.KeyDown);
-    static SdlNative.SdlEvent Escape => Start.Key(SdlNative.KeyEscape);
-
     [Fact]
     public void SettingsFileFoundReadOutrankedThenWrittenFromTheTemplateAndEdited()
     {
@@ -161,9 +184,9 @@ public class StartJobsTests
 
         // The launcher's first change writes the template with it; the next edits it, keeping both.
         string game = Start.NamesOnlyGame(), path = Path.Combine(Start.Temp("settings"), "new", "covert.json");
-        Start.Keys(Down, Down, Down, Start.Key(SdlNative.KeyRight), Escape);
+        Start.Keys(Start.Down, Start.Down, Start.Down, Start.Key(SdlNative.KeyRight), Start.Escape);
         Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
-        Start.Keys(Down, Down, Down, Down, Start.Key(SdlNative.KeyReturn), Escape);
+        Start.Keys(Start.Down, Start.Down, Start.Down, Start.Down, Start.Enter, Start.Escape);
         Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
         string text = File.ReadAllText(path);
         Assert.StartsWith(SettingsFile.Template[..200], text);
@@ -188,7 +211,7 @@ public class StartJobsTests
             Assert.Equal(1, code);
             Assert.Contains("CovertAction: no game folder found", error);
             // Without --no-launcher the launcher opens on it; Esc leaves.
-            Start.Keys(Escape);
+            Start.Keys(Start.Escape);
             Assert.Equal(0, Start.Run("--settings", settings).Code);
         }
         finally
@@ -200,28 +223,6 @@ public class StartJobsTests
     [DllImport("SDL3")]
     [return: MarshalAs(UnmanagedType.U1)]
     static extern bool SDL_SetClipboardText([MarshalAs(UnmanagedType.LPUTF8Str)] string text);
-
-    /// <summary>The launcher's rows in the order Down walks them, from PLAY round.</summary>
-    static readonly LauncherScreen.Item[] Rows = [.. new[]
-    {
-        "GameFolder", "GameChange", "Window", "Fullscreen", "Scaling", "Sound", "Test", "Controls", "Saves", "SavesChange", "Roms", "RomsChange",
-        "AmigaFiles", "AmigaChange", "AmigaOriginalOnly", "AmigaPictures", "Music", "MixTest", "Effects", "FixOriginalBugs", "FixCampaignBugs",
-        "CutCapturedDossier", "CutStandaloneChase", "CutHardestCircuit", "CutFillerTexts", "CutChaseGrounds", "CutHomeRooms",
-        "KeyRepeat", "ArrowKeysWalk", "Mouse", "KeyPick", "KeyBind", "KeyClear", "KeysReset", "PadPick", "PadKey", "PadReset", "Save", "Play",
-    }.Select(Enum.Parse<LauncherScreen.Item>)];
-
-    /// <summary>Down to each row from PLAY, then the keys given there.</summary>
-    static SdlNative.SdlEvent[] Walk(params (LauncherScreen.Item Row, SdlNative.SdlEvent[] Keys)[] steps)
-    {
-        var keys = new List<SdlNative.SdlEvent>();
-        int at = Array.IndexOf(Rows, LauncherScreen.Item.Play);
-        foreach (var (row, then) in steps)
-        {
-            for (; Rows[at] != row; at = (at + 1) % Rows.Length) keys.Add(Down);
-            keys.AddRange(then);
-        }
-        return [.. keys];
-    }
 
     [Fact]
     public void LauncherRowsChangedAreSavedToTheSettingsFile()
@@ -236,7 +237,7 @@ public class StartJobsTests
         var environment = new Dictionary<string, string?> { ["HOME"] = home };
         var (right, enter, q) = (Start.Key(SdlNative.KeyRight), Start.Key(SdlNative.KeyReturn), Start.Key(SdlNative.KeyQ, 20));
         SdlNative.SdlEvent[] Enter(int times) => [.. Enumerable.Repeat(enter, times)];
-        var keys = Walk(
+        var keys = Start.Walk(
             (LauncherScreen.Item.GameFolder, [right, right]), (LauncherScreen.Item.Window, [right]), (LauncherScreen.Item.Fullscreen, [enter]),
             (LauncherScreen.Item.Scaling, [right]), (LauncherScreen.Item.Sound, [right]), (LauncherScreen.Item.Controls, [right]),
             (LauncherScreen.Item.Saves, [Start.Drop(saves)]), (LauncherScreen.Item.Roms, [Start.Key(SdlNative.KeyV, 25, SdlNative.KeyModLeftCtrl)]),
@@ -275,7 +276,7 @@ public class StartJobsTests
         Assert.Single(s.PadMap!);
 
         // Reset: no key remapped, no button sending one.
-        Start.Keys(Walk((LauncherScreen.Item.KeysReset, [enter]), (LauncherScreen.Item.PadReset, [enter]), (LauncherScreen.Item.Save, [enter])));
+        Start.Keys(Start.Walk((LauncherScreen.Item.KeysReset, [enter]), (LauncherScreen.Item.PadReset, [enter]), (LauncherScreen.Item.Save, [enter])));
         Assert.Equal(0, Start.Run(environment, "--settings", path, "--setup").Code);
         Assert.Equal(0, SettingsFile.Load(path).Settings.KeyMap!.Count + SettingsFile.Load(path).Settings.PadMap!.Count);
     }

@@ -1,0 +1,74 @@
+using CovertAction.Host.Sdl;
+using CovertAction.Settings;
+using CovertAction.StandIn;
+using Item = CovertAction.Settings.LauncherScreen.Item;
+
+namespace CovertAction.Tests;
+
+[Collection(nameof(ProgramStart))]
+public class SoundJobsTests
+{
+    /// <summary>A stand-in game folder whose drivers sound the theme: the speaker's and the Tandy's a noise
+    /// note, the AdLib's a held C; the Roland's set-up sends nothing.</summary>
+    static string SoundingGame()
+    {
+        string game = Path.Combine(Start.Temp("sound"), "game");
+        StandInGameFolder.Write(game);
+        var speaker = new byte[2048];
+        AudioTests.Words(speaker, 1134, 1, 20, 1, 1000, 0);
+        File.WriteAllBytes(Path.Combine(game, "ISOUND.CA"), AudioTests.DriverFile("CovertActIBM10-12-90", speaker));
+        File.WriteAllBytes(Path.Combine(game, "TSOUND.CA"), AudioTests.DriverFile("Tandy Covert10-09-90", speaker));
+        var adlib = new byte[9000];
+        // Instrument 0: a silent modulator over a carrier at full level that holds; the theme's first tune plays C.
+        adlib[80 + 22] = 15; adlib[80 + 22 + 3] = 15; adlib[80 + 22 + 4] = 1;
+        adlib[80 + 22 + 6] = 63; adlib[80 + 22 + 9] = 1; adlib[80 + 13] = 1;
+        AudioTests.Words(adlib, 8234, 343);
+        byte[] operators = [0, 3, 1, 4, 2, 5, 8, 11, 9, 12, 10, 13, 16, 19, 17, 20, 18, 21];
+        for (int i = 0; i < 18; i++) (adlib[8262 + i], adlib[8280 + i]) = ((byte)i, operators[i]);
+        new byte[] { 0xfc, 0, 0xf9, 63, 48, 100, 0, 0 }.CopyTo(adlib, 1946);
+        File.WriteAllBytes(Path.Combine(game, "ASOUND.CA"), AudioTests.DriverFile("Covert Adlib10-18-90", adlib));
+        return game;
+    }
+
+    /// <summary>The launcher opened from the program's start, a test button pressed and the sound let play
+    /// for a while: the PCM COVERT_AUDIO_RECORD recorded, or null for none.</summary>
+    static short[]? Recorded(string game, string mode, Item button, string settings, params string[] args)
+    {
+        string folder = Start.Temp("record"), record = Path.Combine(folder, "sound.pcm"), file = Path.Combine(folder, "settings.json");
+        File.WriteAllText(file, settings);
+        Start.Push([.. Start.Walk((button, [Start.Enter])).Select(key => (0, key)), (800, Start.Escape)]);
+        var environment = new Dictionary<string, string?> { ["COVERT_AUDIO_RECORD"] = record, ["COVERT_AUDIO_MODE"] = mode };
+        Assert.Equal(0, Start.Run(environment, [game, "--settings", file, "--setup", .. args]).Code);
+        if (!File.Exists(record)) return null;
+        byte[] bytes = File.ReadAllBytes(record);
+        var samples = new short[bytes.Length / 2];
+        Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 2);
+        return samples;
+    }
+
+    static bool Sounds(short[]? samples) => samples is { Length: > 0 } && samples.Max() - samples.Min() > 1000;
+
+    [Fact]
+    public void TestSoundOnEachCardInEachAudioMode()
+    {
+        string game = SoundingGame(), roms = Start.Temp("roms");
+        Assert.Null(Recorded(game, "callback", Item.Test, "{}", "--sound", "none"));
+        Assert.True(Sounds(Recorded(game, "queue", Item.Test, "{}", "--sound", "speaker")));
+        Assert.True(Sounds(Recorded(game, "native", Item.Test, "{}", "--sound", "tandy")));
+        Assert.True(Sounds(Recorded(game, "callback", Item.Test, "{}", "--sound", "adlib")));
+        // Without ROMs the MT-32 falls back to the AdLib; with them its stand-in plays, silent.
+        Assert.True(Sounds(Recorded(game, "callback", Item.Test, "{}", "--sound", "mt32", "--mt32-roms", roms)));
+        File.WriteAllBytes(Path.Combine(roms, "MT32_CONTROL.ROM"), new byte[64]);
+        File.WriteAllBytes(Path.Combine(roms, "MT32_PCM.ROM"), new byte[64]);
+        var mt32 = Recorded(game, "callback", Item.Test, "{}", "--sound", "mt32", "--mt32-roms", roms);
+        Assert.True(mt32 is { Length: > 0 } && !Sounds(mt32));
+    }
+
+    [Fact]
+    public void TestMixPlaysTheMusicAndTheEffectsEachOnItsCard()
+    {
+        string game = SoundingGame();
+        Assert.True(Sounds(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "speaker", "effects": "none" } }""", "--sound", "none")));
+        Assert.Null(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "none", "effects": "none" } }""", "--sound", "adlib"));
+    }
+}
