@@ -43,6 +43,7 @@ internal sealed class CommandLine
         --key-repeat <how> pc (the PC keyboard's repeat; default) or windows (COVERT_KEY_REPEAT=system)
         --mouse, --no-mouse  the mouse in the menus, lists and maps (not in the original; default: off)
         --mouse-chase, --no-mouse-chase  the mouse in the car chase, as well (needs --mouse; default: off)
+        --amiga-pictures   the Amiga's pictures and animations from your Amiga files, where they are (default: off)
         --settings <file>  read and save this settings file instead of the one found
         --setup            open the launcher first; its Play starts the game
         --no-launcher      never open the launcher (a missing game folder ends the program with a message)
@@ -93,6 +94,9 @@ internal sealed class CommandLine
 
     /// <summary>Whether the command line turned the mouse in the car chase on or off, or null if it said nothing.</summary>
     public bool? MouseChase { get; private set; }
+
+    /// <summary>Whether the command line asked for the Amiga's pictures, or null if it said nothing.</summary>
+    public bool? AmigaPictures { get; private set; }
 
     /// <summary>The settings file the command line asked to be read and saved instead, or null for the default.</summary>
     public string? SettingsFile { get; private set; }
@@ -177,6 +181,9 @@ internal sealed class CommandLine
                     break;
                 case "--no-mouse-chase":
                     options.MouseChase = false;
+                    break;
+                case "--amiga-pictures":
+                    options.AmigaPictures = true;
                     break;
                 case "--saves":
                     options.SavesFolder = Value() ?? options.Fail("--saves needs a folder");

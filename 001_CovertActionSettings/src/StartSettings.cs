@@ -168,7 +168,7 @@ internal sealed record StartSettings
             CutFillerTexts = file.CutFillerTexts ?? false,
             CutChaseGrounds = file.CutChaseGrounds ?? false,
             CutHomeRooms = file.CutHomeRooms ?? false,
-            AmigaPictures = file.AmigaPictures ?? false,
+            AmigaPictures = Mixed("graphics.amiga", cli.AmigaPictures, "--amiga-pictures", file.AmigaPictures),
             FixedKeys = fixedKeys,
         };
     }

@@ -5,11 +5,6 @@ using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
-/// <summary>The program's start holds process-wide state (the environment, the console, the current folder,
-/// SDL): its runs take turns, alone.</summary>
-[CollectionDefinition(nameof(ProgramStart), DisableParallelization = true)]
-public sealed class ProgramStart;
-
 /// <summary>The program run as a user runs it, headless: SDL's offscreen video and dummy audio.</summary>
 internal static class Start
 {
@@ -134,7 +129,6 @@ internal static class Start
     public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
 }
 
-[Collection(nameof(ProgramStart))]
 public class StartJobsTests
 {
     [Fact]
@@ -153,7 +147,7 @@ public class StartJobsTests
         string[][] general = [["--scale", "2"], ["--window", "800x600"], ["--fullscreen"], ["--scaling", "smooth"],
             ["--sound", "tandy"], ["--controls", "keyboard"], ["--saves", Start.Temp("saves")]];
         string[][] controls = [["--key-repeat", "windows"], ["--arrow-keys-walk"], ["--mouse"]];
-        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")]]), ("controls", controls) })
+        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")], ["--amiga-pictures"]]), ("controls", controls) })
         {
             byte[] plain = Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", tab);
             foreach (string[] option in options)
@@ -330,6 +324,25 @@ public class StartJobsTests
         Assert.Equal((0, 0, 0), Pixel(8, 5));
         Assert.Equal((0, 0, 0), Pixel(88, 5));
         Assert.True(Pixel(48, 5) is { B: > 100, R: < 50 }, Pixel(48, 5).ToString());
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void PracticesAndAmigaPicturesReachTheGame()
+    {
+        string root = Start.Temp("practice"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(script, "wait 300");
+        var environment = new Dictionary<string, string?> { ["COVERT_SCRIPT"] = script };
+        string[] start = [game, "--settings", Path.Combine(root, "settings.json"), "--no-launcher", "--saves", Path.Combine(root, "saves")];
+        // The Amiga's pictures asked for are looked for; without Amiga files the game's own show, and it says so.
+        var (code, output, error) = Start.Run(environment, [.. start, "--practice", "crypto", "--level", "2", "--amiga-pictures"]);
+        Assert.Equal((0, "Practice: PracticeResult { Solved = False, Minutes = 0 }"), (code, output.Trim()));
+        Assert.Contains("warning: the Amiga pictures need your Amiga files", error);
+        (code, output, error) = Start.Run(environment, [.. start, "--practice", "chase"]);
+        Assert.Equal(0, code);
+        Assert.StartsWith("Practice: ChaseResult {", output);
+        Assert.DoesNotContain("Amiga", error);
         Directory.Delete(root, true);
     }
 }
