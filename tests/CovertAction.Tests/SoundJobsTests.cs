@@ -1,3 +1,4 @@
+using CovertAction.Audio.Amiga;
 using CovertAction.Host.Sdl;
 using CovertAction.Settings;
 using CovertAction.StandIn;
@@ -27,6 +28,18 @@ public class SoundJobsTests
         new byte[] { 0xfc, 0, 0xf9, 63, 48, 100, 0, 0 }.CopyTo(adlib, 1946);
         File.WriteAllBytes(Path.Combine(game, "ASOUND.CA"), AudioTests.DriverFile("Covert Adlib10-18-90", adlib));
         return game;
+    }
+
+    /// <summary>An Amiga tune: one note held on a looping square wave.</summary>
+    static byte[] AmigaTune()
+    {
+        var tune = new byte[444 + 1024 + 512];
+        // Sample 1: 256 words at full volume, looping over all of them; one order, pattern 0.
+        (tune[4], tune[7], tune[12], tune[243]) = (1, 64, 1, 1);
+        // Row 0, voice 0: period 428, sample 1.
+        (tune[444], tune[445], tune[446]) = (0x01, 0xAC, 0x10);
+        for (int i = 0; i < 512; i++) tune[444 + 1024 + i] = (byte)(i % 32 < 16 ? 100 : 156);
+        return tune;
     }
 
     /// <summary>The launcher opened from the program's start, a test button pressed and the sound let play
@@ -69,5 +82,12 @@ public class SoundJobsTests
         string game = SoundingGame();
         Assert.True(Sounds(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "speaker", "effects": "none" } }""", "--sound", "none")));
         Assert.Null(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "none", "effects": "none" } }""", "--sound", "adlib"));
+        // The Amiga's music from an Amiga folder; without it the card, here none, plays.
+        string amiga = Start.Temp("amiga");
+        string settings = $$"""{ "sound": { "music": "amiga", "effects": "none", "amigaFiles": "{{amiga}}" } }""";
+        Assert.False(Sounds(Recorded(game, "queue", Item.MixTest, settings, "--sound", "none")));
+        foreach (string name in new[] { AmigaTunes.ThemeFile, AmigaTunes.FinalFile, AmigaTunes.SpyFile })
+            File.WriteAllBytes(Path.Combine(amiga, name), AmigaTune());
+        Assert.True(Sounds(Recorded(game, "queue", Item.MixTest, settings, "--sound", "none")));
     }
 }
