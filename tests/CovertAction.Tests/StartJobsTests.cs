@@ -18,13 +18,21 @@ internal static class Start
 
     public static string Temp(string name) => Directory.CreateTempSubdirectory("covert-" + name + "-").FullName;
 
+    /// <summary>The process's own environment, which SDL reads at each start (the program starts SDL again
+    /// after the launcher and after a failed start) and .NET's variables don't reach.</summary>
+    [DllImport("SDL3")]
+    static extern int SDL_setenv_unsafe([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value, int overwrite);
+
+    [DllImport("SDL3")]
+    static extern uint SDL_WasInit(uint flags);
+
     /// <summary>Program.Main with the environment variables given (null unsets), what it printed, and its
-    /// exit code; SDL's hints, which SDL reads from the native environment, are set as hints.</summary>
+    /// exit code.</summary>
     public static (int Code, string Out, string Error) Run(IReadOnlyDictionary<string, string?>? environment, params string[] args)
     {
         SdlNative.ConfigureLibrary(null);
-        SdlNative.SDL_SetHint("SDL_VIDEO_DRIVER", "offscreen");
-        SdlNative.SDL_SetHint("SDL_AUDIO_DRIVER", "dummy");
+        SDL_setenv_unsafe("SDL_VIDEODRIVER", "offscreen", 1);
+        SDL_setenv_unsafe("SDL_AUDIO_DRIVER", "dummy", 1);
         var variables = new Dictionary<string, string?>
         {
             ["COVERT_GAME_DIR"] = null, ["COVERT_MT32_ROMS"] = null, ["COVERT_KEY_REPEAT"] = null, ["COVERT_SCRIPT"] = null,
@@ -80,19 +88,19 @@ internal static class Start
         return e;
     }
 
-    /// <summary>Pushes the events into SDL's queue once the program has started SDL, each after the wait
-    /// before it (milliseconds), as a user's keys come.</summary>
+    /// <summary>Pushes the events into SDL's queue, each after the wait before it (milliseconds) and once
+    /// the program has SDL started, as a user's keys come.</summary>
     public static Thread Push(params (int Wait, SdlNative.SdlEvent Event)[] events)
     {
         var thread = new Thread(() =>
         {
-            var first = events[0].Event;
-            while (!SdlNative.SDL_PushEvent(ref first)) Thread.Sleep(5);
-            foreach (var (wait, e) in events.Skip(1))
+            // An event finding SDL down (between the launcher's window and the game's) waits for it, asking
+            // nothing more of SDL meanwhile.
+            foreach (var (wait, e) in events)
             {
                 Thread.Sleep(wait);
                 var pushed = e;
-                SdlNative.SDL_PushEvent(ref pushed);
+                while (SDL_WasInit(SdlNative.InitEvents) == 0 || !SdlNative.SDL_PushEvent(ref pushed)) Thread.Sleep(5);
             }
         }) { IsBackground = true };
         thread.Start();
@@ -343,6 +351,25 @@ public class StartJobsTests
         Assert.Equal(0, code);
         Assert.StartsWith("Practice: ChaseResult {", output);
         Assert.DoesNotContain("Amiga", error);
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void PlayStartsTheGameAndAFailedStartReopensTheLauncher()
+    {
+        string root = Start.Temp("play"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(script, "wait 300");
+        string[] start = ["--settings", Path.Combine(root, "settings.json"), "--setup", "--saves", Path.Combine(root, "saves")];
+        var environment = new Dictionary<string, string?> { ["COVERT_SCRIPT"] = script, ["COVERT_FRAME_TRACE"] = trace };
+        Start.Keys(Start.Enter);
+        Assert.Equal(0, Start.Run(environment, [game, .. start]).Code);
+        Assert.Matches(@"# frames [1-9]", File.ReadAllText(trace));
+        // A folder with the game's names but not its files: told, and the launcher again, which Esc leaves.
+        Start.Push((0, Start.Enter), (300, Start.Escape));
+        var (code, _, error) = Start.Run(environment, [Start.NamesOnlyGame(), .. start]);
+        Assert.Equal(0, code);
+        Assert.Contains("CovertAction: the game could not start: ", error);
         Directory.Delete(root, true);
     }
 }
