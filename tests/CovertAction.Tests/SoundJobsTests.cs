@@ -90,4 +90,29 @@ public class SoundJobsTests
             File.WriteAllBytes(Path.Combine(amiga, name), AmigaTune());
         Assert.True(Sounds(Recorded(game, "queue", Item.MixTest, settings, "--sound", "none")));
     }
+
+    [Fact]
+    public void TheGamePlaysItsMusicOnTheChosenCards()
+    {
+        string game = SoundingGame(), folder = Start.Temp("game-sound"), script = Path.Combine(folder, "script");
+        File.WriteAllText(script, "part\nwait 500");
+        short[]? Played(string settings, params string[] args)
+        {
+            string record = Path.Combine(folder, "sound.pcm"), file = Path.Combine(folder, "settings.json");
+            File.WriteAllText(file, settings);
+            var environment = new Dictionary<string, string?> { ["COVERT_AUDIO_RECORD"] = record, ["COVERT_SCRIPT"] = script };
+            Assert.Equal(0, Start.Run(environment, [game, "--settings", file, "--no-launcher", "--saves", Path.Combine(folder, "saves"), .. args]).Code);
+            byte[] bytes = File.ReadAllBytes(record);
+            var samples = new short[bytes.Length / 2];
+            Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 2);
+            return samples;
+        }
+        // The theme is music: it plays on the music's own card, beside the sound card (here the MT-32's silent stand-in).
+        Assert.True(Sounds(Played("{}", "--sound", "speaker")));
+        string roms = Start.Temp("roms");
+        File.WriteAllBytes(Path.Combine(roms, "MT32_CONTROL.ROM"), new byte[64]);
+        File.WriteAllBytes(Path.Combine(roms, "MT32_PCM.ROM"), new byte[64]);
+        Assert.True(Sounds(Played("""{ "sound": { "music": "speaker" } }""", "--sound", "mt32", "--mt32-roms", roms)));
+        Assert.False(Sounds(Played("""{ "sound": { "music": "none" } }""", "--sound", "speaker")));
+    }
 }
