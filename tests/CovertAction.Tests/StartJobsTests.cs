@@ -372,4 +372,32 @@ public class StartJobsTests
         Assert.Contains("CovertAction: the game could not start: ", error);
         Directory.Delete(root, true);
     }
+
+    [Fact]
+    public void LauncherShowsTheReleaseNotesAndWhatTheRomAndAmigaFoldersHold()
+    {
+        string game = Start.NamesOnlyGame(), roms = Start.Temp("roms"), settings = Path.Combine(roms, "none.json");
+        string[] advanced = [game, "--settings", settings, "--mt32-roms", roms, "--launcher-screenshot-tab", "advanced"];
+        byte[] plain = Start.Screenshot(advanced);
+        File.WriteAllBytes(Path.Combine(roms, "MT32_CONTROL.ROM"), new byte[64]);
+        File.WriteAllBytes(Path.Combine(roms, "MT32_PCM.ROM"), new byte[64]);
+        byte[] withRoms = Start.Screenshot(advanced);
+        Assert.False(plain.AsSpan().SequenceEqual(withRoms));
+        // The Amiga's music found beside the game.
+        Directory.CreateDirectory(Path.Combine(game, "amiga", "files"));
+        File.WriteAllBytes(Path.Combine(game, "amiga", "files", "thememusic.dat"), []);
+        Assert.False(withRoms.AsSpan().SequenceEqual(Start.Screenshot(advanced)));
+
+        string notes = Path.Combine(AppContext.BaseDirectory, "RELEASE_NOTES.md");
+        byte[] without = Start.Screenshot(game, "--settings", settings);
+        try
+        {
+            File.WriteAllText(notes, "# Release notes\n\n## 1.0.0\n\n- **Faster start.** The title shows at once.\n");
+            Assert.False(without.AsSpan().SequenceEqual(Start.Screenshot(game, "--settings", settings)));
+        }
+        finally
+        {
+            File.Delete(notes);
+        }
+    }
 }
