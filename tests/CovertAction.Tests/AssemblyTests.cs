@@ -50,17 +50,13 @@ public class AssemblyTests
         Assert.Throws<InvalidDataException>(() => AmigaPanFile.Read(file[..100]));
     }
 
-    /// <summary>A game on the sound folder, with blank fonts and a graphics driver of black.</summary>
-    static Game GameOn(Output output, GameOptions options)
+    /// <summary>A stand-in game folder whose speaker driver is the sound folder's.</summary>
+    static GameFolder StandInFolder()
     {
-        var folder = SoundFolder();
-        var fonts = new byte[112 + (96 * 2 * 8)];
-        fonts[0] = 3; fonts[2] = fonts[4] = fonts[6] = 112;
-        Array.Fill(fonts, (byte)6, 8, 96);
-        new byte[] { 32, 127, 2, 0, 8, 1, 1 }.CopyTo(fonts, 104);
-        File.WriteAllBytes(Path.Combine(folder.Path, "FONTS.CV"), fonts);
-        File.WriteAllBytes(Path.Combine(folder.Path, "MGRAPHIC.EXE"), DriverFile("MGRAPHIC.EXE", new byte[512]));
-        return new Game(folder, new Host(output), null, options);
+        string folder = Directory.CreateTempSubdirectory("game").FullName;
+        CovertAction.StandIn.StandInGameFolder.Write(folder);
+        File.Copy(Path.Combine(SoundFolder().Path, "ISOUND.CA"), Path.Combine(folder, "ISOUND.CA"), true);
+        return new GameFolder(folder);
     }
 
     [Fact]
@@ -72,18 +68,57 @@ public class AssemblyTests
         byte[] pix = [1, 0, .. Words(2, 1, 0, 0xF00, 0x0F0), .. new byte[26], .. AmigaStream(0x21)];
         File.WriteAllBytes(Path.Combine(folder, "disk2", "faces.pix"), pix);
         var output = new Output();
-        var source = GameOn(output, new GameOptions(AmigaPictures: true, AmigaFolder: folder)).AmigaPictures!;
+        var source = new Game(StandInFolder(), new Host(output), null, new GameOptions(AmigaPictures: true, AmigaFolder: folder)).AmigaPictures!;
         Assert.Equal(new byte[] { 128, 129 }, source.Find("FACES.PIC", 2, 1)!.Value.Pixels);
         // Another size, or a picture without its Amiga file, stays the game's own.
         Assert.Null(source.Find("faces.pic", 4, 1));
         Assert.Null(source.Find("icons.pic", 2, 1));
         // The game started the host's output once; without --amiga-pictures the game's own show.
         Assert.Equal(1, output.Starts);
-        Assert.Null(GameOn(output, new GameOptions(AmigaFolder: folder)).AmigaPictures);
+        Assert.Null(new Game(StandInFolder(), new Host(output), null, new GameOptions(AmigaFolder: folder)).AmigaPictures);
         var reports = new List<string>();
         Assert.Null(AmigaPictureSource.Open(new CovertAction.Drivers.PictureColours(new byte[768]),
             Directory.CreateTempSubdirectory("none").FullName, null, reports.Add));
         Assert.Contains("faces.pix is not in", Assert.Single(reports));
+    }
+
+    /// <summary>A host whose keys are Enter, whose quit comes when asked or after many frames.</summary>
+    sealed class GameHost(Output audio) : IHost, IInput, IVideo, IClock
+    {
+        public bool Quit;
+        int _pumps;
+        public IVideo Video => this;
+        public IInput Input => this;
+        public IPcmOutput Audio => audio;
+        public IClock Clock => this;
+        public void Pump() => Quit |= ++_pumps > 20000;
+        public bool QuitRequested => Quit;
+        public bool TryReadKey(out int key) { key = 0x1C0D; return _pumps % 50 == 0; }
+        public void Present(ReadOnlySpan<byte> pixels, ReadOnlySpan<uint> palette) { }
+        public void PresentText(TextScreen screen) { }
+        public long Milliseconds => 0;
+        public long UnixSeconds => 0;
+        public void Sleep(int milliseconds) { }
+    }
+
+    [Fact]
+    public void GamesSoundRequestBecomesPcmOnTheCardTheIntroChose()
+    {
+        var output = new Output();
+        var host = new GameHost(output);
+        var game = new Game(StandInFolder(), host, null, new GameOptions('I', Joystick: false));
+        var (requests, kinds) = (new List<int[]>(), new List<SoundDeviceEventKind>());
+        bool menus = false;
+        game.PartStarting += part => menus = true;
+        game.SoundDeviceWritten += written => kinds.Add(written.Kind);
+        game.SoundRequested += request => { requests.Add(request); host.Quit |= menus; };
+        // Silent until the intro has chosen the card; the output is started once.
+        Assert.All(output.Play(2205), sample => Assert.Equal(0, sample));
+        game.Main();
+        Assert.Equal(1, output.Starts);
+        Assert.Contains(requests, request => request.SequenceEqual([2]));
+        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
+        Assert.Contains(output.Play(2205), sample => sample != 0);
     }
 
     /// <summary>An MZ file whose image carries the driver's name at 16 and its data segment at
@@ -146,23 +181,6 @@ public class AssemblyTests
         var choice = new SoundDriverChoice(SoundFolder(), new Host(output), warnings.Add, roms, music, effects, null, false, false);
         choice.DeviceEvent += written => kinds.Add(written.Kind);
         return choice;
-    }
-
-    [Fact]
-    public void SoundRequestBecomesPcmOnTheChosenCard()
-    {
-        var (output, kinds, warnings, requests) = (new Output(), new List<SoundDeviceEventKind>(), new List<string>(), new List<int[]>());
-        var sound = Choice(output, kinds, warnings);
-        sound.Requested += requests.Add;
-        Assert.Equal(1, output.Starts);
-        sound.PlaySound(2);
-        Assert.All(output.Play(2205), sample => Assert.Equal(0, sample));
-        sound.Choose('I');
-        sound.PlaySound(2, 5, 1);
-        Assert.Contains(output.Play(2205), sample => sample != 0);
-        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
-        Assert.Equal(new[] { 2, 5, 1 }, requests[^1]);
-        Assert.Equal(1, output.Starts);
     }
 
     [Fact]
