@@ -176,9 +176,9 @@ public class AssemblyTests
     }
 
     static SoundDriverChoice Choice(Output output, List<SoundDeviceEventKind> kinds, List<string> warnings,
-        char? music = null, char? effects = null, string? roms = null)
+        char? music = null, char? effects = null, string? roms = null, string? amiga = null)
     {
-        var choice = new SoundDriverChoice(SoundFolder(), new Host(output), warnings.Add, roms, music, effects, null, false, false);
+        var choice = new SoundDriverChoice(SoundFolder(), new Host(output), warnings.Add, roms, music, effects, amiga, false, false);
         choice.DeviceEvent += written => kinds.Add(written.Kind);
         return choice;
     }
@@ -203,6 +203,28 @@ public class AssemblyTests
         sound.PlaySound(2);
         Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
         Assert.Single(warnings);
+    }
+
+    [Fact]
+    public void AmigaEffectsPlayWhereTheBankHasACue()
+    {
+        // Every bank: two effects on one sample of 16 bytes at period 200.
+        string amiga = Directory.CreateTempSubdirectory("banks").FullName;
+        byte[] bank = [.. Words(2, 1, 0, 20, 0, 20, 1, 0, 10, 0, 10, 1, 200, 0, 8, 0, 0, 16), .. Enumerable.Repeat((byte)100, 16)];
+        foreach (string name in CovertAction.Audio.Amiga.AmigaSoundBanks.FileNames) File.WriteAllBytes(Path.Combine(amiga, name), bank);
+        var (output, kinds, warnings) = (new Output(), new List<SoundDeviceEventKind>(), new List<string>());
+        var sound = Choice(output, kinds, warnings, music: 'N', effects: 'G', amiga: amiga);
+        sound.Choose('I');
+        // The raid's bank has the door: the Amiga plays it, not the card.
+        sound.AmigaBank = CovertAction.Audio.Amiga.AmigaBank.Tac;
+        sound.PlaySound(13);
+        Assert.Contains(output.Play(2205), sample => sample != 0);
+        Assert.DoesNotContain(SoundDeviceEventKind.SpeakerTone, kinds);
+        // The menus have no bank: the card plays it.
+        sound.AmigaBank = null;
+        sound.PlaySound(13);
+        Assert.Contains(SoundDeviceEventKind.SpeakerTone, kinds);
+        Assert.Empty(warnings);
     }
 
     [Fact]
