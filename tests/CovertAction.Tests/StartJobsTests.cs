@@ -1,0 +1,335 @@
+using System.Runtime.InteropServices;
+using CovertAction.Host.Sdl;
+using CovertAction.Settings;
+using CovertAction.StandIn;
+
+namespace CovertAction.Tests;
+
+/// <summary>The program's start holds process-wide state (the environment, the console, the current folder,
+/// SDL): its runs take turns, alone.</summary>
+[CollectionDefinition(nameof(ProgramStart), DisableParallelization = true)]
+public sealed class ProgramStart;
+
+/// <summary>The program run as a user runs it, headless: SDL's offscreen video and dummy audio.</summary>
+internal static class Start
+{
+    /// <summary>A folder holding the game's required files, empty.</summary>
+    public static string NamesOnlyGame()
+    {
+        string folder = Temp("game");
+        foreach (string name in GameFolderSearch.RequiredFiles) File.WriteAllBytes(Path.Combine(folder, name), []);
+        return folder;
+    }
+
+    public static string Temp(string name) => Directory.CreateTempSubdirectory("covert-" + name + "-").FullName;
+
+    /// <summary>Program.Main with the environment variables given (null unsets), what it printed, and its
+    /// exit code; SDL's hints, which SDL reads from the native environment, are set as hints.</summary>
+    public static (int Code, string Out, string Error) Run(IReadOnlyDictionary<string, string?>? environment, params string[] args)
+    {
+        SdlNative.ConfigureLibrary(null);
+        SdlNative.SDL_SetHint("SDL_VIDEO_DRIVER", "offscreen");
+        SdlNative.SDL_SetHint("SDL_AUDIO_DRIVER", "dummy");
+        var variables = new Dictionary<string, string?>
+        {
+            ["COVERT_GAME_DIR"] = null, ["COVERT_MT32_ROMS"] = null, ["COVERT_KEY_REPEAT"] = null, ["COVERT_SCRIPT"] = null,
+            ["COVERT_FRAME_TRACE"] = null, ["COVERT_AUDIO_RECORD"] = null, ["COVERT_AUDIO_MODE"] = null,
+        };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string?>()) variables[name] = value;
+        var before = variables.Keys.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        var (output, error, stdout, stderr) = (new StringWriter(), new StringWriter(), Console.Out, Console.Error);
+        try
+        {
+            foreach (var (name, value) in variables) Environment.SetEnvironmentVariable(name, value);
+            Console.SetOut(output);
+            Console.SetError(error);
+            int code = Program.Main(args);
+            return (code, output.ToString(), error.ToString());
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
+            foreach (var (name, value) in before) Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    public static (int Code, string Out, string Error) Run(params string[] args) => Run(null, args);
+
+    /// <summary>The launcher's picture as the program draws it with these arguments.</summary>
+    public static byte[] Screenshot(params string[] args)
+    {
+        string png = Path.Combine(Temp("shot"), "launcher.png");
+        var (code, output, _) = Run([.. args, "--launcher-screenshot", png]);
+        Assert.Equal((0, "Launcher: drawn into " + png), (code, output.Trim()));
+        return File.ReadAllBytes(png);
+    }
+
+    /// <summary>A key as SDL hands it over.</summary>
+    public static SdlNative.SdlEvent Key(int key, int scancode = 0, int mod = 0, bool up = false)
+    {
+        var e = new SdlNative.SdlEvent();
+        e.Keyboard.Type = up ? SdlNative.EventKeyUp : SdlNative.EventKeyDown;
+        e.Keyboard.Key = key;
+        e.Keyboard.Scancode = scancode;
+        e.Keyboard.Mod = (ushort)mod;
+        e.Keyboard.Down = (byte)(up ? 0 : 1);
+        return e;
+    }
+
+    /// <summary>A path dropped on the window; the text stays allocated for the run.</summary>
+    public static SdlNative.SdlEvent Drop(string path)
+    {
+        var e = new SdlNative.SdlEvent { Type = SdlNative.EventDropFile };
+        e.DropData = Marshal.StringToCoTaskMemUTF8(path);
+        return e;
+    }
+
+    /// <summary>Pushes the events into SDL's queue once the program has started SDL, each after the wait
+    /// before it (milliseconds), as a user's keys come.</summary>
+    public static Thread Push(params (int Wait, SdlNative.SdlEvent Event)[] events)
+    {
+        var thread = new Thread(() =>
+        {
+            var first = events[0].Event;
+            while (!SdlNative.SDL_PushEvent(ref first)) Thread.Sleep(5);
+            foreach (var (wait, e) in events.Skip(1))
+            {
+                Thread.Sleep(wait);
+                var pushed = e;
+                SdlNative.SDL_PushEvent(ref pushed);
+            }
+        }) { IsBackground = true };
+        thread.Start();
+        return thread;
+    }
+
+    public static SdlNative.SdlEvent Down => Key(SdlNative.KeyDown);
+    public static SdlNative.SdlEvent Escape => Key(SdlNative.KeyEscape);
+    public static SdlNative.SdlEvent Enter => Key(SdlNative.KeyReturn);
+
+    /// <summary>The launcher's rows in the order Down walks them, from PLAY round.</summary>
+    public static readonly LauncherScreen.Item[] Rows = [.. new[]
+    {
+        "GameFolder", "GameChange", "Window", "Fullscreen", "Scaling", "Sound", "Test", "Controls", "Saves", "SavesChange", "Roms", "RomsChange",
+        "AmigaFiles", "AmigaChange", "AmigaOriginalOnly", "AmigaPictures", "Music", "MixTest", "Effects", "FixOriginalBugs", "FixCampaignBugs",
+        "CutCapturedDossier", "CutStandaloneChase", "CutHardestCircuit", "CutFillerTexts", "CutChaseGrounds", "CutHomeRooms",
+        "KeyRepeat", "ArrowKeysWalk", "Mouse", "KeyPick", "KeyBind", "KeyClear", "KeysReset", "PadPick", "PadKey", "PadReset", "Save", "Play",
+    }.Select(Enum.Parse<LauncherScreen.Item>)];
+
+    /// <summary>Down to each row from PLAY, then the keys given there.</summary>
+    public static SdlNative.SdlEvent[] Walk(params (LauncherScreen.Item Row, SdlNative.SdlEvent[] Keys)[] steps)
+    {
+        var keys = new List<SdlNative.SdlEvent>();
+        int at = Array.IndexOf(Rows, LauncherScreen.Item.Play);
+        foreach (var (row, then) in steps)
+        {
+            for (; Rows[at] != row; at = (at + 1) % Rows.Length) keys.Add(Key(SdlNative.KeyDown));
+            keys.AddRange(then);
+        }
+        return [.. keys];
+    }
+
+    /// <summary>Keys pushed one after another with no wait.</summary>
+    public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
+}
+
+[Collection(nameof(ProgramStart))]
+public class StartJobsTests
+{
+    [Fact]
+    public void CommandLineHelpErrorsAndEveryOptionReachesTheLauncher()
+    {
+        var (code, output, _) = Start.Run("--help");
+        Assert.Equal(0, code);
+        Assert.Contains("--launcher-screenshot-tab", output);
+        (code, _, string error) = Start.Run("--scale", "9");
+        Assert.Equal(2, code);
+        Assert.Contains("--scale needs a whole number from 1 to 8", error);
+        Assert.Contains("--launcher-screenshot-tab", error);
+
+        // Each option changes what the launcher shows on its tab, where the start's settings reach it.
+        string settings = Path.Combine(Start.Temp("settings"), "none.json"), game = Start.NamesOnlyGame();
+        string[][] general = [["--scale", "2"], ["--window", "800x600"], ["--fullscreen"], ["--scaling", "smooth"],
+            ["--sound", "tandy"], ["--controls", "keyboard"], ["--saves", Start.Temp("saves")]];
+        string[][] controls = [["--key-repeat", "windows"], ["--arrow-keys-walk"], ["--mouse"]];
+        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")]]), ("controls", controls) })
+        {
+            byte[] plain = Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", tab);
+            foreach (string[] option in options)
+                Assert.False(plain.AsSpan().SequenceEqual(Start.Screenshot([game, "--settings", settings, "--launcher-screenshot-tab", tab, .. option])), string.Join(" ", option));
+        }
+        // The car chase's mouse shows beside the menus' mouse.
+        Assert.False(Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", "controls", "--mouse").AsSpan()
+            .SequenceEqual(Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", "controls", "--mouse", "--mouse-chase")));
+        // The game folder given, and none.
+        Assert.False(Start.Screenshot(game, "--settings", settings).AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
+    }
+
+    [Fact]
+    public void SettingsFileFoundReadOutrankedThenWrittenFromTheTemplateAndEdited()
+    {
+        // Found in the user's folder; its problems told; the environment outranks it and the command line both.
+        string home = Start.Temp("config"), fromFile = Start.Temp("file"), fromEnvironment = Start.Temp("env"), given = Start.Temp("given");
+        Directory.CreateDirectory(Path.Combine(home, SettingsFile.AppDataFolder));
+        File.WriteAllText(Path.Combine(home, SettingsFile.AppDataFolder, SettingsFile.FileName),
+            $$"""{ "gameFolder": "{{fromFile}}", "display": { "scale": 9 } }""");
+        foreach (var (variable, args, named) in new (string?, string[], string)[] { (null, [], fromFile), (fromEnvironment, [], fromEnvironment), (fromEnvironment, [given], given) })
+        {
+            var (code, _, error) = Start.Run(new Dictionary<string, string?> { ["XDG_CONFIG_HOME"] = home, ["COVERT_GAME_DIR"] = variable }, [.. args, "--no-launcher"]);
+            Assert.Equal(1, code);
+            Assert.Contains("display.scale", error);
+            Assert.Contains("CovertAction: no game in " + named + " ", error);
+        }
+
+        // The launcher's first change writes the template with it; the next edits it, keeping both.
+        string game = Start.NamesOnlyGame(), path = Path.Combine(Start.Temp("settings"), "new", "covert.json");
+        Start.Keys(Start.Down, Start.Down, Start.Down, Start.Key(SdlNative.KeyRight), Start.Escape);
+        Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
+        Start.Keys(Start.Down, Start.Down, Start.Down, Start.Down, Start.Enter, Start.Escape);
+        Assert.Equal(0, Start.Run(game, "--settings", path, "--setup").Code);
+        string text = File.ReadAllText(path);
+        Assert.StartsWith(SettingsFile.Template[..200], text);
+        var load = SettingsFile.Parse(text);
+        Assert.Empty(load.Problems);
+        Assert.Equal((true, null), (load.Settings.Fullscreen, load.Settings.GameFolder));
+        Assert.NotEqual(StartSettings.DefaultScale, load.Settings.Scale ?? StartSettings.DefaultScale);
+    }
+
+    [Fact]
+    public void GameFolderSearchedForElseTheLauncherSaysWhy()
+    {
+        string game = Start.NamesOnlyGame(), empty = Start.Temp("empty"), settings = Path.Combine(empty, "none.json");
+        string current = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = game;
+            byte[] found = Start.Screenshot("--settings", settings);
+            Environment.CurrentDirectory = empty;
+            Assert.False(found.AsSpan().SequenceEqual(Start.Screenshot("--settings", settings)));
+            var (code, _, error) = Start.Run("--settings", settings, "--no-launcher");
+            Assert.Equal(1, code);
+            Assert.Contains("CovertAction: no game folder found", error);
+            // Without --no-launcher the launcher opens on it; Esc leaves.
+            Start.Keys(Start.Escape);
+            Assert.Equal(0, Start.Run("--settings", settings).Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+    }
+
+    [DllImport("SDL3")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    static extern bool SDL_SetClipboardText([MarshalAs(UnmanagedType.LPUTF8Str)] string text);
+
+    [Fact]
+    public void LauncherRowsChangedAreSavedToTheSettingsFile()
+    {
+        // The game found in the current folder and in a Steam library; the file names a third.
+        string home = Start.Temp("home"), current = Environment.CurrentDirectory, inFile = Start.NamesOnlyGame();
+        string steam = Path.Combine(home, ".steam", "steam", "steamapps", "common", "Sid Meiers Covert Action");
+        Directory.CreateDirectory(Path.GetDirectoryName(steam)!);
+        Directory.Move(Start.NamesOnlyGame(), steam);
+        string path = Path.Combine(Start.Temp("settings"), "covert.json"), saves = Start.Temp("saves"), roms = Start.Temp("roms"), amiga = Start.Temp("amiga");
+        File.WriteAllText(path, $$"""{ "gameFolder": "{{inFile}}" }""");
+        var environment = new Dictionary<string, string?> { ["HOME"] = home };
+        var (right, enter, q) = (Start.Key(SdlNative.KeyRight), Start.Key(SdlNative.KeyReturn), Start.Key(SdlNative.KeyQ, 20));
+        SdlNative.SdlEvent[] Enter(int times) => [.. Enumerable.Repeat(enter, times)];
+        var keys = Start.Walk(
+            (LauncherScreen.Item.GameFolder, [right, right]), (LauncherScreen.Item.Window, [right]), (LauncherScreen.Item.Fullscreen, [enter]),
+            (LauncherScreen.Item.Scaling, [right]), (LauncherScreen.Item.Sound, [right]), (LauncherScreen.Item.Controls, [right]),
+            (LauncherScreen.Item.Saves, [Start.Drop(saves)]), (LauncherScreen.Item.Roms, [Start.Key(SdlNative.KeyV, 25, SdlNative.KeyModLeftCtrl)]),
+            (LauncherScreen.Item.AmigaFiles, [Start.Drop(amiga)]), (LauncherScreen.Item.AmigaOriginalOnly, [enter]), (LauncherScreen.Item.AmigaPictures, [enter]),
+            (LauncherScreen.Item.Music, [right]), (LauncherScreen.Item.Effects, [right, right]), (LauncherScreen.Item.FixOriginalBugs, [enter]),
+            (LauncherScreen.Item.FixCampaignBugs, [enter]), (LauncherScreen.Item.CutCapturedDossier, [enter]), (LauncherScreen.Item.CutStandaloneChase, [enter]),
+            (LauncherScreen.Item.CutHardestCircuit, [enter]), (LauncherScreen.Item.CutFillerTexts, [enter]), (LauncherScreen.Item.CutChaseGrounds, [enter]),
+            (LauncherScreen.Item.CutHomeRooms, [enter]), (LauncherScreen.Item.KeyRepeat, [right]), (LauncherScreen.Item.ArrowKeysWalk, [enter]),
+            (LauncherScreen.Item.Mouse, [enter, enter]),
+            // Q sends Up; the next key gets W, then loses it again.
+            (LauncherScreen.Item.KeyBind, [enter, q]), (LauncherScreen.Item.PadKey, [right]), (LauncherScreen.Item.Save, []),
+            (LauncherScreen.Item.KeyPick, [right]), (LauncherScreen.Item.KeyBind, [enter, Start.Key('w', 26)]), (LauncherScreen.Item.KeyClear, [enter]),
+            (LauncherScreen.Item.Save, [enter]));
+        try
+        {
+            Environment.CurrentDirectory = Start.NamesOnlyGame();
+            SetClipboardOnceUp(roms);
+            Start.Keys(keys);
+            Assert.Equal(0, Start.Run(environment, "--settings", path, "--setup").Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+        var saved = SettingsFile.Load(path);
+        Assert.Empty(saved.Problems);
+        var s = saved.Settings;
+        Assert.Equal((steam, saves, roms, amiga), (s.GameFolder, s.SavesFolder, s.Mt32Roms, s.AmigaFiles));
+        Assert.NotEqual(StartSettings.DefaultScale, s.Scale ?? StartSettings.DefaultScale);
+        Assert.Equal((true, "nearest", "mt32", "keyboard"), (s.Fullscreen, s.Scaling, s.SoundCard, s.Controls));
+        Assert.Equal((true, true, "none", "speaker"), (s.AmigaOriginalOnly, s.AmigaPictures, s.MusicCard, s.EffectsCard));
+        bool?[] toggles = [s.FixOriginalBugs, s.FixCampaignBugs, s.CutCapturedDossier, s.CutStandaloneChase, s.CutHardestCircuit,
+            s.CutFillerTexts, s.CutChaseGrounds, s.CutHomeRooms, s.ArrowKeysWalk, s.Mouse, s.MouseChase];
+        Assert.All(toggles, toggle => Assert.True(toggle));
+        Assert.Equal(("windows", "Q=Up"), (s.KeyRepeat, Assert.Single(s.KeyMap!)));
+        Assert.Single(s.PadMap!);
+
+        // Reset: no key remapped, no button sending one.
+        Start.Keys(Start.Walk((LauncherScreen.Item.KeysReset, [enter]), (LauncherScreen.Item.PadReset, [enter]), (LauncherScreen.Item.Save, [enter])));
+        Assert.Equal(0, Start.Run(environment, "--settings", path, "--setup").Code);
+        Assert.Equal(0, SettingsFile.Load(path).Settings.KeyMap!.Count + SettingsFile.Load(path).Settings.PadMap!.Count);
+    }
+
+    /// <summary>Puts the text on SDL's clipboard once the program has started SDL.</summary>
+    static void SetClipboardOnceUp(string text) => new Thread(() =>
+    {
+        while (!SDL_SetClipboardText(text)) Thread.Sleep(5);
+    }) { IsBackground = true }.Start();
+
+    /// <summary>The frame trace's frame lines: the keys the game took in each.</summary>
+    static int KeysTaken(string trace) => File.ReadLines(trace).Where(line => !line.StartsWith('#'))
+        .Sum(line => int.Parse(line.Split(' ')[9]));
+
+    [Fact]
+    public void GameWindowShowsThePictureInFourByThreeAndTakesRemappedRepeatingKeys()
+    {
+        string root = Start.Temp("window"), game = Path.Combine(root, "game"), frames = Path.Combine(root, "frames"), trace = Path.Combine(root, "trace");
+        StandInGameFolder.Write(game);
+        Directory.CreateDirectory(frames);
+        string settings = Path.Combine(root, "settings.json");
+        // Print Screen, which the game never sees, sends the down arrow.
+        File.WriteAllText(settings, """{ "input": { "keyMap": ["PrintScreen=Down"] } }""");
+        string current = Environment.CurrentDirectory;
+        // SDL's offscreen video writes each frame shown into the current folder, drawn without a GPU.
+        foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
+            SdlNative.SDL_SetHint(hint, value);
+        int code;
+        try
+        {
+            Environment.CurrentDirectory = frames;
+            // Held for a second and a half in the menus, then the window closed.
+            var held = Start.Key(0x40000046, 70);
+            var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
+            Start.Push((0, new SdlNative.SdlEvent { Type = SdlNative.EventUser }), (4500, held), (1500, quit));
+            code = Start.Run(new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace },
+                game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves")).Code;
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
+        }
+        Assert.Equal(0, code);
+        int taken = KeysTaken(trace);
+        Assert.InRange(taken, 5, 20);
+        // The text screen's blue band in 4:3 in the middle of the wide window, black bars beside it.
+        byte[] bmp = File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
+        Assert.Equal((96, 48), (BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22)));
+        (byte B, byte G, byte R) Pixel(int x, int y) => (bmp[54 + (47 - y) * 288 + x * 3], bmp[55 + (47 - y) * 288 + x * 3], bmp[56 + (47 - y) * 288 + x * 3]);
+        Assert.Equal((0, 0, 0), Pixel(8, 5));
+        Assert.Equal((0, 0, 0), Pixel(88, 5));
+        Assert.True(Pixel(48, 5) is { B: > 100, R: < 50 }, Pixel(48, 5).ToString());
+        Directory.Delete(root, true);
+    }
+}
