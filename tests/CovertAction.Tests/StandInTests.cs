@@ -4,6 +4,7 @@ using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
+[Collection(nameof(ProgramStart))]
 public class StandInTests
 {
     /// <summary>
