@@ -69,7 +69,7 @@ internal static class Program
             }
             try
             {
-                Play(cli, start, folder);
+                Play(cli, start, folder!);
                 return 0;
             }
             catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
