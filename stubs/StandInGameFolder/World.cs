@@ -64,7 +64,7 @@ public static class World
     }
 
     /// <summary>The one crime every plot's variants name: a member of the cast in the east and the mastermind,
-    /// an event of each, then the event that ends the list.</summary>
+    /// their events, then the event that ends the list.</summary>
     static byte[] Crime()
     {
         var cast = new[]
@@ -72,14 +72,19 @@ public static class World
             new Activity { Name = "Stand-in courier", Status = (short)(CastPlacement.Org1 | CastPlacement.City1), Cover = 3 },
             new Activity { Name = "Stand-in mastermind", Status = (short)CastPlacement.Mastermind, Cover = 4, Rank = 6 },
         };
-        var events = new[]
+        // Four meetings of the two, each an event of either partnered with the other's by its number; then an
+        // event of the courier's alone, which only the meetings let happen, and the end of the list. An event
+        // names its partner in its status's low byte, with a bit above it so that the courier, 0, is named too.
+        var events = new List<Event>();
+        for (short meeting = 1; meeting <= 4; meeting++)
         {
-            new Event { Act = 0, Name = "Stand-in meeting", Macguff = -1 },
-            new Event { Act = 1, Name = "Stand-in plan", Macguff = -1 },
-            new Event { Act = -1, Name = "" },
-        };
+            events.Add(new Event { Act = 0, Status = 1, Synch = meeting, Name = "Stand-in meeting" });
+            events.Add(new Event { Act = 1, Status = 0x100, Synch = meeting, Name = "Stand-in order" });
+        }
+        events.Add(new Event { Act = 0, Name = "Stand-in report" });
+        events.Add(new Event { Act = -1, Name = "" });
         var things = Enumerable.Range(0, 4).Select(thing => new MacGuffins { Name = "Stand-in thing", Who = -1 }).ToArray();
-        return [.. Count(cast.Length), .. Count(events.Length - 1),
+        return [.. Count(cast.Length), .. Count(events.Count - 1),
             .. FinalDgroup.RecordBytes(CampaignLayouts.Activity, 48, cast),
             .. FinalDgroup.RecordBytes(CampaignLayouts.Event, 44, events),
             .. FinalDgroup.RecordBytes(CampaignLayouts.MacGuffins, 18, things)];
