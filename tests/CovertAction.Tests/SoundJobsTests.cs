@@ -6,6 +6,7 @@ using Item = CovertAction.Settings.LauncherScreen.Item;
 
 namespace CovertAction.Tests;
 
+[Collection(nameof(ProgramStart))]
 public class SoundJobsTests
 {
     /// <summary>A stand-in game folder whose drivers sound the theme: the speaker's and the Tandy's a noise

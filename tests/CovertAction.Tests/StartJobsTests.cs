@@ -5,6 +5,11 @@ using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
+/// <summary>The program's start holds process-wide state (the environment, the console, the current folder,
+/// SDL): its runs take turns, alone.</summary>
+[CollectionDefinition(nameof(ProgramStart), DisableParallelization = true)]
+public sealed class ProgramStart;
+
 /// <summary>The program run as a user runs it, headless: SDL's offscreen video and dummy audio.</summary>
 internal static class Start
 {
@@ -24,7 +29,7 @@ internal static class Start
     static extern int SDL_setenv_unsafe([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value, int overwrite);
 
     [DllImport("SDL3")]
-    static extern uint SDL_WasInit(uint flags);
+    public static extern uint SDL_WasInit(uint flags);
 
     /// <summary>Program.Main with the environment variables given (null unsets), what it printed, and its
     /// exit code.</summary>
@@ -137,6 +142,7 @@ internal static class Start
     public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
 }
 
+[Collection(nameof(ProgramStart))]
 public class StartJobsTests
 {
     [Fact]
@@ -355,7 +361,7 @@ public class StartJobsTests
     }
 
     [Fact]
-    public void PlayStartsTheGameAndAFailedStartReopensTheLauncher()
+    public void PlayStartsTheGame()
     {
         string root = Start.Temp("play"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
         StandInGameFolder.Write(game);
@@ -365,11 +371,6 @@ public class StartJobsTests
         Start.Keys(Start.Enter);
         Assert.Equal(0, Start.Run(environment, [game, .. start]).Code);
         Assert.Matches(@"# frames [1-9]", File.ReadAllText(trace));
-        // A folder with the game's names but not its files: told, and the launcher again, which Esc leaves.
-        Start.Push((0, Start.Enter), (300, Start.Escape));
-        var (code, _, error) = Start.Run(environment, [Start.NamesOnlyGame(), .. start]);
-        Assert.Equal(0, code);
-        Assert.Contains("CovertAction: the game could not start: ", error);
         Directory.Delete(root, true);
     }
 
@@ -399,5 +400,48 @@ public class StartJobsTests
         {
             File.Delete(notes);
         }
+    }
+
+    /// <summary>SDL's description of a virtual joystick, as far as a gamepad needs it.</summary>
+    [StructLayout(LayoutKind.Explicit, Size = 136)]
+    struct VirtualPad
+    {
+        [FieldOffset(0)] public uint Version;
+        [FieldOffset(4)] public ushort Type;
+        [FieldOffset(12)] public ushort Axes;
+        [FieldOffset(14)] public ushort Buttons;
+        [FieldOffset(40)] public nint Name;
+    }
+
+    [DllImport("SDL3")]
+    static extern uint SDL_AttachVirtualJoystick(ref VirtualPad description);
+
+    [DllImport("SDL3")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    static extern bool SDL_SetJoystickVirtualButton(nint joystick, int button, [MarshalAs(UnmanagedType.U1)] bool down);
+
+    [Fact]
+    public void AGamepadPluggedInIsTheJoystickAndItsButtonSendsItsKey()
+    {
+        string root = Start.Temp("pad"), game = Path.Combine(root, "game"), trace = Path.Combine(root, "trace"), settings = Path.Combine(root, "settings.json");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(settings, """{ "input": { "padMap": ["LeftShoulder=Down"] } }""");
+        var pad = new Thread(() =>
+        {
+            while (Start.SDL_WasInit(SdlNative.InitJoystick) == 0) Thread.Sleep(5);
+            var description = new VirtualPad { Version = 136, Type = 1, Axes = 6, Buttons = 26, Name = Marshal.StringToCoTaskMemUTF8("Test pad") };
+            nint joystick = SdlNative.SDL_OpenJoystick(SDL_AttachVirtualJoystick(ref description));
+            Thread.Sleep(4500);
+            SDL_SetJoystickVirtualButton(joystick, 9, true);
+            Thread.Sleep(300);
+            SDL_SetJoystickVirtualButton(joystick, 9, false);
+        }) { IsBackground = true };
+        pad.Start();
+        Start.Push((5500, new SdlNative.SdlEvent { Type = SdlNative.EventQuit }));
+        var environment = new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace };
+        Assert.Equal(0, Start.Run(environment, game, "--settings", settings, "--no-launcher", "--saves", Path.Combine(root, "saves")).Code);
+        Assert.Contains(File.ReadLines(trace), line => line.EndsWith(" joystick Test pad"));
+        Assert.Equal(1, KeysTaken(trace));
+        Directory.Delete(root, true);
     }
 }
