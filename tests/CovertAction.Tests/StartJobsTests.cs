@@ -316,10 +316,9 @@ public class StartJobsTests
         try
         {
             Environment.CurrentDirectory = frames;
-            // Held for a second and a half in the menus, then the window closed.
-            var held = Start.Key(0x40000046, 70);
+            // Held for a second and a half in the menus, then let go, and the window closed.
             var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
-            Start.Push((0, new SdlNative.SdlEvent { Type = SdlNative.EventUser }), (4500, held), (1500, quit));
+            Start.Push((4500, Start.Key(0x40000046, 70)), (1500, Start.Key(0x40000046, 70, up: true)), (1000, quit));
             code = Start.Run(new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace },
                 game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves")).Code;
         }
@@ -437,7 +436,7 @@ public class StartJobsTests
             SDL_SetJoystickVirtualButton(joystick, 9, false);
         }) { IsBackground = true };
         pad.Start();
-        Start.Push((5500, new SdlNative.SdlEvent { Type = SdlNative.EventQuit }));
+        Start.Push((6500, new SdlNative.SdlEvent { Type = SdlNative.EventQuit }));
         var environment = new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace };
         Assert.Equal(0, Start.Run(environment, game, "--settings", settings, "--no-launcher", "--saves", Path.Combine(root, "saves")).Code);
         Assert.Contains(File.ReadLines(trace), line => line.EndsWith(" joystick Test pad"));
