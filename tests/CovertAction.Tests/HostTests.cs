@@ -5,7 +5,6 @@ using CovertAction.Settings;
 
 namespace CovertAction.Tests;
 
-[Collection(nameof(ProgramStart))]
 public class HostTests
 {
     [Fact]

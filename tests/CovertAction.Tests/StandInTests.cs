@@ -4,7 +4,6 @@ using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
-[Collection(nameof(ProgramStart))]
 public class StandInTests
 {
     /// <summary>
