@@ -295,6 +295,14 @@ public class StartJobsTests
         while (!SDL_SetClipboardText(text)) Thread.Sleep(5);
     }) { IsBackground = true }.Start();
 
+    /// <summary>A pixel of a frame SDL saved: a 24-bit BMP, bottom row first.</summary>
+    static (byte R, byte G, byte B) Pixel(byte[] bmp, int x, int y)
+    {
+        int width = BitConverter.ToInt32(bmp, 18), height = BitConverter.ToInt32(bmp, 22);
+        int at = 54 + (height - 1 - y) * ((width * 3 + 3) & ~3) + x * 3;
+        return (bmp[at + 2], bmp[at + 1], bmp[at]);
+    }
+
     /// <summary>The frame trace's frame lines: the keys the game took in each.</summary>
     static int KeysTaken(string trace) => File.ReadLines(trace).Where(line => !line.StartsWith('#'))
         .Sum(line => int.Parse(line.Split(' ')[9]));
@@ -333,10 +341,9 @@ public class StartJobsTests
         // The text screen's blue band in 4:3 in the middle of the wide window, black bars beside it.
         byte[] bmp = File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
         Assert.Equal((96, 48), (BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22)));
-        (byte B, byte G, byte R) Pixel(int x, int y) => (bmp[54 + (47 - y) * 288 + x * 3], bmp[55 + (47 - y) * 288 + x * 3], bmp[56 + (47 - y) * 288 + x * 3]);
-        Assert.Equal((0, 0, 0), Pixel(8, 5));
-        Assert.Equal((0, 0, 0), Pixel(88, 5));
-        Assert.True(Pixel(48, 5) is { B: > 100, R: < 50 }, Pixel(48, 5).ToString());
+        Assert.Equal((0, 0, 0), Pixel(bmp, 8, 5));
+        Assert.Equal((0, 0, 0), Pixel(bmp, 88, 5));
+        Assert.True(Pixel(bmp, 48, 5) is { B: > 100, R: < 50 });
         Directory.Delete(root, true);
     }
 
@@ -441,6 +448,56 @@ public class StartJobsTests
         Assert.Equal(0, Start.Run(environment, game, "--settings", settings, "--no-launcher", "--saves", Path.Combine(root, "saves")).Code);
         Assert.Contains(File.ReadLines(trace), line => line.EndsWith(" joystick Test pad"));
         Assert.Equal(1, KeysTaken(trace));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void TheMousePointsAtAMenuChoice()
+    {
+        string root = Start.Temp("mouse"), game = Path.Combine(root, "game"), frames = Path.Combine(root, "frames");
+        StandInGameFolder.Write(game);
+        Directory.CreateDirectory(frames);
+        string current = Environment.CurrentDirectory;
+        foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0") })
+            SdlNative.SDL_SetHint(hint, value);
+        // The frames shown for a moment, into their own folder.
+        string Shown(string name)
+        {
+            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1");
+            Thread.Sleep(150);
+            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
+            string folder = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+            foreach (string file in Directory.GetFiles(frames)) File.Move(file, Path.Combine(folder, Path.GetFileName(file)));
+            return Directory.GetFiles(folder).Order().LastOrDefault() ?? folder;
+        }
+        string before = "", after = "";
+        var user = new Thread(() =>
+        {
+            Thread.Sleep(4500);
+            before = Shown("before");
+            var motion = new SdlNative.SdlEvent();
+            (motion.Motion.Type, motion.Motion.X, motion.Motion.Y) = (SdlNative.EventMouseMotion, 120, 125);
+            SdlNative.SDL_PushEvent(ref motion);
+            Thread.Sleep(300);
+            after = Shown("after");
+            var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
+            SdlNative.SDL_PushEvent(ref quit);
+        }) { IsBackground = true };
+        try
+        {
+            Environment.CurrentDirectory = frames;
+            user.Start();
+            Assert.Equal(0, Start.Run(game, "--settings", Path.Combine(root, "settings.json"), "--no-launcher", "--scale", "1", "--mouse",
+                "--saves", Path.Combine(root, "saves")).Code);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+        // The highlight, on the first choice, moves to the second, where the pointer is.
+        static bool Lit((byte R, byte G, byte B) pixel) => pixel is { R: > 200, G: > 200, B: < 150 };
+        Assert.Equal((true, false), (Lit(Pixel(File.ReadAllBytes(before), 120, 115)), Lit(Pixel(File.ReadAllBytes(before), 120, 125))));
+        Assert.Equal((false, true), (Lit(Pixel(File.ReadAllBytes(after), 120, 115)), Lit(Pixel(File.ReadAllBytes(after), 120, 125))));
         Directory.Delete(root, true);
     }
 }
