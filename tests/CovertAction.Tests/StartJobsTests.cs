@@ -427,7 +427,7 @@ public class StartJobsTests
     static extern bool SDL_SetJoystickVirtualButton(nint joystick, int button, [MarshalAs(UnmanagedType.U1)] bool down);
 
     [Fact]
-    public void AGamepadPluggedInIsTheJoystickAndItsButtonSendsItsKey()
+    public void AGamepadPluggedInIsTheJoystickItsButtonSendsItsKeyAndTheSystemRepeats()
     {
         string root = Start.Temp("pad"), game = Path.Combine(root, "game"), trace = Path.Combine(root, "trace"), settings = Path.Combine(root, "settings.json");
         StandInGameFolder.Write(game);
@@ -443,11 +443,14 @@ public class StartJobsTests
             SDL_SetJoystickVirtualButton(joystick, 9, false);
         }) { IsBackground = true };
         pad.Start();
-        Start.Push((6500, new SdlNative.SdlEvent { Type = SdlNative.EventQuit }));
+        // With the system's key repeat, its repeats are typed too.
+        var repeat = Start.Key(SdlNative.KeyDown, 81);
+        repeat.Keyboard.Repeat = 1;
+        Start.Push((5000, repeat), (1500, new SdlNative.SdlEvent { Type = SdlNative.EventQuit }));
         var environment = new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace };
-        Assert.Equal(0, Start.Run(environment, game, "--settings", settings, "--no-launcher", "--saves", Path.Combine(root, "saves")).Code);
+        Assert.Equal(0, Start.Run(environment, game, "--settings", settings, "--no-launcher", "--key-repeat", "windows", "--saves", Path.Combine(root, "saves")).Code);
         Assert.Contains(File.ReadLines(trace), line => line.EndsWith(" joystick Test pad"));
-        Assert.Equal(1, KeysTaken(trace));
+        Assert.Equal(2, KeysTaken(trace));
         Directory.Delete(root, true);
     }
 
