@@ -18,7 +18,7 @@ public class StandInTests
         string folder = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
         StandInGameFolder.Write(folder);
         // Each menu drops the keys pressed before it shows, so the keys wait for it.
-        File.WriteAllLines(script, ["part", "wait 3000", "Down", "Down", "Enter", "wait 2000", "Enter", "wait 2000",
+        File.WriteAllLines(script, ["part", "wait 5000", "Down", "Down", "Enter", "wait 3000", "Enter", "wait 3000",
             "Down", "Down", "Enter", "part"]);
         var variables = new Dictionary<string, string> { ["COVERT_SCRIPT"] = script, ["COVERT_FRAME_TRACE"] = trace };
         // SDL reads the process's own environment, which .NET's doesn't reach: its hints say the same.
