@@ -72,14 +72,15 @@ public static class World
             new Activity { Name = "Stand-in courier", Status = (short)(CastPlacement.Org1 | CastPlacement.City1), Cover = 3 },
             new Activity { Name = "Stand-in mastermind", Status = (short)CastPlacement.Mastermind, Cover = 4, Rank = 6 },
         };
-        // Four meetings of the two, each an event of either partnered with the other's by its number; then an
-        // event of the courier's alone, which only the meetings let happen, and the end of the list. An event
-        // names its partner in its status's low byte, with a bit above it so that the courier, 0, is named too.
+        // Four messages between the two, each an event of either partnered with the other's by its number: the
+        // courier's sent (kind 0x200), naming the mastermind, 1, in its status's low byte; the mastermind's
+        // received (0x300), naming the courier, 0. Then an event of the courier's alone, which only the messages
+        // let happen, and the end of the list.
         var events = new List<Event>();
         for (short meeting = 1; meeting <= 4; meeting++)
         {
-            events.Add(new Event { Act = 0, Status = 1, Synch = meeting, Name = "Stand-in meeting" });
-            events.Add(new Event { Act = 1, Status = 0x100, Synch = meeting, Name = "Stand-in order" });
+            events.Add(new Event { Act = 0, Status = 0x201, Synch = meeting, Name = "Stand-in meeting" });
+            events.Add(new Event { Act = 1, Status = 0x300, Synch = meeting, Name = "Stand-in order" });
         }
         events.Add(new Event { Act = 0, Name = "Stand-in report" });
         events.Add(new Event { Act = -1, Name = "" });
