@@ -5,11 +5,6 @@ using CovertAction.StandIn;
 
 namespace CovertAction.Tests;
 
-/// <summary>The program's start holds process-wide state (the environment, the console, the current folder,
-/// SDL): its runs take turns, alone.</summary>
-[CollectionDefinition(nameof(ProgramStart), DisableParallelization = true)]
-public sealed class ProgramStart;
-
 /// <summary>The program run as a user runs it, headless: SDL's offscreen video and dummy audio.</summary>
 internal static class Start
 {
@@ -23,13 +18,21 @@ internal static class Start
 
     public static string Temp(string name) => Directory.CreateTempSubdirectory("covert-" + name + "-").FullName;
 
+    /// <summary>The process's own environment, which SDL reads at each start (the program starts SDL again
+    /// after the launcher and after a failed start) and .NET's variables don't reach.</summary>
+    [DllImport("SDL3")]
+    static extern int SDL_setenv_unsafe([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value, int overwrite);
+
+    [DllImport("SDL3")]
+    static extern uint SDL_WasInit(uint flags);
+
     /// <summary>Program.Main with the environment variables given (null unsets), what it printed, and its
-    /// exit code; SDL's hints, which SDL reads from the native environment, are set as hints.</summary>
+    /// exit code.</summary>
     public static (int Code, string Out, string Error) Run(IReadOnlyDictionary<string, string?>? environment, params string[] args)
     {
         SdlNative.ConfigureLibrary(null);
-        SdlNative.SDL_SetHint("SDL_VIDEO_DRIVER", "offscreen");
-        SdlNative.SDL_SetHint("SDL_AUDIO_DRIVER", "dummy");
+        SDL_setenv_unsafe("SDL_VIDEODRIVER", "offscreen", 1);
+        SDL_setenv_unsafe("SDL_AUDIO_DRIVER", "dummy", 1);
         var variables = new Dictionary<string, string?>
         {
             ["COVERT_GAME_DIR"] = null, ["COVERT_MT32_ROMS"] = null, ["COVERT_KEY_REPEAT"] = null, ["COVERT_SCRIPT"] = null,
@@ -85,19 +88,19 @@ internal static class Start
         return e;
     }
 
-    /// <summary>Pushes the events into SDL's queue once the program has started SDL, each after the wait
-    /// before it (milliseconds), as a user's keys come.</summary>
+    /// <summary>Pushes the events into SDL's queue, each after the wait before it (milliseconds) and once
+    /// the program has SDL started, as a user's keys come.</summary>
     public static Thread Push(params (int Wait, SdlNative.SdlEvent Event)[] events)
     {
         var thread = new Thread(() =>
         {
-            var first = events[0].Event;
-            while (!SdlNative.SDL_PushEvent(ref first)) Thread.Sleep(5);
-            foreach (var (wait, e) in events.Skip(1))
+            // An event finding SDL down (between the launcher's window and the game's) waits for it, asking
+            // nothing more of SDL meanwhile.
+            foreach (var (wait, e) in events)
             {
                 Thread.Sleep(wait);
                 var pushed = e;
-                SdlNative.SDL_PushEvent(ref pushed);
+                while (SDL_WasInit(SdlNative.InitEvents) == 0 || !SdlNative.SDL_PushEvent(ref pushed)) Thread.Sleep(5);
             }
         }) { IsBackground = true };
         thread.Start();
@@ -134,7 +137,6 @@ internal static class Start
     public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
 }
 
-[Collection(nameof(ProgramStart))]
 public class StartJobsTests
 {
     [Fact]
@@ -153,7 +155,7 @@ public class StartJobsTests
         string[][] general = [["--scale", "2"], ["--window", "800x600"], ["--fullscreen"], ["--scaling", "smooth"],
             ["--sound", "tandy"], ["--controls", "keyboard"], ["--saves", Start.Temp("saves")]];
         string[][] controls = [["--key-repeat", "windows"], ["--arrow-keys-walk"], ["--mouse"]];
-        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")]]), ("controls", controls) })
+        foreach (var (tab, options) in new[] { ("general", general), ("advanced", [["--mt32-roms", Start.Temp("roms")], ["--amiga-pictures"]]), ("controls", controls) })
         {
             byte[] plain = Start.Screenshot(game, "--settings", settings, "--launcher-screenshot-tab", tab);
             foreach (string[] option in options)
@@ -330,6 +332,44 @@ public class StartJobsTests
         Assert.Equal((0, 0, 0), Pixel(8, 5));
         Assert.Equal((0, 0, 0), Pixel(88, 5));
         Assert.True(Pixel(48, 5) is { B: > 100, R: < 50 }, Pixel(48, 5).ToString());
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void PracticesAndAmigaPicturesReachTheGame()
+    {
+        string root = Start.Temp("practice"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(script, "wait 300");
+        var environment = new Dictionary<string, string?> { ["COVERT_SCRIPT"] = script };
+        string[] start = [game, "--settings", Path.Combine(root, "settings.json"), "--no-launcher", "--saves", Path.Combine(root, "saves")];
+        // The Amiga's pictures asked for are looked for; without Amiga files the game's own show, and it says so.
+        var (code, output, error) = Start.Run(environment, [.. start, "--practice", "crypto", "--level", "2", "--amiga-pictures"]);
+        Assert.Equal((0, "Practice: PracticeResult { Solved = False, Minutes = 0 }"), (code, output.Trim()));
+        Assert.Contains("warning: the Amiga pictures need your Amiga files", error);
+        (code, output, error) = Start.Run(environment, [.. start, "--practice", "chase"]);
+        Assert.Equal(0, code);
+        Assert.StartsWith("Practice: ChaseResult {", output);
+        Assert.DoesNotContain("Amiga", error);
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void PlayStartsTheGameAndAFailedStartReopensTheLauncher()
+    {
+        string root = Start.Temp("play"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(script, "wait 300");
+        string[] start = ["--settings", Path.Combine(root, "settings.json"), "--setup", "--saves", Path.Combine(root, "saves")];
+        var environment = new Dictionary<string, string?> { ["COVERT_SCRIPT"] = script, ["COVERT_FRAME_TRACE"] = trace };
+        Start.Keys(Start.Enter);
+        Assert.Equal(0, Start.Run(environment, [game, .. start]).Code);
+        Assert.Matches(@"# frames [1-9]", File.ReadAllText(trace));
+        // A folder with the game's names but not its files: told, and the launcher again, which Esc leaves.
+        Start.Push((0, Start.Enter), (300, Start.Escape));
+        var (code, _, error) = Start.Run(environment, [Start.NamesOnlyGame(), .. start]);
+        Assert.Equal(0, code);
+        Assert.Contains("CovertAction: the game could not start: ", error);
         Directory.Delete(root, true);
     }
 }
