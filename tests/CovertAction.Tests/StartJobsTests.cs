@@ -308,42 +308,45 @@ public class StartJobsTests
         .Sum(line => int.Parse(line.Split(' ')[9]));
 
     [Fact]
-    public void GameWindowShowsThePictureInFourByThreeAndTakesRemappedRepeatingKeys()
+    public void GameWindowShowsThePictureScaledInFourByThreeAndTakesRemappedRepeatingKeys()
     {
-        string root = Start.Temp("window"), game = Path.Combine(root, "game"), frames = Path.Combine(root, "frames"), trace = Path.Combine(root, "trace");
+        string root = Start.Temp("window"), game = Path.Combine(root, "game"), trace = Path.Combine(root, "trace");
         StandInGameFolder.Write(game);
-        Directory.CreateDirectory(frames);
         string settings = Path.Combine(root, "settings.json");
         // Print Screen, which the game never sees, sends the down arrow.
         File.WriteAllText(settings, """{ "input": { "keyMap": ["PrintScreen=Down"] } }""");
-        string current = Environment.CurrentDirectory;
-        // SDL's offscreen video writes each frame shown into the current folder, drawn without a GPU.
-        foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
-            SdlNative.SDL_SetHint(hint, value);
-        int code;
-        try
+        // SDL's offscreen video writes each frame shown into the current folder, drawn without a GPU: the tenth, on
+        // the text screen.
+        byte[] Tenth(string name, Dictionary<string, string?> environment, params string[] args)
         {
-            Environment.CurrentDirectory = frames;
-            // Held for a second and a half in the menus, then let go, and the window closed.
-            var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
-            Start.Push((4500, Start.Key(0x40000046, 70)), (1500, Start.Key(0x40000046, 70, up: true)), (1000, quit));
-            code = Start.Run(new Dictionary<string, string?> { ["COVERT_FRAME_TRACE"] = trace },
-                game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves")).Code;
+            string frames = Directory.CreateDirectory(Path.Combine(root, name)).FullName, current = Environment.CurrentDirectory;
+            foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
+                SdlNative.SDL_SetHint(hint, value);
+            try
+            {
+                Environment.CurrentDirectory = frames;
+                Assert.Equal(0, Start.Run(environment, [game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves"), .. args]).Code);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+                SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
+            }
+            return File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
         }
-        finally
-        {
-            Environment.CurrentDirectory = current;
-            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
-        }
-        Assert.Equal(0, code);
-        int taken = KeysTaken(trace);
-        Assert.InRange(taken, 5, 20);
+        // Held for a second and a half in the menus, then let go, and the window closed.
+        var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
+        Start.Push((4500, Start.Key(0x40000046, 70)), (1500, Start.Key(0x40000046, 70, up: true)), (1000, quit));
+        byte[] bmp = Tenth("frames", new() { ["COVERT_FRAME_TRACE"] = trace });
+        Assert.InRange(KeysTaken(trace), 5, 20);
         // The text screen's blue band in 4:3 in the middle of the wide window, black bars beside it.
-        byte[] bmp = File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
         Assert.Equal((96, 48), (BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22)));
         Assert.Equal((0, 0, 0), Pixel(bmp, 8, 5));
         Assert.Equal((0, 0, 0), Pixel(bmp, 88, 5));
         Assert.True(Pixel(bmp, 48, 5) is { B: > 100, R: < 50 });
+        // Scaled another way, it shows otherwise.
+        File.WriteAllText(Path.Combine(root, "script"), "wait 400");
+        Assert.False(bmp.AsSpan().SequenceEqual(Tenth("smooth", new() { ["COVERT_SCRIPT"] = Path.Combine(root, "script") }, "--scaling", "smooth")));
         Directory.Delete(root, true);
     }
 
