@@ -93,12 +93,26 @@ public class AssemblyTests
         public IClock Clock => this;
         public void Pump() => Quit |= ++_pumps > 20000;
         public bool QuitRequested => Quit;
-        public bool TryReadKey(out int key) { key = 0x1C0D; return _pumps % 50 == 0; }
+        public readonly Queue<int> Keys = new();
+        public bool TryReadKey(out int key) { if (Keys.TryDequeue(out key)) return true; key = 0x1C0D; return _pumps % 50 == 0; }
         public void Present(ReadOnlySpan<byte> pixels, ReadOnlySpan<uint> palette) { }
         public void PresentText(TextScreen screen) { }
         public long Milliseconds => 0;
         public long UnixSeconds => 0;
         public void Sleep(int milliseconds) { }
+    }
+
+    [Fact]
+    public void TheIntroTakesTheSetUpAnswers()
+    {
+        var host = new GameHost(new Output());
+        // The fourth sound card, then keys alone.
+        foreach (char answer in "42") host.Keys.Enqueue(answer);
+        var game = new Game(StandInFolder(), host, null, new GameOptions(AskSetUpQuestions: true));
+        var shared = new CovertAction.Core.Shared.SharedState();
+        game.PartStarting += _ => host.Quit = true;
+        game.Main(shared);
+        Assert.Equal(((sbyte)'A', (sbyte)0), (shared.SndDriver, shared.Joystick));
     }
 
     [Fact]
