@@ -86,7 +86,8 @@ public class HostTests
             while (Volatile.Read(ref running))
             {
                 var escape = Start.Escape;
-                SdlNative.SDL_PushEvent(ref escape);
+                // Not while SDL is down between the launcher and the game.
+                if (Start.SDL_WasInit(SdlNative.InitEvents) != 0) SdlNative.SDL_PushEvent(ref escape);
                 Thread.Sleep(250);
             }
         }) { IsBackground = true }.Start();
