@@ -73,4 +73,15 @@ public class BuildingJobsTests
         // Not caught: the campaign takes the car back to the building it left.
         Assert.Equal((0, 0, 2), (shared.NextModule, shared.Value, shared.OrgOut));
     }
+
+    [Fact]
+    public void ABreakInLeftByTheDoorItCameInByHandsBackToTheCampaign()
+    {
+        // The stand-in's building at the campaign's first seed is entered from the east: past the opening
+        // box, the agent walks back out.
+        var shared = Run(From(1), ["wait 2500", "Escape", "wait 500", .. Enumerable.Repeat<string[]>(["6", "wait 40"], 30).SelectMany(step => step), "wait 1500", "Enter",
+            "wait 1000", "Enter"]);
+        // Back to the campaign, with no alarm raised, unhurt and not incriminated.
+        Assert.Equal((0, 0, 0, 1), (shared.NextModule, shared.Value, shared.Wounds, shared.NotHurt));
+    }
 }
