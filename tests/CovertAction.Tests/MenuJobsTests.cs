@@ -18,8 +18,8 @@ public class MenuJobsTests
     /// after a pause (the menus drop the keys pressed before they show); <c>wN</c> waits N ms more,
     /// <c>part</c> waits for the next part; the script's end ends the run.
     /// </summary>
-    static Run Play(string keys, string[]? arguments = null) =>
-        InRun(keys, (folder, saves) => Program.Main([folder, "--no-launcher", "--saves", saves, .. arguments ?? []]));
+    static Run Play(string keys, string? saves = null) =>
+        InRun(keys, (folder, saves) => Program.Main([folder, "--no-launcher", "--saves", saves]), saves);
 
     /// <summary>
     /// Runs Game as the program joins it, with the keys given as <see cref="Play"/> takes them: where the
@@ -48,11 +48,11 @@ public class MenuJobsTests
         return shared.NextModule;
     });
 
-    static Run InRun(string keys, Func<string, string, int> run)
+    static Run InRun(string keys, Func<string, string, int> run, string? saves = null)
     {
         string root = Directory.CreateTempSubdirectory("menujobs").FullName;
         string folder = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
-        string saves = Path.Combine(root, "saves");
+        saves ??= Path.Combine(root, "saves");
         StandInGameFolder.Write(folder);
         var lines = new List<string> { "part", "wait 3000" };
         foreach (string key in keys.Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -110,5 +110,47 @@ public class MenuJobsTests
         Run run = Play("Down Down Down Enter w3000 Enter Down Down Enter Enter Down Down Enter part");
         Assert.Equal(0, run.Code);
         Assert.Equal(["11", "15"], run.Parts);
+    }
+
+    // After the case: the chief's box, the efficiency report's four cards, the vacation, the hall of fame, the
+    // career, the promotion; then the end-of-case menu (go on, save, quit).
+    const string Debrief = "Enter w2000 Enter w2000 Enter w2000 Enter w2000 Enter w2000 Enter w2000 Enter w2000 " +
+        "Enter w2000 Enter w2000";
+
+    [Fact]
+    public void AfterACaseTheDebriefEntersTheHallOfFameAndQuits()
+    {
+        Run run = AfterCase(Debrief + " Down Down Enter");
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "9"], run.Parts);
+        Assert.Contains("bond", File.ReadAllText(Path.Combine(run.Saves, "FAME.DAT")));
+    }
+
+    [Fact]
+    public void TheEndOfCaseMenuSavesBetweenCases()
+    {
+        // Save: the drive (Return), the first slot, then quit.
+        Run run = AfterCase(Debrief + " Down Enter w2000 Enter w2000 Enter w3000 Down Enter");
+        Assert.Equal(-1, run.Code);
+        Assert.NotEmpty(Directory.GetFiles(run.Saves, "*.SV"));
+    }
+
+    [Fact]
+    public void TheEndOfCaseMenuGoesOnToTheNextCase()
+    {
+        // Go on: the next case's briefing (no face check once cleared), the apartment, the campaign.
+        Run run = AfterCase(Debrief + " Enter w3000 Enter Enter Enter Enter Enter Enter Enter part");
+        Assert.Equal(["11", "9", "0"], run.Parts);
+    }
+
+    [Fact]
+    public void ASavedGameLoads()
+    {
+        // A game saved between cases, loaded from the main menu: the drive (Return), the first slot; the
+        // next case's briefing, the apartment, the case's boxes, its face check (in the cell above the middle one
+        // again), the box after it, the campaign.
+        Run saved = AfterCase(Debrief + " Down Enter w2000 Enter w2000 Enter w3000 Down Enter");
+        Run run = Play("Down Enter w2000 Enter w2000 Enter w3000 Enter Enter Enter Enter Up Enter Enter part", saved.Saves);
+        Assert.Equal(["11", "0"], run.Parts[..2]);
     }
 }
