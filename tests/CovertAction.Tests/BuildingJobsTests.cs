@@ -26,6 +26,8 @@ public class BuildingJobsTests
         {
             using var host = new SdlHost("test", 1);
             new Game(new GameFolder(folder), host, Path.Combine(root, "saves")).RunPart(shared);
+            // The part ended by itself, not at the script's end.
+            Assert.False(host.QuitRequested);
         }
         finally
         {
@@ -83,5 +85,17 @@ public class BuildingJobsTests
             "wait 1000", "Enter"]);
         // Back to the campaign, with no alarm raised, unhurt and not incriminated.
         Assert.Equal((0, 0, 0, 1), (shared.NextModule, shared.Value, shared.Wounds, shared.NotHurt));
+    }
+
+    [Theory]
+    [InlineData(7)]
+    [InlineData(8)]
+    [InlineData(10)]
+    public void AnEscapeJailbreakOrAmbushIsPlayedUntilQuitting(int code)
+    {
+        // Past the opening box the raid is played; quitting is confirmed with the second choice.
+        var shared = Run(From(code), "wait 2500", "Escape", "wait 1000", "AltQ", "wait 300", "Down", "Enter", "wait 3000");
+        // The game is left, without a result handed back.
+        Assert.Equal(-1, shared.NextModule);
     }
 }
