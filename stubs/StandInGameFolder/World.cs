@@ -72,12 +72,19 @@ public static class World
             new Activity { Name = "Stand-in courier", Status = (short)(CastPlacement.Org1 | CastPlacement.City1), Cover = 3 },
             new Activity { Name = "Stand-in mastermind", Status = (short)CastPlacement.Mastermind, Cover = 4, Rank = 6 },
         };
-        var events = new[]
+        // Three messages between the two, each a pair of events of one synch naming the other in their status's
+        // low byte: nobody acts alone before there has been a bit of action (more than five messages).
+        var messages = Enumerable.Range(1, 3).SelectMany(synch => new[]
         {
-            new Event { Act = 0, Name = "Stand-in meeting", Macguff = -1 },
-            new Event { Act = 1, Name = "Stand-in plan", Macguff = -1 },
+            new Event { Act = 0, Synch = (short)synch, Status = 1, Name = "Stand-in message" },
+            new Event { Act = 1, Synch = (short)synch, Status = 0, Name = "Stand-in answer" },
+        });
+        var events = messages.Concat(new[]
+        {
+            new Event { Act = 0, Synch = 4, Name = "Stand-in meeting", Macguff = -1 },
+            new Event { Act = 1, Synch = 5, Name = "Stand-in plan", Macguff = -1 },
             new Event { Act = -1, Name = "" },
-        };
+        }).ToArray();
         var things = Enumerable.Range(0, 4).Select(thing => new MacGuffins { Name = "Stand-in thing", Who = -1 }).ToArray();
         return [.. Count(cast.Length), .. Count(events.Length - 1),
             .. FinalDgroup.RecordBytes(CampaignLayouts.Activity, 48, cast),
