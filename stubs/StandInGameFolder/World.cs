@@ -64,7 +64,7 @@ public static class World
     }
 
     /// <summary>The one crime every plot's variants name: a member of the cast in the east and the mastermind,
-    /// an event of each, then the event that ends the list.</summary>
+    /// their events, then the event that ends the list.</summary>
     static byte[] Crime()
     {
         var cast = new[]
@@ -72,21 +72,20 @@ public static class World
             new Activity { Name = "Stand-in courier", Status = (short)(CastPlacement.Org1 | CastPlacement.City1), Cover = 3 },
             new Activity { Name = "Stand-in mastermind", Status = (short)CastPlacement.Mastermind, Cover = 4, Rank = 6 },
         };
-        // Three messages between the two, each a pair of events of one synch naming the other in their status's
-        // low byte: nobody acts alone before there has been a bit of action (more than five messages).
-        var messages = Enumerable.Range(1, 3).SelectMany(synch => new[]
+        // Four messages between the two, each an event of either partnered with the other's by its number: the
+        // courier's sent (kind 0x200), naming the mastermind, 1, in its status's low byte; the mastermind's
+        // received (0x300), naming the courier, 0. Then an event of the courier's alone, which only the messages
+        // let happen, and the end of the list.
+        var events = new List<Event>();
+        for (short meeting = 1; meeting <= 4; meeting++)
         {
-            new Event { Act = 0, Synch = (short)synch, Status = 1, Name = "Stand-in message" },
-            new Event { Act = 1, Synch = (short)synch, Status = 0, Name = "Stand-in answer" },
-        });
-        var events = messages.Concat(new[]
-        {
-            new Event { Act = 0, Synch = 4, Name = "Stand-in meeting", Macguff = -1 },
-            new Event { Act = 1, Synch = 5, Name = "Stand-in plan", Macguff = -1 },
-            new Event { Act = -1, Name = "" },
-        }).ToArray();
+            events.Add(new Event { Act = 0, Status = 0x201, Synch = meeting, Name = "Stand-in meeting" });
+            events.Add(new Event { Act = 1, Status = 0x300, Synch = meeting, Name = "Stand-in order" });
+        }
+        events.Add(new Event { Act = 0, Name = "Stand-in report" });
+        events.Add(new Event { Act = -1, Name = "" });
         var things = Enumerable.Range(0, 4).Select(thing => new MacGuffins { Name = "Stand-in thing", Who = -1 }).ToArray();
-        return [.. Count(cast.Length), .. Count(events.Length - 1),
+        return [.. Count(cast.Length), .. Count(events.Count - 1),
             .. FinalDgroup.RecordBytes(CampaignLayouts.Activity, 48, cast),
             .. FinalDgroup.RecordBytes(CampaignLayouts.Event, 44, events),
             .. FinalDgroup.RecordBytes(CampaignLayouts.MacGuffins, 18, things)];
