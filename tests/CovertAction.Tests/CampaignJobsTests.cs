@@ -7,14 +7,12 @@ namespace CovertAction.Tests;
 public class CampaignJobsTests
 {
     /// <summary>
-    /// The player's way into a case: from the main menu a new agent (gender, code name, the first level, a
-    /// training point for each skill), then the briefing's boxes, its faces and the apartment's, each key
-    /// waiting for its screen; the menus then hand the case to the campaign (part 0).
+    /// The player's way into a case, as the menus' tests take it (MenuJobsTests.NewAgent): a new agent at the
+    /// first level, the briefing's boxes, the face check at the script's time, the box after it; each key
+    /// waits for its screen. The menus then hand the case to the campaign (part 0).
     /// </summary>
-    static readonly string[] NewAgent = ["part", "wait 3000", .. Keys("Enter", "Enter", "Enter", "Enter",
-        "Enter", "Down", "Enter", "Down", "Enter", "Down", "Enter", "Enter", "Enter", "Enter", "Enter", "Enter")];
-
-    static IEnumerable<string> Keys(params string[] keys) => keys.SelectMany(key => new[] { key, "wait 1200" });
+    static readonly string[] NewAgent = ["part", "wait 3000", .. "Enter Enter b o n d Enter Enter Enter Escape Enter Enter Enter Enter Up Enter Enter"
+        .Split(' ').SelectMany(key => new[] { "wait 2000", key })];
 
     /// <summary>Runs the program from its start on a stand-in folder with the script; returns its exit code
     /// and the parts the frame trace names.</summary>
