@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using CovertAction.Host.Sdl;
 using CovertAction.Settings;
 using CovertAction.StandIn;
@@ -140,6 +141,45 @@ internal static class Start
 
     /// <summary>Keys pushed one after another with no wait.</summary>
     public static Thread Keys(params SdlNative.SdlEvent[] events) => Push([.. events.Select(e => (0, e))]);
+
+    /// <summary>What a scripted run left: its exit code, the parts started in order, the saves folder, the
+    /// frame trace's lines.</summary>
+    public sealed record Played(int Code, string[] Parts, string Saves, string[] Trace);
+
+    /// <summary>
+    /// Runs the program from its start (or what <paramref name="run"/> joins, given the game and saves folders)
+    /// on a fresh stand-in folder with the keys given: one key a word, each after a pause (the menus drop the
+    /// keys pressed before they show); <c>wN</c> waits N ms more, <c>part</c> waits for the next part; the
+    /// script's end ends the run.
+    /// </summary>
+    public static Played Play(string keys, string? saves = null, Func<string, string, int>? run = null)
+    {
+        string root = Temp("play");
+        string folder = Path.Combine(root, "game"), script = Path.Combine(root, "script"), trace = Path.Combine(root, "trace");
+        saves ??= Path.Combine(root, "saves");
+        StandInGameFolder.Write(folder);
+        var lines = new List<string> { "part", "wait 3000" };
+        foreach (string key in keys.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            lines.AddRange(key == "part" ? ["part"] : key[0] == 'w' && key.Length > 1 ? [$"wait {key[1..]}"] : ["wait 2000", key]);
+        File.WriteAllLines(script, lines);
+        var variables = new Dictionary<string, string> { ["COVERT_SCRIPT"] = script, ["COVERT_FRAME_TRACE"] = trace };
+        SdlNative.ConfigureLibrary(null);
+        SDL_setenv_unsafe("SDL_VIDEODRIVER", "offscreen", 1);
+        SDL_setenv_unsafe("SDL_AUDIO_DRIVER", "dummy", 1);
+        foreach ((string name, string value) in variables) Environment.SetEnvironmentVariable(name, value);
+        int code;
+        try
+        {
+            code = (run ?? ((folder, saves) => Program.Main([folder, "--no-launcher", "--saves", saves])))(folder, saves);
+        }
+        finally
+        {
+            foreach (string name in variables.Keys) Environment.SetEnvironmentVariable(name, null);
+        }
+        string[] traced = File.Exists(trace) ? File.ReadAllLines(trace) : [];
+        return new Played(code, [.. traced.Select(line => Regex.Match(line, @"^# [\d.]+ part (\d+)$")).Where(m => m.Success)
+            .Select(m => m.Groups[1].Value)], saves, traced);
+    }
 }
 
 [Collection(nameof(ProgramStart))]
