@@ -1,7 +1,9 @@
 using CovertAction.Content;
+using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
 using CovertAction.Host.Sdl;
 using CovertAction.Launcher;
+using CovertAction.Persistence;
 
 namespace CovertAction.Tests;
 
@@ -11,9 +13,10 @@ public class MenuJobsTests
     /// <summary>
     /// Runs Game as the program joins it, with the keys given as <see cref="Start.Play"/> takes them: where the
     /// campaign is about to take a new agent's case over, the shared state is handed to the menus as a
-    /// finished case leaves it (code 9); the next hand-off to the campaign ends the run.
+    /// finished case leaves it (code 9), with what <paramref name="arrange"/> sets in it as the case's doing;
+    /// the next hand-off to the campaign ends the run.
     /// </summary>
-    static Start.Played AfterCase(string keys) => Start.Play(NewAgent + " " + keys, run: (folder, saves) =>
+    static Start.Played AfterCase(string keys, Action<SharedState>? arrange = null) => Start.Play(NewAgent + " " + keys, run: (folder, saves) =>
     {
         using var host = new SdlHost("test", 1);
         var game = new Game(new GameFolder(folder), host, saves);
@@ -21,7 +24,11 @@ public class MenuJobsTests
         int cases = 0;
         game.PartStarting += code =>
         {
-            if (code == 0 && cases++ == 0) shared.NextModule = 9;
+            if (code == 0 && cases++ == 0)
+            {
+                shared.NextModule = 9;
+                arrange?.Invoke(shared);
+            }
             host.PartStarting(shared.NextModule);
             if (code == 0 && cases > 1) throw new OperationCanceledException();
         };
@@ -49,14 +56,18 @@ public class MenuJobsTests
         Assert.Equal(["11", "0"], run.Parts[..2]);
     }
 
-    // The main menu's practice, the first level, the skill's line (driving 1, cryptography 2), the practice
-    // given up with Esc: the part runs, then the menus again (17).
+    // The main menu's practice, the first level, the skill's line (break-in 0, driving 1, cryptography 2,
+    // electronics 3), the practice left: given up with Esc, or in the break-in, past the opening box, by
+    // walking back out of the door the agent came in by (north: 8 walks up). The part runs, then the menus
+    // again (17).
     [Theory]
-    [InlineData("Down", "14")]
-    [InlineData("Down Down", "15")]
-    public void APracticeRunsAndGoesBackToTheMenus(string skill, string part)
+    [InlineData("", "13", "Escape 8 8")]
+    [InlineData("Down", "14", "Escape")]
+    [InlineData("Down Down", "15", "Escape")]
+    [InlineData("Down Down Down", "16", "Escape")]
+    public void APracticeRunsAndGoesBackToTheMenus(string skill, string part, string leave)
     {
-        Start.Played run = Start.Play($"Down Down Enter Enter {skill} Enter part w3000 Escape part");
+        Start.Played run = Start.Play($"Down Down Enter Enter {skill} Enter part w3000 {leave} part");
         Assert.Equal(0, run.Code);
         Assert.Equal(["11", part, "17"], run.Parts);
     }
@@ -85,20 +96,54 @@ public class MenuJobsTests
     }
 
     [Fact]
-    public void TheEndOfCaseMenuSavesBetweenCases()
-    {
-        // Save: the drive (Return), the first slot, then quit.
-        Start.Played run = AfterCase(Debrief + " Down Enter w2000 Enter w2000 Enter w3000 Down Enter");
-        Assert.Equal(-1, run.Code);
-        Assert.NotEmpty(Directory.GetFiles(run.Saves, "*.SV"));
-    }
-
-    [Fact]
     public void TheEndOfCaseMenuGoesOnToTheNextCase()
     {
         // Go on: the next case's briefing (no face check once cleared), the apartment, the campaign.
         Start.Played run = AfterCase(Debrief + " Enter w3000 Enter Enter Enter Enter Enter Enter Enter part");
         Assert.Equal(["11", "9", "0"], run.Parts);
+    }
+
+    [Fact]
+    public void AfterTheTenthYearTheAgentRetires()
+    {
+        // The case closed is the 120th: past the debrief, the retirement's box leaves the game before
+        // the end-of-case menu, where the keys after it would have gone on to the next case.
+        Start.Played run = AfterCase(Debrief + " Enter w3000 Enter w3000 Enter Enter Enter Enter Enter Enter Enter part",
+            shared => shared.Campaign.Plot.Ncase = 119);
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "9"], run.Parts);
+    }
+
+    [Fact]
+    public void AfterAnArrestTheCaseIsReviewedTheLevelRaisedAndTheGameSavedBetweenCases()
+    {
+        // The mastermind (person 0) arrested, and the case's log holding the arrest (6).
+        Start.Played run = AfterCase(
+            // The debrief, with the log's page of the arrest and the congratulations; the end-of-case menu's
+            // level (the line after go on, save and quit), the third level; then save (the drive: Return, the
+            // first slot) and quit.
+            Debrief + " Enter w2000 Enter w2000 Enter w2000 Down Down Down Enter w2000 Down Down Enter " +
+            "w2000 Down Enter w2000 Enter w2000 Enter w3000 Down Enter",
+            shared =>
+            {
+                shared.Campaign.Persons[0].Alert = -1;
+                shared.NMsgs = 1;
+                shared.Campaign.Synopses[0].Type = 6;
+                shared.Campaign.Synopses[0].Data = 0;
+            });
+        Assert.Equal(-1, run.Code);
+        byte[] file = File.ReadAllBytes(Directory.GetFiles(run.Saves, "*.SV").Single());
+        var saved = new SharedState();
+        SaveFileCodec.LoadHeader(file, saved);
+        var tables = new CampaignTables();
+        CampaignTablesCodec.Load(file.AsSpan(SaveFileCodec.HeaderSize), saved.NCast, saved.NEvents, tables);
+        Assert.Equal(2, saved.Level);
+        // The case review made the case's people wholly known (person 0 keeps what was known of the
+        // mastermind); the log's replay left the objects with no holder; the career holds the case with the
+        // mastermind arrested (128).
+        Assert.Contains(tables.Persons[1..], person => person.Face != 0 && person.Clues == -1);
+        Assert.All(tables.MacGuffins, macGuffin => Assert.Equal(-1, macGuffin.Who));
+        Assert.Equal(128, tables.Plot.History[1] & 128);
     }
 
     [Fact]
