@@ -1,0 +1,95 @@
+using CovertAction.Content;
+using CovertAction.Core.Shared;
+using CovertAction.Host.Sdl;
+using CovertAction.Launcher;
+
+namespace CovertAction.Tests;
+
+/// <summary>The headquarters' jobs in a new agent's case, driven the way a player drives them.</summary>
+[Collection(nameof(ProgramStart))]
+public class HeadquartersJobsTests
+{
+    // Past the new agent, the case's briefing (its found facts and clues), the box on arriving at
+    // headquarters, the chief's advice (his summary and the building he sends the agent to): the floor menu.
+    // The box on arriving is drawn after the headquarters' scene is loaded, which takes a while: a key
+    // sent before it shows is dropped.
+    const string ToTheFloors = "w8000 Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter " +
+        "Enter Enter Enter Enter Enter Enter Enter Enter w2000 Enter Enter Enter Enter";
+
+    /// <summary>
+    /// Runs Game as the program joins it, a new agent's case in the campaign with the keys given; as each part
+    /// starts, <paramref name="handOff"/> is given its code and may stand in for the part, handing the state back
+    /// as the part leaves it. Returns the run and the state the campaign handed on last.
+    /// </summary>
+    static (Start.Played Run, SharedState Shared) Play(string keys, Action<SharedState, sbyte> handOff)
+    {
+        var shared = new SharedState();
+        Start.Played run = Start.Play(MenuJobsTests.NewAgent + " " + ToTheFloors + " " + keys, run: (folder, saves) =>
+        {
+            using var host = new SdlHost("test", 1);
+            var game = new Game(new GameFolder(folder), host, saves);
+            game.PartStarting += code =>
+            {
+                handOff(shared, code);
+                host.PartStarting(shared.NextModule);
+            };
+            game.Main(shared);
+            return shared.NextModule;
+        });
+        return (run, shared);
+    }
+
+    // Quitting from a menu, confirmed, hands the campaign on; then the goodbye picture.
+    const string Quit = "AltQ Down Enter Enter";
+
+    static int CluesRecorded(SharedState shared) => shared.Campaign.Clues.Count(clue => clue.Act != -1);
+
+    [Fact]
+    public void HeadquartersSectionsFilesCluesAndASuspectArrestedAndInterrogated()
+    {
+        int message = -1, cluesAtStart = -1, office = -1;
+        string text = "";
+        var (clock, messages) = ((short)-1, (short)-1);
+        var (moved, reported) = ((short)-1, (short)-1);
+        // Data: the clues (the first one's page), the suspects' files (the first one's). Intelligence: the
+        // chief's advice (his summary, the building he sends the agent to). Cryptography: the coded messages,
+        // the first one, handed to the cryptography part; back, the message decoded is shown. Intelligence's
+        // accusing the city's agent, who is no double, sends the agent out to the city: to the building the
+        // chief named (its eighth line), breaking in. Questioned, the suspect is accused, arrested, asked about
+        // each of the three messages (each decoded then) and jailed, where the agent quits.
+        var (run, shared) = Play("Enter Enter Enter Enter Escape Down Enter Enter Enter Escape Escape " +
+            "Down Enter Down Down Down Down Enter Enter Enter Enter Escape Down Down Enter Enter Enter part " +
+            "Enter Down Enter Down Down Down Enter Enter Down Down Down Down Down Down Down Enter Down Enter part " +
+            "Enter Enter Enter Enter Enter Enter Enter Enter " + Quit, (shared, code) =>
+        {
+            if (code == 0 && clock == -1) (clock, messages, cluesAtStart) = (shared.Clock, shared.NMsgs, CluesRecorded(shared));
+            if (code == 2)
+            {
+                (message, text) = (shared.Person, shared.Text.Text);
+                // The cryptography part as it leaves the message decoded in half an hour.
+                (shared.Value, shared.Elapsed, shared.NextModule) = (1, 30, 0);
+            }
+            if (code != 1) return;
+            (moved, reported) = (shared.Clock, shared.NMsgs);
+            office = shared.Campaign.Locations.First(building => building.Org == 1 && building.Loc == shared.City).Clues;
+            // The break-in hands back a suspect caught, to be questioned, unhurt, after an hour.
+            (shared.Person, shared.Result, shared.Value, shared.NotHurt, shared.Wounds, shared.Elapsed, shared.NextModule) = (1, 2, 0, 1, 0, 60, 0);
+        });
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "0", "0", "0"], run.Parts);
+        // The case's briefing recorded the clues the agency found.
+        Assert.Equal(0, cluesAtStart);
+        Assert.NotEqual(0, CluesRecorded(shared));
+        // The message was handed over and, read back, is marked decoded.
+        Assert.NotEmpty(text);
+        Assert.NotEqual(0, shared.Campaign.Synopses[message].Clues & 0x8000);
+        // The wrong accusation cost the agency its office in the city.
+        Assert.Equal(0, office);
+        // From the case's start to the break-in, time passed and the plot moved: its events were reported.
+        Assert.True(moved > clock && reported > messages);
+        // The suspect is arrested with everything about them known, and the arrest is reported.
+        var suspect = Assert.Single(shared.Campaign.Persons, person => person.Alert == -1);
+        Assert.Equal(1823, suspect.Clues & 1823);
+        Assert.True(shared.NMsgs > reported);
+    }
+}
