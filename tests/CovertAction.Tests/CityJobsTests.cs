@@ -1,0 +1,64 @@
+using CovertAction.Content;
+using CovertAction.Core.Shared;
+using CovertAction.Host.Sdl;
+using CovertAction.Launcher;
+using CovertAction.Persistence;
+
+namespace CovertAction.Tests;
+
+/// <summary>The campaign's city, travel and hotel, driven the way a player drives them from a new agent's case.</summary>
+public class CityJobsTests
+{
+    /// <summary>
+    /// Runs Game as the program joins it, with the keys given as <see cref="Start.Play"/> takes them; returns the
+    /// run and the shared state the campaign handed on when it was left.
+    /// </summary>
+    static (Start.Played Run, SharedState Shared) Play(string keys, string? saves = null)
+    {
+        var shared = new SharedState();
+        Start.Played run = Start.Play(keys, saves, (folder, saves) =>
+        {
+            using var host = new SdlHost("test", 1);
+            var game = new Game(new GameFolder(folder), host, saves);
+            game.PartStarting += code => host.PartStarting(code);
+            game.Main(shared);
+            return shared.NextModule;
+        });
+        return (run, shared);
+    }
+
+    // The hotel's lines: leave, lounge, sleep, save, load, stay, quit; then the goodbye picture's key.
+    const string Quit = "Down Down Down Down Down Down Enter Enter";
+
+    static readonly Lazy<(Start.Played Run, SharedState Shared)> Travelled = new(() => Play(CampaignKeys.AtHeadquarters +
+        // Headquarters left with Esc, the city's first line (the airport), the map's first town (the agent is in the
+        // second) and the flight; the new town's second line, its hotel.
+        " Escape Enter Down Enter w3000 Down Enter" +
+        // Saved in the first slot (the drive with Return, the slot, the box saying so), loaded from it again; quit.
+        " Down Down Down Enter Enter Enter Enter Down Down Down Down Enter Enter Enter " + Quit));
+
+    [Fact]
+    public void TheAgentFliesToAnotherTownAndSavesLoadsAndQuitsInItsHotel()
+    {
+        var (run, shared) = Travelled.Value;
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "0"], run.Parts);
+        // The campaign went on in the first town, where the game was saved.
+        Assert.Equal(0, shared.City);
+        var saved = new SharedState();
+        SaveFileCodec.LoadHeader(File.ReadAllBytes(Assert.Single(Directory.GetFiles(run.Saves, "*.SV")))[..1008], saved);
+        Assert.Equal(0, saved.City);
+    }
+
+    [Fact]
+    public void AGameSavedInTheHotelLoadsFromTheMainMenuAndSleepingThereEndsTheCase()
+    {
+        // The main menu's load: the drive (Return), the first slot; the campaign goes on in the town saved, where the
+        // agent sleeps in the hotel. Time passes until a bulletin waits for a key, three times; then the case ends
+        // (the plot has run out) and the menus' debrief begins with its first box.
+        Start.Played run = Start.Play("Down Enter w2000 Enter w2000 Enter w3000 Down Enter Down Down Enter w3000 Enter w1000 Enter w1000 Enter part Enter w1000",
+            Travelled.Value.Run.Saves);
+        Assert.Equal(0, run.Code);
+        Assert.Equal(["11", "0", "9"], run.Parts);
+    }
+}
