@@ -1,7 +1,4 @@
-using CovertAction.Content;
 using CovertAction.Core.Shared;
-using CovertAction.Host.Sdl;
-using CovertAction.Launcher;
 using CovertAction.Persistence;
 
 namespace CovertAction.Tests;
@@ -9,28 +6,10 @@ namespace CovertAction.Tests;
 /// <summary>The campaign's city, travel and hotel, driven the way a player drives them from a new agent's case.</summary>
 public class CityJobsTests
 {
-    /// <summary>
-    /// Runs Game as the program joins it, with the keys given as <see cref="Start.Play"/> takes them; returns the
-    /// run and the shared state the campaign handed on when it was left.
-    /// </summary>
-    static (Start.Played Run, SharedState Shared) Play(string keys, string? saves = null)
-    {
-        var shared = new SharedState();
-        Start.Played run = Start.Play(keys, saves, (folder, saves) =>
-        {
-            using var host = new SdlHost("test", 1);
-            var game = new Game(new GameFolder(folder), host, saves);
-            game.PartStarting += code => host.PartStarting(code);
-            game.Main(shared);
-            return shared.NextModule;
-        });
-        return (run, shared);
-    }
-
     // The hotel's lines: leave, lounge, sleep, save, load, stay, quit; then the goodbye picture's key.
     const string Quit = "Down Down Down Down Down Down Enter Enter";
 
-    static readonly Lazy<(Start.Played Run, SharedState Shared)> Travelled = new(() => Play(CampaignKeys.AtHeadquarters +
+    static readonly Lazy<(Start.Played Run, SharedState Shared)> Travelled = new(() => CampaignRun.Play(CampaignRun.AtHeadquarters +
         // Headquarters left with Esc, the city's first line (the airport), the map's first town (the agent is in the
         // second) and the flight; the new town's second line, its hotel.
         " Escape Enter Down Enter w3000 Down Enter" +

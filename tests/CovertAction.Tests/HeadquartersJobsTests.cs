@@ -1,7 +1,4 @@
-using CovertAction.Content;
 using CovertAction.Core.Shared;
-using CovertAction.Host.Sdl;
-using CovertAction.Launcher;
 
 namespace CovertAction.Tests;
 
@@ -9,36 +6,6 @@ namespace CovertAction.Tests;
 [Collection(nameof(ProgramStart))]
 public class HeadquartersJobsTests
 {
-    // Past the new agent, the case's briefing (its found facts and clues), the box on arriving at
-    // headquarters, the chief's advice (his summary and the building he sends the agent to): the floor menu.
-    // The box on arriving is drawn after the headquarters' scene is loaded, which takes a while: a key
-    // sent before it shows is dropped.
-    const string ToTheFloors = "w8000 Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter Enter " +
-        "Enter Enter Enter Enter Enter Enter Enter Enter w2000 Enter Enter Enter Enter";
-
-    /// <summary>
-    /// Runs Game as the program joins it, a new agent's case in the campaign with the keys given; as each part
-    /// starts, <paramref name="handOff"/> is given its code and may stand in for the part, handing the state back
-    /// as the part leaves it. Returns the run and the state the campaign handed on last.
-    /// </summary>
-    static (Start.Played Run, SharedState Shared) Play(string keys, Action<SharedState, sbyte> handOff)
-    {
-        var shared = new SharedState();
-        Start.Played run = Start.Play(MenuJobsTests.NewAgent + " " + ToTheFloors + " " + keys, run: (folder, saves) =>
-        {
-            using var host = new SdlHost("test", 1);
-            var game = new Game(new GameFolder(folder), host, saves);
-            game.PartStarting += code =>
-            {
-                handOff(shared, code);
-                host.PartStarting(shared.NextModule);
-            };
-            game.Main(shared);
-            return shared.NextModule;
-        });
-        return (run, shared);
-    }
-
     // Quitting from a menu, confirmed, hands the campaign on; then the goodbye picture.
     const string Quit = "AltQ Down Enter Enter";
 
@@ -57,8 +24,8 @@ public class HeadquartersJobsTests
         // accusing the city's agent, who is no double, sends the agent out to the city: to the building the
         // chief named (its eighth line), breaking in. Questioned, the suspect is accused, arrested, asked about
         // each of the three messages (each decoded then) and jailed, where the agent quits.
-        var (run, shared) = Play("Enter Enter Enter Enter Escape Down Enter Enter Enter Escape Escape " +
-            "Down Enter Down Down Down Down Enter Enter Enter Enter Escape Down Down Enter Enter Enter part " +
+        var (run, shared) = CampaignRun.Play(CampaignRun.AtHeadquarters +
+            " Enter Enter Enter Enter Escape Down Enter Enter Enter Escape Escape Down Enter Down Down Down Down Enter Enter Enter Enter Escape Down Down Enter Enter Enter part " +
             "Enter Down Enter Down Down Down Enter Enter Down Down Down Down Down Down Down Enter Down Enter part " +
             "Enter Enter Enter Enter Enter Enter Enter Enter " + Quit, (shared, code) =>
         {
