@@ -12,9 +12,10 @@ public class HeadquartersJobsTests
     static int CluesRecorded(SharedState shared) => shared.Campaign.Clues.Count(clue => clue.Act != -1);
 
     [Fact]
-    public void HeadquartersSectionsFilesCluesAndASuspectArrestedAndInterrogated()
+    public void HeadquartersSectionsFilesCluesABuildingTappedAndASuspectArrestedAndInterrogated()
     {
         int message = -1, cluesAtStart = -1, office = -1;
+        bool tapped = false;
         string text = "";
         var (clock, messages) = ((short)-1, (short)-1);
         var (moved, reported) = ((short)-1, (short)-1);
@@ -22,11 +23,11 @@ public class HeadquartersJobsTests
         // chief's advice (his summary, the building he sends the agent to). Cryptography: the coded messages,
         // the first one, handed to the cryptography part; back, the message decoded is shown. Intelligence's
         // accusing the city's agent, who is no double, sends the agent out to the city: to the building the
-        // chief named (its eighth line), breaking in. Questioned, the suspect is accused, arrested, asked about
-        // each of the three messages (each decoded then) and jailed, where the agent quits.
+        // chief named (its eighth line), tapping its wires, breaking in. Questioned, the suspect is accused,
+        // arrested, asked about each of the three messages (each decoded then) and jailed, where the agent quits.
         var (run, shared) = CampaignRun.Play(CampaignRun.AtHeadquarters +
             " Enter Enter Enter Enter Escape Down Enter Enter Enter Escape Escape Down Enter Down Down Down Down Enter Enter Enter Enter Escape Down Down Enter Enter Enter part " +
-            "Enter Down Enter Down Down Down Enter Enter Down Down Down Down Down Down Down Enter Down Enter part " +
+            "Enter Down Enter Down Down Down Enter Enter Down Down Down Down Down Down Down Enter Enter part w3000 Down Enter part " +
             "Enter Enter Enter Enter Enter Enter Enter Enter " + Quit, (shared, code) =>
         {
             if (code == 0 && clock == -1) (clock, messages, cluesAtStart) = (shared.Clock, shared.NMsgs, CluesRecorded(shared));
@@ -36,20 +37,25 @@ public class HeadquartersJobsTests
                 // The cryptography part as it leaves the message decoded in half an hour.
                 (shared.Value, shared.Elapsed, shared.NextModule) = (1, 30, 0);
             }
+            // The wiretap as it leaves a person tapped, at no risk.
+            if (code == 4) (shared.Person, shared.Value, shared.NextModule) = (1, 0, 0);
             if (code != 1) return;
+            tapped = shared.Campaign.Locations.Any(building => building.Tapped != 0);
             (moved, reported) = (shared.Clock, shared.NMsgs);
             office = shared.Campaign.Locations.First(building => building.Org == 1 && building.Loc == shared.City).Clues;
             // The break-in hands back a suspect caught, to be questioned, unhurt, after an hour.
             (shared.Person, shared.Result, shared.Value, shared.NotHurt, shared.Wounds, shared.Elapsed, shared.NextModule) = (1, 2, 0, 1, 0, 60, 0);
         });
         Assert.Equal(-1, run.Code);
-        Assert.Equal(["11", "0", "0", "0"], run.Parts);
+        Assert.Equal(["11", "0", "0", "0", "0"], run.Parts);
         // The case's briefing recorded the clues the agency found.
         Assert.Equal(0, cluesAtStart);
         Assert.NotEqual(0, CluesRecorded(shared));
         // The message was handed over and, read back, is marked decoded.
         Assert.NotEmpty(text);
         Assert.NotEqual(0, shared.Campaign.Synopses[message].Clues & 0x8000);
+        // The building's wires are tapped.
+        Assert.True(tapped);
         // The wrong accusation cost the agency its office in the city.
         Assert.Equal(0, office);
         // From the case's start to the break-in, time passed and the plot moved: its events were reported.
