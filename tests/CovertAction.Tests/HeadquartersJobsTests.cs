@@ -65,4 +65,38 @@ public class HeadquartersJobsTests
         Assert.Equal(1823, suspect.Clues & 1823);
         Assert.True(shared.NMsgs > reported);
     }
+
+    static int CluesFrom(SharedState shared, int source, int city = -1) =>
+        shared.Campaign.Clues.Count(clue => clue.Act != -1 && clue.Sorg == source && (city == -1 || clue.Sloc == city));
+
+    // The case as the agent leaves it at headquarters' floor menu, against which the runs below are read.
+    static readonly Lazy<SharedState> AtTheFloorMenu = new(() => CampaignRun.Play(CampaignRun.AtHeadquarters + " " + Quit).Shared);
+
+    // Intelligence: the local scan (a clue found, parts of messages learned, what is newly known of a suspect), the
+    // world scan (a clue found), the wiretaps' list (none placed). Headquarters left with Esc twice; the hotel's
+    // lounge, where a clue is heard; the hotel quit.
+    static readonly Lazy<(Start.Played Run, SharedState Shared)> Scanned = new(() => CampaignRun.Play(CampaignRun.AtHeadquarters +
+        " Down Enter Enter" + string.Concat(Enumerable.Repeat(" Enter", 9)) + " w4000 Down Enter Enter w4000 Down Down Enter Enter" +
+        " w3000 Escape Escape Down Enter w2000 Down Enter Enter w2000 Enter w2000 Down Down Down Down Down Down Enter Enter"));
+
+    [Fact]
+    public void HeadquartersLocalAndWorldScansFindCluesAndTakeTheirHours()
+    {
+        var (run, shared) = Scanned.Value;
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "0"], run.Parts);
+        // The agency's scans found clues beyond those of the case's briefing, in the four hours of the local scan
+        // and the four of the world's.
+        Assert.True(CluesFrom(shared, source: 1) > CluesFrom(AtTheFloorMenu.Value, source: 1));
+        Assert.True(shared.Clock - AtTheFloorMenu.Value.Clock >= 8 * 60);
+    }
+
+    [Fact]
+    public void TheHotelsLoungeGivesAClueAboutWhoIsInTown()
+    {
+        var (_, shared) = Scanned.Value;
+        // The lounge's clue has no organisation as its source, and the town it was heard in.
+        Assert.Equal(0, CluesFrom(AtTheFloorMenu.Value, source: 0, city: shared.City));
+        Assert.NotEqual(0, CluesFrom(shared, source: 0, city: shared.City));
+    }
 }
