@@ -71,4 +71,36 @@ public class CityJobsTests
         Assert.NotEqual(0, shared.Campaign.Locations.Single(building => building.Org == followed && building.Loc == shared.City).Clues & FoundByTracer);
         Assert.Equal(tracedBefore + 1, shared.Campaign.Locations.Count(building => building.Loc == shared.City && (building.Clues & FoundByTracer) != 0));
     }
+
+    [Fact]
+    public void LeavingAnAlertedBuildingTheAgentIsFollowedAndCaughtWhichBeginsAnAmbush()
+    {
+        int left = -1, ambushedAt = -1;
+        // A new agent at the second level (the first has nobody follow), at headquarters: the briefing has fewer boxes.
+        // Headquarters left with Esc; the city's eighth line, a building; a car leaving it followed (the watch's second
+        // line) to its own building, whose wires are tapped; leaving it, the agent is followed (the box saying so),
+        // handed to the chase. Caught, the box saying so; the ambush begins, where the agent quits.
+        var (run, _) = CampaignRun.Play("Enter Enter b o n d Enter Down Enter Enter Escape Enter Enter Enter Enter Up Enter Enter w8000" +
+            string.Concat(Enumerable.Repeat(" Enter", 13)) + " w2000 Enter Enter Enter Enter w2000 Escape Down Down Down Down Down Down Down Enter" +
+            " Down Down Enter Down Enter part w1000 Enter part w2000 Down Down Down Down Enter w2000 Enter part w2000 Enter w2000 Enter w2000 Enter" +
+            " w3000 AltQ Down Enter Enter", (shared, code) =>
+        {
+            // The chase as it leaves the car followed to its building.
+            if (code == 3) (shared.Value, shared.Result, shared.NextModule) = (1, 0, 0);
+            // The wiretap as it leaves the building's guards alerted, two steps.
+            if (code == 4) (shared.Person, shared.Value, shared.NextModule) = (1, 2, 0);
+            if (code == 6)
+            {
+                left = shared.Value;
+                // The chase as it leaves the agent caught by the building's organisation.
+                (shared.Value, shared.NextModule) = ((sbyte)left, 0);
+            }
+            if (code == 10) ambushedAt = shared.Target;
+        });
+        Assert.Equal(-1, run.Code);
+        Assert.Equal(["11", "0", "0", "0", "0", "10"], run.Parts);
+        // The ambush is set at the building the agent was followed from.
+        Assert.NotEqual(-1, left);
+        Assert.Equal(left, ambushedAt);
+    }
 }
