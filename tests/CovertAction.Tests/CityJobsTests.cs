@@ -41,10 +41,15 @@ public class CityJobsTests
         Assert.Equal(["11", "0", "9"], run.Parts);
     }
 
+    const short FoundByTracer = 8;
+
+    // The buildings of the agent's town that a followed or traced car led to.
+    static int Traced(SharedState shared) =>
+        shared.Campaign.Locations.Count(building => building.Loc == shared.City && (building.Clues & FoundByTracer) != 0);
+
     [Fact]
     public void WatchingABuildingsExitTheAgentFollowsOneCarAndTracesAnotherToTheirBuildings()
     {
-        const short FoundByTracer = 8;
         int followed = -1, tracedBefore = -1;
         // Headquarters left with Esc; the city's eighth line, a building; its watch (who leaves, then wait, follow,
         // trace, files): a car followed, handed to the chase. Back at the building the car led to, its watch again:
@@ -53,7 +58,6 @@ public class CityJobsTests
             " Escape Down Down Down Down Down Down Down Enter Down Down Enter Down Enter part Down Down Enter Down Down Enter part Enter " +
             "AltQ Down Enter Enter", (shared, code) =>
         {
-            int Traced() => shared.Campaign.Locations.Count(building => building.Loc == shared.City && (building.Clues & FoundByTracer) != 0);
             if (code == 3)
             {
                 followed = shared.Campaign.Persons[shared.Person].Org;
@@ -61,7 +65,7 @@ public class CityJobsTests
                 (shared.Value, shared.Result, shared.NextModule) = (1, 0, 0);
             }
             if (code != 12) return;
-            tracedBefore = Traced();
+            tracedBefore = Traced(shared);
             // The tracer as it leaves a trail strong enough (25 and up) to find the car's building.
             (shared.Person, shared.Value, shared.NextModule) = (30, 1, 0);
         });
@@ -69,7 +73,7 @@ public class CityJobsTests
         Assert.Equal(["11", "0", "0", "0"], run.Parts);
         // The building the followed car led to is recorded, and so is the one the traced car led to.
         Assert.NotEqual(0, shared.Campaign.Locations.Single(building => building.Org == followed && building.Loc == shared.City).Clues & FoundByTracer);
-        Assert.Equal(tracedBefore + 1, shared.Campaign.Locations.Count(building => building.Loc == shared.City && (building.Clues & FoundByTracer) != 0));
+        Assert.Equal(tracedBefore + 1, Traced(shared));
     }
 
     [Fact]
