@@ -77,7 +77,8 @@ public static class Formats
     public static byte[] Fonts()
     {
         const int first = 32, last = 127, characters = last - first + 1, rows = 8, rowBytes = 2;
-        int block = characters + 8 + rows * characters * rowBytes;
+        // A blank row follows the last: an odd draw mode draws a cell with the row between lines.
+        int block = characters + 8 + (rows + 1) * characters * rowBytes;
         var file = new byte[8 + 3 * block];
         BinaryPrimitives.WriteUInt16LittleEndian(file, 3);
         for (int font = 0; font < 3; font++)
