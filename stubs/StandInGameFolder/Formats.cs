@@ -1,6 +1,6 @@
 // A STAND-IN for the original game's files, which can't be had here: the plainest file of each format the
 // game reads, as the project's own readers (005 Content, 003 Library) read them. Pictures and animations are
-// blank, fonts draw every character as a box, sound drivers hold silence.
+// blank, fonts draw every character as a box, sound drivers hold a note for each sound and a short theme.
 using System.Buffers.Binary;
 using System.Text;
 

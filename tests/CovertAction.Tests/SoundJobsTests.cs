@@ -9,28 +9,6 @@ namespace CovertAction.Tests;
 [Collection(nameof(ProgramStart))]
 public class SoundJobsTests
 {
-    /// <summary>A stand-in game folder whose drivers sound the theme: the speaker's and the Tandy's a noise
-    /// note, the AdLib's a held C; the Roland's set-up sends nothing.</summary>
-    static string SoundingGame()
-    {
-        string game = Path.Combine(Start.Temp("sound"), "game");
-        StandInGameFolder.Write(game);
-        var speaker = new byte[2048];
-        AudioTests.Words(speaker, 1134, 1, 20, 1, 1000, 0);
-        File.WriteAllBytes(Path.Combine(game, "ISOUND.CA"), AudioTests.DriverFile("CovertActIBM10-12-90", speaker));
-        File.WriteAllBytes(Path.Combine(game, "TSOUND.CA"), AudioTests.DriverFile("Tandy Covert10-09-90", speaker));
-        var adlib = new byte[9000];
-        // Instrument 0: a silent modulator over a carrier at full level that holds; the theme's first tune plays C.
-        adlib[80 + 22] = 15; adlib[80 + 22 + 3] = 15; adlib[80 + 22 + 4] = 1;
-        adlib[80 + 22 + 6] = 63; adlib[80 + 22 + 9] = 1; adlib[80 + 13] = 1;
-        AudioTests.Words(adlib, 8234, 343);
-        byte[] operators = [0, 3, 1, 4, 2, 5, 8, 11, 9, 12, 10, 13, 16, 19, 17, 20, 18, 21];
-        for (int i = 0; i < 18; i++) (adlib[8262 + i], adlib[8280 + i]) = ((byte)i, operators[i]);
-        new byte[] { 0xfc, 0, 0xf9, 63, 48, 100, 0, 0 }.CopyTo(adlib, 1946);
-        File.WriteAllBytes(Path.Combine(game, "ASOUND.CA"), AudioTests.DriverFile("Covert Adlib10-18-90", adlib));
-        return game;
-    }
-
     /// <summary>An Amiga tune: one note held on a looping square wave.</summary>
     static byte[] AmigaTune()
     {
@@ -64,7 +42,8 @@ public class SoundJobsTests
     [Fact]
     public void TestSoundOnEachCardInEachAudioMode()
     {
-        string game = SoundingGame(), roms = Start.Temp("roms");
+        string game = Start.Temp("sound"), roms = Start.Temp("roms");
+        StandInGameFolder.Write(game);
         Assert.Null(Recorded(game, "callback", Item.Test, "{}", "--sound", "none"));
         Assert.True(Sounds(Recorded(game, "queue", Item.Test, "{}", "--sound", "speaker")));
         Assert.True(Sounds(Recorded(game, "native", Item.Test, "{}", "--sound", "tandy")));
@@ -80,7 +59,8 @@ public class SoundJobsTests
     [Fact]
     public void TestMixPlaysTheMusicAndTheEffectsEachOnItsCard()
     {
-        string game = SoundingGame();
+        string game = Start.Temp("sound");
+        StandInGameFolder.Write(game);
         Assert.True(Sounds(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "speaker", "effects": "none" } }""", "--sound", "none")));
         Assert.Null(Recorded(game, "callback", Item.MixTest, """{ "sound": { "music": "none", "effects": "none" } }""", "--sound", "adlib"));
         // The Amiga's music from an Amiga folder; without it the card, here none, plays.
@@ -95,7 +75,8 @@ public class SoundJobsTests
     [Fact]
     public void TheGamePlaysItsMusicOnTheChosenCards()
     {
-        string game = SoundingGame(), folder = Start.Temp("game-sound"), script = Path.Combine(folder, "script");
+        string game = Start.Temp("sound"), folder = Start.Temp("game-sound"), script = Path.Combine(folder, "script");
+        StandInGameFolder.Write(game);
         File.WriteAllText(script, "part\nwait 500");
         short[]? Played(string settings, params string[] args)
         {
