@@ -65,6 +65,26 @@ internal static class Start
 
     public static (int Code, string Out, string Error) Run(params string[] args) => Run(null, args);
 
+    /// <summary>The frames shown while <paramref name="run"/> ran, in order: SDL's offscreen video writes each
+    /// into the current folder, here <paramref name="folder"/>, drawn without a GPU.</summary>
+    public static string[] Frames(string folder, Action run)
+    {
+        string current = Environment.CurrentDirectory;
+        foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
+            SdlNative.SDL_SetHint(hint, value);
+        try
+        {
+            Environment.CurrentDirectory = Directory.CreateDirectory(folder).FullName;
+            run();
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+            SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
+        }
+        return [.. Directory.GetFiles(folder).Order()];
+    }
+
     /// <summary>The launcher's picture as the program draws it with these arguments.</summary>
     public static byte[] Screenshot(params string[] args)
     {
@@ -355,25 +375,9 @@ public class StartJobsTests
         string settings = Path.Combine(root, "settings.json");
         // Print Screen, which the game never sees, sends the down arrow.
         File.WriteAllText(settings, """{ "input": { "keyMap": ["PrintScreen=Down"] } }""");
-        // SDL's offscreen video writes each frame shown into the current folder, drawn without a GPU: the tenth, on
-        // the text screen.
-        byte[] Tenth(string name, Dictionary<string, string?> environment, params string[] args)
-        {
-            string frames = Directory.CreateDirectory(Path.Combine(root, name)).FullName, current = Environment.CurrentDirectory;
-            foreach (var (hint, value) in new[] { ("SDL_RENDER_DRIVER", "software"), ("SDL_FRAMEBUFFER_ACCELERATION", "0"), ("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "1") })
-                SdlNative.SDL_SetHint(hint, value);
-            try
-            {
-                Environment.CurrentDirectory = frames;
-                Assert.Equal(0, Start.Run(environment, [game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves"), .. args]).Code);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = current;
-                SdlNative.SDL_SetHint("SDL_VIDEO_OFFSCREEN_SAVE_FRAMES", "0");
-            }
-            return File.ReadAllBytes(Directory.GetFiles(frames).Order().ElementAt(10));
-        }
+        // The tenth frame shown, on the text screen.
+        byte[] Tenth(string name, Dictionary<string, string?> environment, params string[] args) => File.ReadAllBytes(Start.Frames(Path.Combine(root, name), () =>
+            Assert.Equal(0, Start.Run(environment, [game, "--settings", settings, "--no-launcher", "--window", "96x48", "--saves", Path.Combine(root, "saves"), .. args]).Code))[10]);
         // Held for a second and a half in the menus, then let go, and the window closed.
         var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
         Start.Push((4500, Start.Key(0x40000046, 70)), (1500, Start.Key(0x40000046, 70, up: true)), (1000, quit));
@@ -387,6 +391,20 @@ public class StartJobsTests
         // Scaled another way, it shows otherwise.
         File.WriteAllText(Path.Combine(root, "script"), "wait 400");
         Assert.False(bmp.AsSpan().SequenceEqual(Tenth("smooth", new() { ["COVERT_SCRIPT"] = Path.Combine(root, "script") }, "--scaling", "smooth")));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
+    public void TheMainMenuShowsItsLines()
+    {
+        string root = Start.Temp("menu");
+        byte[] menu = File.ReadAllBytes(Start.Frames(Path.Combine(root, "frames"), () => Start.Play("", run: (folder, saves) =>
+            Program.Main([folder, "--no-launcher", "--saves", saves, "--scale", "1", "--scaling", "nearest"])))[^1]);
+        // Inside the menu's magenta box, the white of its title.
+        var box = (from x in Enumerable.Range(0, BitConverter.ToInt32(menu, 18)) from y in Enumerable.Range(0, BitConverter.ToInt32(menu, 22))
+            where Pixel(menu, x, y) == (170, 0, 170) select (X: x, Y: y)).ToArray();
+        Assert.Contains((255, 255, 255), from x in Enumerable.Range(box.Min(p => p.X), box.Max(p => p.X) - box.Min(p => p.X))
+            from y in Enumerable.Range(box.Min(p => p.Y), box.Max(p => p.Y) - box.Min(p => p.Y)) select ((int, int, int))Pixel(menu, x, y));
         Directory.Delete(root, true);
     }
 
