@@ -438,16 +438,17 @@ public class StartJobsTests
         File.WriteAllBytes(Path.Combine(game, "amiga", "files", "thememusic.dat"), []);
         Assert.False(withRoms.AsSpan().SequenceEqual(Start.Screenshot(advanced)));
 
+        // The notes shipped beside the program, then put aside.
         string notes = Path.Combine(AppContext.BaseDirectory, "RELEASE_NOTES.md");
-        byte[] without = Start.Screenshot(game, "--settings", settings);
+        byte[] shipped = Start.Screenshot(game, "--settings", settings);
         try
         {
-            File.WriteAllText(notes, "# Release notes\n\n## 1.0.0\n\n- **Faster start.** The title shows at once.\n");
-            Assert.False(without.AsSpan().SequenceEqual(Start.Screenshot(game, "--settings", settings)));
+            File.Move(notes, notes + ".aside");
+            Assert.False(shipped.AsSpan().SequenceEqual(Start.Screenshot(game, "--settings", settings)));
         }
         finally
         {
-            File.Delete(notes);
+            File.Move(notes + ".aside", notes);
         }
     }
 
