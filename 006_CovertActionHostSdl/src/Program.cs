@@ -69,8 +69,9 @@ internal static class Program
             }
             try
             {
-                Play(cli, start, folder!);
-                return 0;
+                // Shift held as the game's window first has the keyboard opens the launcher, as --setup does.
+                if (!Play(cli, start, folder!, reason is null && !cli.NoLauncher)) return 0;
+                reason = LauncherReason.Setup;
             }
             catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
             {
@@ -110,13 +111,13 @@ internal static class Program
         return 0;
     }
 
-    /// <summary>The game, or the practice asked for, in an SDL window, until it ends.</summary>
-    private static void Play(CommandLine cli, StartSettings start, string folder)
+    /// <summary>The game, or the practice asked for, in an SDL window, until it ends; true where Shift asked for the launcher.</summary>
+    private static bool Play(CommandLine cli, StartSettings start, string folder, bool shiftOpensLauncher)
     {
         var scaling = start.Scaling switch { "nearest" => PictureScaling.Nearest, "smooth" => PictureScaling.Smooth, _ => PictureScaling.PixelArt };
         var remap = new KeyRemap(start.KeyMap, start.PadMap);
         using var host = new SdlHost(Title, new SdlWindowOptions(start.Width, start.Height, start.Fullscreen, scaling,
-            start.SystemKeyRepeat, start.Mouse, remap));
+            start.SystemKeyRepeat, start.Mouse, remap)) { ShiftOpensLauncher = shiftOpensLauncher };
         string saves = string.IsNullOrWhiteSpace(start.SavesFolder) ? SavesFolder.Default : start.SavesFolder;
         var options = new GameOptions(GameSettings.SoundLetter(start.SoundCard), start.Joystick,
             string.IsNullOrWhiteSpace(start.Mt32Roms) ? RomFolderSearch.Automatic(folder).Folder : start.Mt32Roms,
@@ -139,5 +140,6 @@ internal static class Program
                 game.Main();
                 break;
         }
+        return host.LauncherAsked;
     }
 }

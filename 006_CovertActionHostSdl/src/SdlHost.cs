@@ -129,6 +129,9 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock, IDisposable
     public IPcmOutput Audio { get; }
     public IClock Clock => this;
     public bool QuitRequested { get; private set; }
+    /// <summary>Until the window first has the keyboard, whether Shift held then closes it for the launcher; and whether it did.</summary>
+    public bool ShiftOpensLauncher { get; set; }
+    public bool LauncherAsked { get; private set; }
     public IPointer? Pointer => _pointer;
     public long Milliseconds => _watch.ElapsedMilliseconds;
     /// <summary>
@@ -231,6 +234,11 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock, IDisposable
                 case SdlNative.EventWindowMouseLeave:
                     // A pointer that leaves the window is out of the game's view.
                     _pointer?.MoveTo(0, 0, inside: false);
+                    break;
+                case SdlNative.EventWindowFocusGained:
+                    // SDL knows the keys held only once a window has the keyboard.
+                    if (ShiftOpensLauncher && SdlNative.ShiftHeld()) QuitRequested = LauncherAsked = true;
+                    ShiftOpensLauncher = false;
                     break;
                 case var t when SdlJoystick.IsDeviceEvent(t):
                     // A stick added or removed: the joystick is looked for again.

@@ -138,6 +138,7 @@ internal static class SdlNative
 	internal const uint EventWindowPixelSizeChanged = 0x207;
 	internal const uint EventWindowMouseEnter = 0x20c;
 	internal const uint EventWindowMouseLeave = 0x20d;
+	internal const uint EventWindowFocusGained = 0x20e;
 	internal const uint EventWindowLast = 0x21a;
 	internal const uint EventKeyDown = 0x300;
 	internal const uint EventKeyUp = 0x301;
@@ -1113,6 +1114,17 @@ internal static class SdlNative
 
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
 	internal static extern ushort SDL_GetModState();
+	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+	internal static extern nint SDL_GetKeyboardState(out int numkeys);
+	/// <summary>
+	/// Whether a Shift key is held: in the modifiers, or in the keys held (scancodes 225 and 229), where X11 keeps a
+	/// Shift held before the window had the keyboard and drops it from the modifiers.
+	/// </summary>
+	internal static bool ShiftHeld()
+	{
+		nint keys = SDL_GetKeyboardState(out _);
+		return (SDL_GetModState() & (KeyModLeftShift | KeyModRightShift)) != 0 || Marshal.ReadByte(keys, 225) != 0 || Marshal.ReadByte(keys, 229) != 0;
+	}
 
 	[DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
 	internal static extern int SDL_GetKeyFromScancode(int scancode, ushort modstate, [MarshalAs(UnmanagedType.U1)] bool keyEvent);

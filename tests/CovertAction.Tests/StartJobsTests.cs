@@ -423,6 +423,32 @@ public class StartJobsTests
         Directory.Delete(root, true);
     }
 
+    [DllImport("SDL3")]
+    static extern void SDL_SetModState(ushort modstate);
+
+    [Fact]
+    public void ShiftHeldAsTheGameStartsOpensTheLauncherWhosePlayStartsTheGame()
+    {
+        string root = Start.Temp("shift"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script"), settings = Path.Combine(root, "settings.json");
+        StandInGameFolder.Write(game);
+        File.WriteAllText(script, "wait 300");
+        // Shift held as the game's window opens; once it has closed, the launcher's keys: the window's size, then PLAY.
+        new Thread(() =>
+        {
+            while (Start.SDL_WasInit(SdlNative.InitVideo) == 0) Thread.Sleep(1);
+            SDL_SetModState(SdlNative.KeyModLeftShift);
+            while (Start.SDL_WasInit(SdlNative.InitVideo) != 0) { }
+            var up = Start.Key(SdlNative.KeyUp);
+            Start.Keys(Start.Down, Start.Down, Start.Down, Start.Key(SdlNative.KeyRight), up, up, up, Start.Enter);
+        }) { IsBackground = true }.Start();
+        var environment = new Dictionary<string, string?> { ["COVERT_SCRIPT"] = script };
+        int code = Start.Run(environment, game, "--settings", settings, "--saves", Path.Combine(root, "saves")).Code;
+        SDL_SetModState(0);
+        Assert.Equal(0, code);
+        Assert.NotEqual(StartSettings.DefaultScale, SettingsFile.Load(settings).Settings.Scale ?? StartSettings.DefaultScale);
+        Directory.Delete(root, true);
+    }
+
     [Fact]
     public void LauncherShowsTheReleaseNotesAndWhatTheRomAndAmigaFoldersHold()
     {
