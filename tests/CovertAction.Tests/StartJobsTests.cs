@@ -455,7 +455,7 @@ public class StartJobsTests
         {
             while (Start.SDL_WasInit(SdlNative.InitVideo) == 0) Thread.Sleep(1);
             SDL_SetModState(SdlNative.KeyModLeftShift);
-            while (Start.SDL_WasInit(SdlNative.InitVideo) != 0) { }
+            while (Start.SDL_WasInit(SdlNative.InitVideo) != 0) Thread.Sleep(1);
             var up = Start.Key(SdlNative.KeyUp);
             Start.Keys(Start.Down, Start.Down, Start.Down, Start.Key(SdlNative.KeyRight), up, up, up, Start.Enter);
         }) { IsBackground = true }.Start();
