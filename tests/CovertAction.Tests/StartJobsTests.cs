@@ -444,18 +444,25 @@ public class StartJobsTests
     [DllImport("SDL3")]
     static extern void SDL_SetModState(ushort modstate);
 
+    [DllImport("SDL3")]
+    static extern nint SDL_GetKeyboardFocus();
+
+    [DllImport("SDL3")]
+    static extern nint SDL_GetWindowTitle(nint window);
+
     [Fact]
     public void ShiftHeldAsTheGameStartsOpensTheLauncherWhosePlayStartsTheGame()
     {
         string root = Start.Temp("shift"), game = Path.Combine(root, "game"), script = Path.Combine(root, "script"), settings = Path.Combine(root, "settings.json");
         StandInGameFolder.Write(game);
         File.WriteAllText(script, "wait 300");
-        // Shift held as the game's window opens; once it has closed, the launcher's keys: the window's size, then PLAY.
+        // Shift held as the game's window opens; once the launcher's window has the keyboard, its keys: the window's
+        // size, then PLAY.
         new Thread(() =>
         {
             while (Start.SDL_WasInit(SdlNative.InitVideo) == 0) Thread.Sleep(1);
             SDL_SetModState(SdlNative.KeyModLeftShift);
-            while (Start.SDL_WasInit(SdlNative.InitVideo) != 0) Thread.Sleep(1);
+            while (Marshal.PtrToStringUTF8(SDL_GetWindowTitle(SDL_GetKeyboardFocus()))?.EndsWith("settings") != true) Thread.Sleep(5);
             var up = Start.Key(SdlNative.KeyUp);
             Start.Keys(Start.Down, Start.Down, Start.Down, Start.Key(SdlNative.KeyRight), up, up, up, Start.Enter);
         }) { IsBackground = true }.Start();
