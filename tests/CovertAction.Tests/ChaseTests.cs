@@ -107,7 +107,7 @@ public class ChaseTests
 
     // A chase as Game starts it, on the 002 graphics driver, with keys from a driver that asks
     // the bot once a frame; it gives up (Esc) after 3000 frames.
-    static SharedState Run(SharedState shared, Func<ChaseState, int?> bot)
+    static SharedState Run(SharedState shared, Func<ChaseState, int?> bot, Clock? clock = null)
     {
         var state = Facing();
         // Three fonts share one block of blank 6-wide characters 32..127: their widths, the
@@ -117,7 +117,7 @@ public class ChaseTests
         Array.Fill(fonts, (byte)6, 8, 96);
         new byte[] { 32, 127, 2, 0, 8, 1, 1 }.CopyTo(fonts, 104);
         var world = new Boundaries(new McgaGraphicsDriver(new FontSet(fonts), new byte[384]), new SilentSoundDriver(),
-            new BotKeys(state, s => s.Frame > 3000 ? 27 : bot(s)), new NoMouseDriver(), new Clock(), new Pictures(),
+            new BotKeys(state, s => s.Frame > 3000 ? 27 : bot(s)), new NoMouseDriver(), clock ?? new Clock(), new Pictures(),
             null, false, null);
         var exit = Assert.Throws<ProgramExitException>(() => new CarChase(state, shared, world, OriginalBehaviour.Player).Main());
         Assert.Equal(0, exit.Code);
@@ -161,6 +161,23 @@ public class ChaseTests
         Assert.True(shared.Elapsed >= 1);
     }
 
+    [Theory]
+    [InlineData(0, 12)]
+    [InlineData(2, 4)]
+    public void AChaseStepWaitsAsLongAsARaidFrameAtTheGamesSpeed(int speed, int raidFrame)
+    {
+        // The raid waits 6 or 2 refreshes twice a frame at speeds 0 and 2; the speed is in
+        // Skills' bits 8 and 9.
+        var clock = new Clock();
+        var refreshesAt = new Dictionary<int, int>();
+        Run(new SharedState { NextModule = 14, SkillBits = (short)(speed << 8) }, s =>
+        {
+            refreshesAt.TryAdd(s.Frame, clock.Refreshes);
+            return s.Frame == 3 ? 27 : null;
+        }, clock);
+        Assert.Equal(2 * raidFrame, refreshesAt[3] - refreshesAt[1]);
+    }
+
     sealed class BotKeys(ChaseState state, Func<ChaseState, int?> bot) : IInputDriver
     {
         int? _key;
@@ -195,8 +212,9 @@ public class ChaseTests
 
     sealed class Clock : IGameTimer
     {
+        public int Refreshes;
         public int Time() => 0;
-        public void WaitForFrame() { }
+        public void WaitForFrame() => Refreshes++;
         public bool ClockTicks(out int ticks) { ticks = 0; return false; }
     }
 

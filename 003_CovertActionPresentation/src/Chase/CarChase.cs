@@ -81,6 +81,11 @@ public sealed class CarChase
 	// The result values the campaign reads off shared.Value.
 	private const sbyte LostTrack = 0, FollowedHome = 1, Stopped = 2, Captured = 1;
 
+	// The game's speed, kept in Skills' bits 8 and 9 as the raid keeps it. A step waits as long
+	// as a raid frame: 6, 4 or 2 refreshes, twice, at speeds 0 (slow), 1 and 2.
+	private const int GameSpeedShift = 8, GameSpeedMask = 3;
+	private const int SlowWait = 6, MediumWait = 4, FastWait = 2;
+
 	private const int FramesPerMinute = 60;
 	private const int NightFrom = 20 * 60, NightUntil = 6 * 60;
 
@@ -154,6 +159,7 @@ public sealed class CarChase
 		// Stays -1 until the chase ends and a next part is chosen.
 		_shared.NextModule = -1;
 		ChaseRules.ImportSharedState(_state, _shared);
+		_state.GameSpeed = (short)(_state.Skills >> GameSpeedShift & GameSpeedMask);
 		_state.RandomSeed = LibraryRandom.SeedRandom(_state.Random, _world.Timer);
 
 		// A city keeps its streets through a campaign; outside one each chase has a new map.
@@ -219,7 +225,7 @@ public sealed class CarChase
 		bool seen = ChaseDriving.Watch(_state);
 		Judge(seen);
 		Draw();
-		Output.WaitVsync(Math.Max(1, (int)_state.GameSpeed));
+		Output.WaitVsync(2 * (_state.GameSpeed == 0 ? SlowWait : _state.GameSpeed == 1 ? MediumWait : FastWait));
 	}
 
 	private void TakeInput()
@@ -727,7 +733,8 @@ public sealed class CarChase
 		Draw();
 		if (_state.MessageText.Text.Length > 0)
 		{
-			Menus.QuitPrompt(_state.MessageText, 40, 60);
+			// The gauge's message is one line of text; a box shows the lines that end in a newline.
+			Menus.QuitPrompt(_state.MessageText.Text + "\n", 40, 60);
 		}
 		bool toMenus = _practice || Standalone;
 		_shared.Value = _value;
