@@ -57,12 +57,12 @@ public class MenuJobsTests
     }
 
     // The main menu's practice, the first level, the skill's line (break-in 0, driving 1, cryptography 2,
-    // electronics 3), the practice left: given up with Esc, or in the break-in, past the opening box, by
-    // walking back out of the door the agent came in by (north: 8 walks up). The part runs, then the menus
-    // again (17).
+    // electronics 3), the practice left: given up with Esc (the chase's box then says the quarry's last turn,
+    // seen), or in the break-in, past the opening box, by walking back out of the door the agent came in by
+    // (north: 8 walks up). The part runs, then the menus again (17).
     [Theory]
     [InlineData("", "13", "Escape 8 8")]
-    [InlineData("Down", "14", "Escape")]
+    [InlineData("Down", "14", "Escape Enter")]
     [InlineData("Down Down", "15", "Escape")]
     [InlineData("Down Down Down", "16", "Escape")]
     public void APracticeRunsAndGoesBackToTheMenus(string skill, string part, string leave)
