@@ -666,8 +666,10 @@ internal sealed class LauncherScreen
 
     private void SetFolder(Item row, string folder)
     {
-        // Paste and drop reach here without going through Activate, so the overrides check is
-        // repeated.
+        // Paste and drop reach here without going through Activate, so the last message is
+        // cleared and the overrides check is repeated.
+        _message = null;
+        _messageColour = Bad;
         if (IsFixed(row, out var wasSetBy))
         {
             _message = "Set by " + wasSetBy + " for this run: change it there.";
@@ -739,6 +741,7 @@ internal sealed class LauncherScreen
         else
         {
             _message = $"{folder} holds none of Covert Action, MT-32 ROM files or Amiga files.";
+            _messageColour = Bad;
         }
 
         return null;
