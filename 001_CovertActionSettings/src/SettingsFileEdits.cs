@@ -86,6 +86,8 @@ internal sealed class JsoncMembers
 {
     private readonly string _text;
     private int _at;
+    // Members of objects inside arrays have no dotted path, so they are not recorded.
+    private int _arrayDepth;
 
     /// <summary>The spans of the values, from the first character of the value to just after it.</summary>
     public Dictionary<string, (int Start, int End)> Values { get; } = new(StringComparer.Ordinal);
@@ -151,13 +153,13 @@ internal sealed class JsoncMembers
             Value(member);
             // The span is recorded after the value has been read, so an object member's span runs
             // from its brace to just past its closing brace.
-            Values[member] = (start, _at);
+            if (_arrayDepth == 0) Values[member] = (start, _at);
             lastValueEnd = _at;
         }
         var ownerIndent = LineIndent(open);
         // An empty object gets its own line's indent plus two spaces for the members that are
         // added into it.
-        Objects[path] = new ObjectSpan(open, lastValueEnd, indent ?? ownerIndent + "  ", ownerIndent);
+        if (_arrayDepth == 0) Objects[path] = new ObjectSpan(open, lastValueEnd, indent ?? ownerIndent + "  ", ownerIndent);
     }
 
     /// <summary>Reads the value that starts at the read head, recording the spans of the values inside it.</summary>
@@ -187,6 +189,7 @@ internal sealed class JsoncMembers
     private void Array()
     {
         _at++;
+        _arrayDepth++;
         while (true)
         {
             Skip();
@@ -195,6 +198,7 @@ internal sealed class JsoncMembers
             if (next == ']')
             {
                 _at++;
+                _arrayDepth--;
                 break;
             }
             if (next == ',')
@@ -202,7 +206,10 @@ internal sealed class JsoncMembers
                 _at++;
                 continue;
             }
+            var before = _at;
             Value("");
+            if (_at == before)
+                throw new FormatException($"unexpected '{next}' at {_at} in an array");
         }
     }
 

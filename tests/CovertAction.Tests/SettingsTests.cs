@@ -136,5 +136,10 @@ public class SettingsTests
         var text = "{\n  // the folder\n  \"gameFolder\": \"C:/old\"\n}";
         var edited = SettingsFileEdits.Set(text, new Dictionary<string, JsonNode?> { ["gameFolder"] = "D:/new", ["display.scale"] = 4 });
         Assert.Equal("{\n  // the folder\n  \"gameFolder\": \"D:/new\",\n  \"display\": { \"scale\": 4 }\n}", edited);
+        // A member of an object in an array is not the top-level member of its name, and a stray
+        // brace in an array is refused rather than read forever.
+        Assert.Equal("""{ "scale": 4, "pads": [{ "scale": 2 }] }""",
+            SettingsFileEdits.Set("""{ "scale": 1, "pads": [{ "scale": 2 }] }""", new Dictionary<string, JsonNode?> { ["scale"] = 4 }));
+        Assert.Throws<FormatException>(() => SettingsFileEdits.Set("""{ "keyMap": ["Q=Up", }] }""", new Dictionary<string, JsonNode?> { ["scale"] = 4 }));
     }
 }
