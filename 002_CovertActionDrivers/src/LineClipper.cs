@@ -180,7 +180,7 @@ public static class LineClipper
 
         // With a positive divisor, halves round away from nought: 7 / 2 gives 4 and -7 / 2 gives
         // -4.
-        r -= halfDivisor;
+        r -= (short) (divisor - halfDivisor);
         if (r < 0 == negative)
         {
             q++;
