@@ -181,6 +181,9 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
         byte[] page = Page(port.PageNr);
         int at = RowStart((short)(y + port.YBgn)) + (short)(x + port.XBgn);
         ushort row = (ushort)height;
+        // The loops test after their bodies, so an empty rectangle has to leave here.
+        if ((ushort)width == 0 || row == 0)
+            return;
         do
         {
             ushort column = (ushort)width;
