@@ -2228,10 +2228,10 @@ namespace CovertAction.Presentation.Final
             }
 
             LogPage page;
-            var ev = _state.Ev[eventNo];
+            var ev = eventNo >= 0 ? _state.Ev[eventNo] : default;
             // With bit 256 set, no text page is drawn, but the object transfers below still run. A
             // negative event number takes the message-exchange layout with a second person.
-            if ((ev.Status & 256) == 0 || eventNo < 0)
+            if (eventNo < 0 || (ev.Status & 256) == 0)
             {
                 text.Text = texts[0];
                 var who = record.Who;
@@ -2299,6 +2299,10 @@ namespace CovertAction.Presentation.Final
                 page = LogPage.Skip;
             }
 
+            if (eventNo < 0)
+            {
+                return page;
+            }
             var owner = _state.Ac[ev.Act].Who;
             for (var slot = 0; slot < PlotObjects; slot++)
             {
@@ -2719,9 +2723,12 @@ namespace CovertAction.Presentation.Final
             replacements[6] = _state.Pl.Object2.Text;
             // Replacement slots 1 and 3 take the organisation and city of the event's actor. Slots
             // 0 and 6 take the two plot objects.
-            var eventActor = _state.Ps[_state.Ac[_state.Ev[a].Act].Who];
-            replacements[1] = _state.Org[eventActor.Org].Name;
-            replacements[3] = _state.Ct[eventActor.Loc].Name;
+            if (a >= 0)
+            {
+                var eventActor = _state.Ps[_state.Ac[_state.Ev[a].Act].Who];
+                replacements[1] = _state.Org[eventActor.Org].Name;
+                replacements[3] = _state.Ct[eventActor.Loc].Name;
+            }
             LoadMessageText(
                 _state.MessageTag,
                 _state.MessageTemplate,
