@@ -193,6 +193,7 @@ public sealed class CityScreens
             // The surrender scene can end the case, so State.Quit is checked before the mode is
             // reset.
             if (State.Quit != NoOrganisation) return false;
+            RecoverFromWounds();
             State.EntryMode = Walking;
         }
         // This reads the entry mode, so it runs before EndAmbush resets an ambush to walking.
