@@ -175,7 +175,7 @@ public sealed class DataFileScreens
         }
         y += 10;
         _screens.Output.DrawLine(x, y - 2, x + PhotoForgotten, y - 2, 12);
-        DrawRoles(person, x, y);
+        y = DrawRoles(person, x, y);
         y = DrawFate(who.Alert, x, y);
         _screens.Output.DrawLine(x, y + 8, x + PhotoForgotten, y + 8, 12);
         y += 2;
@@ -241,13 +241,14 @@ public sealed class DataFileScreens
         }
     }
 
-    private void DrawRoles(int person, int x, int y)
+    private int DrawRoles(int person, int x, int y)
     {
         Person who = _state.Ps[person];
         bool any = false;
         for (int a = 0; a < _state.NACTIVITY; a++)
         {
             if ((who.Rknown & (1 << a)) == 0) continue;
+            if (any) y += 8;
             DrawLabelled(_state.Dossier.Role, _state.Ac[a].Name, x, y);
             any = true;
         }
@@ -260,6 +261,7 @@ public sealed class DataFileScreens
                 : _state.Dossier.RoleUnknown;
             _screens.Output.DrawTextFlag0(_state.Txt.Text, x, y, Label);
         }
+        return y;
     }
 
     private int DrawFate(int alert, int x, int y)
@@ -296,7 +298,8 @@ public sealed class DataFileScreens
             {
                 // An undecoded sent or received message only shows a placeholder, while a meeting
                 // or trip shows its event text cut down to the words its clue bits allow.
-                int kind = _state.Ev[events].Status & EventKind;
+                // Negative data is a message with no event.
+                int kind = events >= 0 ? _state.Ev[events].Status & EventKind : Sent;
                 if (kind is Sent or Received)
                 {
                     _screens.Output.DrawText(_state.Dossier.MessageNotDecoded, x + 4, y, 4);
