@@ -158,12 +158,12 @@ public sealed class LibraryDossiers( //
         {
             var activity = campaign.Ac[u];
 
+            if (u == 4) h += 80;
             if ((activity.Status & CastMasterMind) != 0) continue;
 
             // Four columns, 72 pixels apart: x 28, 100, 172, 244. Entry 4 starts a second row 80
             // rows lower.
             int x = (u & 3) * (FiveFacts + 41) + 28;
-            if (u == 4) h += 80;
 
             var agent = campaign.Ps[activity.Who];
 
@@ -205,9 +205,12 @@ public sealed class LibraryDossiers( //
         values[VictimValue] = campaign.Pl.Object.Text;
         values[ObjectValue] = campaign.Pl.Object2.Text;
 
-        var sender = campaign.Ps[campaign.Ac[campaign.Ev[eventNo].Act].Who];
-        values[SenderOrgValue] = campaign.Orgs[sender.Org].Name;
-        values[SenderCityValue] = campaign.Ct[sender.Loc].Name;
+        if (eventNo >= 0)
+        {
+            var sender = campaign.Ps[campaign.Ac[campaign.Ev[eventNo].Act].Who];
+            values[SenderOrgValue] = campaign.Orgs[sender.Org].Name;
+            values[SenderCityValue] = campaign.Ct[sender.Loc].Name;
+        }
 
         var what = eventNo >= 0 ? campaign.Ev[eventNo].Synch : eventNo;
 
