@@ -453,12 +453,12 @@ public sealed class LibraryMenus
 		// NoHi boxes and pause boxes start with no choice lit.
 		int selected = m.NoHi || m.MenuPauseMode ? -1 : m.MenuStartItem;
 		int last = -1;
-		// MeasureBox records the first choice line only while this is -1.
-		m.MenuFirstItem = -1;
-		m.MenuFirstDraw = true;
 		// The animation is prepared before the box is drawn, so the back store copy holds the
 		// screen without the box.
 		bool switched = this.PrepareAnimation();
+		// MeasureBox records the first choice line only while this is -1.
+		m.MenuFirstItem = -1;
+		m.MenuFirstDraw = true;
 		// The backdrop code serves one box only, and PrepareAnimation has already used it.
 		animation.BackdropCode = -1;
 		this.world.Graphics.SetColorMaps(this.state.ColorMapA, this.state.ColorMapB);
@@ -605,7 +605,13 @@ public sealed class LibraryMenus
 		this.BeginBoxAnimation();
 		animation.CachedCity = -1;
 		this.world.Graphics.SetPalette(animation.EgaPaletteAnim);
+		// The disk prompt's own box must not prepare this animation again, and it must not
+		// drop this box's backdrop code.
+		var backdrop = animation.BackdropCode;
+		animation.AnimationActive = false;
 		this.CheckForDisk(this.state.Disk.DefaultDisk, 1);
+		animation.AnimationActive = true;
+		animation.BackdropCode = backdrop;
 		if (animation.BackdropCode != -1)
 		{
 			// Having both bits 2 and 3 set selects the other palette. For example, code 12 gives
