@@ -42,9 +42,9 @@ public static class AmigaPanProgram
             int size = 0;
             foreach (var instruction in main) { moved[instruction.At] = size; size += MainSize(instruction.Op); }
             foreach (var instruction in sprites) { moved[instruction.At] = size; size += SpriteSize(instruction.Op); }
-            // The length is rounded up to 16 bytes, e.g. 37 to 48. The zero padding reads back as
-            // shows of image 0, which the decoder drops.
-            var program = new byte[(size + 15) & ~15];
+            // When a sprite program is started, the length is rounded up to 16 bytes, e.g. 37 to 48.
+            // The zero padding then reads back as shows of image 0, which the decoder drops.
+            var program = new byte[main.Any(instruction => instruction.Op == StartSprite) ? (size + 15) & ~15 : size];
             // The open pushes, for the addresses they tell of.
             List<int> pushes = new();
             int at = 0;
