@@ -340,8 +340,8 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         if (_source is null) buffer.Clear(); else _source.Render(buffer);
         // The loudest sample, kept until TakePeak reads and clears it.
         int peak = 0;
-        // Math.Abs takes the short as an int, so -32768 yields 32768 without overflow.
-        foreach (short sample in buffer) peak = Math.Max(peak, Math.Abs(sample));
+        // Math.Abs is given the short as an int, so -32768 yields 32768 without overflow.
+        foreach (short sample in buffer) peak = Math.Max(peak, Math.Abs((int)sample));
         if (peak > Volatile.Read(ref _peak)) Volatile.Write(ref _peak, peak);
         // COVERT_AUDIO_RECORD's file: the mix as the player rendered it, nothing written over
         // it, in every mode.
