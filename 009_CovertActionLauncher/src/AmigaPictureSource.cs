@@ -88,7 +88,7 @@ public sealed class AmigaPictureSource : IPictureReplacements, IAnimationReplace
         if (picture is null) return null;
         // A picture whose pixels need moving first (some of the Amiga's cells are at
         // other places than the PC's, Amiga.md): the game still gets the PC's size.
-        if (entry!.Arrange is not null && picture.Width == width && picture.Height == height)
+        if (entry!.Arrange is not null && picture.Width >= width && picture.Height >= height)
             picture = entry.Arrange(picture);
         // A different size is refused unless the entry allows cropping and the picture covers the
         // request on both axes.
