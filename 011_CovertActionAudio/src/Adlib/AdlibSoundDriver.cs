@@ -461,7 +461,7 @@ public sealed class AdlibSoundDriver : ISoundProgram
             if (--_noiseA.Ticks == 0)
             {
                 if (_noiseB.Ticks == 0)
-                    SilenceChannel(_noiseA.Frequency);
+                    SilenceChannel(_noiseA.Channel);
                 else if (_noiseA.Channel != _noiseB.Channel)
                     SilenceChannel(_noiseA.Channel);
             }
@@ -471,8 +471,8 @@ public sealed class AdlibSoundDriver : ISoundProgram
             _noiseB.Frequency += _noiseB.Step;
             if (--_noiseB.Ticks == 0)
             {
-                if (_noiseA.Ticks != 0)
-                    SilenceChannel(_noiseB.Frequency);
+                if (_noiseA.Ticks == 0)
+                    SilenceChannel(_noiseB.Channel);
                 else if (_noiseB.Channel != _noiseA.Channel)
                     SilenceChannel(_noiseB.Channel);
             }
