@@ -196,6 +196,10 @@ public class AudioTests
         Assert.Single(synth.Messages, AllNotesOffOnChannel9);
         driver.PlaySound(0);
         Assert.Equal(2, synth.Messages.Count(m => m == AllNotesOffOnChannel9));
+        // Gear 0 with no engine note playing has no note to end, so nothing goes out.
+        int sent = synth.Messages.Count;
+        driver.PlaySound(26, 0);
+        Assert.Equal(sent, synth.Messages.Count);
     }
 
     [Fact]

@@ -604,7 +604,7 @@ public sealed class RolandSoundDriver : ISoundProgram
         // left as it is.
         foreach (int channel in VoiceChannels())
         {
-            Send((byte)(0xB0 | channel));
+            SendStatus(MidiStatus.ControlChange, channel);
             Send(Controller.Volume, 0);
             Send(Controller.AllNotesOff, 0);
         }
@@ -616,7 +616,7 @@ public sealed class RolandSoundDriver : ISoundProgram
         int voice = 0;
         foreach (int channel in VoiceChannels())
         {
-            Send((byte)(0xB0 | channel));
+            SendStatus(MidiStatus.ControlChange, channel);
             // Channels come in voice order, so each voice's volume goes to its own channel.
             Send(Controller.Volume, _voices[voice++].Volume);
         }
@@ -632,9 +632,12 @@ public sealed class RolandSoundDriver : ISoundProgram
         _gear = gear;
         if (gear == 0)
         {
-            SendStatus(MidiStatus.NoteOn, EngineChannel);
-            Send((byte)_engineNote);
-            Send(0);
+            if (_engineNote != NoEngine)
+            {
+                SendStatus(MidiStatus.NoteOn, EngineChannel);
+                Send((byte)_engineNote);
+                Send(0);
+            }
             // Setting the base to NoEngine makes the next nonzero gear always count as a change.
             _engineNote = _engineBase = NoEngine;
         }
