@@ -151,15 +151,19 @@ public sealed class CampaignScreens
     {
         state.VariableValues[0] = state.Pl.Object.Text;
         state.VariableValues[6] = state.Pl.Object2.Text;
-        var victim = state.Ps[state.Ac[state.Ev[happening].Act].Who];
-        state.VariableValues[1] = state.Orgs[victim.Org].Name;
-        state.VariableValues[3] = state.Ct[victim.Loc].Name;
+        // A negative number is a message with no event, and so with no victim.
+        var victim = happening >= 0 ? state.Ps[state.Ac[state.Ev[happening].Act].Who] : null;
+        if (victim is not null)
+        {
+            state.VariableValues[1] = state.Orgs[victim.Org].Name;
+            state.VariableValues[3] = state.Ct[victim.Loc].Name;
+        }
         LibraryTexts.LoadMessageText(state.MessageTag, state.MessageTemplate, state.TheCrime,
             happening >= 0 ? state.Ev[happening].Synch : happening);
         Text.ReadTextWithVars(state.TextFileName, state.MessageTag.Text, happening >= 0
             ? LibraryTexts.EntriesBeforeEventText(state.Ev, state.NEVENT, happening, behaviour) : 0);
         // Describing an event sets bit 0 of the victim organisation's clue flags.
-        state.Orgs[victim.Org].Clues |= 1;
+        if (victim is not null) state.Orgs[victim.Org].Clues |= 1;
     }
 
     public void ShowActivityReport()
