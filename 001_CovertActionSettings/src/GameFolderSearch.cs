@@ -371,8 +371,8 @@ internal static partial class GameFolderSearch
             // is what it is. A command that is not a path (a bare name on the
             // search path) has no ".exe" - and is not somewhere to go looking
             // for the game.
-            var isProgram = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            path = isProgram < 0 ? null : trimmed[..(isProgram + ".exe".Length)];
+            var exeAt = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            path = exeAt < 0 ? null : trimmed[..(exeAt + ".exe".Length)];
         }
 
         // Path.GetDirectoryName gives null for a root path as well, so that also counts as no

@@ -81,7 +81,7 @@ internal sealed class GameSettings {
 			"speaker" => 'I',
 			"tandy" => 'T',
 			"mt32" => 'R',
-			"amiga" => 'G',
+			"amiga" => AmigaMusicLetter,
 			_ => 'A',
 		};
 

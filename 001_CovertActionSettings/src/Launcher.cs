@@ -15,7 +15,7 @@ internal sealed class Launcher : ILauncher
         var model  = new LauncherModel(context, surface.DisplaySize);
         var screen = new LauncherScreen(model, context, surface);
         // The canvas is always 1280 by 720, whatever the display size.
-        var canvas = new Canvas(1280, 720);
+        var canvas = new Canvas(LauncherScreen.DesignWidth, LauncherScreen.DesignHeight);
         try
         {
             while (true)
@@ -56,7 +56,7 @@ internal sealed class Launcher : ILauncher
             screen.Handle(new KeyPressed(LauncherKey.Tab, false, true, 0));
         }
 
-        var canvas = new Canvas(1280, 720);
+        var canvas = new Canvas(LauncherScreen.DesignWidth, LauncherScreen.DesignHeight);
         screen.Render(canvas);
 
         return canvas;

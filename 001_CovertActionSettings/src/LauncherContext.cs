@@ -14,7 +14,7 @@ internal sealed record LauncherContext(
 	string Problem,
 	byte[] Font,
 	Func<string, string> CheckGameFolder,
-	Func<IReadOnlyList<(string Folder, string Disks)>> FoundGameFolders,
+	Func<IReadOnlyList<(string Folder, string Source)>> FoundGameFolders,
 	Func<string, RomStatus> DescribeRoms,
 	string DefaultSavesFolder,
 	ISoundTest SoundTest,

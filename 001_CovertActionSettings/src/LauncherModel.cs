@@ -365,10 +365,10 @@ internal sealed class LauncherModel
         {
             // a whole multiple of their four-by-three shape keeps the game's own pixels round; anything
             // else has DOSBox stretch each of them differently and they no longer look the same size
-            if (window.Width % 320 == 0 && window.Height == window.Width / 320 * 240)
+            if (window.Width % StartSettings.BaseWidth == 0 && window.Height == window.Width / StartSettings.BaseWidth * StartSettings.BaseHeight)
             {
                 // For example, 1280 x 960 passes the test and is written as scale 4.
-                sets["display.scale"] = window.Width / 320;
+                sets["display.scale"] = window.Width / StartSettings.BaseWidth;
                 sets["display.resolution"] = ""; // "" puts the game back on its own size
             }
             else
@@ -449,11 +449,11 @@ internal sealed class LauncherModel
         // This must be the same test Changes uses, or the copy handed to the game would disagree
         // with what gets written. For example, 1280 x 960 gives Scale 4, while 1920 x 1080 gives
         // Resolution "1920x1080".
-        var whole = window.Width % 320 == 0 && window.Height == window.Width / 320 * 240;
+        var whole = window.Width % StartSettings.BaseWidth == 0 && window.Height == window.Width / StartSettings.BaseWidth * StartSettings.BaseHeight;
         // A folder that did not check out keeps the file's folder.
         settings.GameFolder = GameFolderChecked is not null ? GameFolder : settings.GameFolder;
         // Only one of Scale and Resolution is ever set; the other is cleared.
-        settings.Scale = whole ? window.Width / 320 : null;
+        settings.Scale = whole ? window.Width / StartSettings.BaseWidth : null;
         settings.Resolution = whole ? null : $"{window.Width}x{window.Height}";
         settings.Fullscreen = Fullscreen;
         settings.Scaling = Scaling;
@@ -489,7 +489,7 @@ internal sealed class LauncherModel
         // These are sizes of 320 x 240 multiplied by 2 to 6. A 1920 x 1080 display keeps only 640
         // x 480, 960 x 720 and 1280 x 960.
         var choices = WindowScales
-            .Select(f => (Width: 320 * f, Height: 240 * f))
+            .Select(f => (Width: StartSettings.BaseWidth * f, Height: StartSettings.BaseHeight * f))
             .Where(size => display is not { } d || size.Width <= d.Width && size.Height <= d.Height)
             .ToList();
         // A display smaller than every choice still gets 640 x 480.

@@ -98,7 +98,7 @@ internal sealed class LauncherScreen
     private readonly ILauncherSurface _surface;
     private readonly BitmapFont _font;
 
-    private readonly IReadOnlyList<(string Version, string Note)> _notes;
+    private readonly IReadOnlyList<(string Summary, string Detail)> _notes;
     private uint[]? _picture;
     private string? _pictureFolder;
 
@@ -899,10 +899,10 @@ internal sealed class LauncherScreen
         var heady = ay - 32;
         var lastY = heady - 12;
         var drawn = 0;
-        foreach (var (noteTitle, lines) in _notes)
+        foreach (var (noteTitle, detail) in _notes)
         {
             var block = BitmapFont.Wrap(noteTitle, width - 16).ToList();
-            var more = lines.Length == 0 ? [] : BitmapFont.Wrap(lines, width - 16).ToList();
+            var more = detail.Length == 0 ? [] : BitmapFont.Wrap(detail, width - 16).ToList();
             // Each note takes 16 pixels a line plus 6 of spacing.
             var height = (block.Count + more.Count) * 16 + 6;
             if (y + height > lastY)
@@ -1205,9 +1205,9 @@ internal sealed class LauncherScreen
             Hot(row, item);
 
             var line = top + 5;
-            var fixedNote = IsFixed(item, out _);
+            var isFixed = IsFixed(item, out _);
             var nameShown = BitmapFont.Fit(name, select - label - 8);
-            _font.Draw(canvas, nameShown, label, line, fixedNote ? TextSoft : Text);
+            _font.Draw(canvas, nameShown, label, line, isFixed ? TextSoft : Text);
             Leaf(new Rect(label, line, BitmapFont.Measure(nameShown), 16), "label " + name);
 
             // 32 pixels are kept for the two arrows; the value is centred in the rest.
@@ -1215,7 +1215,7 @@ internal sealed class LauncherScreen
             var shown = BitmapFont.Fit(value, width);
             // A row set by an overrides file, or one without arrows, has no Previous or Next
             // hotspot, so a click anywhere on it steps forward.
-            if (!fixedNote && arrows)
+            if (!isFixed && arrows)
             {
                 _font.Draw(canvas, "‹", select, line, Amber);
                 _font.Draw(canvas, "›", selectEnd - 8, line, Amber);
@@ -1223,7 +1223,7 @@ internal sealed class LauncherScreen
                 Hot(new Rect(selectEnd - 14, top, ButtonHeight, RowHeight), item, Part.Next);
             }
 
-            _font.Draw(canvas, shown, select + 16 + ((width - BitmapFont.Measure(shown)) / 2), line, fixedNote ? TextSoft : 0xFFFFFFu);
+            _font.Draw(canvas, shown, select + 16 + ((width - BitmapFont.Measure(shown)) / 2), line, isFixed ? TextSoft : 0xFFFFFFu);
             Leaf(new Rect(select, line, selectEnd - select, 16), "value " + name);
             if (button is not null)
             {
@@ -1251,9 +1251,9 @@ internal sealed class LauncherScreen
             var box = new Rect(left, top + 2, selectEnd - left, ButtonHeight);
             canvas.Fill(box, FieldFill);
             canvas.Frame(box, 1, _focus == item ? Amber : SlateEdge);
-            var fixedNote = IsFixed(item, out _);
+            var isFixed = IsFixed(item, out _);
             var shown = BitmapFont.Fit(path, box.Width - 12, true, 1);
-            _font.Draw(canvas, shown, box.X + 6, box.Y + (box.Height - 16) / 2, fixedNote ? TextSoft : Text);
+            _font.Draw(canvas, shown, box.X + 6, box.Y + (box.Height - 16) / 2, isFixed ? TextSoft : Text);
             // Only the box is a hotspot, not the row around it.
             Hot(box, item);
             Leaf(box, "field " + (name ?? "game folder"));
@@ -1324,24 +1324,24 @@ internal sealed class LauncherScreen
             lines.Add((help, Note));
         }
 
-        var rows = lines.SelectMany(p => BitmapFont.Wrap(p.Text, box.Width - 20).Select(l => (l, p.Colour))).ToList();
+        var rows = lines.SelectMany(p => BitmapFont.Wrap(p.Text, box.Width - 20).Select(l => (Text: l, p.Colour))).ToList();
         // 16 pixels a line after 12 of padding: the largest box, 130 high, holds 7 lines.
         var room = (box.Height - 12) / 16;
         if (rows.Count > room)
         {
             rows = rows.Take(room).ToList(); // the help box does not scroll: the rest cut, with an end mark
             var last = rows[^1];
-            rows[^1] = (BitmapFont.Fit(last.l + " …", box.Width - 20), last.Colour);
-            if (!rows[^1].l.EndsWith("...", StringComparison.Ordinal))
+            rows[^1] = (BitmapFont.Fit(last.Text + " …", box.Width - 20), last.Colour);
+            if (!rows[^1].Text.EndsWith("...", StringComparison.Ordinal))
             {
-                rows[^1] = (BitmapFont.Fit(last.l, box.Width - 44) + "...", last.Colour);
+                rows[^1] = (BitmapFont.Fit(last.Text, box.Width - 44) + "...", last.Colour);
             }
         }
 
-        DetailsShown = string.Join("\n", rows.Select(l => l.l));
+        DetailsShown = string.Join("\n", rows.Select(l => l.Text));
         for (var i = 0; i < rows.Count; i++)
         {
-            _font.Draw(canvas, rows[i].l, box.X + 10, box.Y + 6 + (i * 16), rows[i].Colour);
+            _font.Draw(canvas, rows[i].Text, box.X + 10, box.Y + 6 + (i * 16), rows[i].Colour);
         }
     }
 
@@ -1421,8 +1421,8 @@ internal sealed class LauncherScreen
             ? LauncherModel.Label(LauncherModel.SoundCards, _model.SoundCard)
             : LauncherModel.Label(LauncherModel.MusicChoices, part);
         // The label follows which Amiga parts are on.
-        var drv = (_model.AmigaMusic, _model.AmigaEffects) switch { (true, true) => "D-640, D-641", (true, false) => "D-640", (false, true) => "D-641", _ => "D-620" };
-        return ($"Music: {Card(_model.MusicCard)}; effects: {Card(_model.EffectsCard)}; mixed ({drv}).", Note);
+        var divergences = (_model.AmigaMusic, _model.AmigaEffects) switch { (true, true) => "D-640, D-641", (true, false) => "D-640", (false, true) => "D-641", _ => "D-620" };
+        return ($"Music: {Card(_model.MusicCard)}; effects: {Card(_model.EffectsCard)}; mixed ({divergences}).", Note);
     }
 
     private static string AmigaDefaultFolder =>

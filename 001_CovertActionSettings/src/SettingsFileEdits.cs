@@ -40,10 +40,10 @@ internal static class SettingsFileEdits
     /// </summary>
     public static string Set(string text, IEnumerable<KeyValuePair<string, JsonNode?>> values)
     {
-        foreach (var (path, read) in values)
+        foreach (var (path, node) in values)
         {
             // A null node is written as the JSON literal null.
-            var serialized = read?.ToJsonString() ?? "null";
+            var serialized = node?.ToJsonString() ?? "null";
             // The text is read again for every path, because each edit shifts the offsets that the
             // earlier spans point to.
             var members = JsoncMembers.Read(text);
@@ -163,12 +163,12 @@ internal sealed class JsoncMembers
     }
 
     /// <summary>Reads the value that starts at the read head, recording the spans of the values inside it.</summary>
-    private void Value(string key)
+    private void Value(string path)
     {
         switch (Peek())
         {
             case '{':
-                Object(key);
+                Object(path);
                 break;
             case '[':
                 Array();

@@ -74,7 +74,7 @@ internal sealed record StartSettings
 
         // Flags have no environment layer. A flag missing from both places reads as false, and
         // only a command-line value is recorded.
-        bool Mixed(string key, bool? fromCli, string option, bool? fromFile)
+        bool Flag(string key, bool? fromCli, string option, bool? fromFile)
         {
             if (fromCli is { } value)
             {
@@ -111,12 +111,12 @@ internal sealed record StartSettings
         var scaling = Layered("display.scaling", cli.Scaling, "--scaling", null, null, file.Scaling) ?? "pixelart";
         var sound = Layered("sound.card", cli.SoundCard, "--sound", null, null, file.SoundCard) ?? "adlib";
         var controls = Layered("input.controls", cli.Controls, "--controls", null, null, file.Controls) ?? "joystick";
-        var fullscreen = Mixed("display.fullscreen", cli.Fullscreen, "--fullscreen", file.Fullscreen);
-        var arrows = Mixed("input.arrowKeysWalk", cli.ArrowKeysWalk, "--arrow-keys-walk", file.ArrowKeysWalk);
+        var fullscreen = Flag("display.fullscreen", cli.Fullscreen, "--fullscreen", file.Fullscreen);
+        var arrows = Flag("input.arrowKeysWalk", cli.ArrowKeysWalk, "--arrow-keys-walk", file.ArrowKeysWalk);
         // The recorded option names the form actually given. When cli.Mouse is null the name is
         // never used.
-        var mouse = Mixed("input.mouse", cli.Mouse, cli.Mouse == false ? "--no-mouse" : "--mouse", file.Mouse);
-        var mouseChase = Mixed("input.mouseChase", cli.MouseChase, cli.MouseChase == false ? "--no-mouse-chase" : "--mouse-chase", file.MouseChase);
+        var mouse = Flag("input.mouse", cli.Mouse, cli.Mouse == false ? "--no-mouse" : "--mouse", file.Mouse);
+        var mouseChase = Flag("input.mouseChase", cli.MouseChase, cli.MouseChase == false ? "--no-mouse-chase" : "--mouse-chase", file.MouseChase);
 
         // The window: --window names it, --scale names its multiplier, and where
         // neither speaks the file decides, then the fixed multiplier.
@@ -133,8 +133,7 @@ internal sealed record StartSettings
             }
             // A window sized from the file records nothing. With neither a resolution nor a scale
             // in the file, the multiplier 3 gives 960x720.
-            var sized = SettingsFile.ParseResolution(file.Resolution) ?? ((BaseWidth * (file.Scale ?? DefaultScale), BaseHeight * (file.Scale ?? DefaultScale)));
-            return sized;
+            return SettingsFile.ParseResolution(file.Resolution) ?? ((BaseWidth * (file.Scale ?? DefaultScale), BaseHeight * (file.Scale ?? DefaultScale)));
         }
 
         var (width, height) = ResolveWindow();
@@ -168,7 +167,7 @@ internal sealed record StartSettings
             CutFillerTexts = file.CutFillerTexts ?? false,
             CutChaseGrounds = file.CutChaseGrounds ?? false,
             CutHomeRooms = file.CutHomeRooms ?? false,
-            AmigaPictures = Mixed("graphics.amiga", cli.AmigaPictures, "--amiga-pictures", file.AmigaPictures),
+            AmigaPictures = Flag("graphics.amiga", cli.AmigaPictures, "--amiga-pictures", file.AmigaPictures),
             FixedKeys = fixedKeys,
         };
     }

@@ -14,8 +14,8 @@ sealed class SystemLookup : IMachineLookup
       if(!OperatingSystem.IsWindows()) return null;
       try
       {
-         using RegistryKey? readOnce = Open(root, key);
-         string? value = readOnce?.GetValue(name) as string;
+         using RegistryKey? opened = Open(root, key);
+         string? value = opened?.GetValue(name) as string;
          // A value of another registry type (a number, binary or multi-string) fails the cast and,
          // like an empty string, reads as absent.
          return value is {Length: > 0} ? value : null;
@@ -31,8 +31,8 @@ sealed class SystemLookup : IMachineLookup
       if(!OperatingSystem.IsWindows()) return [];
       try
       {
-         using RegistryKey? readOnce = Open(root, key);
-         return readOnce == null ? [] : readOnce.GetSubKeyNames();
+         using RegistryKey? opened = Open(root, key);
+         return opened == null ? [] : opened.GetSubKeyNames();
       }
       catch(Exception e) when(IsUnreadable(e))
       {
