@@ -38,7 +38,7 @@ public sealed class HostLink
         this.graphics = graphics;
         _colours = new uint[256];
         // One byte per pixel for the 320 by 200 picture, with 256 palette entries beside it.
-        _shownPixels = new byte[320 * 200];
+        _shownPixels = new byte[McgaGraphicsDriver.Width * McgaGraphicsDriver.Height];
         _shownColours = new uint[256];
         _shownText = new TextScreen();
         Host = host;
@@ -90,7 +90,7 @@ public sealed class HostLink
             Present();
             // This is counted from now rather than from the last due time, so a late call pushes
             // every later present back.
-            _nextPresent = now + 1000.0 / 70.086;
+            _nextPresent = now + 1000.0 / FramesPerSecond;
         }
     }
 
@@ -100,7 +100,7 @@ public sealed class HostLink
         if (Changed())
         {
             Present();
-            _nextPresent = Host.Clock.Milliseconds + 1000.0 / 70.086;
+            _nextPresent = Host.Clock.Milliseconds + 1000.0 / FramesPerSecond;
         }
         else
         {

@@ -615,8 +615,6 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
     private void Plot(int at)
     {
         // Plain, or AND, OR and XOR with the value already in the buffer.
-        byte[] page = DrawPage;
-        int index = at;
         byte value = LineOperation switch
         {
             PixelOperation.And => (byte)(DrawPage[at] & Color),
@@ -624,7 +622,7 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
             PixelOperation.Xor => (byte)(DrawPage[at] ^ Color),
             _ => Color,
         };
-        Put(page, index, value);
+        Put(DrawPage, at, value);
     }
 
     /// <summary>
@@ -661,7 +659,7 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
             return (short)written;
 
         byte[] page = Page(port.PageNr);
-        byte foreground = (byte)port.APen, grey_ = (byte)port.BPen;
+        byte foreground = (byte)port.APen, background = (byte)port.BPen;
         int at = RowStart((short)(row + port.YBgn)) + (short)(x + port.XBgn);
         written = x;
         for (int index = 0; index < text.Length; index++)
@@ -679,7 +677,7 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
             byte drawn = grey ? columns :
                            index == text.Length - 1 ? columns : (byte)(columns - face.PaddingColumns);
             DrawGlyph(page, at, face, code, firstRow, rowCount, drawn, foreground,
-                grey ? grey_ : null);
+                grey ? background : null);
             at += columns;
             written += columns;
         }

@@ -65,10 +65,10 @@ public sealed class PictureColours
         int best = 0, bestDistance = int.MaxValue;
         for (int i = 0; i < _colours.Count; i++)
         {
-            int g = _colours[i];
-            int dr = (rgb >> 8 & 0xF) - (g >> 8 & 0xF), dg = (rgb >> 4 & 0xF) - (g >> 4 & 0xF), db = (rgb & 0xF) - (g & 0xF);
-            int d = dr * dr + dg * dg + db * db;
-            if (d < bestDistance) { best = i; bestDistance = d; }
+            int given = _colours[i];
+            int dr = (rgb >> 8 & 0xF) - (given >> 8 & 0xF), dg = (rgb >> 4 & 0xF) - (given >> 4 & 0xF), db = (rgb & 0xF) - (given & 0xF);
+            int distance = dr * dr + dg * dg + db * db;
+            if (distance < bestDistance) { best = i; bestDistance = distance; }
         }
         byte index = (byte)(First + best);
         _given[rgb] = index;
