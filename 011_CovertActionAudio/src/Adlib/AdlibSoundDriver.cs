@@ -406,7 +406,7 @@ public sealed class AdlibSoundDriver : ISoundProgram
     private void NoiseStep()
     {
         // Worked: from 0, adding 9248h gives 9248h, and rotating right by 3 gives 1249h.
-        _noiseRandom = (ushort)RotateRight(unchecked((ushort)(_noiseRandom + 0x9248)), 3);
+        _noiseRandom = RotateRight(unchecked((ushort)(_noiseRandom + 0x9248)), 3);
 
         // Noise A adds the inverted value and noise B the value itself, each within its mask. A
         // mask of 0Fh adds 0 to 15.
@@ -745,7 +745,7 @@ public sealed class AdlibSoundDriver : ISoundProgram
         WriteOperator(instrument.Carrier, carrier: true);
     }
 
-    private void WriteOperator(AdlibOperator operation, bool carrier)
+    private void WriteOperator(AdlibOperator op, bool carrier)
     {
         var offset = _file.OperatorOffset(_channel, carrier);
         // BDh and 08h are chip-wide and are rewritten with every operator. BDh keeps its low six
@@ -754,18 +754,18 @@ public sealed class AdlibSoundDriver : ISoundProgram
             | (_deepTremolo ? 0x80 : 0) | (_deepVibrato ? 0x40 : 0));
         Write(0x08, _noteSelect ? 0x40 : 0);
         Write(0x40 + offset,
-            (0x3f - (operation.Level & 0x3f)) | (operation.KeyScaleLevel << 6));
+            (0x3f - (op.Level & 0x3f)) | (op.KeyScaleLevel << 6));
         // Both operators write C0h. The carrier is written last, so its feedback and connection
         // stay.
         Write(0xc0 + _channel,
-            (operation.Feedback << 1) | (operation.FrequencyModulation == 0 ? 1 : 0));
-        Write(0x60 + offset, (operation.Attack << 4) | (operation.Decay & 0x0f));
-        Write(0x80 + offset, (operation.Sustain << 4) | (operation.Release & 0x0f));
+            (op.Feedback << 1) | (op.FrequencyModulation == 0 ? 1 : 0));
+        Write(0x60 + offset, (op.Attack << 4) | (op.Decay & 0x0f));
+        Write(0x80 + offset, (op.Sustain << 4) | (op.Release & 0x0f));
         Write(0x20 + offset,
-            (operation.Tremolo != 0 ? 0x80 : 0) | (operation.Vibrato != 0 ? 0x40 : 0)
-            | (operation.Sustained != 0 ? 0x20 : 0) | (operation.KeyScaleRate != 0 ? 0x10 : 0)
-            | (operation.Multiple & 0x0f));
-        Write(0xe0 + offset, operation.Waveform & 0x03);
+            (op.Tremolo != 0 ? 0x80 : 0) | (op.Vibrato != 0 ? 0x40 : 0)
+            | (op.Sustained != 0 ? 0x20 : 0) | (op.KeyScaleRate != 0 ? 0x10 : 0)
+            | (op.Multiple & 0x0f));
+        Write(0xe0 + offset, op.Waveform & 0x03);
     }
 
     /// <summary>The two noises and the ticks stop, then 3Fh on registers 43h to 45h, 4Bh to 4Dh, and 53h to 55h.</summary>
@@ -1046,7 +1046,7 @@ public sealed class AdlibSoundDriver : ISoundProgram
     private void EndShootingVoices()
     {
         _voices[1].Position = _voices[2].Position = Ending;
-        SetRhythmInstrument((byte)SingleShots);
+        SetRhythmInstrument(SingleShots);
     }
 
     private void SetRhythmInstrument(byte instrument)
@@ -1068,7 +1068,7 @@ public sealed class AdlibSoundDriver : ISoundProgram
         {
             _beatLength = 112;
             _beat = 114;
-            SetRhythmInstrument((byte)SingleShots);
+            SetRhythmInstrument(SingleShots);
             StartVoice(voice, Rhythm, following: 0);
         }
         else if (voice.Ticks == 1 && voice.Bend == 0)

@@ -336,7 +336,7 @@ public sealed class AmigaEffectsDriver : ISoundDriver, IPcmSource
             }
 
             // A volume of 64 is unity gain.
-            return raw * (_volume / 64.0);
+            return raw * (_volume / (double)MaximumVolume);
         }
     }
 }

@@ -159,7 +159,7 @@ public sealed class GmcPlayer : IPcmSource
 
         // The row ends, not begins, on its last tick - so the notes are read on the first one, and
         // a row's duration is what its speed says it is.
-        if (--_ticksLeftInRow == 0 && ++_row == 64) { _row = 0; _order++; }
+        if (--_ticksLeftInRow == 0 && ++_row == GmcTune.RowsPerPattern) { _row = 0; _order++; }
     }
 
     private bool StartRow()
@@ -198,7 +198,7 @@ public sealed class GmcPlayer : IPcmSource
     /// </summary>
     private bool HasPattern() =>
         _order < _tune.Orders.Count
-        && _tune.Orders[_order] != 63
+        && _tune.Orders[_order] != GmcTune.EndPattern
         && _tune.Orders[_order] < _tune.PatternCount;
 
     private void RenderFrame(out short left, out short right)

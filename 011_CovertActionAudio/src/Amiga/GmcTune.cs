@@ -67,7 +67,7 @@ public sealed class GmcTune
         int position = HeaderLength;
 
         // Each pattern is 64 rows × 4 voices × 4 bytes, which equals OrderUnit.
-        if (bytes.Length - position < patternCount * OrderUnit)
+        if (bytes.Length - position < patternCount * PatternLength)
             throw new InvalidDataException("the patterns are cut off");
 
         var patterns = new GmcCell[patternCount][];

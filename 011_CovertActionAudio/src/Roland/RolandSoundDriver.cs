@@ -238,9 +238,9 @@ public sealed class RolandSoundDriver : ISoundProgram
 
     void SendRunningStatus(MidiStatus status, int channel)
     {
-        byte b = (byte)((byte)status | channel);
+        byte statusByte = (byte)((byte)status | channel);
         // The status byte is left out when it equals the last one sent.
-        if (b != _lastStatus) { Send(b); _lastStatus = b; }
+        if (statusByte != _lastStatus) { Send(statusByte); _lastStatus = statusByte; }
     }
 
     void SendSysEx(ushort message)
@@ -257,7 +257,7 @@ public sealed class RolandSoundDriver : ISoundProgram
         // The checksum covers the message bytes only, not the header. The sum plus the checksum is
         // zero in the low 7 bits, so a sum of 0x85 gives 0x7B.
         Send((byte)(-checksum & 0x7F));
-        Send(0xF7);
+        Send((byte)MidiStatus.EndOfExclusive);
     }
 
     void SendSetUp()
@@ -392,16 +392,16 @@ public sealed class RolandSoundDriver : ISoundProgram
         switch (tuneEvent)
         {
             case TuneEvent.RandomByte:
-                sbyte stream = (sbyte)Operand(1);
+                sbyte choiceCount = (sbyte)Operand(1);
                 NextTuneRandom();
-                sbyte index = (sbyte)((byte)(stream - 1) & _tuneRandom);
-                sbyte value = (sbyte)Operand(2 + stream);
+                sbyte index = (sbyte)((byte)(choiceCount - 1) & _tuneRandom);
+                sbyte writeOffset = (sbyte)Operand(2 + choiceCount);
                 // Picks one of n choice bytes by masking the tune random with n - 1 and writes it
                 // into the tune data at a signed offset from the byte after the offset byte. With
                 // n = 4, the choices sit at at+2 to at+5, the offset at at+6, and the write goes
                 // to at+7+offset.
-                _file.SetByte(at + 3 + stream + value, Operand(2 + index));
-                voice.Position = (ushort)(at + stream + 3);
+                _file.SetByte(at + 3 + choiceCount + writeOffset, Operand(2 + index));
+                voice.Position = (ushort)(at + choiceCount + 3);
                 return false;
             case TuneEvent.PanSlide:
                 voice.PanPeriod = Operand(1);

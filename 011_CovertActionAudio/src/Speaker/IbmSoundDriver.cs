@@ -108,14 +108,14 @@ public sealed class IbmSoundDriver : ISoundProgram
 		_timer = timer;
 		_teleprinterVariants = new(ushort, ushort)[2]
 		{
-			(file.Word(1126), file.Word(1128)),
+			(file.Word(TeleprinterVariants), file.Word(1128)),
 			(file.Word(1130), file.Word(1132))
 		};
-		_noNoise = new Place<NoiseNote>(file.NoiseSound(1104));
-		_noSweep = new Place<SweepNote>(file.SweepSound(1104));
+		_noNoise = new Place<NoiseNote>(file.NoiseSound(NoSound));
+		_noSweep = new Place<SweepNote>(file.SweepSound(NoSound));
 		_noiseNext = (_noiseRestart = _noNoise);
 		_sweepNext = (_sweepRestart = _noSweep);
-		for (int i = 0; i < 47; i++)
+		for (int i = 0; i < Commands; i++)
 		{
 			SoundOf(i);
 		}
@@ -125,8 +125,8 @@ public sealed class IbmSoundDriver : ISoundProgram
 	{
 		return new ClockedSoundDriver(sampleRate, clock, (ISoundTimer timer) =>
 		{
-			SpeakerVoice b = new SpeakerVoice(sampleRate);
-			return ((ISoundProgram)new IbmSoundDriver(file, WatchedDevice.Speaker(b, watch), timer), (ISoundSynth)b);
+			var voice = new SpeakerVoice(sampleRate);
+			return (new IbmSoundDriver(file, WatchedDevice.Speaker(voice, watch), timer), voice);
 		}, watch);
 	}
 
@@ -172,7 +172,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 		}
 		ArgumentOutOfRangeException.ThrowIfNegative(command, "command");
 		// Commands 47 and above are ignored; negative ones throw.
-		if (command >= 47)
+		if (command >= Commands)
 		{
 			return false;
 		}
@@ -201,7 +201,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 		case 35:
 			StartNoiseSound(Noise(104), 255);
 			// Repeats of this sound resume at note 114 rather than at the first note.
-			_noiseRestart = new Place<NoiseNote>(Noise(104), Noise(104).NoteAt(114));
+			_noiseRestart = new Place<NoiseNote>(Noise(104), Noise(104).NoteAt(TakeOffRepeat));
 			return false;
 		case 28:
 			StartNoiseSound(Noise(958));
@@ -222,14 +222,14 @@ public sealed class IbmSoundDriver : ISoundProgram
 			Resume();
 			return false;
 		}
-		object? obj = SoundOf(command);
-		if (obj is SpeakerSound<NoiseNote> sound)
+		object? sound = SoundOf(command);
+		if (sound is SpeakerSound<NoiseNote> noise)
 		{
-			StartNoiseSound(sound);
+			StartNoiseSound(noise);
 		}
-		else if (obj is SpeakerSound<SweepNote> sound2)
+		else if (sound is SpeakerSound<SweepNote> sweep)
 		{
-			StartSweepSound(sound2);
+			StartSweepSound(sweep);
 		}
 		return false;
 	}
@@ -258,7 +258,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 			24 => Noise(840), 
 			25 => Noise(922), 
 			29 => Noise(970), 
-			31 => Noise(1074), 
+			31 => Noise(TeleprinterClick), 
 			32 => Noise(1092), 
 			33 => Noise(92), 
 			34 => Noise(80), 
@@ -413,7 +413,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 			Tick();
 			if (--_countdown == 0)
 			{
-				_countdown = 3;
+				_countdown = SlowInterruptsPerBiosTick;
 			}
 			break;
 		case TimerMode.Fast:
@@ -421,7 +421,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 			// Because 19600 / 3976 is about 4.93, ticks keep nearly the same rate in both modes.
 			if (--_countdown == 0)
 			{
-				_countdown = 5;
+				_countdown = InterruptsPerFastTick;
 				Tick();
 			}
 			else
@@ -439,7 +439,7 @@ public sealed class IbmSoundDriver : ISoundProgram
 		if (_timerMode != TimerMode.Fast)
 		{
 			_timerMode = TimerMode.Fast;
-			_timer.SetInterruptDivisor(3976);
+			_timer.SetInterruptDivisor(FastDivisor);
 		}
 	}
 
@@ -448,8 +448,8 @@ public sealed class IbmSoundDriver : ISoundProgram
 		if (_timerMode != TimerMode.Slow)
 		{
 			_timerMode = TimerMode.Slow;
-			_countdown = 3;
-			_timer.SetInterruptDivisor(19600);
+			_countdown = SlowInterruptsPerBiosTick;
+			_timer.SetInterruptDivisor(SlowDivisor);
 		}
 	}
 
@@ -570,20 +570,19 @@ public sealed class IbmSoundDriver : ISoundProgram
 			return;
 		}
 		ChooseTeleprinterClick();
-		StartNoiseNote(new Place<NoiseNote>(Noise(1074)));
+		StartNoiseNote(new Place<NoiseNote>(Noise(TeleprinterClick)));
 	}
 
 	private void ChooseTeleprinterClick()
 	{
 		_teleprinterRandom = RotateRight3((ushort)(_teleprinterRandom + 17767));
 		// Bit 2 of the random value picks one of the two variants.
-		var (value, value2) = _teleprinterVariants[(_teleprinterRandom & 4) >> 2];
-		SpeakerSound<NoiseNote> obj = Noise(1074);
-		var notes = obj.Notes;
+		var (noiseMask, duration) = _teleprinterVariants[(_teleprinterRandom & 4) >> 2];
+		var notes = Noise(TeleprinterClick).Notes;
 		// These writes change the notes of the sound read back from the file, which the next click
 		// then plays.
-		notes[0].NoiseMask = value;
-		notes[1].Duration = value2;
+		notes[0].NoiseMask = noiseMask;
+		notes[1].Duration = duration;
 	}
 
 	private readonly record struct Place<TNote>(SpeakerSound<TNote> Sound, int Index = 0)

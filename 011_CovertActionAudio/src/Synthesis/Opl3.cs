@@ -378,30 +378,30 @@ public sealed class Opl3
         var modulator = Operate(first.Modulator, first.Modulator.PhaseIndex + FeedbackOf(first), tremolo);
         first.Modulator.Remember(modulator);
 
-        var last = first.Carrier;
-        var newModulator = second.Modulator;
-        var newCarrier = second.Carrier;
+        var firstCarrier = first.Carrier;
+        var secondModulator = second.Modulator;
+        var secondCarrier = second.Carrier;
 
         // 0 chains all four; 1 adds the first modulator to a chain of three; 2 adds two chains of
         // two; 3 adds the first modulator, a chain of two and the last carrier alone.
         return ((first.Additive ? 1 : 0) | (second.Additive ? 2 : 0)) switch
         {
-            0 => Operate(newCarrier, newCarrier.PhaseIndex
-                + Operate(newModulator, newModulator.PhaseIndex
-                    + Operate(last, last.PhaseIndex + modulator, tremolo), tremolo), tremolo),
+            0 => Operate(secondCarrier, secondCarrier.PhaseIndex
+                + Operate(secondModulator, secondModulator.PhaseIndex
+                    + Operate(firstCarrier, firstCarrier.PhaseIndex + modulator, tremolo), tremolo), tremolo),
 
             1 => modulator
-                + Operate(newCarrier, newCarrier.PhaseIndex
-                    + Operate(newModulator, newModulator.PhaseIndex
-                        + Operate(last, last.PhaseIndex, tremolo), tremolo), tremolo),
+                + Operate(secondCarrier, secondCarrier.PhaseIndex
+                    + Operate(secondModulator, secondModulator.PhaseIndex
+                        + Operate(firstCarrier, firstCarrier.PhaseIndex, tremolo), tremolo), tremolo),
 
-            2 => Operate(last, last.PhaseIndex + modulator, tremolo)
-                + Operate(newCarrier, newCarrier.PhaseIndex
-                    + Operate(newModulator, newModulator.PhaseIndex, tremolo), tremolo),
+            2 => Operate(firstCarrier, firstCarrier.PhaseIndex + modulator, tremolo)
+                + Operate(secondCarrier, secondCarrier.PhaseIndex
+                    + Operate(secondModulator, secondModulator.PhaseIndex, tremolo), tremolo),
 
             _ => modulator
-                + Operate(newModulator, newModulator.PhaseIndex + Operate(last, last.PhaseIndex, tremolo), tremolo)
-                + Operate(newCarrier, newCarrier.PhaseIndex, tremolo),
+                + Operate(secondModulator, secondModulator.PhaseIndex + Operate(firstCarrier, firstCarrier.PhaseIndex, tremolo), tremolo)
+                + Operate(secondCarrier, secondCarrier.PhaseIndex, tremolo),
         };
     }
 

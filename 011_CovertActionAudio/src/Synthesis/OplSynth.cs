@@ -38,9 +38,8 @@ public sealed class OplSynth(
             // Hz each output frame advances it about 1.127 chip samples.
             for (; _position >= 1; _position--)
             {
-                var pairs = (_currentLeft, _currentRight);
-                _previousLeft = pairs.Item1;
-                _previousRight = pairs.Item2;
+                _previousLeft = _currentLeft;
+                _previousRight = _currentRight;
 
                 _chip.Generate(out _currentLeft, out _currentRight);
             }

@@ -29,8 +29,8 @@ public sealed class Sn76496Voice(
     private const int Amplitude = 2200;
 
     private readonly double _stepsPerFrame = StepRate / sampleRate;
-    private readonly int[] _period = new int[3] { 1, 1, 1 };
-    private readonly int[] _count = new int[3];
+    private readonly int[] _period = new int[ToneChannels] { 1, 1, 1 };
+    private readonly int[] _count = new int[ToneChannels];
     private readonly bool[] _high = [true, true, true];
     /// <summary>
     /// All four channels start silent.
