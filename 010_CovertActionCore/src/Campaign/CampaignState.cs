@@ -321,10 +321,7 @@ public sealed class CampaignState :
     public string StrPersonnelFileLine { get; set; } = "";
     public string StrNoDocuments { get; set; } = "";
 
-    /// <summary>
-    /// The literal 5 must stay equal to BuildingKindCount.
-    /// </summary>
-    public string[] BuildingKinds { get; } = new string[5];
+    public string[] BuildingKinds { get; } = new string[BuildingKindCount];
     public string StrSuspectFiles { get; set; } = "";
     public string StrSuspectListStart { get; set; } = "";
     public string StrSuspectOfThe { get; set; } = "";
@@ -394,14 +391,8 @@ public sealed class CampaignState :
     public string StrRelatedClueEnd { get; set; } = "";
     public string StrNoRelatedClues { get; set; } = "";
     public string StrCluePeriod { get; set; } = "";
-    /// <summary>
-    /// The literal 40 must stay equal to ActivityPhraseCount.
-    /// </summary>
-    public string[] ActivityPhrases { get; } = new string[40];
-    /// <summary>
-    /// The literal 7 must stay equal to ClueSourceCount.
-    /// </summary>
-    public string[] ClueSources { get; } = new string[7];
+    public string[] ActivityPhrases { get; } = new string[ActivityPhraseCount];
+    public string[] ClueSources { get; } = new string[ClueSourceCount];
     public string StrWhichCity { get; set; } = "";
     public string StrCityKnownLocations { get; set; } = "";
     public string StrUnknownBuilding { get; set; } = "";

@@ -65,7 +65,7 @@ public static class CampaignTexts
         PutTwoDigits(text, 0, (state.Hour + 11) % 12 + 1);
         text[6] = state.Hour > 11 ? 'P' : 'A';
         // The month comes from the case number, not from minutes.
-        PutText(text, 9, state.MonthNames[state.Pl.Ncase % 12]);
+        PutText(text, 9, state.MonthNames[state.Pl.Ncase % CampaignState.Months]);
         text.Text += state.ClockDayText;
         // Here time holds hours, and days count from 1: 1530 minutes is 25 hours, so day 2 at
         // 01:30 AM.
@@ -180,11 +180,11 @@ public static class CampaignTexts
     {
         MessageWords words = state.MessageText;
         Records.Synopsis synopsis = state.Sn[msg];
-        int activity = synopsis.Data;
+        int eventIndex = synopsis.Data;
         // Data of 0 or more is an event index. A negative value picks ReceivedFrom when bit 0 is
         // set and SentTo otherwise.
-        state.Txt.Text += activity >= 0 ? state.Ev[activity].Name : ((activity & 1) != 0 ? words.ReceivedFrom : words.SentTo);
-        if (activity < 0 || (state.Ev[activity].Status & EventPartnerBits) != 0)
+        state.Txt.Text += eventIndex >= 0 ? state.Ev[eventIndex].Name : ((eventIndex & 1) != 0 ? words.ReceivedFrom : words.SentTo);
+        if (eventIndex < 0 || (state.Ev[eventIndex].Status & EventPartnerBits) != 0)
         {
             Records.Person sender = state.Ps[synopsis.Who];
             int recipient = synopsis.Who2;
@@ -243,10 +243,10 @@ public static class CampaignTexts
             }
         }
         // On a message, bit 1 marks the date as known. Time 2000 gives day 2000 / 1440 + 1 = 2.
-        if ((synopsis.Clues & ClueRules.SubjectFace) != 0)
+        if ((synopsis.Clues & MessageDateKnown) != 0)
         {
             state.Txt.Text += words.On;
-            state.Txt.Text += state.MonthNames[state.Pl.Ncase % 12];
+            state.Txt.Text += state.MonthNames[state.Pl.Ncase % CampaignState.Months];
             state.Txt.Text += words.BeforeDay;
             CStr.Itoa((short)(synopsis.Time / MinutesPerDay + 1), state.NumberText.Bytes, 10);
             state.Txt.Text += state.NumberText.Text;
@@ -300,7 +300,7 @@ public static class CampaignTexts
     {
         // All 16 cities are listed, and each menu position's city goes in Mitem. Mitem needs room
         // for 16 entries past Mindex.
-        for (int ci = 0; ci < 16; ci++)
+        for (int ci = 0; ci < CampaignState.WorldSize; ci++)
         {
             state.Txt.Text += state.ListItemPrefix;
             state.Txt.Text += state.Ct[ci].Name;
@@ -314,7 +314,7 @@ public static class CampaignTexts
     public static void ListKnownOrganizations(CampaignState state)
     {
         // Organization 0 is never listed; the others appear only once bit 0 of their clues is set.
-        for (int oi = 1; oi < 16; oi++)
+        for (int oi = 1; oi < CampaignState.WorldSize; oi++)
             if ((state.Orgs[oi].Clues & 1) != 0)
             {
                 state.Txt.Text += state.OrgListPrefix;

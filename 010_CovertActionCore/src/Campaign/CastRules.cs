@@ -34,7 +34,7 @@ public static class CastRules
         int person;
         // Draws until a slot other than 0 with face 0 turns up; with no such slot in 1-63 this
         // never ends.
-        do person = GameLibrary.RandomBelow(state.Random, 64);
+        do person = GameLibrary.RandomBelow(state.Random, CampaignState.PersonCount);
         while (state.Ps[person].Face != 0 || person == MastermindSlot);
         // The mastermind's organization and city always land in slot 0, whatever the draw picked.
         if (org == state.Pl.BigOrg && city == state.Pl.BigLoc) person = MastermindSlot;
@@ -93,7 +93,7 @@ public static class CastRules
             state.Ac[member].Clued &= (short)~kind;
             state.Ac2[member].Intel = (short)(state.Ac2[member].Intel / 2);
         }
-        for (int i = 0; i < 80; i++)
+        for (int i = 0; i < CampaignState.ClueCount; i++)
         {
             Records.Clue clue = state.Cl[i];
             // Only clues whose high byte equals kind exactly are freed.

@@ -189,20 +189,20 @@ public static class PlotRules
         }
 
         // An alert of -1 on either side stops the event here, before anyone comes out of hiding.
-        if (state.Ps[actor].Alert == NobodyHolds)
+        if (state.Ps[actor].Alert == CastRules.Arrested)
         {
             CastRules.TrySelectPerson(state, actor);
             return new EventCheck(-1, outOfHiding);
         }
 
-        if (state.Ps[partner].Alert == NobodyHolds)
+        if (state.Ps[partner].Alert == CastRules.Arrested)
         {
             CastRules.TrySelectPerson(state, partner);
             return new EventCheck(-1, outOfHiding);
         }
 
         // Out of hiding together, but only if both of them are.
-        if (state.Ps[actor].Alert == InHiding && state.Ps[partner].Alert != NobodyHolds)
+        if (state.Ps[actor].Alert == InHiding && state.Ps[partner].Alert != CastRules.Arrested)
         {
             // The actor is reset before the partner is tested. Both come out at alert 0, not at
             // their old alert, and the caller is told through OutOfHiding.
@@ -210,7 +210,7 @@ public static class PlotRules
             outOfHiding.Add(actor);
         }
 
-        if (state.Ps[partner].Alert == InHiding && state.Ps[actor].Alert != NobodyHolds)
+        if (state.Ps[partner].Alert == InHiding && state.Ps[actor].Alert != CastRules.Arrested)
         {
             state.Ps[partner].Alert = 0;
             outOfHiding.Add(partner);
@@ -331,8 +331,8 @@ public static class PlotRules
         created.Role = 0;
         created.Rknown = 0;
         // With the fix off, Alert and Intel keep the slot's previous values.
-        bool behaviour = state.Behaviour.FixNewPersonFaceAndState;
-        if (behaviour)
+        bool fixFaceAndState = state.Behaviour.FixNewPersonFaceAndState;
+        if (fixFaceAndState)
         {
             created.Alert = 0;
             created.Intel = 0;
@@ -349,7 +349,7 @@ public static class PlotRules
                 // With the fix, faces collide when their low six bits match. For example 130 and
                 // 66 both give 2. Without it, a collision needs another face of exactly 63 and an
                 // odd new face.
-                bool collides = behaviour
+                bool collides = fixFaceAndState
                     ? state.Ps[o].Face != 0 && (state.Ps[o].Face & FaceBits) == (created.Face & FaceBits)
                     : state.Ps[o].Face == FaceBits && (created.Face & 1) != 0;
                 if (collides && o != newIndex) clear = false;
@@ -392,7 +392,7 @@ public static class PlotRules
 
         // The seizure is logged before the holder is cleared.
         bool endOfLog = QueueMessage(state, MessagePlotObjectSeized, plotObject);
-        state.Mc[plotObject].Who = -1;
+        state.Mc[plotObject].Who = NobodyHolds;
         return endOfLog;
     }
 
@@ -589,25 +589,25 @@ public static class PlotRules
             // method returns, so one departure per call at most.
             for (int tries = 0; tries < 4; tries++)
             {
-                int candidate = GameLibrary.RandomBelow(state.Random, 16);
+                int candidate = GameLibrary.RandomBelow(state.Random, CampaignState.WorldSize);
 
                 if (WorldRules.OrgPresence(state, candidate, person.Org) == 0) continue;
 
-                bool settled = state.Behaviour.FixDepartureLookup;
+                bool lookOnly = state.Behaviour.FixDepartureLookup;
                 // With the fix, the city is only looked at. Without it, FindOrCreatePerson with
                 // flags 0 runs, which spends random draws.
-                int dwelling = settled
+                int dwelling = lookOnly
                     ? PersonAt(state, person.Org, candidate)
                     : FindOrCreatePerson(state, person.Org, candidate, 0, out _);
 
-                bool someone = settled
+                bool someone = lookOnly
                     ? dwelling != -1 && (state.Ps[dwelling].Role != 0 || state.Ps[dwelling].Clues != 0)
                     : RoleOf(state, dwelling) != 0 || CluesOf(state, dwelling) != 0;
 
                 if (someone) continue;
 
                 fromCity = person.Loc;
-                if (dwelling != -1 || !settled)
+                if (dwelling != -1 || !lookOnly)
                     CastRules.ReleasePerson(state, dwelling);
                 person.Loc = (short)candidate;
 

@@ -72,7 +72,7 @@ public static class WorldRules
             // at least 1.
             presence = C16.Div(C16.Int(6 * presence), o.Covert) + 1;
 
-            if (presence > 5) presence = 5;
+            if (presence > StrongestPresence) presence = StrongestPresence;
         }
 
         // Everyone has some force at their headquarters.

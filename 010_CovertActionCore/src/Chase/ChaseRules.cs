@@ -117,32 +117,32 @@ public static class ChaseRules
 	{
 		// The edge tests run before the switch, so dir 0 and dir 3 never read row or column -1. On
 		// an edge only the inward direction passes, and in a corner none does.
-		if ((tx == 0) && (dir != 1))
+		if ((tx == 0) && (dir != Directions.Right))
 		{
 			return false;
 		}
-		if ((ty == 0) && (dir != 2))
+		if ((ty == 0) && (dir != Directions.Down))
 		{
 			return false;
 		}
-		if ((tx == LastTile) && (dir != 3))
+		if ((tx == LastTile) && (dir != Directions.Left))
 		{
 			return false;
 		}
-		if ((ty == LastTile) && (dir != 0))
+		if ((ty == LastTile) && (dir != Directions.Up))
 		{
 			return false;
 		}
 
 		switch (dir)
 		{
-			case 0:
+			case Directions.Up:
 				return SideOpen(state, tx, ty - 1, VerticalSideBit);
-			case 1:
+			case Directions.Right:
 				return SideOpen(state, tx, ty, HorizontalSideBit);
-			case 2:
+			case Directions.Down:
 				return SideOpen(state, tx, ty, VerticalSideBit);
-			case 3:
+			case Directions.Left:
 				return SideOpen(state, tx - 1, ty, HorizontalSideBit);
 			default:
 				throw new ArgumentOutOfRangeException(
@@ -181,8 +181,8 @@ public static class ChaseRules
 
 		// Facing left or up, the position rounds up to a tile: X = 40 gives tile 2 facing left and
 		// tile 1 otherwise.
-		short tileX = C16.Div(C16.Int(((pursuer.Dir == 3) ? TileUnits - 1 : 0) + pursuer.X), TileUnits);
-		short tileY = C16.Div(C16.Int(((pursuer.Dir == 0) ? TileUnits - 1 : 0) + pursuer.Y), TileUnits);
+		short tileX = C16.Div(C16.Int(((pursuer.Dir == Directions.Left) ? TileUnits - 1 : 0) + pursuer.X), TileUnits);
+		short tileY = C16.Div(C16.Int(((pursuer.Dir == Directions.Up) ? TileUnits - 1 : 0) + pursuer.Y), TileUnits);
 
 		// The surviving tests are, in order:
 		//
@@ -192,12 +192,12 @@ public static class ChaseRules
 
 		if ((adx == 0) && (ady < SightRange) && (pursuer.X % TileUnits == 0))
 		{
-			int towards = (dy > 0) ? 2 : 0;
-			bool blocked = WalkIsOpen(state, tileX, tileY, 0, GameLibrary.Sign(dy), towards, ady);
+			int towards = (dy > 0) ? Directions.Down : Directions.Up;
+			bool open = WalkIsOpen(state, tileX, tileY, 0, GameLibrary.Sign(dy), towards, ady);
 			// This is set before the wall test. It is true for cars in line even when a wall hides
 			// the quarry, and false when they share a spot.
 			state.SightFlag = dy != 0;
-			if (!blocked)
+			if (!open)
 			{
 				return 0;
 			}
@@ -206,10 +206,10 @@ public static class ChaseRules
 
 		if ((ady == 0) && (adx < SightRange) && (pursuer.Y % TileUnits == 0))
 		{
-			int towards = (dx > 0) ? 1 : 3;
-			bool blocked = WalkIsOpen(state, tileX, tileY, GameLibrary.Sign(dx), 0, towards, adx);
+			int towards = (dx > 0) ? Directions.Right : Directions.Left;
+			bool open = WalkIsOpen(state, tileX, tileY, GameLibrary.Sign(dx), 0, towards, adx);
 			state.SightFlag = dx != 0;
-			if (!blocked)
+			if (!open)
 			{
 				return 0;
 			}
@@ -255,8 +255,8 @@ public static class ChaseRules
 		quarry.Y = state.LocY[state.StartLoc];
 		// The quarry faces up only when the destination lies above; on the same row it faces down.
 		quarry.Dir = (state.LocY[state.DestLoc] < quarry.Y)
-			? (short)0
-			: (short)2;
+			? (short)Directions.Up
+			: (short)Directions.Down;
 		quarry.MarkX = quarry.X;
 		quarry.MarkY = quarry.Y;
 		quarry.Turn = -1;
@@ -318,12 +318,12 @@ public static class ChaseRules
 			// Only location 1 can get here with no distance. A later unknown location reuses a
 			// distance that was already above EntryDistance, or the loop would have returned, so
 			// an unknown location never counts as entered.
-			int restore = distance ?? throw new UninitialisedReadException(
+			int checkedDistance = distance ?? throw new UninitialisedReadException(
 				"check_location_entry's distance, location 1 being unknown");
 
 			// The distance is the sum of the axis distances. A car at (100, 50) and a location at
 			// (96, 53) are 7 apart, one too far.
-			if (restore <= EntryDistance)
+			if (checkedDistance <= EntryDistance)
 			{
 				if (state.CampaignMode)
 				{

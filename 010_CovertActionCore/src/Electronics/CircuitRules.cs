@@ -38,13 +38,13 @@ public static class CircuitRules
     public static void ResetSignals(ElectronicsState state)
     {
         // Each pin column has ten lines: two per chip row, five rows.
-        for (int line = 0; line < 10; line++)
+        for (int line = 0; line < ElectronicsState.Lines; line++)
         {
             foreach (short[] column in state.Pin)
             {
                 // Every pin column, the input column included, starts at -1 before column zero is
                 // filled in.
-                column[line] = -1;
+                column[line] = ElectronicsState.NoSignal;
             }
 
             state.Pin[0][line] = line % 4 is 0 or 3 ? (short)1 : (short)0;
@@ -83,7 +83,7 @@ public static class CircuitRules
             {
                 bool crossed = false;
 
-                for (int row = 0; row < 5; row++)
+                for (int row = 0; row < ElectronicsState.Rows; row++)
                 {
                     (int x, int y) = OutputCell(column, row, 0);
                     int top = 2 * row;
@@ -93,7 +93,7 @@ public static class CircuitRules
                     // Two rows in three get straight wires.
                     if (GameLibrary.RandomBelow(state.Random, 3) < 2)
                     {
-                        SetCells(state, x, y, Wire.West | Wire.East, Wire.West | Wire.East, (Wire)68, (Wire)68);
+                        SetCells(state, x, y, Straight, Straight, Straight, Straight);
                         links[top] = (short)top;
                         links[bottom] = (short)bottom;
 
@@ -156,9 +156,9 @@ public static class CircuitRules
     /// </summary>
     public static void PlaceRandomChips(ElectronicsState state)
     {
-        for (int column = 0; column < 7; column++)
+        for (int column = 0; column < ElectronicsState.Columns; column++)
         {
-            for (int row = 0; row < 5; row++)
+            for (int row = 0; row < ElectronicsState.Rows; row++)
             {
                 short type;
 
@@ -168,7 +168,7 @@ public static class CircuitRules
                     // random draws.
                     type = state.BUGchip[column][row] = RandomChipType(state);
                 }
-                while (column == 6 && type < LowestTypeOfLastColumn);
+                while (column == LastColumn && type < LowestTypeOfLastColumn);
             }
         }
     }
@@ -181,11 +181,11 @@ public static class CircuitRules
     {
         // Columns must run left to right, because column c reads Pin[2c], which column c - 1
         // filled.
-        for (int column = 0; column < 7; column++)
+        for (int column = 0; column < ElectronicsState.Columns; column++)
         {
             short[] outputColumn = state.Pin[(2 * column) + 1];
 
-            for (int row = 0; row < 5; row++)
+            for (int row = 0; row < ElectronicsState.Rows; row++)
             {
                 for (int line = 0; line < 2; line++)
                 {
@@ -202,7 +202,7 @@ public static class CircuitRules
                     }
 
                     // The last column has no successor, so its outputs stay in Pin[13].
-                    if (column < 6)
+                    if (column < LastColumn)
                     {
                         state.Pin[(2 * column) + 2][state.Connect[column][index]] = outputColumn[index];
                     }
@@ -217,7 +217,7 @@ public static class CircuitRules
     private static short ChipOutput(ElectronicsState state, int column, int row, int line)
     {
         // Masks off the 0x40 lock flag and the 0x80 reveal flag.
-        int type = state.BUGchip[column][row] & 0x3F;
+        int type = state.BUGchip[column][row] & ElectronicsState.ChipTypeMask;
         short[] input = state.Pin[2 * column];
         short left = input[2 * row];
         short right = input[(2 * row) + 1];
@@ -236,7 +236,7 @@ public static class CircuitRules
         int total = 0;
         int crossovers = 0;
 
-        for (int line = 0; line < 10; line++)
+        for (int line = 0; line < ElectronicsState.Lines; line++)
         {
             total += outputColumn[line];
             state.TerminalFlags[line] = outputColumn[line] == 0;
@@ -261,15 +261,15 @@ public static class CircuitRules
     /// </summary>
     public static void RevealChips(ElectronicsState state)
     {
-        for (int column = 0; column < 7; column++)
+        for (int column = 0; column < ElectronicsState.Columns; column++)
         {
-            for (int row = 0; row < 5; row++)
+            for (int row = 0; row < ElectronicsState.Rows; row++)
             {
                 // The roll is 1 to 3, so Diff 0 or 1 reveals every chip and Diff 4 reveals none.
                 // Column 6 is always revealed.
-                if (GameLibrary.RandomBelow(state.Random, 3) + 1 >= state.Diff || column == 6)
+                if (GameLibrary.RandomBelow(state.Random, 3) + 1 >= state.Diff || column == LastColumn)
                 {
-                    state.BUGchip[column][row] |= 0x80;
+                    state.BUGchip[column][row] |= ElectronicsState.ChipShown;
                 }
             }
         }
@@ -291,15 +291,15 @@ public static class CircuitRules
 
             // Chip types of three and below are not lockable; the sixth
             // column is only locked on the bonus level.
-            if (chip > 3 && (chip & 0x40) == 0 && (column != 5 || state.Diff == DormantBoardDifficulty))
+            if (chip > 3 && (chip & ElectronicsState.ChipFixed) == 0 && (column != 5 || state.Diff == DormantBoardDifficulty))
             {
-                // The 0x40 check above keeps a chip from being counted twice. On the bonus level
+                // The ChipFixed check above keeps a chip from being counted twice. On the bonus level
                 // locked chips stay hidden; otherwise locking also reveals them.
-                chip |= 0x40;
+                chip |= ElectronicsState.ChipFixed;
 
                 if (state.Diff != DormantBoardDifficulty)
                 {
-                    chip |= 0x80;
+                    chip |= ElectronicsState.ChipShown;
                 }
 
                 state.BUGchip[column][row] = chip;

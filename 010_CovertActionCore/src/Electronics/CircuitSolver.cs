@@ -32,19 +32,19 @@ public static class CircuitSolver
         var start = new byte[Slots];
         for (int column = 0; column < 6; column++)
         {
-            for (int row = 0; row < 5; row++)
+            for (int row = 0; row < ElectronicsState.Rows; row++)
             {
                 short chip = state.BUGchip[column][row];
                 int slot = column * 5 + row;
-                start[slot] = (byte)(chip & 0x3F);
+                start[slot] = (byte)(chip & ElectronicsState.ChipTypeMask);
                 // Locked chips keep their type in every node.
-                flippable[slot] = (chip & 0x40) == 0;
+                flippable[slot] = (chip & ElectronicsState.ChipFixed) == 0;
             }
         }
 
         var queue = new PriorityQueue<Node, int>();
         var seen = new HashSet<(ulong, ulong)>();
-        var first = new Node(start, (byte)(state.CarriedChip & 0x3F));
+        var first = new Node(start, (byte)(state.CarriedChip & ElectronicsState.ChipTypeMask));
         seen.Add(Key(first));
         // Nodes with the fewest lit non-terminal lines are dequeued first.
         queue.Enqueue(first, 0);
@@ -102,18 +102,18 @@ public static class CircuitSolver
     /// </summary>
     private static (int Undecided, int On, int Pending) Evaluate(ElectronicsState state, Node node)
     {
-        Span<short> pin = stackalloc short[10];
-        Span<short> next = stackalloc short[10];
-        for (int line = 0; line < 10; line++)
+        Span<short> pin = stackalloc short[ElectronicsState.Lines];
+        Span<short> next = stackalloc short[ElectronicsState.Lines];
+        for (int line = 0; line < ElectronicsState.Lines; line++)
         {
             pin[line] = state.Pin[0][line];
         }
 
-        for (int column = 0; column < 7; column++)
+        for (int column = 0; column < ElectronicsState.Columns; column++)
         {
-            for (int row = 0; row < 5; row++)
+            for (int row = 0; row < ElectronicsState.Rows; row++)
             {
-                int type = column < 6 ? node.Chips[column * 5 + row] : state.BUGchip[column][row] & 0x3F;
+                int type = column < 6 ? node.Chips[column * 5 + row] : state.BUGchip[column][row] & ElectronicsState.ChipTypeMask;
                 short[] table = state.TruthTables[type];
                 int index = 2 * (2 * pin[2 * row + 1] + pin[2 * row]);
 
@@ -139,7 +139,7 @@ public static class CircuitSolver
         }
 
         int on = 0, undecided = 0, pending = 0;
-        for (int line = 0; line < 10; line++)
+        for (int line = 0; line < ElectronicsState.Lines; line++)
         {
             if (state.TerminalFlags[line])
             {

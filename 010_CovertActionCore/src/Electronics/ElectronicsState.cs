@@ -33,7 +33,7 @@ public short[] BUGMoveX { get; } = new short[Directions];
 public short[] BUGMoveY { get; } = new short[Directions];
 public short[][] TruthTables { get; } = Table(ChipTypes, TruthTableEntries);
 public byte[][] Palettes { get; } = Enumerable.Range(0, PaletteCount).Select(_ => new byte[PaletteSize]).ToArray();
-public short[][] BUGchip { get; } = Table(Columns, PaletteCount);
+public short[][] BUGchip { get; } = Table(Columns, Rows);
 public short[][] Connect { get; } = Table(Columns, Lines);
 public short[][] Pin { get; } = Table(PinRows, Lines);
 public bool[] TerminalFlags { get; } = new bool[Lines];
@@ -66,13 +66,13 @@ public Person[] Ps { get; } = Records<Person>(64);
 public Location[] Lc { get; } = Records<Location>(256);
 public City[] Ct { get; } = Records<City>(16);
 public Org[] Org { get; } = Records<Org>(16);
-public Activity[] Ac { get; } = Records<Activity>(32);
+public Activity[] Ac { get; } = Records<Activity>(CastCapacity);
 public Clue[] Cl { get; } = Records<Clue>(80);
 public Synopsis[] Sn { get; } = Records<Synopsis>(128);
 public Event[] Ev { get; } = Records<Event>(EventCapacity);
 public Plot Pl { get; } = new();
 public string ClockText { get; set; } = "";
-public Activity2[] Ac2 { get; } = Records<Activity2>(32);
+public Activity2[] Ac2 { get; } = Records<Activity2>(CastCapacity);
 public RasterPort Rp1 { get; set; }
 public RasterPort RpBack { get; set; }
 public Options Status { get; set; }

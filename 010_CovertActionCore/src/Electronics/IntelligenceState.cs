@@ -34,8 +34,8 @@ public static class IntelligenceRules
     /// Example: org distance 3 and city distance 2 give 3*3/2+2 = 6, so even zero presence passes
     /// (16 &gt; 6).
     /// </summary>
-    public static bool OrgLinkPlausible(ElectronicsState state,int cur,int other,int city)
-    { int b=GameLibrary.KeyDistance(state.Org[cur].Climate,state.Org[other].Climate)*3/2+GameLibrary.KeyDistance(state.Org[cur].Climate,state.Ct[city].Climate); return 4*OrgPresence(state,city,other)+16>b; }
+    public static bool OrgLinkPlausible(ElectronicsState state,int org,int other,int city)
+    { int weighted=GameLibrary.KeyDistance(state.Org[org].Climate,state.Org[other].Climate)*3/2+GameLibrary.KeyDistance(state.Org[org].Climate,state.Ct[city].Climate); return 4*OrgPresence(state,city,other)+16>weighted; }
     public static string FormatGameTime(ElectronicsState state,int seconds)
     {
         // Wraps to minutes within a day: 3725 seconds from Gtime 600 is 662 minutes, shown as

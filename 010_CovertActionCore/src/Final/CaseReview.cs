@@ -68,7 +68,7 @@ public static class CaseReview
         short t = C16.Int(minutes);
         // Worked example: 1505 minutes gives minute 5, 25 hours, GameHour 1 and GameDay 2, read as
         // "01:05 A".
-        state.GameMinute = (short)C16.Rem(t, (short)60);
+        state.GameMinute = C16.Rem(t, (short)60);
         ct[3] = Digit(state.GameMinute / 10);
         ct[4] = Digit(state.GameMinute % 10);
         int hours = t / 60;
@@ -82,7 +82,7 @@ public static class CaseReview
         ct[1] = Digit(twelve % 10);
         ct[6] = state.GameHour > 11 ? 'P' : 'A';
         // The month comes from the case number modulo 12, not from the clock.
-        string month = state.MonthNames[state.Pl.Ncase % 12];
+        string month = state.MonthNames[state.Pl.Ncase % FinalState.MonthCount];
         CharTable.Put(ct, 9, month + state.ClockDayText);
         // Days count from 1, so minutes 0..1439 are day 1.
         state.GameDay = (short)(hours / 24 + 1);

@@ -41,7 +41,7 @@ public static class CaseSetup
         {
             _ = C16.Div(C16.Int(buildLevel * 60), op.Covert);
             int quotient = C16.Div(C16.Int(buildLevel * 6), op.Covert) + 1;
-            buildLevel = quotient <= 5 ? quotient : 5;
+            buildLevel = quotient <= LargestBuilding ? quotient : LargestBuilding;
         }
 
         // The mastermind's own organisation and city always get level 1, whatever the roll of
@@ -89,18 +89,18 @@ public static class CaseSetup
             }
         }
 
-        int picture;
+        int slot;
         do
         {
-            picture = Random(state, 64);
+            slot = Random(state, 64);
         }
-        while (state.Ps[picture].Face != 0 || picture == 0);
+        while (state.Ps[slot].Face != 0 || slot == 0);
 
         // The roll is made even for the mastermind's place, so the random sequence does not depend
         // on this override; slot 0 is kept for the mastermind.
         if (personOrg == state.Pl.BigOrg && personCity == state.Pl.BigLoc)
         {
-            picture = 0;
+            slot = 0;
         }
 
         // With no cast bits this is only a probe: no slot is claimed, though the face roll has
@@ -110,14 +110,14 @@ public static class CaseSetup
             return NoPerson;
         }
 
-        Person np = state.Ps[picture];
+        Person np = state.Ps[slot];
         np.Org = (short)personOrg;
         np.Loc = (short)personCity;
-        np.Clues = picture != 0 ? (short)0 : state.Pl.Clues; // unknown to the agent unless it is the mastermind
+        np.Clues = slot != 0 ? (short)0 : state.Pl.Clues; // unknown to the agent unless it is the mastermind
         np.Role = (short)castBits;
         np.Rknown = 0;
         np.Intel = 0;
-        if (picture != 0)
+        if (slot != 0)
         {
             // Face is 1..32766 and half of these are already odd, so with the extra one-in-three
             // roll about two in three faces carry MaleBit.
@@ -133,7 +133,7 @@ public static class CaseSetup
         }
 
         np.Alert = 0;
-        return picture;
+        return slot;
     }
 
     /// <summary>Tries to place a cast character, choosing an organisation and city by roll; returns whether a
@@ -619,7 +619,7 @@ public static class CaseSetup
             while (BuildingLevel(state, newLoc, newOrg) == 0);
 
             // only add a red herring on a place with no existing person
-            if (FindOrCreatePerson(state, newOrg, newLoc, 0) != -1)
+            if (FindOrCreatePerson(state, newOrg, newLoc, 0) != NoPerson)
             {
                 continue;
             }
@@ -629,22 +629,22 @@ public static class CaseSetup
             newOp.Who = (short)FindOrCreatePerson(state, newOrg, newLoc, unchecked((short)0x8000));
             newOp.Name = state.RedHerringRole;
             newOp.Cover = (short)(Random(state, 4) + 3);
-            bool repeated;
+            bool unique;
             do
             {
                 newOp.Key = (short)Random(state, 32767);
-                repeated = true;
+                unique = true;
                 // The loop repeats until bits 1..6 of the key differ from those of every earlier
                 // activity, earlier red herrings included.
                 for (int j = 0; j < ac; j++)
                 {
                     if ((newOp.Key & 126) == (state.Ac[j].Key & 126))
                     {
-                        repeated = false; // these bits shouldn't match any other activity
+                        unique = false; // these bits shouldn't match any other activity
                     }
                 }
             }
-            while (!repeated);
+            while (!unique);
 
             newOp.Status = 0;
             newOp.Clued = 0;

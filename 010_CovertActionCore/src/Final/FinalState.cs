@@ -139,11 +139,11 @@ public sealed class FinalState :
 
     public Org[] Org { get; } = Records<Org>(16);
 
-    public Activity[] Ac { get; } = Records<Activity>(32);
+    public Activity[] Ac { get; } = Records<Activity>(CastCapacity);
 
-    public Activity2[] Ac2 { get; } = Records<Activity2>(32);
+    public Activity2[] Ac2 { get; } = Records<Activity2>(CastCapacity);
 
-    public Event[] Ev { get; } = Records<Event>(64);
+    public Event[] Ev { get; } = Records<Event>(EventCapacity);
 
     public Synopsis[] Sn { get; } = Records<Synopsis>(128);
 

@@ -15,24 +15,24 @@ public static class FinalTexts
     /// Appends a label, a 1-based number and, for kinds 5 and 6, a suffix to Txt. A value of -1
     /// appends nothing.
     /// </summary>
-    public static void AppendNumberedLabel(FinalState state, int p)
+    public static void AppendNumberedLabel(FinalState state, int code)
     {
-        if (p == NoObject)
+        if (code == NoObject)
         {
             return;
         }
 
-        // For example, p = 0x523 gives kind 5, label 2 and number 0x23 + 1 = 36, then StrSuffix2.
-        int a = p >> 8 & 15;
-        state.Txt.Text += state.ClueLabels[a][p >> 4 & 7];
-        state.DigitsMsg = ((p & 63) + 1).ToString(CultureInfo.InvariantCulture);
+        // For example, code = 0x523 gives kind 5, label 2 and number 0x23 + 1 = 36, then StrSuffix2.
+        int kind = code >> 8 & 15;
+        state.Txt.Text += state.ClueLabels[kind][code >> 4 & 7];
+        state.DigitsMsg = ((code & 63) + 1).ToString(CultureInfo.InvariantCulture);
         state.Txt.Text += state.DigitsMsg;
-        if (a == Hundreds)
+        if (kind == Hundreds)
         {
             state.Txt.Text += state.StrSuffix2;
         }
 
-        if (a == Thousands)
+        if (kind == Thousands)
         {
             state.Txt.Text += state.StrSuffix3;
         }

@@ -81,12 +81,12 @@ public static class BuildingRules
         // Game mode 3 builds a single 12 by 13 room; every other mode uses the whole 40 by 32
         // grid.
         var buildingWidth = state.GameMode != 3 ? MiddleRoomCells : OneRoomWidth;
-        var buildingHeight = state.GameMode != 3 ? 32 : OneRoomHeight;
+        var buildingHeight = state.GameMode != 3 ? RaidState.MapH : OneRoomHeight;
 
         Array.Clear(state.WallFlags);
         Array.Clear(state.RoomAtCell);
         // 0xFF marks free floor; ChooseFurniture and RemoveRoom test for that value.
-        Array.Fill(state.CellMap, (byte)0xFF);
+        Array.Fill(state.CellMap, RaidState.CellEmpty);
 
         for (int x = 1; x < buildingWidth - 1; x++)
         {
@@ -172,7 +172,7 @@ public static class BuildingRules
     private static int WallBitsEvenOffTheMap(RaidState state, int x, int y)
     {
         var cell = RaidState.Cell(x, y);
-        int bits = cell switch
+        return cell switch
         {
             >= 0 and < 1280 => state.WallFlags[cell],
             1280 => C16.LoByte(state.AtLoc),
@@ -183,7 +183,6 @@ public static class BuildingRules
             _ => throw new IndexOutOfRangeException(
                 $"add_wall_segments reads the wall bits of cell ({x}, {y}), far off the map"),
         };
-        return bits;
     }
 
     /// <returns>True when the building generated cleanly; false means regenerate.</returns>
@@ -318,12 +317,12 @@ public static class BuildingRules
             room = behind;
             // The walk stops when every room has been reached, after 999 straight failures, or at
             // 96 doors.
-            if (!((visited < state.Nroom) | allRooms) || tries >= Tries || state.Ndoor >= 96)
+            if (!((visited < state.Nroom) | allRooms) || tries >= Tries || state.Ndoor >= RaidState.MaxDoors)
                 break;
         }
 
         // Returns true only when every room was reached within both budgets.
-        return !allRooms && tries < Tries && state.Ndoor < 96;
+        return !allRooms && tries < Tries && state.Ndoor < RaidState.MaxDoors;
     }
 
     private static void PutDoor(RaidState state, int room, int behind, int x, int y, int side)
@@ -338,8 +337,8 @@ public static class BuildingRules
         state.RoomDoorCount[room]++;
         state.RoomDoorCount[behind]++;
         // Door tiles are 8 + side (8 to 11), which is what IsDoorTile tests for.
-        state.CellMap[cell] = (byte)(side + 8);
-        state.CellMap[neighbour] = (byte)(reverse + 8);
+        state.CellMap[cell] = (byte)(side + RaidState.TileDoor);
+        state.CellMap[neighbour] = (byte)(reverse + RaidState.TileDoor);
 
         // The record keeps the cell on room's side; FindDoorCell steps across Dir to reach the
         // other side.
@@ -360,8 +359,8 @@ public static class BuildingRules
     {
         var search = false;
         var removed = 0;
-        var mostDoors = 0;
-        var most = -999;
+        var largestArea = 0;
+        var bestScore = -999;
         for (short i = 1; i <= state.Nroom; i++)
         {
             if (state.RoomDoorCount[i] == 0)
@@ -393,18 +392,18 @@ public static class BuildingRules
                     // 20. One outer side with 3 doors and 30 cells scores -100 + 30 = -70. Ties
                     // keep the earlier room.
                     var score = C16.Int((outer - state.RoomDoorCount[i]) * OuterWallWeight + size);
-                    if (score > most)
+                    if (score > bestScore)
                     {
-                        most = score;
+                        bestScore = score;
                         state.Guard = i;
                     }
                 }
             }
-            else if (size > mostDoors)
+            else if (size > largestArea)
             {
-                // mostDoors holds the largest area seen among rooms off the outer wall, and that
+                // largestArea holds the largest area seen among rooms off the outer wall, and that
                 // room becomes MacGuff; ties keep the earlier room.
-                mostDoors = size;
+                largestArea = size;
                 state.MacGuff = i;
             }
         }
@@ -436,7 +435,7 @@ public static class BuildingRules
                 state.RoomAtCell[cell] = 0;
                 // Door tiles are kept; every other tile goes back to 0xFF.
                 if (!IsDoorTile(state.CellMap[cell]))
-                    state.CellMap[cell] = 0xFF;
+                    state.CellMap[cell] = RaidState.CellEmpty;
             }
 
         // InRoom ends as the last removed room that had doors; RoomDoorCount is not changed.
@@ -473,7 +472,7 @@ public static class BuildingRules
             state.GuardsLeft += (short)(state.Diff * 2);
     }
 
-    private static bool IsDoorTile(byte cell) => (cell & 252) == 8;
+    private static bool IsDoorTile(byte cell) => (cell & 252) == RaidState.TileDoor;
 
     /// <summary>
     /// Pascal <c>furnish_room</c>: scatter furniture (honouring placement/size masks
@@ -521,7 +520,7 @@ public static class BuildingRules
             // With FixWideFurnitureOverWall set, a wide piece is placed only when its partner cell
             // is free floor.
             if (wide && behaviour?.FixWideFurnitureOverWall == true &&
-                state.CellMap[RaidState.Cell(neighbour, y)] != 0xFF)
+                state.CellMap[RaidState.Cell(neighbour, y)] != RaidState.CellEmpty)
                 continue;
             state.CellMap[RaidState.Cell(x, y)] = (byte)furniture;
             if (wide)
@@ -540,8 +539,8 @@ public static class BuildingRules
             // Each Mc entry for the current Who writes tile 60 at the centre and shifts
             // Ob[60].SpriteX by Type * 16.
             if (mac.Who != state.Who || state.Who == -1) continue;
-            state.CellMap[RaidState.Cell(cx, cy)] = 60;
-            var o = state.Ob[60];
+            state.CellMap[RaidState.Cell(cx, cy)] = RaidState.TileMacGuffin;
+            var o = state.Ob[RaidState.TileMacGuffin];
             o.SpriteX = C16.Int(o.SpriteX + (mac.Type << 4));
             // Names are cut to 11 characters and zero-terminated, so Ob[60].Name needs room for
             // 12.
@@ -553,10 +552,10 @@ public static class BuildingRules
 
         // Tile 61 goes one cell above the centre whether or not tile 60 was placed; an even Face
         // moves its sprite by 16.
-        state.CellMap[RaidState.Cell(cx, cy - 1)] = 61;
+        state.CellMap[RaidState.Cell(cx, cy - 1)] = RaidState.TileAgent;
         if ((state.Ps[state.Who].Face & 1) == 0)
         {
-            var o = state.Ob[61];
+            var o = state.Ob[RaidState.TileAgent];
             o.SpriteX = C16.Int(o.SpriteX + FurnitureKinds);
         }
     }
@@ -570,7 +569,7 @@ public static class BuildingRules
         do
         {
             choice = -1;
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < RaidState.RoomTypes; i++)
             {
                 var roomType = state.Rms[i];
                 if ((roomType.Size & sizeClass) != 0
@@ -591,7 +590,7 @@ public static class BuildingRules
     {
         var cell = state.CellMap[RaidState.Cell(x, y)];
         var piece = -1;
-        if (cell == 0xFF)
+        if (cell == RaidState.CellEmpty)
         {
             // No neighbouring cell may hold a tile above 4.
             var clear = true;
@@ -630,7 +629,7 @@ public static class BuildingRules
         {
             // Kind 0 to 15 times 4, plus side, plus 12 gives 12 to 75, and the low two bits equal
             // side. Values of 61 and up are redrawn. Kind 3 with East gives 25.
-            piece = (GameLibrary.RandomBelow(state.Random, FurnitureKinds) << 2) + side + 12;
+            piece = (GameLibrary.RandomBelow(state.Random, FurnitureKinds) << 2) + side + RaidState.TileFurniture;
         } while (piece >= 61);
         return piece;
     }

@@ -206,10 +206,10 @@ public static class GuardRules
             var here = (sbyte)map[RaidState.Cell(x, y)];
             for (var i = 1; i <= 8; i++)
             {
-                var next = state.Move8X[i] + x;
+                var nextX = state.Move8X[i] + x;
                 var nextY = state.Move8Y[i] + y;
-                relevant[i] = state.RoomAtCell[RaidState.Cell(next, nextY)] == room &&
-                              !IsSolid(state, next, nextY) && (here != 0 || (i & 1) != 0);
+                relevant[i] = state.RoomAtCell[RaidState.Cell(nextX, nextY)] == room &&
+                              !IsSolid(state, nextX, nextY) && (here != 0 || (i & 1) != 0);
             }
 
             // The wrap entries 0 and 9 let the perpendicular-neighbour test read cells 1, 2, 7 and 8.
@@ -304,7 +304,7 @@ public static class GuardRules
                 bool tooClose;
                 var range = C16.Int(C16.Abs(C16.Int(newGuard.Px - state.Px)) + C16.Abs(C16.Int(newGuard.Py - state.Py)));
                 if (newGuard.Room != 0 && (state.InRoom != newGuard.Room || state.GameMode == 3) &&
-                    state.CellMap[RaidState.Cell(newGuard.Px / 16, newGuard.Py / 16)] == 255 &&
+                    state.CellMap[RaidState.Cell(newGuard.Px / 16, newGuard.Py / 16)] == RaidState.CellEmpty &&
                     (newGuard.Room == state.MacGuff || newGuard.Room == state.Guard || state.Rtime == 0 || state.MacGuff <= 0))
                 {
                     // Only placements that pass the checks shrink the distance, one pixel each.
@@ -334,7 +334,7 @@ public static class GuardRules
             while (true)
             {
                 PlaceAtRandom(state, newGuard);
-                if (newGuard.Room == state.MacGuff && state.CellMap[RaidState.Cell(newGuard.Px / 16, newGuard.Py / 16)] == 255)
+                if (newGuard.Room == state.MacGuff && state.CellMap[RaidState.Cell(newGuard.Px / 16, newGuard.Py / 16)] == RaidState.CellEmpty)
                 {
                     break;
                 }
@@ -373,8 +373,8 @@ public static class GuardRules
     private static void PlaceAtRandom(RaidState state, BadGuy guard)
     {
         // Cell 0 to 39 by 0 to 31, centred: a draw of 5 gives 88.
-        guard.Px = (short)((GameLibrary.RandomBelow(state.Random, 40) << 4) + 8);
-        guard.Py = (short)((GameLibrary.RandomBelow(state.Random, 32) << 4) + 8);
+        guard.Px = (short)((GameLibrary.RandomBelow(state.Random, RaidState.MapW) << 4) + 8);
+        guard.Py = (short)((GameLibrary.RandomBelow(state.Random, RaidState.MapH) << 4) + 8);
         guard.Room = state.RoomAtCell[RaidState.Cell(guard.Px / 16, guard.Py / 16)];
     }
 
@@ -459,15 +459,15 @@ public static class GuardRules
             return SightCovered;
         }
 
-        var prone = (bg.Status & ActorFlags.Sneak) != 0;
+        var sneaking = (bg.Status & ActorFlags.Sneak) != 0;
         var sprinting = state.Running && state.FireTimer == 0;
 
-        if (!prone && !sprinting)
+        if (!sneaking && !sprinting)
         {
             return SightCovered;
         }
 
-        if (prone && sprinting)
+        if (sneaking && sprinting)
         {
             return SightBlocked;
         }
@@ -510,9 +510,9 @@ public static class GuardRules
             reversedY = true;
         }
 
-        var oax = ax;
-        var oay = ay;
-        short otd = C16.Int(bx - ax + by - ay);
+        var startX = ax;
+        var startY = ay;
+        short wholeDistance = C16.Int(bx - ax + by - ay);
         // Halving both keeps roughly the same slope: 300 and 120 become 150 and 60, then 75 and
         // 30.
         while (dx > SlopeLimit || dy > SlopeLimit)
@@ -521,7 +521,7 @@ public static class GuardRules
             dy = C16.Div(dy, 2);
         }
 
-        var maxCover = C16.Div(otd, 2);
+        var maxCover = C16.Div(wholeDistance, 2);
         short ddx;
         short ddy;
         while (true)
@@ -531,7 +531,7 @@ public static class GuardRules
             {
                 // This is the next multiple of 16 strictly above ax: 37 gives 48 and 48 gives 64.
                 ddx = C16.Int((ax & -16) + 16);
-                ddy = C16.Int(C16.Div(C16.Int((ddx - oax) * dy), dx) + oay);
+                ddy = C16.Int(C16.Div(C16.Int((ddx - startX) * dy), dx) + startY);
             }
             else
             {
@@ -541,30 +541,29 @@ public static class GuardRules
             }
 
             // ...and of a horizontal one.
-            short xidx;
-            short yidx;
+            short crossY;
+            short crossX;
             if (dy != 0)
             {
-                xidx = C16.Int((ay & -16) + 16);
-                // Here xidx holds the crossing's y and yidx its x, as the assignment below shows.
-                yidx = C16.Int(C16.Div(C16.Int((xidx - oay) * dx), dy) + oax);
+                crossY = C16.Int((ay & -16) + 16);
+                crossX = C16.Int(C16.Div(C16.Int((crossY - startY) * dx), dy) + startX);
             }
             else
             {
-                yidx = 999;
-                xidx = 999;
+                crossX = 999;
+                crossY = 999;
             }
 
             // Take whichever edge the ray reaches first.
-            if (C16.Int(ddx + ddy) < C16.Int(xidx + yidx))
+            if (C16.Int(ddx + ddy) < C16.Int(crossY + crossX))
             {
                 ax = ddx;
                 ay = ddy;
             }
             else
             {
-                ax = yidx;
-                ay = xidx;
+                ax = crossX;
+                ay = crossY;
             }
 
             if (ax > bx || ay > by)
@@ -607,7 +606,7 @@ public static class GuardRules
             // Steps is the distance walked from the first point, and maxCover is half the whole
             // length. With length 200, a solid tile at steps below 104 clears bit 0, one above 96
             // clears bit 1, and one at 97 to 103 clears both.
-            var steps = C16.Int(ax - oax + ay - oay);
+            var steps = C16.Int(ax - startX + ay - startY);
             if (steps < maxCover + 4)
             {
                 state.CoverBits &= -2;
@@ -683,29 +682,29 @@ public static class GuardRules
         short absY = C16.Abs(C16.Int(dy));
         // These mean one offset is more than twice the other. For dx 10 the results are: dy 8
         // gives 4, dy 2 gives 3, dy -8 gives 2.
-        bool xCloseToY = C16.Int(absY << 1) < absX;
-        bool xPastFarther = C16.Int(absX << 1) < absY;
+        bool xDominates = C16.Int(absY << 1) < absX;
+        bool yDominates = C16.Int(absX << 1) < absY;
 
         if (dx > 0)
         {
             return dy switch
             {
-                > 0 when !xCloseToY && !xPastFarther => 4,
-                > 0 when !xCloseToY => 5,
+                > 0 when !xDominates && !yDominates => 4,
+                > 0 when !xDominates => 5,
                 > 0 => 3,
-                _ when !xCloseToY && !xPastFarther => 2,
-                _ when !xCloseToY => 1,
+                _ when !xDominates && !yDominates => 2,
+                _ when !xDominates => 1,
                 _ => 3,
             };
         }
 
         return dy switch
         {
-            > 0 when !xCloseToY && !xPastFarther => 6,
-            > 0 when !xCloseToY => 5,
+            > 0 when !xDominates && !yDominates => 6,
+            > 0 when !xDominates => 5,
             > 0 => 7,
-            _ when !xCloseToY && !xPastFarther => 8,
-            _ when !xCloseToY => 1,
+            _ when !xDominates && !yDominates => 8,
+            _ when !xDominates => 1,
             _ => 7,
         };
     }
@@ -720,7 +719,7 @@ public static class GuardRules
         var room = state.Rm[state.InRoom];
         // A cell of 255 or a tile of 7 or below is not taken, and neither is a cell outside the
         // room's rectangle.
-        if (cell != 255 && (cell & 63) > 7 &&
+        if (cell != RaidState.CellEmpty && (cell & 63) > 7 &&
             targetX >= room.X && room.Dx + room.X > targetX &&
             targetY >= room.Y && room.Dy + room.Y > targetY)
         {

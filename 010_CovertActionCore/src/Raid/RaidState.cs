@@ -167,11 +167,11 @@ public sealed class RaidState : ILibraryState, ICampaignCopy, ILibraryTextState,
         };
 
         // Twelve name characters come from six shorts, two per short, low byte first. A short of
-        // 0x1234 gives 0x34, then 0x12. The count reuses EquipNeighbourCount, so Name[0..11] are
+        // 0x1234 gives 0x34, then 0x12. The count is ObjectType.NameLength, so Name[0..11] are
         // written and Name needs at least 12 slots.
-        for (var k = 0; k < EquipNeighbourCount; k++)
+        for (var k = 0; k < ObjectType.NameLength; k++)
         {
-            var word = d[offset + ((int)(k / 2))];
+            var word = d[offset + k / 2];
             o.Name[k] = (char)(((k % 2) == 0) ? C16.LoByte(word) : C16.HiByte(word));
         }
 
@@ -325,12 +325,12 @@ public sealed class RaidState : ILibraryState, ICampaignCopy, ILibraryTextState,
     /// <summary>
     /// Ac and Ac2 both hold 32 entries.
     /// </summary>
-    public Activity[] Ac { get; } = Enumerable.Range(0, 32).Select(_ => new Activity()).ToArray();
+    public Activity[] Ac { get; } = Enumerable.Range(0, CastCapacity).Select(_ => new Activity()).ToArray();
 
     /// <summary>
-    /// Four entries, the same count as PlotObjects, written as a literal.
+    /// Four entries, the same count as PlotObjects.
     /// </summary>
-    public MacGuffins[] Mc { get; } = Enumerable.Range(0, 4).Select(_ => new MacGuffins()).ToArray();
+    public MacGuffins[] Mc { get; } = Enumerable.Range(0, PlotObjects).Select(_ => new MacGuffins()).ToArray();
 
     public RasterPort Rp1X { get; } = new();
 
@@ -465,7 +465,7 @@ public sealed class RaidState : ILibraryState, ICampaignCopy, ILibraryTextState,
 
     public Plot Pl { get; } = new();
 
-    public Activity2[] Ac2 { get; } = Enumerable.Range(0, 32).Select(_ => new Activity2()).ToArray();
+    public Activity2[] Ac2 { get; } = Enumerable.Range(0, CastCapacity).Select(_ => new Activity2()).ToArray();
 
     /// <summary>
     /// Sized by EventCapacity, 64.

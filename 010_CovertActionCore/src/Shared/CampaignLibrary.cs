@@ -132,7 +132,7 @@ public static class CampaignLibrary
         {
             // With Rand below 32768 this picks 1..63. The loop never ends if every slot from 1 to
             // 63 has a nonzero face.
-            newPerson = GameLibrary.RandomBelow(random, 63) + 1;
+            newPerson = GameLibrary.RandomBelow(random, OtherPersons) + 1;
         }
         while (persons[newPerson].Face != 0);
 
@@ -172,12 +172,12 @@ public static class CampaignLibrary
         do
         {
             faceDistinct = true;
-            created.Face = (short)GameLibrary.RandomBelow(random, 32767);
+            created.Face = (short)GameLibrary.RandomBelow(random, Faces);
             for (int other = 0; other < personCount; other++)
             {
                 bool clash = fixFace
                     ? persons[other].Face != 0
-                      && (persons[other].Face & 63) == (created.Face & 63)
+                      && (persons[other].Face & FaceLowBits) == (created.Face & FaceLowBits)
                     : ((persons[other].Face == 63 ? 1 : 0) & created.Face & 63) != 0;
                 if (clash && newPerson != other)
                 {
@@ -235,7 +235,7 @@ public static class CampaignLibrary
     public static void ClearUnusedPerson(IReadOnlyList<Person> persons, int person)
     {
         Person cp = persons[person];
-        if ((cp.Role & 32767) != 0)
+        if ((cp.Role & CastMembers) != 0)
         {
             return;
         }

@@ -183,7 +183,7 @@ public static class LibraryTexts
 		short seconds16 = Int(seconds);
 		// Example: gtime 1430 and 900 seconds give 15 + 1430 = 1445, which wraps to 5, so the
 		// clock reads 00:05:00.
-		short clock = (short)URem(Unsigned(Div(seconds16, (short)SecondsPerMinute) + gtime), MinutesInADay);
+		short clock = (short)URem(Unsigned(Div(seconds16, SecondsPerMinute) + gtime), MinutesInADay);
 		// Only places 0–1, 3–4 and 6–7 are written; whatever the array holds at 2 and 5 stays.
 		PutTwoDigits(clockText, 0, Div(clock, MinutesPerHour));
 		PutTwoDigits(clockText, 3, Rem(clock, MinutesPerHour));
