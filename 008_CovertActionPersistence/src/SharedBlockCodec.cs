@@ -73,10 +73,10 @@ public static class SharedBlockCodec
     /// <paramref name="state"/>'s <c>NCast</c>/<c>NEvents</c> are passed on to the table
     /// codec.</summary>
     public static void LoadCampaign(ReadOnlySpan<byte> block, SharedState state)
-        => CampaignTablesCodec.Load(block.Slice(0x400), state.NCast, state.NEvents, state.Campaign);
+        => CampaignTablesCodec.Load(block.Slice(SharedState.TablesOffset), state.NCast, state.NEvents, state.Campaign);
 
     /// <summary>Store the SHARED block's <i>campaign</i> part. This is the inverse of
     /// <see cref="LoadCampaign"/> and delegates to <see cref="CampaignTablesCodec.Store"/>.</summary>
     public static void StoreCampaign(SharedState state, Span<byte> block)
-        => CampaignTablesCodec.Store(state.Campaign, block.Slice(0x400));
+        => CampaignTablesCodec.Store(state.Campaign, block.Slice(SharedState.TablesOffset));
 }

@@ -11,9 +11,9 @@ namespace CovertAction.Persistence.Dgroup;
 public static partial class BugDgroup
 {
     /// <summary>
-    /// Scratch register slot pairs (holding offset, destination).
+    /// Scratch byte ranges (start, end).
     /// </summary>
-    public static IReadOnlyList<(int HoldsOffset, int Dest)> Scratch { get; } = [
+    public static IReadOnlyList<(int Start, int End)> Scratch { get; } = [
         (12020, 12022),
         (14862, 14878),
         (14846, 14862),

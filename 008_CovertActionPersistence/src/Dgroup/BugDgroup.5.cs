@@ -5,7 +5,7 @@ using CovertAction.Core.Electronics;
 namespace CovertAction.Persistence.Dgroup;
 
 /// <summary>
-/// 盗聴用セクション。
+/// The wiretapping section.
 /// </summary>
 public static partial class BugDgroup
 {
@@ -51,6 +51,6 @@ public static partial class BugDgroup
         .. Enumerable.Range(0, 2).Select(sex => Texts(s => s.Names.FirstNames[sex])),
         .. Enumerable.Range(0, 11).Select(index => Bytes(s => s.Palettes[index])),
         .. Enumerable.Range(0, 4).Select(kind => Texts(s => s.KeyPhrases[kind])),
-        .. Enumerable.Range(0, 4).Select(level => Text(s => s.BuildingKinds[level], (s, v) => s.BuildingKinds[level] = v)),
+        .. Enumerable.Range(0, 4).Select(kind => Text(s => s.BuildingKinds[kind], (s, v) => s.BuildingKinds[kind] = v)),
     ]);
 }

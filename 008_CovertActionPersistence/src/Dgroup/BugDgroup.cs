@@ -20,16 +20,16 @@ public static partial class BugDgroup
     {
         // Each Int16Array element takes two bytes. The 8 moves at 146 fill 146..161, so BUGMoveY
         // starts at 162 and the truth tables start at 178.
-        StateLayout<ElectronicsState> s = new StateLayout<ElectronicsState>("BUG DGROUP")
+        StateLayout<ElectronicsState> layout = new StateLayout<ElectronicsState>("BUG DGROUP")
             .Int16Array(146, 8, "DS:0092 BUGMoveX", bg => bg.BUGMoveX)
             .Int16Array(162, 8, "DS:00a2 BUGMoveY", bg => bg.BUGMoveY);
         // Row tables use two-byte cells. The 12 × 8 cells from 178 take 192 bytes and end at 370,
         // where the person records start.
-        Rows(s, 178, "DS:00b2 truth_tables", 12, 8, bg => bg.TruthTables);
+        Rows(layout, 178, "DS:00b2 truth_tables", 12, 8, bg => bg.TruthTables);
         // Each raster-port pointer sits 18 bytes after its own part: 5448 → 5466, 5694 → 5712,
         // 12022 → 12040. The array lists the parts a pointer may refer to. RpBack and Rp1 can each
         // point at either RpBackX or Rp1X, and RpSprite only at RpSpriteX.
-        s = s
+        layout = layout
             .Part(5448, "DS:1548 RpBackX", RasterPortLayout.Layout,
                 bg => bg.RpBackX)
             .Pointer(5466, "DS:155a RpBack",
@@ -63,16 +63,16 @@ public static partial class BugDgroup
             // this copy. Capturing index instead would make every accessor read palette[5] once
             // the loop has ended.
             int idx = index;
-            s.Bytes(5716 + 17 * idx, 17, $"DS:1654 palette {idx}",
+            layout.Bytes(5716 + 17 * idx, 17, $"DS:1654 palette {idx}",
                 bg => bg.Palettes[idx]);
         }
-        s = s
+        layout = layout
             .UInt32(14204, "DS:377c holdrand",
                 bg => bg.Random.State, (bg, v) => bg.Random.State = v);
         // The 7 × 5 two-byte cells span 70 bytes, 22860..22929, just below the plot record at
         // 22930.
-        Rows(s, 22860, "DS:594c BUGchip", 7, 5, bg => bg.BUGchip);
-        s.Int16(23584, "DS:5c20 random_seed",
+        Rows(layout, 22860, "DS:594c BUGchip", 7, 5, bg => bg.BUGchip);
+        layout.Int16(23584, "DS:5c20 random_seed",
                 bg => bg.RandomSeed, (bg, v) => bg.RandomSeed = v)
             .Int16(23586, "DS:5c22 best_phones",
                 bg => bg.BestPhones, (bg, v) => bg.BestPhones = v)
@@ -94,20 +94,20 @@ public static partial class BugDgroup
                 bg => bg.AlarmCount, (bg, v) => bg.AlarmCount = v);
         // connect (7 × 10 cells, 140 bytes) and pin (14 × 10 cells, 280 bytes) are adjacent.
         // Together they end at 30242, where the terminal flags begin.
-        Rows(s, 29822, "DS:747e connect", 7, 10, bg => bg.Connect);
-        Rows(s, 29962, "DS:750a pin", 14, 10, bg => bg.Pin);
-        s.FlagArray(30242, 10, "DS:7622 terminal_flags",
+        Rows(layout, 29822, "DS:747e connect", 7, 10, bg => bg.Connect);
+        Rows(layout, 29962, "DS:750a pin", 14, 10, bg => bg.Pin);
+        layout.FlagArray(30242, 10, "DS:7622 terminal_flags",
                 bg => bg.TerminalFlags)
             .Int16(32180, "DS:7db4 time_left",
                 bg => bg.TimeLeft, (bg, v) => bg.TimeLeft = v)
             .Int16(33396, "DS:8274 chip_type_limit",
                 bg => bg.ChipTypeLimit, (bg, v) => bg.ChipTypeLimit = v);
         // The 40 × 25 two-byte cells take 2000 bytes and end at 35852, where phones_ok sits.
-        Rows(s, 33852, "DS:843c board", 40, 25, bg => bg.Board);
+        Rows(layout, 33852, "DS:843c board", 40, 25, bg => bg.Board);
         // The strings from 5801 up to clock_str at 5984 form one packed run. Each width is the
         // next string's offset minus this one's, e.g. 5801 + 9 = 5810, so changing a width shifts
         // every later string.
-        s.Int16(35852, "DS:8c0c phones_ok",
+        layout.Int16(35852, "DS:8c0c phones_ok",
                 bg => bg.PhonesOk, (bg, v) => bg.PhonesOk = v)
             .Int16(36758, "DS:8f96 base_level",
                 bg => bg.BaseLevel, (bg, v) => bg.BaseLevel = v)
@@ -149,7 +149,7 @@ public static partial class BugDgroup
         // The four disk_files slots hold the fixed offsets of the disk file name strings, at
         // two-byte steps over 12012..12019. animation_file refers to the 14-byte name buffer at
         // 11828.
-        s.Int16(5692, "DS:163c expected_disk",
+        layout.Int16(5692, "DS:163c expected_disk",
                 bg => bg.Disk.DefaultDisk, (bg, v) => bg.Disk.DefaultDisk = v)
             .Text(11694, 21, "DS:2dae str_one_moment",
                 bg => bg.Menu.StrOneMoment, (bg, v) => bg.Menu.StrOneMoment = v)
@@ -259,16 +259,16 @@ public static partial class BugDgroup
                 bg => bg.Menu.MenuBottom, (bg, v) => bg.Menu.MenuBottom = v);
         // Each record block spans the product of its two sizes. 16 × 64 = 1024 bytes from 370 ends
         // at 1394, where the location records begin.
-        Records(s, 370, "DS:0172 ps", 16, 64, CampaignLayouts.Person, bg => bg.Ps);
+        Records(layout, 370, "DS:0172 ps", CampaignLayouts.PersonSize, 64, CampaignLayouts.Person, bg => bg.Ps);
         // 12 × 256 = 3072 bytes, ending at 4466, where the clue records start.
-        Records(s, 1394, "DS:0572 lc", 12, 256, CampaignLayouts.Location, bg => bg.Lc);
-        Records(s, 24114, "DS:5e32 ct", 34, 16, CampaignLayouts.City, bg => bg.Ct);
-        Records(s, 32704, "DS:7fc0 org", 36, 16, CampaignLayouts.Org, bg => bg.Org);
-        Records(s, 30644, "DS:77b4 ac", 48, 32, CampaignLayouts.Activity, bg => bg.Ac);
-        Records(s, 4466, "DS:1172 cl", 12, 80, CampaignLayouts.Clue, bg => bg.Cl);
-        Records(s, 24664, "DS:6058 sn", 14, 128, CampaignLayouts.Synopsis, bg => bg.Sn);
-        Records(s, 26464, "DS:6760 ev", 44, 64, CampaignLayouts.Event, bg => bg.Ev);
-        s = s
+        Records(layout, 1394, "DS:0572 lc", CampaignLayouts.LocationSize, 256, CampaignLayouts.Location, bg => bg.Lc);
+        Records(layout, 24114, "DS:5e32 ct", CampaignLayouts.CitySize, 16, CampaignLayouts.City, bg => bg.Ct);
+        Records(layout, 32704, "DS:7fc0 org", CampaignLayouts.OrgSize, 16, CampaignLayouts.Org, bg => bg.Org);
+        Records(layout, 30644, "DS:77b4 ac", CampaignLayouts.ActivitySize, 32, CampaignLayouts.Activity, bg => bg.Ac);
+        Records(layout, 4466, "DS:1172 cl", CampaignLayouts.ClueSize, 80, CampaignLayouts.Clue, bg => bg.Cl);
+        Records(layout, 24664, "DS:6058 sn", CampaignLayouts.SynopsisSize, 128, CampaignLayouts.Synopsis, bg => bg.Sn);
+        Records(layout, 26464, "DS:6760 ev", CampaignLayouts.EventSize, 64, CampaignLayouts.Event, bg => bg.Ev);
+        layout = layout
             .Part(22930, "DS:5992 pl", CampaignLayouts.Plot, bg => bg.Pl)
             .Text(11082, 9, "DS:2b4a clock_text",
                 bg => bg.ClockText, (bg, v) => bg.ClockText = v)
@@ -293,8 +293,8 @@ public static partial class BugDgroup
             .Int16Array(35888, 16, "DS:8c30 org_counters",
                 bg => bg.OrgCounters);
         // 6 × 32 = 192 bytes, ending at 33848, the GMode byte.
-        Records(s, 33656, "DS:8378 ac2", 6, 32, CampaignLayouts.Activity2, bg => bg.Ac2);
-        s.Bytes(6816, 32, "DS:1aa0 bit_count",
+        Records(layout, 33656, "DS:8378 ac2", CampaignLayouts.Activity2Size, 32, CampaignLayouts.Activity2, bg => bg.Ac2);
+        layout.Bytes(6816, 32, "DS:1aa0 bit_count",
                 bg => bg.BitCount)
             .Int16(22852, "DS:5944 popup_anchor_x",
                 bg => bg.PopupAnchorX, (bg, v) => bg.PopupAnchorX = v)
@@ -334,7 +334,7 @@ public static partial class BugDgroup
             .Text(6715, 5, "DS:1a3b building in",
                 bg => bg.IntelTexts.BuildingIn, (bg, v) => bg.IntelTexts.BuildingIn = v);
         // The month names start right after the 32-byte bit_count table at 6816.
-        TextTable(s, 6848, "DS:1ac0 month_names", MonthTexts, bg => bg.MonthNames);
+        TextTable(layout, 6848, "DS:1ac0 month_names", MonthTexts, bg => bg.MonthNames);
         // Eight key-phrase tables of 8 entries each, at a 16-byte stride, which gives two bytes
         // per entry. Kind 7 starts at 8004 + 112 = 8116 and takes texts 56..63.
         for (int kind = 0; kind < 8; kind++)
@@ -342,11 +342,11 @@ public static partial class BugDgroup
             // This is copied for the same reason as in the palette loop: the lambda needs this
             // iteration's kind, not the shared loop variable.
             int k = kind;
-            TextTable(s, 8004 + 16 * k, $"DS:1f44 key_phrases[{k}]",
+            TextTable(layout, 8004 + 16 * k, $"DS:1f44 key_phrases[{k}]",
                 KeyPhraseTexts[(8 * k)..(8 * (k + 1))],
                 bg => bg.KeyPhrases[k]);
         }
-        s.Text(8422, 3, "DS:20e6 str_amount_00",
+        layout.Text(8422, 3, "DS:20e6 str_amount_00",
                 bg => bg.StrAmount00, (bg, v) => bg.StrAmount00 = v)
             .Text(8425, 4, "DS:20e9 str_amount_000",
                 bg => bg.StrAmount000, (bg, v) => bg.StrAmount000 = v)
@@ -355,17 +355,17 @@ public static partial class BugDgroup
         (int Offset, int Width)[] buildingKinds = { (9256, 9), (9265, 7), (9272, 11), (9283, 12), (9295, 8) };
         // The building-kind names are packed strings: 9256 + 9 = 9265, and so on. The last one
         // ends at 9303, where the agent placeholder begins.
-        for (int level = 0; level < buildingKinds.Length; level++)
+        for (int i = 0; i < buildingKinds.Length; i++)
         {
-            int lv = level;
-            (int offset, int width) = buildingKinds[lv];
+            int kind = i;
+            (int offset, int width) = buildingKinds[kind];
             // The x4 format gives the four-digit lower-case hex used by the other labels, so 9256
             // becomes DS:2428.
-            s.Text(offset, width, $"DS:{offset:x4} building kind {lv + 1}",
-                bg => bg.BuildingKinds[lv],
-                (bg, v) => bg.BuildingKinds[lv] = v);
+            layout.Text(offset, width, $"DS:{offset:x4} building kind {kind + 1}",
+                bg => bg.BuildingKinds[kind],
+                (bg, v) => bg.BuildingKinds[kind] = v);
         }
-        s.Bytes(33400, 256, "DS:8278 token_tail_buf",
+        layout.Bytes(33400, 256, "DS:8278 token_tail_buf",
                 bg => bg.TokenTail.Bytes)
             .Text(9028, 48, "DS:2344 clearance notice",
                 bg => bg.ClearanceNotice, (bg, v) => bg.ClearanceNotice = v)
@@ -386,8 +386,8 @@ public static partial class BugDgroup
                 bg => bg.Names.AgentPlaceholder, (bg, v) => bg.Names.AgentPlaceholder = v)
             .Text(10599, 2, "DS:2967 name space",
                 bg => bg.Names.Space, (bg, v) => bg.Names.Space = v);
-        TextTable(s, 8974, "DS:230e message variable names", VariableNameTexts, bg => bg.VariableNameTexts);
-        TextTable(s, 8988, "DS:231c message variable values", VariableValueTexts, bg => bg.VariableValueTexts);
+        TextTable(layout, 8974, "DS:230e message variable names", VariableNameTexts, bg => bg.VariableNameTexts);
+        TextTable(layout, 8988, "DS:231c message variable values", VariableValueTexts, bg => bg.VariableValueTexts);
         // Two first-name tables of 64 entries each, at a 128-byte stride. Table 1 starts at 10730,
         // and the surnames follow at 10858.
         for (int sex = 0; sex < 2; sex++)
@@ -396,13 +396,13 @@ public static partial class BugDgroup
             int sx = sex;
             // Each slice hands 64 of the first-name texts to one table, so sx = 1 takes texts
             // 64..127.
-            TextTable(s, 10602 + 128 * sx, $"DS:296a first names[{sx}]",
+            TextTable(layout, 10602 + 128 * sx, $"DS:296a first names[{sx}]",
                 FirstNameTexts[(64 * sx)..(64 * (sx + 1))],
                 bg => bg.Names.FirstNames[sx]);
         }
-        TextTable(s, 10858, "DS:2a6a surnames", SurnameTexts, bg => bg.Names.Surnames);
-        AddDossierTexts(s);
+        TextTable(layout, 10858, "DS:2a6a surnames", SurnameTexts, bg => bg.Names.Surnames);
+        AddDossierTexts(layout);
 
-        return CampaignCopyLayout.AddBug(s);
+        return CampaignCopyLayout.AddBug(layout);
     }
 }

@@ -15,14 +15,12 @@ namespace CovertAction.Persistence.Dgroup;
 public static class ChaseDgroup {
   /// <summary>
   /// Bytes in one car record, since CarLayout's last field is a two-byte value at 18. It is the
-  /// stride of cars[] (0x4290, 0x42A4, 0x42B8, ending at weave_toggle 0x42cc). It is also the
-  /// length of the "Please insert Disk " text, whose 20 bytes end at 0x19aa where the next text
-  /// starts, so changing it moves both.
+  /// stride of cars[] (0x4290, 0x42A4, 0x42B8, ending at weave_toggle 0x42cc).
   /// </summary>
   private const int CarSize = 20;
 
   /// <summary>Scratch byte ranges in DGROUP.</summary>
-  public static IReadOnlyList<(int Offset, int Size)> Scratch { get; } = [
+  public static IReadOnlyList<(int Start, int End)> Scratch { get; } = [
     (0x19F4, 0x19F6),
     (0x1F53, 0x1F55),
     (0x1F5E, 0x1F60),
@@ -99,7 +97,7 @@ public static class ChaseDgroup {
       .Text(0xD8, 4, "DS:00d8 StrSheTurns", static s => s.StrSheTurns, static (s, v) => s.StrSheTurns = v)
       .Text(0xDC, 57, "DS:00dc StrTurnsCorner", static s => s.StrTurnsCorner, static (s, v) => s.StrTurnsCorner = v);
 
-    result = result
+    result
       .Text(0x115, 49, "DS:0115 StrLessObvious",
         static s => s.StrLessObvious, static (s, v) => s.StrLessObvious = v)
       .Text(0x146, 60, "DS:0146 StrDashIntoBuilding",
@@ -109,7 +107,7 @@ public static class ChaseDgroup {
       .Text(0x189, 67, "DS:0189 StrPullsOver", static s => s.StrPullsOver, static (s, v) => s.StrPullsOver = v)
       .Text(0x1CC, 37, "DS:01cc StrRunOffRoad", static s => s.StrRunOffRoad, static (s, v) => s.StrRunOffRoad = v);
 
-    result = result
+    result
       .Text(0x1F1, 9, "DS:01f1 StrYouRun", static s => s.StrYouRun, static (s, v) => s.StrYouRun = v)
       .Text(0x1FA, 4, "DS:01fa StrHis", static s => s.StrHis, static (s, v) => s.StrHis = v)
       .Text(0x1FE, 4, "DS:01fe StrHer", static s => s.StrHer, static (s, v) => s.StrHer = v)
@@ -121,7 +119,7 @@ public static class ChaseDgroup {
 
     // chase_mode and, further down, Status and outcome are kept as shorts in the image. C# enum
     // casts accept any value, so an unknown mode survives a round trip unchanged.
-    var banks = result
+    result
       .Bytes(0x1634, 16, "DS:1634 cga_pattern_menu_a", static s => s.ColorMapA)
       .Bytes(0x1644, 160, "DS:1644 cga_pattern_menu_b", static s => s.ColorMapB)
       .Bytes(0x16E4, 16, "DS:16e4 cga_pattern_cars", static s => s.CgaPatternCars)
@@ -132,9 +130,9 @@ public static class ChaseDgroup {
       .Int16(0x16F8, "DS:16f8 default_disk",
         static s => s.Disk.DefaultDisk, static (s, v) => s.Disk.DefaultDisk = v);
     // The loops below call result.Part and drop the returned value, so each registration must add
-    // to result itself, and banks is the same chain. palette_chase ends at 0x170B, just before
+    // to result itself. palette_chase ends at 0x170B, just before
     // gauge_rects at 0x170C.
-    banks.Bytes(0x16FA, 17, "DS:16fa palette_chase", static s => s.PaletteChase)
+    result.Bytes(0x16FA, 17, "DS:16fa palette_chase", static s => s.PaletteChase)
       .Int16(0x178C, "DS:178c chase_pic_buffer",
         static s => s.ChasePicBuffer, static (s, v) => s.ChasePicBuffer = v)
       .Bytes(0x178E, 17, "DS:178e palette_plain", static s => s.PalettePlain)
@@ -244,7 +242,7 @@ public static class ChaseDgroup {
         static s => s.Disk.DiskFileNames[2], static (s, v) => s.Disk.DiskFileNames[2] = v)
       .Text(0x198f, 7, "DS:198f disk 4 file name",
         static s => s.Disk.DiskFileNames[3], static (s, v) => s.Disk.DiskFileNames[3] = v)
-      .Text(0x1996, CarSize, "DS:1996 \"Please insert Disk \"",
+      .Text(0x1996, 20, "DS:1996 \"Please insert Disk \"",
         static s => s.Disk.StrPleaseInsertDisk, static (s, v) => s.Disk.StrPleaseInsertDisk = v)
       .Text(0x19aa, 23, "DS:19aa 3.5 inch line",
         static s => s.Disk.StrIf35InsertDisk, static (s, v) => s.Disk.StrIf35InsertDisk = v)

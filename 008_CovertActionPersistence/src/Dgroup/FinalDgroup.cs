@@ -29,8 +29,7 @@ public static class FinalDgroup
     private const int RankNames = 0x3ae0;   // 8 nul-terminated job names
 
     /// <summary>
-    /// The fields add up to 2 + 32 + 5 × 2 = 44 bytes, matching FameEntrySize, which is also the
-    /// pitch of the ev table.
+    /// The fields add up to 2 + 32 + 5 × 2 = 44 bytes, matching FameEntrySize.
     /// </summary>
     public static StateLayout<FameEntry> FameEntry { get; } = new StateLayout<FameEntry>("fame_entry")
         .Int16(0, "+0x00 score", r => r.Score, (r, v) => r.Score = v)
@@ -201,23 +200,22 @@ public static class FinalDgroup
     private static StateLayout<FinalState> Build()
     {
         var layout = new StateLayout<FinalState>("FINAL DGROUP");
-        Records(layout, 0x0188, "DS:0188 ps", 64, 16, CampaignLayouts.Person, s => s.Ps);
+        Records(layout, 0x0188, "DS:0188 ps", 64, CampaignLayouts.PersonSize, CampaignLayouts.Person, s => s.Ps);
         // 256 × 12 = 0xc00 bytes, so lc ends at 0x1188, where cl begins.
-        Records(layout, 0x0588, "DS:0588 lc", 256, 12, CampaignLayouts.Location, s => s.Lc);
-        Records(layout, 0x1188, "DS:1188 cl", 80, 12, CampaignLayouts.Clue, s => s.Cl);
-        Records(layout, 0x8294, "DS:8294 ct", 16, 34, CampaignLayouts.City, s => s.Ct);
-        Records(layout, 0xa7be, "DS:a7be org", 16, 36, CampaignLayouts.Org, s => s.Org);
+        Records(layout, 0x0588, "DS:0588 lc", 256, CampaignLayouts.LocationSize, CampaignLayouts.Location, s => s.Lc);
+        Records(layout, 0x1188, "DS:1188 cl", 80, CampaignLayouts.ClueSize, CampaignLayouts.Clue, s => s.Cl);
+        Records(layout, 0x8294, "DS:8294 ct", 16, CampaignLayouts.CitySize, CampaignLayouts.City, s => s.Ct);
+        Records(layout, 0xa7be, "DS:a7be org", 16, CampaignLayouts.OrgSize, CampaignLayouts.Org, s => s.Org);
         // 32 records of 48 bytes fill 0x9fa6 to 0xa5a6, where entry_mode sits.
-        Records(layout, 0x9fa6, "DS:9fa6 ac", 32, 48, CampaignLayouts.Activity, s => s.Ac);
+        Records(layout, 0x9fa6, "DS:9fa6 ac", 32, CampaignLayouts.ActivitySize, CampaignLayouts.Activity, s => s.Ac);
         // 32 × 6 = 0xc0 bytes, ending at 0xae2c, the GMode byte.
-        Records(layout, 0xad6c, "DS:ad6c ac2", 32, 6, CampaignLayouts.Activity2, s => s.Ac2);
-        // The ev table uses the same 44-byte pitch. 64 × 44 = 0xb00, so it ends at 0x96ca, the
-        // NextSyn word.
-        Records(layout, 0x8bca, "DS:8bca ev", 64, FameEntrySize, CampaignLayouts.Event, s => s.Ev);
-        Records(layout, 0x84b8, "DS:84b8 sn", 128, 14, CampaignLayouts.Synopsis, s => s.Sn);
+        Records(layout, 0xad6c, "DS:ad6c ac2", 32, CampaignLayouts.Activity2Size, CampaignLayouts.Activity2, s => s.Ac2);
+        // 64 × 44 = 0xb00, so the ev table ends at 0x96ca, the NextSyn word.
+        Records(layout, 0x8bca, "DS:8bca ev", 64, CampaignLayouts.EventSize, CampaignLayouts.Event, s => s.Ev);
+        Records(layout, 0x84b8, "DS:84b8 sn", 128, CampaignLayouts.SynopsisSize, CampaignLayouts.Synopsis, s => s.Sn);
         // 4 × 18 = 72 bytes, ending at 0xac68, the masterminds_caught word. The 256-byte
         // macro_scratch at 0xac6c likewise ends at 0xad6c, where ac2 begins.
-        Records(layout, 0xac20, "DS:ac20 mc", 4, 18, CampaignLayouts.MacGuffins, s => s.Mc);
+        Records(layout, 0xac20, "DS:ac20 mc", 4, CampaignLayouts.MacGuffinsSize, CampaignLayouts.MacGuffins, s => s.Mc);
         layout = layout
             .Part(0x7df2, "DS:7df2 pl", CampaignLayouts.Plot, s => s.Pl)
             .Int16(0x84b6, "DS:84b6 Nperson", s => s.Nperson, (s, v) => s.Nperson = v)
@@ -324,7 +322,7 @@ public static class FinalDgroup
         for (var index = 0; index < VariableValueBuffers.Length; index++)
         {
             var i = index;
-            (int value, int length) = VariableValueBuffers[i];
+            (int at, int length) = VariableValueBuffers[i];
             // There are seven 8-byte names from 0x3da8 and two adjacent tables of seven pointers.
             // The name pointers fill 0x3eca to 0x3ed8, and the value pointers start at 0x3ed8.
             layout = layout
@@ -332,8 +330,8 @@ public static class FinalDgroup
                     VariableNameTexts + 8 * i)
                 .Text(VariableNameTexts + 8 * i, 8, $"DS:{VariableNameTexts + 8 * i:x4} variable name {i}",
                     s => s.VariableNameTexts[i], (s, v) => s.VariableNameTexts[i] = v)
-                .FixedPointer(0x3ed8 + 2 * i, $"DS:3ed8 macro_values[{i}]", value)
-                .Text(value, length, $"DS:{value:x4} variable value {i}",
+                .FixedPointer(0x3ed8 + 2 * i, $"DS:3ed8 macro_values[{i}]", at)
+                .Text(at, length, $"DS:{at:x4} variable value {i}",
                     s => s.VariableValueTexts[i], (s, v) => s.VariableValueTexts[i] = v);
         }
         layout = layout
@@ -657,7 +655,7 @@ public static class FinalDgroup
                     s => s.Saves.SlotFileHandle, (s, v) => s.Saves.SlotFileHandle = v)
                 .Int16(24054, "DS:5df6 slot_first_word",
                     s => s.Saves.SlotLevel, (s, v) => s.Saves.SlotLevel = v)
-                .Bytes(39920, 654, "DS:9bf0 slot_block", s => s.Saves.SlotBlock)
+                .Bytes(39920, SaveScreenState.SlotBlockLength, "DS:9bf0 slot_block", s => s.Saves.SlotBlock)
                 .Bytes(24032, 16, "DS:5de0 digits_slot", s => s.Saves.Digits.Bytes);
         (int at, int length)[] saveTexts =
         [

@@ -31,7 +31,7 @@ public static partial class GameDgroup {
         layout.Int16(21932, "DS:55ac slot_scope_word",
                 s => s.Saves.SlotLevel,
                 (s, v) => s.Saves.SlotLevel = v);
-        layout.Bytes(37872, 654, "DS:93f0 slot_block_copy",
+        layout.Bytes(37872, SaveScreenState.SlotBlockLength, "DS:93f0 slot_block_copy",
                 s => s.Saves.SlotBlock);
         layout.Bytes(21910, 16, "DS:5596 slot_number_text",
                 s => s.Saves.Digits.Bytes);

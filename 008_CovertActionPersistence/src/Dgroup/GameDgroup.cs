@@ -23,33 +23,33 @@ public static partial class GameDgroup
         var layout = new StateLayout<CampaignState>("GAME DGROUP");
 
         // The parsed database records, each an array of fixed-size entries.
-        Records(layout, 148, "DS:0094 ps", 16, 64, CampaignLayouts.Person, s => s.Ps);
+        Records(layout, 148, "DS:0094 ps", CampaignLayouts.PersonSize, 64, CampaignLayouts.Person, s => s.Ps);
         // ps spans 16 × 64 = 1024 bytes from 148 and ends at 1172, where lc begins. lc spans 12 ×
         // 256 = 3072 bytes and reaches cl at 4244.
-        Records(layout, 1172, "DS:0494 lc", 12, 256, CampaignLayouts.Location, s => s.Lc);
+        Records(layout, 1172, "DS:0494 lc", CampaignLayouts.LocationSize, 256, CampaignLayouts.Location, s => s.Lc);
         // cl spans 12 × 80 = 960 bytes and ends at 5204, the Int16 Sprung. Growing either number
         // would overlap it.
-        Records(layout, 4244, "DS:1094 cl", 12, 80, CampaignLayouts.Clue, s => s.Cl);
+        Records(layout, 4244, "DS:1094 cl", CampaignLayouts.ClueSize, 80, CampaignLayouts.Clue, s => s.Cl);
 
         // ct spans 34 × 16 = 544 bytes and ends at 31934, short of Nperson at 31936.
-        Records(layout, 31390, "DS:7a9e ct", 34, 16, CampaignLayouts.City, s => s.Ct);
+        Records(layout, 31390, "DS:7a9e ct", CampaignLayouts.CitySize, 16, CampaignLayouts.City, s => s.Ct);
         // sn spans 14 × 128 = 1792 bytes and ends at 33730, before last_hint at 33732 and ev at
         // 33734.
-        Records(layout, 31938, "DS:7cc2 sn", 14, 128, CampaignLayouts.Synopsis, s => s.Sn);
+        Records(layout, 31938, "DS:7cc2 sn", CampaignLayouts.SynopsisSize, 128, CampaignLayouts.Synopsis, s => s.Sn);
         // ev spans 44 × 64 = 2816 bytes and ends at 36550, which is exactly NextSyn.
-        Records(layout, 33734, "DS:83c6 ev", 44, 64, CampaignLayouts.Event, s => s.Ev);
+        Records(layout, 33734, "DS:83c6 ev", CampaignLayouts.EventSize, 64, CampaignLayouts.Event, s => s.Ev);
         // ac spans 48 × 32 = 1536 bytes and ends at 40358. ac2 below uses the same 32.
-        Records(layout, 38822, "DS:97a6 ac", 48, 32, CampaignLayouts.Activity, s => s.Ac);
+        Records(layout, 38822, "DS:97a6 ac", CampaignLayouts.ActivitySize, 32, CampaignLayouts.Activity, s => s.Ac);
         // org spans 36 × 16 = 576 bytes and ends at 41460.
-        Records(layout, 40884, "DS:9fb4 org", 36, 16, CampaignLayouts.Org, s => s.Orgs);
+        Records(layout, 40884, "DS:9fb4 org", CampaignLayouts.OrgSize, 16, CampaignLayouts.Org, s => s.Orgs);
         // mc spans 18 × 4 = 72 bytes and ends at 42076, two bytes short of the replace_substrings
         // tail at 42078.
-        Records(layout, 42004, "DS:a414 mc", 18, 4, CampaignLayouts.MacGuffins, s => s.Mc);
+        Records(layout, 42004, "DS:a414 mc", CampaignLayouts.MacGuffinsSize, 4, CampaignLayouts.MacGuffins, s => s.Mc);
         // The shapes of the incoming banner.
         Records(layout, 7714, "DS:1e22 incoming_banner_shapes", 12, 49, ShapeLayout, s => s.BannerShapes);
         // ac2 spans 6 × 32 = 192 bytes from 42334, which is exactly where the 256-byte
         // replace_substrings tail ends. It finishes at 42526, the GMode character.
-        Records(layout, 42334, "DS:a55e ac2", 6, 32, CampaignLayouts.Activity2, s => s.Ac2);
+        Records(layout, 42334, "DS:a55e ac2", CampaignLayouts.Activity2Size, 32, CampaignLayouts.Activity2, s => s.Ac2);
 
         // The plot, and what the campaign has settled, in a sixteen-entry
         // table each.
@@ -414,12 +414,12 @@ public static partial class GameDgroup
             // C# keeps a single `sex` variable for the whole for loop. A lambda that captured it
             // directly would read 2 once the loop had ended, and would then index FirstNames[2].
             // The copy gives each table's selector its own fixed value.
-            int s = sex;
+            int table = sex;
             // Each table spans 128 bytes, which is 64 names at 2 bytes each, so sex 0 begins at
             // 7210 and sex 1 at 7338. The slice takes names 0–63 for sex 0 and 64–127 for sex 1,
             // so FirstNameTexts needs at least 128 entries or the range fails.
             TextTable(layout, 7210 + 128 * sex, $"DS:1c2a first_name_table[{sex}]",
-                FirstNameTexts[(64 * s)..(64 * (s + 1))], st => st.FirstNames[s]);
+                FirstNameTexts[(64 * table)..(64 * (table + 1))], st => st.FirstNames[table]);
         }
         // The surname table begins at 7466 = 7210 + 2 × 128, directly after the second first-name
         // table.

@@ -55,18 +55,14 @@ public static partial class TacDgroup
         (9356, 4), (9360, 4), (9364, 4), (9368, 4), (9372, 4), (9376, 4), (9380, 4), (9384, 4), (9388, 4), (9392, 4), (9396, 4), (9400, 4)
     ];
 
-    /// <summary>
-    /// GrenadeSize, RoomSize and ObjectTypeSize serve here only as lengths. Changing one of those
-    /// constants changes every text that uses it.
-    /// </summary>
     private static (int pointer, int length)[] RankNamesTexts =>
     [
-        (10060, 8), (10068, GrenadeSize), (10078, 11), (10089, 6), (10095, GrenadeSize), (10105, RoomSize), (10119, 13), (10132, 11)
+        (10060, 8), (10068, 10), (10078, 11), (10089, 6), (10095, 10), (10105, 14), (10119, 13), (10132, 11)
     ];
 
     private static (int pointer, int length)[] ClueMethodsTexts =>
     [
-        (10950, 18), (10968, 19), (10987, ObjectTypeSize), (11007, 19), (11026, 16), (11042, 19), (11061, 18)
+        (10950, 18), (10968, 19), (10987, 20), (11007, 19), (11026, 16), (11042, 19), (11061, 18)
     ];
 
     /// <summary>
@@ -74,11 +70,11 @@ public static partial class TacDgroup
     /// </summary>
     private static (int pointer, int length)[] ActivityPhrasesTexts =>
     [
-        (8812, GrenadeSize), (8822, 16), (8838, RoomSize), (8852, 15), (8867, 16), (8883, GrenadeSize), (8893, 16), (8909, 12),
-        (8921, 16), (8937, 16), (8953, GrenadeSize), (8963, 12), (8975, 16), (8991, 8), (8999, 12), (9011, 15),
-        (9026, 15), (9041, 12), (9053, 15), (9068, 12), (9080, RoomSize), (9094, 16), (9110, 12), (9122, GrenadeSize),
-        (9132, 12), (9144, 15), (9159, 15), (9174, GrenadeSize), (9184, 17), (9201, 16), (9217, 15), (9232, 15),
-        (9247, GrenadeSize), (9257, 17), (9274, 16), (9290, RoomSize), (9304, RoomSize), (9318, RoomSize), (9332, GrenadeSize), (9342, RoomSize)
+        (8812, 10), (8822, 16), (8838, 14), (8852, 15), (8867, 16), (8883, 10), (8893, 16), (8909, 12),
+        (8921, 16), (8937, 16), (8953, 10), (8963, 12), (8975, 16), (8991, 8), (8999, 12), (9011, 15),
+        (9026, 15), (9041, 12), (9053, 15), (9068, 12), (9080, 14), (9094, 16), (9110, 12), (9122, 10),
+        (9132, 12), (9144, 15), (9159, 15), (9174, 10), (9184, 17), (9201, 16), (9217, 15), (9232, 15),
+        (9247, 10), (9257, 17), (9274, 16), (9290, 14), (9304, 14), (9318, 14), (9332, 10), (9342, 14)
     ];
 
     private static (int pointer, int length)[] ClueTokensTexts =>
@@ -90,7 +86,7 @@ public static partial class TacDgroup
     [
         (12971, 7), (12978, 6), (12984, 8), (12992, 9), (13001, 8), (13009, 7),
         (13016, 7), (13023, 8), (13031, 8), (13039, 8), (13047, 6), (13053, 7),
-        (13060, 7), (13067, 8), (13075, GrenadeSize), (13085, 9), (13094, 7), (13101, 5),
+        (13060, 7), (13067, 8), (13075, 10), (13085, 9), (13094, 7), (13101, 5),
         (13106, 7), (13113, 6), (13119, 6), (13125, 6), (13131, 7), (13138, 7),
         (13145, 5), (13150, 7), (13157, 7), (13164, 6), (13170, 8), (13178, 8),
         (13186, 6), (13192, 7), (13199, 6), (13205, 5), (13210, 6), (13216, 7),
@@ -130,17 +126,17 @@ public static partial class TacDgroup
 
     private static (int pointer, int length)[] ClueLabels0Texts =>
     [
-        (10171, RoomSize), (10185, 13), (10198, 16), (10214, GrenadeSize), (10224, 12), (10236, RoomSize), (10250, 9), (10259, 11)
+        (10171, 14), (10185, 13), (10198, 16), (10214, 10), (10224, 12), (10236, 14), (10250, 9), (10259, 11)
     ];
 
     private static (int pointer, int length)[] ClueLabels1Texts =>
     [
-        (10270, RoomSize), (10284, 19), (10303, 15), (10318, 15), (10333, 18), (10351, 12), (10363, GrenadeSize), (10373, 13)
+        (10270, 14), (10284, 19), (10303, 15), (10318, 15), (10333, 18), (10351, 12), (10363, 10), (10373, 13)
     ];
 
     private static (int pointer, int length)[] ClueLabels2Texts =>
     [
-        (10386, 13), (10399, 13), (10412, GrenadeSize), (10422, 12), (10434, RoomSize), (10448, 13), (10461, RoomSize), (10475, 12)
+        (10386, 13), (10399, 13), (10412, 10), (10422, 12), (10434, 14), (10448, 13), (10461, 14), (10475, 12)
     ];
 
     private static (int pointer, int length)[] ClueLabels3Texts =>
@@ -150,7 +146,7 @@ public static partial class TacDgroup
 
     private static (int pointer, int length)[] ClueLabels4Texts =>
     [
-        (10557, GrenadeSize), (10567, 6), (10573, 8), (10581, 8), (10589, 11), (10600, GrenadeSize), (10610, GrenadeSize), (10620, GrenadeSize)
+        (10557, 10), (10567, 6), (10573, 8), (10581, 8), (10589, 11), (10600, 10), (10610, 10), (10620, 10)
     ];
 
     private static (int pointer, int length)[] ClueLabels5Texts =>
@@ -165,6 +161,6 @@ public static partial class TacDgroup
 
     private static (int pointer, int length)[] ClueLabels7Texts =>
     [
-        (10662, 17), (10679, 13), (10692, ObjectTypeSize), (10712, 12), (10724, 19), (10743, 13), (10756, 13), (10769, ObjectTypeSize)
+        (10662, 17), (10679, 13), (10692, 20), (10712, 12), (10724, 19), (10743, 13), (10756, 13), (10769, 20)
     ];
 }

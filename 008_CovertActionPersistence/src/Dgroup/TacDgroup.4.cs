@@ -13,9 +13,7 @@ public static partial class TacDgroup {
         // Each label's hex part is the decimal offset written in hex, for example 9692 = 0x25dc,
         // so the number and the label must change together. From DS:25dc to DS:274b the texts sit
         // end to end, so each size must equal the gap to the next offset. For example, 9693 + 52 =
-        // 9745, and 9746 + 36 = 9782. Where RoomTypeSize appears, the next entry starts 22 bytes
-        // later (9822 to 9844, and 11412 to 11434). Where ObjectTypeSize appears, the next entry
-        // starts 20 bytes later (11336 to 11356). The Words and Names entries are grouped by the
+        // 9745, and 9746 + 36 = 9782. The Words and Names entries are grouped by the
         // object they fill rather than by address, so they come after DS:363d even though most of
         // their offsets are lower. Words.In and Words.Space are separate copies from Dossier.In
         // and Names.Space, each bound to its own property, so editing one leaves the other
@@ -28,7 +26,7 @@ public static partial class TacDgroup {
             .Text(9784, 34, "DS:2638 PhotoPrefix", s => s.Dossier.PhotoPrefix, (s, v) => s.Dossier.PhotoPrefix = v)
             .Text(9818, 3, "DS:265a PhotoSuffix", s => s.Dossier.PhotoSuffix, (s, v) => s.Dossier.PhotoSuffix = v)
             .Text(9821, 1, "DS:265d SpottedPrefix", s => s.Dossier.SpottedPrefix, (s, v) => s.Dossier.SpottedPrefix = v)
-            .Text(9822, RoomTypeSize, "DS:265e SpottedMiddle", s => s.Dossier.SpottedMiddle, (s, v) => s.Dossier.SpottedMiddle = v)
+            .Text(9822, 22, "DS:265e SpottedMiddle", s => s.Dossier.SpottedMiddle, (s, v) => s.Dossier.SpottedMiddle = v)
             .Text(9844, 2, "DS:2674 SpottedSuffix", s => s.Dossier.SpottedSuffix, (s, v) => s.Dossier.SpottedSuffix = v)
             .Text(9846, 1, "DS:2676 MemberPrefix", s => s.Dossier.MemberPrefix, (s, v) => s.Dossier.MemberPrefix = v)
             .Text(9847, 41, "DS:2677 MemberMiddle", s => s.Dossier.MemberMiddle, (s, v) => s.Dossier.MemberMiddle = v)
@@ -42,7 +40,7 @@ public static partial class TacDgroup {
             .Text(10019, 39, "DS:2723 RecruiterPrefix", s => s.Dossier.RecruiterPrefix, (s, v) => s.Dossier.RecruiterPrefix = v)
             .Text(10058, 2, "DS:274a RecruiterSuffix", s => s.Dossier.RecruiterSuffix, (s, v) => s.Dossier.RecruiterSuffix = v)
             .Text(11079, 5, "DS:2b47 ClueTitle", s => s.Dossier.ClueTitle, (s, v) => s.Dossier.ClueTitle = v)
-            .Text(11084, GrenadeSize, "DS:2b4c Source", s => s.Dossier.Source, (s, v) => s.Dossier.Source = v)
+            .Text(11084, 10, "DS:2b4c Source", s => s.Dossier.Source, (s, v) => s.Dossier.Source = v)
             .Text(11094, 2, "DS:2b56 Slash", s => s.Dossier.Slash, (s, v) => s.Dossier.Slash = v)
             .Text(11096, 2, "DS:2b58 ReportNewline", s => s.Dossier.ReportNewline, (s, v) => s.Dossier.ReportNewline = v)
             .Text(11098, 11, "DS:2b5a MethodLabel", s => s.Dossier.MethodLabel, (s, v) => s.Dossier.MethodLabel = v)
@@ -58,23 +56,23 @@ public static partial class TacDgroup {
             .Text(11247, 5, "DS:2bef ClueTagBasic", s => s.Dossier.ClueTagBasic, (s, v) => s.Dossier.ClueTagBasic = v)
             .Text(11252, 7, "DS:2bf4 ClueTagCase", s => s.Dossier.ClueTagCase, (s, v) => s.Dossier.ClueTagCase = v)
             .Text(11259, 7, "DS:2bfb ClueTagCast", s => s.Dossier.ClueTagCast, (s, v) => s.Dossier.ClueTagCast = v)
-            .Text(11266, GrenadeSize, "DS:2c02 CluesFile", s => s.Dossier.CluesFile, (s, v) => s.Dossier.CluesFile = v)
+            .Text(11266, 10, "DS:2c02 CluesFile", s => s.Dossier.CluesFile, (s, v) => s.Dossier.CluesFile = v)
             .Text(11277, 7, "DS:2c0d Name", s => s.Dossier.Name, (s, v) => s.Dossier.Name = v)
             .Text(11284, 7, "DS:2c14 Rank", s => s.Dossier.Rank, (s, v) => s.Dossier.Rank = v)
             .Text(11291, 7, "DS:2c1b Org", s => s.Dossier.Org, (s, v) => s.Dossier.Org = v)
             .Text(11298, 8, "DS:2c22 City", s => s.Dossier.City, (s, v) => s.Dossier.City = v)
-            .Text(11306, GrenadeSize, "DS:2c2a Recruited", s => s.Dossier.Recruited, (s, v) => s.Dossier.Recruited = v)
+            .Text(11306, 10, "DS:2c2a Recruited", s => s.Dossier.Recruited, (s, v) => s.Dossier.Recruited = v)
             .Text(11316, 5, "DS:2c34 By", s => s.Dossier.By, (s, v) => s.Dossier.By = v)
             .Text(11321, 5, "DS:2c39 In", s => s.Dossier.In, (s, v) => s.Dossier.In = v)
             .Text(11326, 2, "DS:2c3e Period", s => s.Dossier.Period, (s, v) => s.Dossier.Period = v)
             .Text(11328, 8, "DS:2c40 Role", s => s.Dossier.Role, (s, v) => s.Dossier.Role = v)
-            .Text(11336, ObjectTypeSize, "DS:2c48 RoleNotInvolved", s => s.Dossier.RoleNotInvolved, (s, v) => s.Dossier.RoleNotInvolved = v)
+            .Text(11336, 20, "DS:2c48 RoleNotInvolved", s => s.Dossier.RoleNotInvolved, (s, v) => s.Dossier.RoleNotInvolved = v)
             .Text(11356, 15, "DS:2c5c RoleUnknown", s => s.Dossier.RoleUnknown, (s, v) => s.Dossier.RoleUnknown = v)
             .Text(11371, 15, "DS:2c6b UnderArrest", s => s.Dossier.UnderArrest, (s, v) => s.Dossier.UnderArrest = v)
             .Text(11386, 12, "DS:2c7a Hiding", s => s.Dossier.Hiding, (s, v) => s.Dossier.Hiding = v)
             .Text(11398, 9, "DS:2c86 TurnedNote", s => s.Dossier.TurnedNote, (s, v) => s.Dossier.TurnedNote = v)
             .Text(11408, 2, "DS:2c90 Quote", s => s.Dossier.Quote, (s, v) => s.Dossier.Quote = v)
-            .Text(11412, RoomTypeSize, "DS:2c94 NotDecoded", s => s.Dossier.NotDecoded, (s, v) => s.Dossier.NotDecoded = v)
+            .Text(11412, 22, "DS:2c94 NotDecoded", s => s.Dossier.NotDecoded, (s, v) => s.Dossier.NotDecoded = v)
             .Text(11434, 8, "DS:2caa More", s => s.Dossier.More, (s, v) => s.Dossier.More = v)
             .Text(12026, 9, "DS:2efa MessageFile", s => s.Dossier.MessageFile, (s, v) => s.Dossier.MessageFile = v)
             .Text(12035, 9, "DS:2f03 MessageTemplate", s => s.Dossier.MessageTemplate, (s, v) => s.Dossier.MessageTemplate = v)
@@ -82,12 +80,12 @@ public static partial class TacDgroup {
             .Text(13804, 12, "DS:35ec MasterPlan", s => s.Dossier.MasterPlan, (s, v) => s.Dossier.MasterPlan = v)
             .Text(13816, 11, "DS:35f8 Secret", s => s.Dossier.Secret, (s, v) => s.Dossier.Secret = v)
             .Text(13827, 9, "DS:3603 Arrested", s => s.Dossier.Arrested, (s, v) => s.Dossier.Arrested = v)
-            .Text(13836, GrenadeSize, "DS:360c InHiding", s => s.Dossier.InHiding, (s, v) => s.Dossier.InHiding = v)
+            .Text(13836, 10, "DS:360c InHiding", s => s.Dossier.InHiding, (s, v) => s.Dossier.InHiding = v)
             .Text(13846, 8, "DS:3616 Turned", s => s.Dossier.Turned, (s, v) => s.Dossier.Turned = v)
             .Text(13854, 15, "DS:361e PersonnelFile", s => s.Dossier.PersonnelFile, (s, v) => s.Dossier.PersonnelFile = v)
             .Text(13869, 13, "DS:362d ActionTeam", s => s.Dossier.ActionTeam, (s, v) => s.Dossier.ActionTeam = v)
             .Text(13882, 3, "DS:363a Comma", s => s.Dossier.Comma, (s, v) => s.Dossier.Comma = v)
-            .Text(13885, RoomSize, "DS:363d NoActivity", s => s.Dossier.NoActivity, (s, v) => s.Dossier.NoActivity = v)
+            .Text(13885, 14, "DS:363d NoActivity", s => s.Dossier.NoActivity, (s, v) => s.Dossier.NoActivity = v)
             .Text(11443, 12, "DS:2cb3 Received", s => s.Dossier.Words.Received, (s, v) => s.Dossier.Words.Received = v)
             .Text(11455, 12, "DS:2cbf Sent", s => s.Dossier.Words.Sent, (s, v) => s.Dossier.Words.Sent = v)
             .Text(11467, 2, "DS:2ccb Space", s => s.Dossier.Words.Space, (s, v) => s.Dossier.Words.Space = v)

@@ -102,8 +102,7 @@ public static class CampaignCopyLayout
         // The small, scalar half.
         Int16(at.InCity, "InCity", state => state.InCity, (state, value) => state.InCity = value);
         Int16(at.AtLoc, "AtLoc", state => state.AtLoc, (state, value) => state.AtLoc = value);
-        // Status is written as its Int16 value and read back as Options. Sprung, below, is
-        // narrowed to short on write.
+        // Status is written as its Int16 value and read back as Options.
         Int16(at.Status, "Status", state => (short)state.Status, (state, value) => state.Status = (Options)value);
         Int16(at.TheCrime, "TheCrime", state => state.TheCrime, (state, value) => state.TheCrime = value);
         Int16(at.TheOrg1, "TheOrg1", state => state.TheOrg1, (state, value) => state.TheOrg1 = value);
@@ -121,7 +120,7 @@ public static class CampaignCopyLayout
         Int16(at.TheSeed, "TheSeed", state => state.TheSeed, (state, value) => state.TheSeed = value);
         Int16(at.NACTIVITY, "NACTIVITY", state => state.NACTIVITY, (state, value) => state.NACTIVITY = value);
         Int16(at.NEVENT, "NEVENT", state => state.NEVENT, (state, value) => state.NEVENT = value);
-        Int16(at.Sprung, "Sprung", state => (short)state.Sprung, (state, value) => state.Sprung = value);
+        Int16(at.Sprung, "Sprung", state => state.Sprung, (state, value) => state.Sprung = value);
         // GMode and CGA take one byte each; every other scalar here is an Int16.
         if (Fits(at.GMode, 1)) { layout.Char(at.GMode, Address<TState>(at.GMode, "GMode"), state => state.GMode, (state, value) => state.GMode = value); }
         if (Fits(at.CGA, 1)) { layout.Flag(at.CGA, Address<TState>(at.CGA, "CGA"), state => state.CGA, (state, value) => state.CGA = value); }
@@ -132,27 +131,27 @@ public static class CampaignCopyLayout
         Int16(at.Alerted, "Alerted", state => state.Alerted, (state, value) => state.Alerted = value);
 
         // The tables. 32 activities of 48 bytes, 32 of 6, 64 events of 44.
-        if (Fits(at.Pl, 654)) { layout.Part(at.Pl, Address<TState>(at.Pl, "pl"), CampaignLayouts.Plot, state => state.Pl); }
-        Table(at.Ac, "ac", CastCapacity, 48, CampaignLayouts.Activity, state => state.Ac);
-        Table(at.Ac2, "ac2", CastCapacity, 6, CampaignLayouts.Activity2, state => state.Ac2);
-        Table(at.Ev, "ev", EventCapacity, 44, CampaignLayouts.Event, state => state.Ev);
-        Table(at.Ct, "ct", 16, 34, CampaignLayouts.City, state => state.Ct);
-        Table(at.Org, "org", 16, 36, CampaignLayouts.Org, state => state.Org);
-        Table(at.Ps, "ps", EventCapacity, 16, CampaignLayouts.Person, state => state.Ps);
-        Table(at.Lc, "lc", 256, 12, CampaignLayouts.Location, state => state.Lc);
-        Table(at.Cl, "cl", 80, 12, CampaignLayouts.Clue, state => state.Cl);
-        Table(at.Sn, "sn", 128, 14, CampaignLayouts.Synopsis, state => state.Sn);
-        Table(at.Mc, "mc", 4, 18, CampaignLayouts.MacGuffins, state => state.Mc);
-        // An address, not a count. The organisations' 16 counters start 32 bytes after Active,
+        if (Fits(at.Pl, CampaignLayouts.PlotSize)) { layout.Part(at.Pl, Address<TState>(at.Pl, "pl"), CampaignLayouts.Plot, state => state.Pl); }
+        Table(at.Ac, "ac", CastCapacity, CampaignLayouts.ActivitySize, CampaignLayouts.Activity, state => state.Ac);
+        Table(at.Ac2, "ac2", CastCapacity, CampaignLayouts.Activity2Size, CampaignLayouts.Activity2, state => state.Ac2);
+        Table(at.Ev, "ev", EventCapacity, CampaignLayouts.EventSize, CampaignLayouts.Event, state => state.Ev);
+        Table(at.Ct, "ct", 16, CampaignLayouts.CitySize, CampaignLayouts.City, state => state.Ct);
+        Table(at.Org, "org", 16, CampaignLayouts.OrgSize, CampaignLayouts.Org, state => state.Org);
+        Table(at.Ps, "ps", EventCapacity, CampaignLayouts.PersonSize, CampaignLayouts.Person, state => state.Ps);
+        Table(at.Lc, "lc", 256, CampaignLayouts.LocationSize, CampaignLayouts.Location, state => state.Lc);
+        Table(at.Cl, "cl", 80, CampaignLayouts.ClueSize, CampaignLayouts.Clue, state => state.Cl);
+        Table(at.Sn, "sn", 128, CampaignLayouts.SynopsisSize, CampaignLayouts.Synopsis, state => state.Sn);
+        Table(at.Mc, "mc", 4, CampaignLayouts.MacGuffinsSize, CampaignLayouts.MacGuffins, state => state.Mc);
+        // The organisations' 16 counters start 32 bytes after Active,
         // right after its first 16 Int16 values. In Final, 0xAE38 + 32 = 0xAE58.
-        int count = at.Active + CastCapacity;
+        int orgCountersAddress = at.Active + CastCapacity;
         if (Fits(at.Active))
         {
             layout.Int16Array(at.Active, 16, Address<TState>(at.Active, "active"), state => state.Active);
         }
-        if (Fits(count))
+        if (Fits(orgCountersAddress))
         {
-            layout.Int16Array(count, 16, Address<TState>(count, "active, the organisations' half"), state => state.OrgCounters);
+            layout.Int16Array(orgCountersAddress, 16, Address<TState>(orgCountersAddress, "active, the organisations' half"), state => state.OrgCounters);
         }
         // These two, and the strings below, are stored on HandOff rather than on the state itself.
         Int16(at.SharedCursor, "shared_cursor", s => s.HandOff.SharedCursor, (s, v) => s.HandOff.SharedCursor = v);

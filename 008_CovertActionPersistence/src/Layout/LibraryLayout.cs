@@ -11,8 +11,7 @@ namespace CovertAction.Persistence.Layout;
 public static class LibraryLayout
 {
     /// <summary>
-    /// Only the animation file buffer uses this constant, while Scratch writes its 14-byte register
-    /// blocks as a literal.
+    /// The length of each register block that Scratch records.
     /// </summary>
     private const int RegisterBlockBytes = 14;
     /// <summary>
@@ -125,8 +124,8 @@ public static class LibraryLayout
         if (at.DiskLetter is { } letter) scratch.Add((letter, letter + 2));
         // Each register block takes 14 bytes. TAC has no BIOS or mouse block, and only FINAL has
         // the mouse block.
-        if (at.BiosRegs is { } bios) scratch.Add((bios, bios + 14));
-        if (at.MouseRegs is { } mouse) scratch.Add((mouse, mouse + 14)); return scratch;
+        if (at.BiosRegs is { } bios) scratch.Add((bios, bios + RegisterBlockBytes));
+        if (at.MouseRegs is { } mouse) scratch.Add((mouse, mouse + RegisterBlockBytes)); return scratch;
     }
 
     /// <summary>
@@ -176,7 +175,7 @@ public static class LibraryLayout
         AddFlag(at.MenuPauseMode, "menu_pause_mode (NoWait)", item => item.Menu.MenuPauseMode, (item, value) => item.Menu.MenuPauseMode = value);
         // This is 32 single-byte characters. For GAME it runs from 41968 up to 42000, which is
         // menu_start_item.
-        if (at.MenuHotkeys is { } address1) layout.Chars(address1, 32, offset_description(address1, "menu_hotkeys"), item => item.Menu.MenuHotkeys);
+        if (at.MenuHotkeys is { } hotkeys) layout.Chars(hotkeys, 32, offset_description(hotkeys, "menu_hotkeys"), item => item.Menu.MenuHotkeys);
         AddInt16(at.MenuStartItem, "menu_start_item", item => item.Menu.MenuStartItem, (item, value) => item.Menu.MenuStartItem = value);
         AddInt16(at.MenuRight, "menu_right", item => item.Menu.MenuRight, (item, value) => item.Menu.MenuRight = value);
         AddInt16(at.MenuBottom, "menu_bottom", item => item.Menu.MenuBottom, (item, value) => item.Menu.MenuBottom = value);
@@ -189,16 +188,16 @@ public static class LibraryLayout
         AddText(at.BldPrefix, "bld_prefix", item =>
         item. Animation.BldPrefix, (item, value) => item.Animation.BldPrefix = value);
         AddFlag(at.BldAnimationFlag, "bld_animation_flag", item => item.Animation.BldAnimationFlag, (item, value) => item.Animation.BldAnimationFlag = value);
-        if (at.AnimationFile is { } address2)
+        if (at.AnimationFile is { } animationFile)
         {
             // The buffer is 14 bytes. For GAME it covers 17212 to 17226, which ends exactly where
             // the joystick direction table begins.
-            layout.Bytes(address2, RegisterBlockBytes, offset_description(address2, "animation_file"), item => item.Animation.AnimationFile.Bytes);
-            if (at.AnimationRecord is { } address3)
+            layout.Bytes(animationFile, 14, offset_description(animationFile, "animation_file"), item => item.Animation.AnimationFile.Bytes);
+            if (at.AnimationRecord is { } animationRecord)
             {
                 // This is registered only when the animation file buffer has an address, because
                 // the flag is checked against that buffer's address.
-                layout.PointerFlag(address3, offset_description(address3, "animation record: name"), address2, item => item.Animation.AnimationRecordNamed, (item, value) => item.Animation.AnimationRecordNamed = value);
+                layout.PointerFlag(animationRecord, offset_description(animationRecord, "animation record: name"), animationFile, item => item.Animation.AnimationRecordNamed, (item, value) => item.Animation.AnimationRecordNamed = value);
             }
         }
         // Speed sits 6 bytes into the animation record, x at +8, y at +10 and frame length at +12.
@@ -228,18 +227,18 @@ public static class LibraryLayout
                 // registered. For GAME, names 16950 puts disk 1's pointer at 16952 and disk 4's at
                 // 16958.
                 var pointer = names + 2 * (index + 1);
-                var (text_at9, text_length9) = files[index];
+                var (textAt, textLength) = files[index];
                 // Each disk name is both registered as text and pointed to by its slot, so the
                 // pointer always refers to where that name starts. The four GAME names sit back to
                 // back from 16832 up to 16866.
-                layout.Text(text_at9, text_length9, offset_description(text_at9, $"disk {index + 1} file name"), item => item.Disk.DiskFileNames[index], (item, value) => item.Disk.DiskFileNames[index] = value);
-                layout.FixedPointer(pointer, offset_description(pointer, $"disk_file_names[{index + 1}]"), text_at9);
+                layout.Text(textAt, textLength, offset_description(textAt, $"disk {index + 1} file name"), item => item.Disk.DiskFileNames[index], (item, value) => item.Disk.DiskFileNames[index] = value);
+                layout.FixedPointer(pointer, offset_description(pointer, $"disk_file_names[{index + 1}]"), textAt);
             }
         }
         // The direction table holds nine 16-bit entries and the build tables give the address of
         // its middle one, index 4, so the start lies 4 * 2 = 8 bytes earlier. For GAME, 17234 - 8
         // gives 17226, and the table ends at 17244.
-        if (at.JoystickDirTableCentre is { } centre) { var address4 = centre - 8; layout.Int16Array(address4, 9, offset_description(address4, "joystick_dir_table"), item => item.Input.JoystickDirTable); }
+        if (at.JoystickDirTableCentre is { } centre) { var tableStart = centre - 8; layout.Int16Array(tableStart, JoystickDirections, offset_description(tableStart, "joystick_dir_table"), item => item.Input.JoystickDirTable); }
         AddInt16(at.JoystickRaw, "joystick_raw", item => item.Input.JoystickRaw, (item, value) => item.Input.JoystickRaw = value);
         AddInt16(at.MouseButtons, "mouse_buttons", item => item.Input.MouseButtons, (item, value) => item.Input.MouseButtons = value);
         AddInt16(at.MouseX, "mouse_x", item => item.Input.MouseX, (item, value) => item.Input.MouseX = value);

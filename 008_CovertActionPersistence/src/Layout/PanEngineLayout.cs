@@ -79,7 +79,7 @@ public static class PanEngineLayout
 				sprite.OffsetY = Word(record, 8);
 				sprite.X = Word(record, 10);
 				sprite.Y = Word(record, 12);
-				sprite.StartSpeed = Word(record, ParamsSize);
+				sprite.StartSpeed = Word(record, 14);
 				sprite.Speed = Word(record, 16);
 				sprite.Credit = Word(record, 18);
 				for (int i = 0; i < 10; i++) sprite.LoopCounters[i] = Word(record, 20 + 2 * i);
@@ -144,7 +144,7 @@ public static class PanEngineLayout
 		/// <summary>
 		/// Builds the field label from the hex address, so 19160 gives "DS:4ad8 pan_portX".
 		/// </summary>
-		internal static string en<TState>(int address, string name) => $"DS:{address:x4} {name}";
+		internal static string FieldName<TState>(int address, string name) => $"DS:{address:x4} {name}";
 
 	private static StateLayout<TState> Add<TState>(StateLayout<TState> layout, Addresses at,
 		Func<TState, PanEngineState> pan)
@@ -158,13 +158,13 @@ public static class PanEngineLayout
 			(at.PanBackgroundX, s => pan(s).PanBackgroundX),
 		];
 		void Int16Of(int address, string name, Func<PanEngineState, short> get, Action<PanEngineState, short> set) =>
-			layout.Int16(address, en<TState>(address, name), s => get(pan(s)), (s, v) => set(pan(s), v));
+			layout.Int16(address, FieldName<TState>(address, name), s => get(pan(s)), (s, v) => set(pan(s), v));
 		void Port(int address, string name, Func<PanEngineState, RasterPort> port) =>
-			layout.Part(address, en<TState>(address, name), RasterPortLayout.Layout, s => port(pan(s)));
+			layout.Part(address, FieldName<TState>(address, name), RasterPortLayout.Layout, s => port(pan(s)));
 		// Passes the five port addresses with their objects, so a pointer field is stored against
 		// one of these ports.
 		void Pointer(int address, string name, Func<PanEngineState, RasterPort> get, Action<PanEngineState, RasterPort> set) =>
-			layout.Pointer(address, en<TState>(address, name), s => get(pan(s)), (s, v) => set(pan(s), v), ports);
+			layout.Pointer(address, FieldName<TState>(address, name), s => get(pan(s)), (s, v) => set(pan(s), v), ports);
 
 		Port(at.PanPortX, "pan_portX", p => p.PanPortX);
 		Port(at.PanWorkPortX, "pan_work_portX", p => p.PanWorkPortX);
@@ -181,7 +181,7 @@ public static class PanEngineLayout
 		Int16Of(at.PageState, "page_state", p => p.PageState, (p, v) => p.PageState = v);
 		Int16Of(at.FrameParity, "frame_parity", p => p.FrameParity, (p, v) => p.FrameParity = v);
 		// The cast between uint and int keeps the bit pattern, so negative deadlines round-trip.
-		layout.UInt32(at.FrameDeadline, en<TState>(at.FrameDeadline, "frame_deadline"),
+		layout.UInt32(at.FrameDeadline, FieldName<TState>(at.FrameDeadline, "frame_deadline"),
 			s => (uint)pan(s).FrameDeadline, (s, v) => pan(s).FrameDeadline = (int)v);
 		Int16Of(at.FrameLength, "frame_length", p => p.FrameLength, (p, v) => p.FrameLength = v);
 		Int16Of(at.FrameBudget, "frame_budget", p => p.FrameBudget, (p, v) => p.FrameBudget = v);
@@ -189,31 +189,31 @@ public static class PanEngineLayout
 		Int16Of(at.FrameCounter, "frame_counter", p => p.FrameCounter, (p, v) => p.FrameCounter = v);
 		Int16Of(at.IgnoreSkip, "ignore_skip", p => p.IgnoreSkip, (p, v) => p.IgnoreSkip = v);
 
-		layout.Part(at.PanParams, en<TState>(at.PanParams, "pan_params"), Params, s => pan(s).PanParams);
+		layout.Part(at.PanParams, FieldName<TState>(at.PanParams, "pan_params"), Params, s => pan(s).PanParams);
 
 		// ScriptPc is unsigned but is stored through a short cast. Values of 0x8000 and above keep
 		// their bits.
-		layout.Int16(at.ScriptPc, en<TState>(at.ScriptPc, "script_pc"),
+		layout.Int16(at.ScriptPc, FieldName<TState>(at.ScriptPc, "script_pc"),
 			s => (short)pan(s).ScriptPc, (s, v) => pan(s).ScriptPc = (ushort)v);
 		Int16Of(at.ScriptSp, "script_sp", p => p.ScriptSp, (p, v) => p.ScriptSp = v);
 		Int16Of(at.ScriptState, "script_state", p => p.ScriptState, (p, v) => p.ScriptState = v);
 		Int16Of(at.ScriptWait, "script_wait", p => p.ScriptWait, (p, v) => p.ScriptWait = v);
 		Int16Of(at.ScriptOpcode, "script_opcode", p => p.ScriptOpcode, (p, v) => p.ScriptOpcode = v);
-		layout.Flag(at.ScriptDone, en<TState>(at.ScriptDone, "script_done"),
+		layout.Flag(at.ScriptDone, FieldName<TState>(at.ScriptDone, "script_done"),
 			s => pan(s).ScriptDone, (s, v) => pan(s).ScriptDone = v);
 		// There are 51 script variables, one 16-bit word each.
-		layout.Int16Array(at.ScriptVars, 51, en<TState>(at.ScriptVars, "script_vars"),
+		layout.Int16Array(at.ScriptVars, 51, FieldName<TState>(at.ScriptVars, "script_vars"),
 			s => pan(s).ScriptVars);
 		Int16Of(at.SoundQueueCount, "sound_queue_count", p => p.SoundQueueCount, (p, v) => p.SoundQueueCount = v);
 
 		// Covers 250 sprite-image entries, which are resolved against the Images collection.
-		layout.ImageArray(at.SpriteImages, 250, en<TState>(at.SpriteImages, "sprite_images"),
+		layout.ImageArray(at.SpriteImages, 250, FieldName<TState>(at.SpriteImages, "sprite_images"),
 			s => pan(s).SpriteImages, s => pan(s).Images);
 
-		layout.Text(at.PanMagic, 5, en<TState>(at.PanMagic, "pan_magic"),
+		layout.Text(at.PanMagic, 5, FieldName<TState>(at.PanMagic, "pan_magic"),
 			s => pan(s).PanMagic, (s, v) => pan(s).PanMagic = v);
 		Int16Of(at.PanVersion, "pan_version", p => p.PanVersion, (p, v) => p.PanVersion = v);
-		layout.Text(at.PanFileMagic, 5, en<TState>(at.PanFileMagic, "pan_file_magic"),
+		layout.Text(at.PanFileMagic, 5, FieldName<TState>(at.PanFileMagic, "pan_file_magic"),
 			s => pan(s).PanFileMagic, (s, v) => pan(s).PanFileMagic = v);
 		Int16Of(at.PanFileVersion, "pan_file_version", p => p.PanFileVersion, (p, v) => p.PanFileVersion = v);
 		Int16Of(at.PanPacked, "pan_packed", p => p.PanPacked, (p, v) => p.PanPacked = v);
@@ -222,7 +222,7 @@ public static class PanEngineLayout
 		Int16Of(at.PanHasPalette, "pan_has_palette", p => p.PanHasPalette, (p, v) => p.PanHasPalette = v);
 		Int16Of(at.PanPaletteType, "pan_palette_type", p => p.PanPaletteType, (p, v) => p.PanPaletteType = v);
 		// The palette is stored as 774 raw bytes.
-		layout.Bytes(at.PanPalette, 774, en<TState>(at.PanPalette, "pan_palette"),
+		layout.Bytes(at.PanPalette, 774, FieldName<TState>(at.PanPalette, "pan_palette"),
 			s => pan(s).PanPalette);
 		return layout;
 	}

@@ -438,7 +438,7 @@ public sealed class StateLayout<TState>
         // Bypasses Add because the entry needs the whole image. Store does nothing, so the word
         // keeps whatever the image already held.
         _entries.Add(new Entry(
-            Field: Clear(offset, 2, name),
+            Field: NonOverlappingField(offset, 2, name),
             Load: (_, _) => {},
             Store: (_, _) => {},
             LoadFromImage: (field, image, state) =>
@@ -446,14 +446,14 @@ public sealed class StateLayout<TState>
                 int target = BinaryPrimitives.ReadUInt16LittleEndian(field);
                 // An address at or past the end of the image loads as an empty text instead of
                 // throwing.
-                ReadOnlySpan<byte> word =
+                ReadOnlySpan<byte> text =
                     target >= image.Length
                         ? []
                         : image[target..];
-                int terminal = word.IndexOf((byte)0);
+                int terminal = text.IndexOf((byte)0);
                 set(
                     state,
-                    Encoding.Latin1.GetString(terminal < 0 ? word : word[..terminal]));
+                    Encoding.Latin1.GetString(terminal < 0 ? text : text[..terminal]));
             }));
         return this;
     }
@@ -643,7 +643,7 @@ public sealed class StateLayout<TState>
         Checker? check = null)
     {
         _entries.Add(new Entry(
-            Clear(offset, length, name),
+            NonOverlappingField(offset, length, name),
             load,
             store,
             buffer,
@@ -651,7 +651,7 @@ public sealed class StateLayout<TState>
         return this;
     }
 
-    private LayoutField Clear(
+    private LayoutField NonOverlappingField(
         int offset,
         int length,
         string name)
