@@ -54,12 +54,12 @@ public sealed class AdlibDriverFile
         byte[] image = Executable.Read(file).Image;
         // A 44-byte image covers the name at bytes 16 to 35 and the segment word at bytes 42 and
         // 43, so neither read below runs past the end.
-        if (image.Length < InstrumentSize || !image.AsSpan(NameOffset, Name.Length).SequenceEqual(Name))
+        if (image.Length < DataSegmentWord + 2 || !image.AsSpan(NameOffset, Name.Length).SequenceEqual(Name))
             throw new InvalidDataException("not the AdLib sound driver (ASOUND.CA)");
 
         // the data segment's paragraph, turned into a byte offset into the image
-        int paragraphs = BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(DataSegmentWord)) * 16;
-        var driver = new AdlibDriverFile(image[paragraphs..]);
+        int start = BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(DataSegmentWord)) * 16;
+        var driver = new AdlibDriverFile(image[start..]);
         // At least 8298 bytes must follow the segment start.
         driver.Word(8296);   // fails early if the data segment is too short
         return driver;
@@ -95,7 +95,7 @@ public sealed class AdlibDriverFile
         // The noise sweep sits in bytes 14 to 21 of the modulator block, after its 14 operator
         // fields. The same bytes of the carrier block are not read.
         return new AdlibInstrument(number, Operator(at), Operator(at + OperatorSize),
-            new NoiseSweep(Byte(at + 14), Word(at + NameOffset), Word(at + 18), Word(at + 20)));
+            new NoiseSweep(Byte(at + 14), Word(at + 16), Word(at + 18), Word(at + 20)));
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ public static class AmigaPanProgram
                         // The seventh push back has already been written with the Amiga address of
                         // the sprite's program. It is read back and replaced by that program's PC
                         // address. Decode has checked that seven pushes exist.
-                        int starting = pushes[^7];
+                        int starting = pushes[^StartValues];
                         short address = System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(program.AsSpan(starting + 1));
                         System.Buffers.Binary.BinaryPrimitives.WriteInt16LittleEndian(program.AsSpan(starting + 1), (short)Moved(moved, address));
                         break;
@@ -133,15 +133,15 @@ public static class AmigaPanProgram
         {
             // Each program is decoded in its own form. Both are then compared in a form that does
             // not depend on addresses.
-            var game = Normalised(Decode(amiga));
-            var translated = Normalised(Decode(pc, amigaForm: false));
+            var amigaInstructions = Normalised(Decode(amiga));
+            var pcInstructions = Normalised(Decode(pc, amigaForm: false));
             // The common run is compared first, so a shorter program reports its first differing
             // instruction before the difference in count.
-            int length = Math.Min(game.Count, translated.Count);
+            int length = Math.Min(amigaInstructions.Count, pcInstructions.Count);
             for (int i = 0; i < length; i++)
-                if (game[i] != translated[i])
-                    return $"instruction {i} differs ({game[i]} and {translated[i]})";
-            return game.Count == translated.Count ? null : $"it has {game.Count} instructions, the game's {translated.Count}";
+                if (amigaInstructions[i] != pcInstructions[i])
+                    return $"instruction {i} differs ({amigaInstructions[i]} and {pcInstructions[i]})";
+            return amigaInstructions.Count == pcInstructions.Count ? null : $"it has {amigaInstructions.Count} instructions, the game's {pcInstructions.Count}";
         }
         catch (Exception exception) when (exception is InvalidDataException or IndexOutOfRangeException or ArgumentOutOfRangeException)
         {
@@ -163,8 +163,8 @@ public static class AmigaPanProgram
                && main.All(instruction => instruction.Op is not JumpIf and not Jump and not Call || instruction.Value != main[^1].At))
             main.RemoveAt(main.Count - 1);
         // Addresses only increase, so they are unique keys.
-        Dictionary<int, int> at = main.Select((instruction, index) => (At: instruction.At, Index: index)).ToDictionary(pair => pair.At, pair => pair.Index);
-        Dictionary<int, int> sprite = sprites.Select((instruction, index) => (At: instruction.At, Index: index)).ToDictionary(pair => pair.At, pair => pair.Index);
+        Dictionary<int, int> mainIndexAt = main.Select((instruction, index) => (At: instruction.At, Index: index)).ToDictionary(pair => pair.At, pair => pair.Index);
+        Dictionary<int, int> spriteIndexAt = sprites.Select((instruction, index) => (At: instruction.At, Index: index)).ToDictionary(pair => pair.At, pair => pair.Index);
         // The sprite programs in the order the starts first name them, which does not move
         // when an instruction is inserted or taken out.
         List<int> startings = new();
@@ -180,10 +180,10 @@ public static class AmigaPanProgram
             // This pass numbers sprite programs by the first start that names them, and a later
             // start of the same program reuses that number. startings holds the index of the
             // program's first instruction in sprites, or -1 when the address starts none.
-            if (instruction.Op is StartSprite && opening.Count >= 7 && !controlled.ContainsKey(opening[^7].Value))
+            if (instruction.Op is StartSprite && opening.Count >= StartValues && !controlled.ContainsKey(opening[^StartValues].Value))
             {
-                controlled[opening[^7].Value] = startings.Count;
-                startings.Add(sprite.GetValueOrDefault(opening[^7].Value, -1));
+                controlled[opening[^StartValues].Value] = startings.Count;
+                startings.Add(spriteIndexAt.GetValueOrDefault(opening[^StartValues].Value, -1));
             }
         }
         List<(string Program, int Op, int Flag, int Value, int Loads)> result = new();
@@ -196,7 +196,7 @@ public static class AmigaPanProgram
                 case JumpIf or Jump or Call:
                     // A target that is not an instruction becomes -1, so two such targets compare
                     // equal whatever their addresses.
-                    value = at.GetValueOrDefault(instruction.Value, -1);
+                    value = mainIndexAt.GetValueOrDefault(instruction.Value, -1);
                     flag = 0;
                     break;
                 case Push:
@@ -205,10 +205,10 @@ public static class AmigaPanProgram
                     break;
                 case StartSprite:
                     // The push of the started program's address tells that program's number.
-                    var start = result[opens[^7]];
+                    var start = result[opens[^StartValues]];
                     // Loads 1 marks the value as a program number, so it cannot match a plain push
                     // of the same value.
-                    result[opens[^7]] = (start.Program, start.Op, start.Flag, controlled[told[^7]], 1);
+                    result[opens[^StartValues]] = (start.Program, start.Op, start.Flag, controlled[told[^StartValues]], 1);
                     break;
             }
             result.Add(("main", instruction.Op, flag, value, 0));
@@ -219,7 +219,7 @@ public static class AmigaPanProgram
             for (int position = startings[i]; position >= 0 && position < sprites.Count; position++)
             {
                 var instruction = sprites[position];
-                int value = instruction.Op is SpriteLoop ? sprite.GetValueOrDefault(instruction.First, -1) - startings[i] : instruction.First;
+                int value = instruction.Op is SpriteLoop ? spriteIndexAt.GetValueOrDefault(instruction.First, -1) - startings[i] : instruction.First;
                 result.Add(($"sprites {i}", instruction.Op, value, instruction.Second, 0));
                 // Numbers 7 to 10 end a program; a loop does not.
                 if (instruction.Op is > SpriteLoop and <= SpriteStop) break;
@@ -273,9 +273,9 @@ public static class AmigaPanProgram
                 case StartSprite:
                     // The seventh push back holds the address of the sprite's program; the
                     // main program ends before the first of those programs.
-                    if (pushes.Count < 7 || result[pushes[^7]].Flag != 0)
+                    if (pushes.Count < StartValues || result[pushes[^StartValues]].Flag != 0)
                         throw new InvalidDataException("a sprite is started without the address of its program among the seven values");
-                    mainEnd = Math.Min(mainEnd, result[pushes[^7]].Value);
+                    mainEnd = Math.Min(mainEnd, result[pushes[^StartValues]].Value);
                     break;
             }
             result.Add(new MainInstruction(start, op, flag, value));

@@ -211,15 +211,15 @@ public sealed class AmigaPictureFile
         }
 
         // The bytes of the stream are swapped in pairs before it is decoded.
-        var planes = data[stream..].ToArray();
+        var swapped = data[stream..].ToArray();
 
         // An odd last byte has no partner and stays where it is.
-        for (var i = 0; i + 1 < planes.Length; i += 2)
+        for (var i = 0; i + 1 < swapped.Length; i += 2)
         {
-            (planes[i], planes[i + 1]) = (planes[i + 1], planes[i]);
+            (swapped[i], swapped[i + 1]) = (swapped[i + 1], swapped[i]);
         }
 
-        var pixels = PictureFile.DecodeStream(planes, width, height, palettes == 1);
+        var pixels = PictureFile.DecodeStream(swapped, width, height, palettes == 1);
 
         // Every pixel must index a colour that exists: below 16 with one palette, below 32 with
         // two.

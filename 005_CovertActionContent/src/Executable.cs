@@ -7,8 +7,6 @@ using System.IO;
 /// <summary>An MZ executable, unpacked when EXEPACK has packed it.</summary>
 public sealed class Executable
 {
-    const int HeaderWords = 14;
-
     Executable(byte[] image, int entry, bool packed)
     {
         Image  = image;
@@ -67,22 +65,22 @@ public sealed class Executable
         }
 
         var body  = file.Slice(headSize, length - headSize);
-        var stub  = Word(file, 20);
-        var fix   = Word(file, 22) * 16;
+        var entryOffset = Word(file, 20);
+        var entrySegmentStart = Word(file, 22) * 16;
 
         // Word 20 is the entry offset and word 22 the entry segment. A packed program enters at
         // offset 16 of that segment, where bytes 14 and 15 hold 'R' and 'B'.
-        if (stub != 16 || fix + 16 > body.Length || body[fix + HeaderWords] != (byte)'R' || body[fix + 15] != (byte)'B')
+        if (entryOffset != 16 || entrySegmentStart + 16 > body.Length || body[entrySegmentStart + 14] != (byte)'R' || body[entrySegmentStart + 15] != (byte)'B')
         {
-            return new Executable(body.ToArray(), fix + stub, false); // Not packed.
+            return new Executable(body.ToArray(), entrySegmentStart + entryOffset, false); // Not packed.
         }
 
-        var end = body.Slice(fix);
+        var packerHeader = body.Slice(entrySegmentStart);
 
         // In the packer's header, word 12 is the unpacked size in paragraphs; words 0 and 2 are
         // the program's own entry offset and segment.
-        return new Executable(Unpack(body[..fix], Word(end, 12) * 16),
-                              (Word(end, 2) * 16) + Word(end, 0),
+        return new Executable(Unpack(body[..entrySegmentStart], Word(packerHeader, 12) * 16),
+                              (Word(packerHeader, 2) * 16) + Word(packerHeader, 0),
                               true);
     }
 

@@ -28,15 +28,15 @@ public sealed class FontSet
     public Face? Font(int number)
     {
         // The cast makes a negative number wrap high, so -1 becomes 65535 and returns null.
-        var one = (ushort)number;
+        var fontNumber = (ushort)number;
 
-        if (one == 0 || one > Count)
+        if (fontNumber == 0 || fontNumber > Count)
         {
             return null;
         }
 
         // Word 0 is the count, so font n's entry is at byte 2n.
-        var offset = BinaryPrimitives.ReadUInt16LittleEndian(_file.AsSpan(2 * one));
+        var offset = BinaryPrimitives.ReadUInt16LittleEndian(_file.AsSpan(2 * fontNumber));
 
         return new Face(_file, offset);
     }

@@ -138,9 +138,9 @@ public static class HostFiles
         {
             // A listing is read again once the folder's write time differs from the one it was
             // read at.
-            if (!Cache.TryGetValue(key, out var names) || names.Stamp != stamp)
+            if (!Cache.TryGetValue(key, out var listing) || listing.Stamp != stamp)
             {
-                names = new(stamp, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
+                listing = new(stamp, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
 
                 var entries = isDirectory ? Directory.EnumerateDirectories(folder) : Directory.EnumerateFiles(folder);
 
@@ -148,13 +148,13 @@ public static class HostFiles
                 // case, the same choice Match makes.
                 foreach (var entry in entries.Select(System.IO.Path.GetFileName).OfType<string>().Order(StringComparer.Ordinal))
                 {
-                    names.Names.TryAdd(entry, entry);
+                    listing.Names.TryAdd(entry, entry);
                 }
 
-                Cache[key] = names;
+                Cache[key] = listing;
             }
 
-            if (names.Names.TryGetValue(name, out var chosen))
+            if (listing.Names.TryGetValue(name, out var chosen))
             {
                 return System.IO.Path.Combine(folder, chosen);
             }

@@ -40,7 +40,7 @@ public sealed class McgaDriverFile
 
         // The segment word counts sixteen-byte paragraphs and the table lies 128 bytes into it;
         // segment 0x200 puts it at 0x2080.
-        var data = (BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(DataSegmentWord)) * NameOffset) + ColourTableOffset;
+        var data = (BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(DataSegmentWord)) * 16) + ColourTableOffset;
 
         // 128 colours of three bytes need 384 bytes.
         if (data + Colours * 3 > image.Length)

@@ -214,7 +214,7 @@ public sealed class PanFile
 
             // The program's size is stored in units of sixteen bytes, so a stored 3 means 48
             // bytes.
-            int programSize = Word(file, ref at) * PaletteColours;
+            int programSize = Word(file, ref at) * 16;
             if (programSize == 0) throw new InvalidDataException("an animation without a program");
             return new PanFile(width, height, frameLength, palette, background, images, file.Slice(at, programSize).ToArray())
             {

@@ -243,16 +243,16 @@ public sealed class PanPlayer
     {
         // Values are popped in the reverse of their push order, so the program pushes the start
         // first and the untracked flag last.
-        int untracked = Pop(), speed = Pop(), y = Pop(), x = Pop(), parent = Pop(), where = Pop();
+        int untracked = Pop(), speed = Pop(), y = Pop(), x = Pop(), parent = Pop(), number = Pop();
         ushort start = (ushort)Pop();
-        if (where == -1)
-            where = Enumerable.Range(1, Sprites).FirstOrDefault(n => !_sprites[n].Active, Sprites);
+        if (number == -1)
+            number = Enumerable.Range(1, Sprites).FirstOrDefault(n => !_sprites[n].Active, Sprites);
         // Any other number outside 1 to 50 drops the start, its values already popped.
-        if (where < 1 || where > Sprites) return;
+        if (number < 1 || number > Sprites) return;
         // A child starts at 0 and keeps its x and y as an offset from its parent, which Draw adds.
         bool ownCoordinates = parent == NoParent;
         // Credit starts at StepCost, so any positive speed steps on the first frame.
-        _sprites[where] = new Sprite
+        _sprites[number] = new Sprite
         {
             Active = true,
             Parent = parent,
@@ -395,30 +395,30 @@ public sealed class PanPlayer
         }
         // An untracked sprite drawn into Frame leaves no mark, so it stays in the frame until
         // something is drawn over it.
-        bool fromTheFrame = page == _background || !sprite.Untracked;
+        bool tracksCoveredRows = page == _background || !sprite.Untracked;
         for (var dy = 0; dy < picture.Height; dy++)
         {
-            int Y = y + dy;
-            if (Y < 0 || Y >= _file.Height) continue;
+            int pageY = y + dy;
+            if (pageY < 0 || pageY >= _file.Height) continue;
             // The rows it covers are repainted from the background before the next
             // frame, unless it is an untracked sprite drawn into the frame.
-            if (fromTheFrame)
+            if (tracksCoveredRows)
             {
                 int from = Math.Max(x, 0);
                 int to = Math.Min(x + picture.Width - 1, _file.Width - 1);
                 if (from <= to)
                 {
-                    _coveredFrom[Y] = Math.Min(_coveredFrom[Y], from);
-                    _coveredTo[Y] = Math.Max(_coveredTo[Y], to);
+                    _coveredFrom[pageY] = Math.Min(_coveredFrom[pageY], from);
+                    _coveredTo[pageY] = Math.Max(_coveredTo[pageY], to);
                 }
             }
             for (var dx = 0; dx < picture.Width; dx++)
             {
-                int X = x + dx;
+                int pageX = x + dx;
                 byte colour = picture.Pixels[dy * picture.Width + dx];
                 // Colour 0 is transparent, and columns off the page are skipped.
-                if (colour != 0 && X >= 0 && X < _file.Width)
-                    page[Y * _file.Width + X] = colour;
+                if (colour != 0 && pageX >= 0 && pageX < _file.Width)
+                    page[pageY * _file.Width + pageX] = colour;
             }
         }
     }
