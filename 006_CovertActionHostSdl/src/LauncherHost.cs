@@ -101,12 +101,12 @@ internal static class LauncherHost
         var font = TextFont.Builtin;
         // The array holds 256 characters of 16 rows each, 4096 bytes, with character i starting at
         // offset i * 16.
-        var bytes = new byte[256 * 16];
+        var bytes = new byte[TextFont.ByteLength];
 
         for (var i = 0; i < 256; i++)
         {
-            for (var row = 0; row < 16; row++)
-                bytes[i * 16 + row] = font.Row((byte)i, row);
+            for (var row = 0; row < TextFont.GlyphHeight; row++)
+                bytes[i * TextFont.GlyphHeight + row] = font.Row((byte)i, row);
         }
 
         return bytes;
@@ -147,21 +147,21 @@ internal static class LauncherHost
         try
         {
             var folder  = new GameFolder(gameFolder);
-            var drivers  = McgaDriverFile.Read(folder.Read("MGRAPHIC.EXE")).DefaultColours;
-            var captions = PictureFile.Read(folder.Read(BackgroundPicture));
+            var colours  = McgaDriverFile.Read(folder.Read("MGRAPHIC.EXE")).DefaultColours;
+            var picture  = PictureFile.Read(folder.Read(BackgroundPicture));
             // Only 320 by 200 pictures are used, since the output is fixed at that size.
-            if (captions.Width != 320 || captions.Height != 200) return null;
+            if (picture.Width != 320 || picture.Height != 200) return null;
             var pixels = new uint[320 * 200];
             for (var i = 0; i < pixels.Length; i++)
             {
                 // The pixel value modulo 128 picks a red, green, blue triple. Pixel 130 reads
                 // colour bytes 6, 7 and 8, packed as 0x00RRGGBB.
-                var brightness = captions.Pixels[i] % 128 * 3;
-                pixels[i] = (Widen(drivers[brightness]) << 16) | (Widen(drivers[brightness + 1]) << 8) | Widen(drivers[brightness + 2]);
+                var colourAt = picture.Pixels[i] % 128 * 3;
+                pixels[i] = (Widen(colours[colourAt]) << 16) | (Widen(colours[colourAt + 1]) << 8) | Widen(colours[colourAt + 2]);
             }
             return pixels;
         }
-        catch (Exception     _) when (_ is IOException or InvalidDataException or UnauthorizedAccessException or IndexOutOfRangeException or ArgumentException)
+        catch (Exception     error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or IndexOutOfRangeException or ArgumentException)
         {
             // A missing, unreadable or malformed file leaves the launcher without a background.
             return null;
@@ -196,6 +196,6 @@ internal static class LauncherHost
         var path = System.IO.Path.Combine(AppContext.BaseDirectory, "RELEASE_NOTES.md");
         // Missing or unreadable notes give empty text.
         try { return File.Exists(path) ? File.ReadAllText(path) : ""; }
-        catch (Exception     _) when (_ is IOException or UnauthorizedAccessException) { return ""; }
+        catch (Exception     error) when (error is IOException or UnauthorizedAccessException) { return ""; }
     }
 }

@@ -172,10 +172,10 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
     public static SdlAudioOutput? TryOpen(out string? error, SdlAudioMode? mode = null)
     {
         error = null;
-        SdlAudioMode m = mode ?? ModeAsked;
+        SdlAudioMode chosenMode = mode ?? ModeAsked;
         // Native writes in the device's own rate and format where SDL knows them; the others
         // write 44.1 kHz 16-bit stereo and SDL converts.
-        bool native = m == SdlAudioMode.Native;
+        bool native = chosenMode == SdlAudioMode.Native;
         // The asked-for block, before anything opens that waits on it.
         if (!SdlNative.SDL_InitSubSystem(SdlNative.InitAudio)) { error = SdlNative.GetErrorText(); return null; }
         // Set before the device opens, since the hint is read when it opens.
@@ -198,7 +198,7 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         SdlAudioOutput? output = null;
         // The lambda reads output when called, not when made, so a callback arriving before the
         // constructor returns writes nothing.
-        SdlNative.AudioStreamCallback? callback = m == SdlAudioMode.Queue ? null : (_, stream, additional, _) => output?.Pull(stream, additional);
+        SdlNative.AudioStreamCallback? callback = chosenMode == SdlAudioMode.Queue ? null : (_, stream, additional, _) => output?.Pull(stream, additional);
         nint stream = SdlNative.SDL_OpenAudioDeviceStream(
             SdlNative.AudioDeviceDefaultPlayback, ref spec,
             callback is null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(callback), IntPtr.Zero);
@@ -219,12 +219,12 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
         // Native mode takes the device's own block size; every other mode, and a device reporting
         // none, keeps 1024.
         int bufferFrames = native && deviceFrames > 0 ? deviceFrames : AskedFrames;
-        string notes = $"{m.ToString().ToLowerInvariant()} mode; written {spec.Freq} Hz, {spec.Channels} channels, format 0x{spec.Format:X4} " +
+        string notes = $"{chosenMode.ToString().ToLowerInvariant()} mode; written {spec.Freq} Hz, {spec.Channels} channels, format 0x{spec.Format:X4} " +
             $"({FormatName(spec.Format)}), {bufferFrames} frames a buffer; the device: {device.Freq} Hz, {device.Channels} channels, " +
             $"format 0x{device.Format:X4} ({FormatName(device.Format)}), {deviceFrames} frames a buffer (SDL converts)";
         if (native && !known)
             Console.Error.WriteLine("Sound: the audio device's own format is not known: " + notes + ".");
-        output = new SdlAudioOutput(stream, spec.Freq, bufferFrames, callback, SdlNative.Text(SdlNative.SDL_GetCurrentAudioDriver()) ?? "?", m, spec.Format, notes);
+        output = new SdlAudioOutput(stream, spec.Freq, bufferFrames, callback, SdlNative.Text(SdlNative.SDL_GetCurrentAudioDriver()) ?? "?", chosenMode, spec.Format, notes);
         return output;
     }
 
@@ -286,19 +286,19 @@ internal sealed class SdlAudioOutput : IPcmOutput, IDisposable
     private void Pull(nint stream, int additional)
     {
         long tick = Stopwatch.GetTimestamp(); // read before the work
-        int sampleBytes = 2 * SampleBytes;
+        int frameBytes = 2 * SampleBytes;
         // Rounded up to whole frames of both channels.
-        int asked = (additional + sampleBytes - 1) / sampleBytes * sampleBytes;
+        int asked = (additional + frameBytes - 1) / frameBytes * frameBytes;
         int left = asked;
         while (left > 0 && !_closing)
         {
             // Pieces of at most one block, because _staging holds only one.
-            int frame = Math.Min(left, BufferBytes);
-            Fill(_staging, frame);
-            SdlNative.SDL_PutAudioStreamData(stream, _staging, frame);
-            left -= frame;
+            int pieceBytes = Math.Min(left, BufferBytes);
+            Fill(_staging, pieceBytes);
+            SdlNative.SDL_PutAudioStreamData(stream, _staging, pieceBytes);
+            left -= pieceBytes;
         }
-        Trace?.AudioCallback(tick, asked / sampleBytes, SampleRate);
+        Trace?.AudioCallback(tick, asked / frameBytes, SampleRate);
     }
 
     internal FrameTrace? Trace { get; set; }

@@ -96,14 +96,14 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IClock, IDisposable
         // The system cursor shows only where the game takes the mouse.
         if (_pointer is null) SdlNative.SDL_HideCursor(); else SdlNative.SDL_ShowCursor();
         _texture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.PixelFormatArgb8888, SdlNative.TextureAccessStreaming, ScreenWidth, ScreenHeight);
-        Scale(_texture, options.Scaling, fallback: 0);
+        Scale(_texture, options.Scaling, fallback: SdlNative.ScaleModeNearest);
         // No blending, so the copy replaces what is under it and the palette's alpha plays no
         // part.
         SdlNative.SDL_SetTextureBlendMode(_texture, SdlNative.BlendModeNone);
         // The text mode's image is 720×400.
         _textTexture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.PixelFormatArgb8888, SdlNative.TextureAccessStreaming,
             TextWidth, TextHeight);
-        Scale(_textTexture, options.Scaling, fallback: 1);
+        Scale(_textTexture, options.Scaling, fallback: SdlNative.ScaleModeLinear);
         SdlNative.SDL_SetTextureBlendMode(_textTexture, SdlNative.BlendModeNone);
         // The sound, or silence where SDL cannot open it; docs/SOUND.adoc § 5.
         SdlAudioOutput? sound = SdlAudioOutput.TryOpen(out _);

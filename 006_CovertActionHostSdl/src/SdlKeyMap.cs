@@ -61,7 +61,7 @@ internal static class SdlKeyMap
             // F1..F10 move to their Shift, Ctrl and Alt codes; F11 and F12 likewise, two apart.
             case >= 58 and <= 67:
                 return (scan + (alt ? 0x2D : ctrl ? 0x23 : shift ? 0x19 : 0)) << 8;
-            case 68 or 69:
+            case SdlNative.ScancodeF11 or SdlNative.ScancodeF12:
                 return (scan + (alt ? 6 : ctrl ? 4 : shift ? 2 : 0)) << 8;
             // The grey arrows: the game turns them into the keypad's when arrows walk, unless
             // Shift is held.

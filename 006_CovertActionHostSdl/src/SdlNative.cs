@@ -972,10 +972,10 @@ internal static class SdlNative
 			// so a larger surface is cropped and a smaller one leaves the rest of pixels
 			// unchanged. Example: a 640x400 surface into a 320x200 buffer copies 200 rows of 320
 			// ints.
-			int columns = Math.Min(height, header.Height);
+			int rows = Math.Min(height, header.Height);
 			int copiedColumns = Math.Min(width, header.Width);
-			for (int column = 0; column < columns; column++)
-				Marshal.Copy(header.Pixels + column * header.Pitch, pixels, column * width, copiedColumns);
+			for (int row = 0; row < rows; row++)
+				Marshal.Copy(header.Pixels + row * header.Pitch, pixels, row * width, copiedColumns);
 			return true;
 		}
 		finally

@@ -3,7 +3,6 @@ using CovertAction.Content;
 using CovertAction.Launcher;
 using CovertAction.Platform;
 using CovertAction.Settings;
-using C = CovertAction.Settings.GameSettings;
 
 namespace CovertAction.Host.Sdl;
 
@@ -55,7 +54,7 @@ internal sealed class SdlSoundTest : ISoundTest
             PlayMix(request);
             return;
         }
-        char letter = C.SoundLetter(request.Card);
+        char letter = GameSettings.SoundLetter(request.Card);
         if (letter == 'N')
         {
             Status = "Nothing to play: choose a sound card.";
@@ -97,8 +96,8 @@ internal sealed class SdlSoundTest : ISoundTest
     /// well.</summary>
     private void PlayMix(SoundTestRequest request)
     {
-        char music = C.SoundLetter(request.Card);
-        char effects = C.SoundLetter(request.EffectsCard!);
+        char music = GameSettings.SoundLetter(request.Card);
+        char effects = GameSettings.SoundLetter(request.EffectsCard!);
         // 'G' on either side passes the sound card's letter on as the fallback when Amiga files
         // are absent.
         bool sample = music == 'G' || effects == 'G';
@@ -120,7 +119,7 @@ internal sealed class SdlSoundTest : ISoundTest
             _mix = SoundCheck.PlayMix(new GameFolder(request.GameFolder), new TestHost(output),
                 music, effects, request.RomFolder,
                 message => warning = message,
-                sample ? C.SoundLetter(request.SoundCard) : null, request.AmigaFolder,
+                sample ? GameSettings.SoundLetter(request.SoundCard) : null, request.AmigaFolder,
                 request.AmigaOriginalOnly);
         }
         catch (Exception error)
@@ -134,11 +133,11 @@ internal sealed class SdlSoundTest : ISoundTest
         // Restarts the effect schedule so the first effect comes 2 s into this run.
         _effectsPlayed = 0;
         _playing = Stopwatch.StartNew();
-        string music_ = LauncherModel.Label(LauncherModel.MusicChoices, request.Card);
-        string effects_ = LauncherModel.Label(LauncherModel.EffectsChoices, request.EffectsCard);
+        string musicLabel = LauncherModel.Label(LauncherModel.MusicChoices, request.Card);
+        string effectsLabel = LauncherModel.Label(LauncherModel.EffectsChoices, request.EffectsCard);
         // A warning means a fallback: missing Amiga files when the Amiga is chosen, missing MT-32 ROMs
         // otherwise.
-        Status = $"Playing: the theme on {music_}, effects on {effects_}…"
+        Status = $"Playing: the theme on {musicLabel}, effects on {effectsLabel}…"
             + (warning is null ? ""
             : sample ? " (no Amiga files: the sound card plays, D-640, D-641)"
             : " (no MT-32 ROMs: AdLib for it, D-20)");
