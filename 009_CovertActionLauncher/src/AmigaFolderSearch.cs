@@ -50,7 +50,7 @@ public static class AmigaFolderSearch
 
     /// <summary>Where the named file is in the folder, loose or in a disk's folder, whatever its
     /// case; null when it is in neither or there is no folder.</summary>
-    public static string? BankFile(string? folder, string name)
+    public static string? FindFile(string? folder, string name)
     {
         if (string.IsNullOrWhiteSpace(folder)) return null;
         // Loose files win over the disks' folders, and the disks are tried in order.
@@ -63,10 +63,10 @@ public static class AmigaFolderSearch
     private static IEnumerable<string> PictureFiles => AmigaPictureList.Entries.Select(entry => entry.File);
 
     private static string? Holding(string folder, IEnumerable<string> files)
-        => files.Any(name => BankFile(folder, name) is not null) ? folder : null;
+        => files.Any(name => FindFile(folder, name) is not null) ? folder : null;
 
     private static IReadOnlyList<string> Lacking(string? folder, IEnumerable<string> files)
-        => files.Where(name => BankFile(folder, name) is null).ToArray();
+        => files.Where(name => FindFile(folder, name) is null).ToArray();
 
     private static (string Folder, string Source)? Search(string? gameFolder, IEnumerable<string> files)
     {

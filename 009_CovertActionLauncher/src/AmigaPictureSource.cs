@@ -76,7 +76,7 @@ public sealed class AmigaPictureSource : IPictureReplacements, IAnimationReplace
         // A name not found in the folder reads as null. A failure of ReadAllBytes is caught and
         // reported by Load or LoadAnimation.
         return new AmigaPictureSource(colours,
-            name => AmigaFolderSearch.BankFile(folder, name) is { } path
+            name => AmigaFolderSearch.FindFile(folder, name) is { } path
                 ? File.ReadAllBytes(path) : null,
             report);
     }
@@ -151,7 +151,7 @@ public sealed class AmigaPictureSource : IPictureReplacements, IAnimationReplace
         }
         // 250 cells, the count Mismatch checks; both files' image lists must hold at least that
         // many.
-        var images = new PictureFile?[250];
+        var images = new PictureFile?[PanFile.ImagePlaces];
         for (int i = 0; i < images.Length; i++)
         {
             var image = amiga.Images[i];
@@ -193,7 +193,7 @@ public sealed class AmigaPictureSource : IPictureReplacements, IAnimationReplace
                 || backgroundAmiga.Width != backgroundPc.Width
                 || backgroundAmiga.Height != backgroundPc.Height))
             return "the size of its background picture differs";
-        for (int i = 0; i < 250; i++)
+        for (int i = 0; i < PanFile.ImagePlaces; i++)
         {
             var frame = amiga.Images[i];
             var expected = own.Images[i];

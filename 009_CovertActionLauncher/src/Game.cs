@@ -354,9 +354,9 @@ public sealed class Game
     /// </summary>
     private FinalState LoadMenus()
     {
-        var wall = new FinalState();
-        FinalDgroup.Layout.Load(Executable.Read(this._folder.Read(MenusProgram)).DataSegment(), wall);
-        return wall;
+        var state = new FinalState();
+        FinalDgroup.Layout.Load(Executable.Read(this._folder.Read(MenusProgram)).DataSegment(), state);
+        return state;
     }
 
     /// <summary>The campaign's game module loop; it returns with the shared session's next module naming
@@ -399,8 +399,7 @@ public sealed class Game
             state);
         try
         {
-            CryptoWorkstation module = new(state, shared, this._world);
-            module.DoCode();
+            new CryptoWorkstation(state, shared, this._world).DoCode();
         }
         catch (ProgramExitException exit) when (exit.Code == 0)
         {
@@ -426,8 +425,7 @@ public sealed class Game
         this._host.Input.SetTypematic(this._behaviour.FixRaidKeyRepeat);
         try
         {
-            BuildingRaid module = new(state, shared, this._world, this._behaviour);
-            module.TacInit();
+            new BuildingRaid(state, shared, this._world, this._behaviour).TacInit();
         }
         catch (ProgramExitException exit) when (exit.Code == 0)
         {
@@ -457,8 +455,7 @@ public sealed class Game
             state);
         try
         {
-            ElectronicsWorkbench module = new(state, shared, this._world, this._behaviour);
-            module.BugInit();
+            new ElectronicsWorkbench(state, shared, this._world, this._behaviour).BugInit();
         }
         catch (ProgramExitException exit) when (exit.Code == 0)
         {

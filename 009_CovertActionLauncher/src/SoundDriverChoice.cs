@@ -181,8 +181,8 @@ public sealed class SoundDriverChoice : ISoundDriver, IPcmSource
             return null;
         }
         // The three tunes are together, on disk 1.
-        string themes = Path.GetDirectoryName(AmigaFolderSearch.BankFile(folder, AmigaTunes.ThemeFile))!;
-        return new AmigaMusicDriver(AmigaTunes.Read(themes), _sampleRate, _amigaOnlyWhereOriginal);
+        string tunesFolder = Path.GetDirectoryName(AmigaFolderSearch.FindFile(folder, AmigaTunes.ThemeFile))!;
+        return new AmigaMusicDriver(AmigaTunes.Read(tunesFolder), _sampleRate, _amigaOnlyWhereOriginal);
     }
 
     /// <summary>The Amiga's effects, with the card for <paramref name="letter"/> playing those the
@@ -198,7 +198,7 @@ public sealed class SoundDriverChoice : ISoundDriver, IPcmSource
                 + "the sound card plays the effects instead.");
             return null;
         }
-        var banks = AmigaSoundBanks.Read(name => File.ReadAllBytes(AmigaFolderSearch.BankFile(folder, name)!));
+        var banks = AmigaSoundBanks.Read(name => File.ReadAllBytes(AmigaFolderSearch.FindFile(folder, name)!));
         _amigaEffects = new AmigaEffectsRouter(new AmigaEffectsDriver(banks, _sampleRate),
             _amigaOnlyWhereOriginal ? null : Card(letter))
         {
