@@ -28,8 +28,8 @@ namespace CovertAction.Presentation.Final
 
             var first = state.BriefingShown;
             var replacements = state.VariableValueTexts;
-            replacements[0] = plot.Object.Text;
-            replacements[6] = plot.Object2.Text;
+            replacements[VictimValue] = plot.Object.Text;
+            replacements[ObjectValue] = plot.Object2.Text;
             // Characters 3 and 4 of the tag carry the plot type, as in the briefing; the later text
             // also carries the variant in character 5. Character 6 counts through the parts.
             var tag = state.PlotTag;

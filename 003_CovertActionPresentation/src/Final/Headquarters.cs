@@ -292,7 +292,7 @@ namespace CovertAction.Presentation.Final
             // The four ratings are packed two bits per skill, skill i at bits 2i. Example: {1, 2,
             // 0, 1} adds 1 + 8 + 0 + 64 = 73. Because this adds rather than assigns, any low bits
             // already in Skills combine with the sum.
-            for (var skill = 0; skill < FaceRows + 1; skill++)
+            for (var skill = 0; skill < 4; skill++)
             {
                 _state.Skills = (short)(_state.Skills + (ratings[skill] << (2 * skill)));
             }
@@ -314,14 +314,14 @@ namespace CovertAction.Presentation.Final
             if (_state.CGA)
             {
                 // In CGA the fourth skill's label background is set to colour 0.
-                _state.SkillColors[FaceRows] = 0;
+                _state.SkillColors[3] = 0;
             }
 
-            for (var skill = 0; skill < FaceRows + 1; skill++)
+            for (var skill = 0; skill < 4; skill++)
             {
                 var rating = ratings[skill];
                 // A rating outside 0..3 keeps whatever text Txt already held.
-                if (rating >= 0 && rating < FaceRows + 1)
+                if (rating >= 0 && rating < 4)
                 {
                     _state.Txt.Text = _state.RatingNames[ratings[skill]];
                 }
@@ -365,7 +365,7 @@ namespace CovertAction.Presentation.Final
         {
             var keepText = new int[] { 8, 8, 8, 8, 12 };
             var replacements = _state.VariableValueTexts;
-            replacements[1] = _state.Org[CaseSetup.Random(_state, 12) + 4].Name;
+            replacements[SenderOrgValue] = _state.Org[CaseSetup.Random(_state, 12) + 4].Name;
             replacements[2] = _state.Org[CaseSetup.Random(_state, 12) + 4].Name;
             replacements[SenderCityValue] = _state.Ct[CaseSetup.Random(_state, 16)].Name;
             replacements[SenderCityValue + 1] = _state.Ct[CaseSetup.Random(_state, 16)].Name;
@@ -396,17 +396,17 @@ namespace CovertAction.Presentation.Final
                 _state.CodeNameColorMap,
                 _state.CodeNameColorMap);
             FillRectCorners(99, 85, 221, 114, 8);
-            FillRectCorners(RankScale, 87, 220, 113, ScreenBlack);
-            FillRectCorners(101, 88, 219, FemaleClothes, 8);
+            FillRectCorners(100, 87, 220, 113, ScreenBlack);
+            FillRectCorners(101, 88, 219, 112, 8);
             FillRectCorners(105, 101, 215, 110, ScreenBlack);
             Output.DrawLine(101, 86, 219, 86, 7);
             Output.DrawLine(103, 99, 217, 99, ScreenBlack);
-            Output.DrawLine(102, FemaleClothes, 218, FemaleClothes, ScreenBlack);
+            Output.DrawLine(102, 112, 218, 112, ScreenBlack);
             Output.DrawLine(104, 101, 104, 110, 7);
             Output.DrawLine(216, 101, 216, 110, 7);
             Text.DrawTextCentered(_state.StrCodeNamePrompt, 161, 90, 2);
             _state.Txt.Text = "";
-            EditTextField(106, RankScale, 15);
+            EditTextField(106, 100, 15);
             _state.Pl.Handle = _state.Txt.Text;
             _state.Rp1.BPen = ScreenBlack;
             _world.Graphics.SetColorMaps(_state.ColorMapA, _state.ColorMapB);
@@ -536,8 +536,8 @@ namespace CovertAction.Presentation.Final
         {
             // The text is drawn 2 pixels inside the box. The cursor character's x and width are
             // recorded here for the blink in EditTextField.
-            x += KnowsIdentity;
-            y += KnowsIdentity;
+            x += 2;
+            y += 2;
             var text = _state.Txt;
 
             for (var i = 0; i < width; i++)
@@ -549,9 +549,9 @@ namespace CovertAction.Presentation.Final
                     if (i == _state.Willy)
                     {
                         _state.WillyX = (short)x;
-                        _state.WillyW = (short)_world.Graphics.CharWidth(PicturePage, text[i]);
+                        _state.WillyW = (short)_world.Graphics.CharWidth(TitleFont, text[i]);
                     }
-                    x = C16.Int(x + _world.Graphics.CharWidth(PicturePage, text[i]));
+                    x = C16.Int(x + _world.Graphics.CharWidth(TitleFont, text[i]));
                 }
             }
         }
@@ -743,7 +743,7 @@ namespace CovertAction.Presentation.Final
             // 15, and every other cell gets a distinct random face, kept unique by the selected
             // flags.
             var correct = CaseSetup.Random(_state, 26);
-            var wrong = CaseSetup.Random(_state, FaceCells);
+            var correctCell = CaseSetup.Random(_state, FaceCells);
             selected[correct] = true;
 
             graphics.FillRect(_state.Rp1, 0, 0, ScreenWidth, ScreenHeight, ScreenBlack);
@@ -752,12 +752,12 @@ namespace CovertAction.Presentation.Final
                 + _state.MastermindNames[correct]
                 + _state.StrFacesQuestion[1];
             _state.MenuDrawOnly = true;
-            MenuChoice(_state.Txt, FaceColumns + 11, 1);
+            MenuChoice(_state.Txt, 16, 1);
 
             for (var cell = 0; cell < FaceCells; cell++)
             {
                 var look = correct;
-                if (cell != wrong)
+                if (cell != correctCell)
                 {
                     do
                     {
@@ -784,7 +784,7 @@ namespace CovertAction.Presentation.Final
                 ShowFaceCursor(cursorCell, on: false);
                 if (_world.Input.NoKeyWaiting())
                 {
-                    Output.WaitVsync(15);
+                    Output.WaitVsync(FaceCursorFrames);
                 }
                 int joyX = 0, joyY = 0;
                 var direction = Input.ReadJoystickDir(ref joyX, ref joyY);
@@ -823,14 +823,14 @@ namespace CovertAction.Presentation.Final
                     cursorCell = FaceColumns * cursorRow + cursorColumn;
                 }
                 ShowFaceCursor(cursorCell, on: true);
-                Output.WaitVsync(15);
+                Output.WaitVsync(FaceCursorFrames);
             }
             while (!cursorPicked);
 
             graphics.FillRect(_state.Rp1, 0, 0, ScreenWidth, ScreenHeight, ScreenBlack);
             graphics.SetPalette(_state.EgaPalette);
             // Passed only when the cell picked holds the named mastermind's face.
-            return cursorCell == wrong;
+            return cursorCell == correctCell;
         }
 
         static (int Column, int Row, bool Picked) MoveFaceCursor(
@@ -929,11 +929,9 @@ namespace CovertAction.Presentation.Final
 
         int FaceCellAt(int x, int y)
         {
-            var approximateX = x;
-            var approximateY = y;
             var frames = new List<HitArea>();
-            frames.AddRange(Enumerable.Range(0, 15).Select(FaceFrame));
-            return PointerHit.Area(approximateX, approximateY, frames);
+            frames.AddRange(Enumerable.Range(0, FaceCells).Select(FaceFrame));
+            return PointerHit.Area(x, y, frames);
         }
 
         static int FaceCellLeft(int cell)
@@ -957,7 +955,7 @@ namespace CovertAction.Presentation.Final
                 Output.DrawTextFlag0(
                     _state.MastermindNames[mastermind],
                     80,
-                    RankScale,
+                    100,
                     15);
                 _world.Input.Getch();
             }
@@ -1000,19 +998,19 @@ namespace CovertAction.Presentation.Final
                 _world.Graphics.FillRect(_state.Rp1, 0, 0, ScreenWidth, ScreenHeight, 0);
                 // Only places 0..3 have a caption. Any other place leaves the previous text in
                 // Txt.
-                if (place >= 0 && place < FaceRows + 1)
+                if (place >= 0 && place < 4)
                 {
                     _state.Txt.Text = texts[place];
                 }
-                WrapTextBuffer(_state.Txt, FacesTop, _state.StrNewline);
+                WrapTextBuffer(_state.Txt, 24, _state.StrNewline);
                 _state.MenuDrawOnly = true;
-                Menus.QuitPrompt(_state.Txt, 64, TheMenuX);
-                Output.WaitVsync(TenYearCareerMonths);
+                Menus.QuitPrompt(_state.Txt, 64, 80);
+                Output.WaitVsync(120);
             }
 
             // Places 0 and 1 count as winning. The choice picks disk 4 and catalog text 4, or disk
             // 3 and catalog text 5, and allows the extra picture.
-            var winning = place < FaceRows - 1;
+            var winning = place < 2;
             Menus.CheckForDisk(winning ? 4 : 3, FirstEntry);
             OpenCatalog(texts[winning ? 4 : 5]);
 
@@ -1028,7 +1026,7 @@ namespace CovertAction.Presentation.Final
                 ? VacationText.FemaleHand
                 : VacationText.MaleHand;
             images[1] = LoadVacationPicture(placeName + texts[7] + texts[(int)outcome]);
-            Output.DoSound(place + BriefingColumns);
+            Output.DoSound(place + 40);
             // Slot 6 holds the optional layer between the base and the outcome picture, drawn for
             // winners two times in three. Step pictures use slots 2..5, so they never overwrite
             // it.
@@ -1046,7 +1044,7 @@ namespace CovertAction.Presentation.Final
             graphics.DrawImagePort(destination, 0, 0, images[1]);
             graphics.CopyRect(destination, 0, 0, ScreenWidth, ScreenHeight, _state.Rp1, 0, 0);
 
-            for (var step = 1; step <= FaceRows + 1; step++)
+            for (var step = 1; step <= 4; step++)
             {
                 if (row[step] != UnusedRecord)
                 {
@@ -1115,13 +1113,13 @@ namespace CovertAction.Presentation.Final
             Screens.DrawScreenFrame(texts[0], 1);
             Text.DrawTextCentered(texts[1], LogCentre, 16, 0);
             text.Text = texts[2] + _state.Pl.Handle + texts[3];
-            Text.DrawTextCentered(text.Text, LogCentre, FacesTop, 0);
+            Text.DrawTextCentered(text.Text, LogCentre, 24, 0);
 
             var readPos = 0;
             var missions = 0;
             var totalDays = 0;
             var arrestedCount = 0;
-            var y = PromotionColumns;
+            var y = 36;
             // The history walk mirrors EnterIntoCareer's layout. It reads 4 bytes per record, plus
             // one more when bit 128 of the second byte is set. The readPos++ inside the arrest
             // branch makes that a 5-byte step.
@@ -1237,7 +1235,7 @@ namespace CovertAction.Presentation.Final
 
                 // RetireIfDue compares this count with 26.
                 _state.MastermindsCaught++;
-                if (placeX > ByteRange)
+                if (placeX > 256)
                 {
                     placeX = 28;
                     placeY += 80;
@@ -1293,13 +1291,13 @@ namespace CovertAction.Presentation.Final
                     var x = CaseSetup.Random(_state, 164) + 4;
                     var y = CaseSetup.Random(_state, 140) + 4;
                     DrawMastermindFace(mastermind, x + panelX, y);
-                    Output.DrawTextFlag0(_state.ArrestedStamp[0], x + panelX + 1, y + FacesTop, 0);
+                    Output.DrawTextFlag0(_state.ArrestedStamp[0], x + panelX + 1, y + 24, 0);
                     Output.DrawTextFlag0(_state.ArrestedStamp[1], x + panelX, y + 23, 12);
                     Output.WaitVsync(30);
                 }
             }
-            Output.WaitVsync(TenYearCareerMonths);
-            MenuChoice(_state.Txt, panelX + FacesTop, 64);
+            Output.WaitVsync(120);
+            MenuChoice(_state.Txt, panelX + 24, 64);
             Output.DoSound(SceneCaseBegins);
         }
 
@@ -1336,19 +1334,19 @@ namespace CovertAction.Presentation.Final
             return Menus.QuitPrompt(text, x, y);
         }
 
-        public void AddMsgRecord(int a, int b)
+        public void AddMsgRecord(int type, int data)
         {
             var syn = _state.Sn[_state.NextSyn];
             syn.Time = _state.Gtime;
-            syn.Type = (short)a;
-            syn.Data = (short)b;
+            syn.Type = (short)type;
+            syn.Data = (short)data;
             syn.Clues = 0;
             syn.Who = NoChoice;
             syn.Alert = 0;
 
-            if (a == PlotEventRecord)
+            if (type == PlotEventRecord)
             {
-                var ev = _state.Ev[b];
+                var ev = _state.Ev[data];
                 var first = _state.Ac[ev.Act].Who;
                 syn.Who = (sbyte)first;
                 syn.Loc = (sbyte)_state.Ps[first].Loc;
@@ -1368,7 +1366,7 @@ namespace CovertAction.Presentation.Final
             if (_state.NextSyn >= 128)
             {
                 _state.Txt.Text = _state.StrLogOverflow;
-                MenuChoice(_state.Txt, CellInsideHeight, CellInsideHeight);
+                MenuChoice(_state.Txt, 50, 50);
             }
         }
 
@@ -1389,16 +1387,16 @@ namespace CovertAction.Presentation.Final
             _world.Graphics.FillRect(_state.Rp1, 4, BriefingBoxY, 312, 48, ScreenBlack);
         }
 
-        public void LoadCrimeFile(int p)
+        public void LoadCrimeFile(int crime)
         {
             var name = _state.CrimeFileName;
             // Character 5 of the file name is the crime number's digit. From 10 up, StrTenDta goes
-            // in at position 5 and character 6 gets p % 10. Example: 12 puts '2' at position 6.
-            name[5] = Digit(p);
-            if (p > 9)
+            // in at position 5 and character 6 gets crime % 10. Example: 12 puts '2' at position 6.
+            name[5] = Digit(crime);
+            if (crime > 9)
             {
                 CharTable.Put(name, 5, _state.StrTenDta);
-                name[6] = Digit(C16.Rem(C16.Int(p), (short)10));
+                name[6] = Digit(C16.Rem(C16.Int(crime), (short)10));
             }
             var file = _world.Files.Open(CharTable.TextOf(name), OpenMode.Binary, null);
 
@@ -1487,12 +1485,12 @@ namespace CovertAction.Presentation.Final
             // row 8.
             PostCaseVacation(
                 Clamp(C16.Int(rating * (state.Diff + 1)) / RatingPerVacationRow, state.Pl.Ncase != 0 ? 1 : 0, LastVacationRow),
-                SceneCaseBegins);
+                1);
             Input.FlushInput();
             Screens.WaitForKey();
             Output.DoSound(SceneEndTune);
 
-            Menus.CheckForDisk(SceneCaseBegins, SceneCaseBegins);
+            Menus.CheckForDisk(1, 1);
             ReadFameFile();
             InsertHallOfFame(rating);
             WriteFameFile();
@@ -1558,7 +1556,7 @@ namespace CovertAction.Presentation.Final
                 text[6] = '5';
             }
 
-            StartChiefAnimation(carriedOut ? 4 : 3);
+            StartChiefAnimation(carriedOut ? SceneChief : SceneCrimeStopped);
             bool more;
             do
             {
@@ -1795,7 +1793,7 @@ namespace CovertAction.Presentation.Final
                     case ChangeLevelChoice:
                         state.Diff++;
                         state.Txt.Text = texts[18];
-                        state.Diff = (short)Clamp(MenuChoice(state.Txt, TheMenuX, TheMenuY), 0, 3);
+                        state.Diff = (short)Clamp(MenuChoice(state.Txt, TheMenuX, TheMenuY), 0, HardestLevel);
                         continue;
                     // Any other choice, including -1, returns and play goes on to the next case.
                     default:
@@ -1959,7 +1957,7 @@ namespace CovertAction.Presentation.Final
                 PostCaseVacation(Clamp((score & 32767) / RatingPerVacationRow, 0, LastVacationRow), 0);
                 Screens.WaitForKey();
                 Output.DoSound(SceneCaseBegins);
-                Menus.CheckForDisk(SceneCaseBegins, SceneCaseBegins);
+                Menus.CheckForDisk(1, 1);
             }
         }
 
@@ -1972,7 +1970,7 @@ namespace CovertAction.Presentation.Final
             Screens.DrawScreenFrame(texts[0], 1);
             _state.Rp1.BPen = 15;
             Text.DrawTextCentered(texts[1], LogCentre, 16, 0);
-            Text.DrawTextCentered(texts[2], LogCentre, FacesTop, 0);
+            Text.DrawTextCentered(texts[2], LogCentre, 24, 0);
             Output.DrawLine(80, 32, 240, 32, 14);
 
             var y = 40;
@@ -2123,8 +2121,8 @@ namespace CovertAction.Presentation.Final
         {
             _world.Graphics.FillRect(
                 _state.Rp1,
-                BriefingBoxX,
-                FemaleClothes,
+                8,
+                112,
                 304,
                 80,
                 _state.CGA ? 0 : WindowLight);
@@ -2339,7 +2337,7 @@ namespace CovertAction.Presentation.Final
                 }
 
                 // Bits 8..11 of Macguff drop the matching object, leaving it with no holder.
-                if ((ev.Macguff & (1 << (slot + KnowsIdentity * 4))) != 0)
+                if ((ev.Macguff & (1 << (slot + 8))) != 0)
                 {
                     var abandoned = _state.Mc[slot].Who;
                     _state.Mc[slot].Who = -1;
@@ -2481,7 +2479,7 @@ namespace CovertAction.Presentation.Final
             RunStart(start);
             _world.Graphics.SetPalette(state.EgaPalette);
             // Disk 3 is requested when the raid part runs next, otherwise disk 2.
-            Menus.CheckForDisk(shared.NextModule == RaidPart ? 3 : 2, SceneCaseBegins);
+            Menus.CheckForDisk(shared.NextModule == RaidPart ? 3 : 2, 1);
             ShutdownHook();
         }
 
@@ -2498,10 +2496,10 @@ namespace CovertAction.Presentation.Final
             {
                 _world.Input.CalibrateJoystick();
                 state.Status |= Options.Joystick;
-                foreach (var promptIndex in new[] { 0, SceneCaseBegins })
+                foreach (var promptIndex in new[] { 0, 1 })
                 {
                     state.Txt.Text = state.TitleTexts[promptIndex];
-                    Menus.QuitPrompt(state.Txt, TheMenuX, JoystickBoxY);
+                    Menus.QuitPrompt(state.Txt, JoystickBoxX, JoystickBoxY);
                     Input.FlushInput();
                     if (promptIndex == 0)
                     {
@@ -2593,7 +2591,7 @@ namespace CovertAction.Presentation.Final
             _shared.NextModule = CampaignPart;
             _shared.Entered = 1;
             _shared.GameMode = CampaignPart;
-            _shared.Elapsed = CampaignPart;
+            _shared.Elapsed = 0;
             HandOff.WriteEnvState(state.TitleHandOffFiles[2]);
             return Start.HandedOff;
         }
@@ -2621,7 +2619,7 @@ namespace CovertAction.Presentation.Final
             {
                 ApartmentScene();
                 _shared.NextModule = CampaignPart;
-                _shared.Entered = CampaignPart;
+                _shared.Entered = 0;
                 state.Sleepy = NoChoice;
             }
 
@@ -2705,39 +2703,39 @@ namespace CovertAction.Presentation.Final
             if (save.SlotFileHandle == NoChoice)
             {
                 _state.Txt.Text = save.Texts[21] + path + save.Texts[22];
-                MenuChoice(_state.Txt, RankScale, TheMenuX);
+                MenuChoice(_state.Txt, 100, 80);
                 return false;
             }
             _world.Files.Close(save.SlotFileHandle);
             _state.MenuDrawOnly = true;
             _state.Txt.Text = path + save.Texts[23];
-            MenuChoice(_state.Txt, 4, RankScale);
+            MenuChoice(_state.Txt, 4, 100);
             HandOff.WriteEnvState(path);
             return true;
         }
 
-        public void ShowEventMessage(int a)
+        public void ShowEventMessage(int eventNo)
         {
             var replacements = _state.VariableValueTexts;
-            replacements[0] = _state.Pl.Object.Text;
-            replacements[6] = _state.Pl.Object2.Text;
+            replacements[VictimValue] = _state.Pl.Object.Text;
+            replacements[ObjectValue] = _state.Pl.Object2.Text;
             // Replacement slots 1 and 3 take the organisation and city of the event's actor. Slots
             // 0 and 6 take the two plot objects.
-            if (a >= 0)
+            if (eventNo >= 0)
             {
-                var eventActor = _state.Ps[_state.Ac[_state.Ev[a].Act].Who];
-                replacements[1] = _state.Org[eventActor.Org].Name;
-                replacements[3] = _state.Ct[eventActor.Loc].Name;
+                var eventActor = _state.Ps[_state.Ac[_state.Ev[eventNo].Act].Who];
+                replacements[SenderOrgValue] = _state.Org[eventActor.Org].Name;
+                replacements[SenderCityValue] = _state.Ct[eventActor.Loc].Name;
             }
             LoadMessageText(
                 _state.MessageTag,
                 _state.MessageTemplate,
                 _state.TheCrime,
-                a >= 0 ? _state.Ev[a].Synch : a);
+                eventNo >= 0 ? _state.Ev[eventNo].Synch : eventNo);
             Text.ReadTextWithVars(
                 _state.TextFileName,
                 _state.MessageTag.Text,
-                a >= 0 ? EntriesBeforeEventText(_state.Ev, _state.NEVENT, a, _behaviour) : 0);
+                eventNo >= 0 ? EntriesBeforeEventText(_state.Ev, _state.NEVENT, eventNo, _behaviour) : 0);
         }
 
         public int ShowEfficiencyReport()
@@ -2773,18 +2771,18 @@ namespace CovertAction.Presentation.Final
             if ((_state.CaseFlags & CrimeCarriedOut) == 0)
             {
                 Screens.DrawPanel(card.X, card.Y);
-                Text.DrawTextCentered(texts[15], card.X + 151, card.Y + 2, 0);
-                Output.DrawTextFlag0(texts[16], card.X + 240, card.Y + 2, 1);
-                _state.EpEarned += RankScale;
-                _state.EpPossible += RankScale;
+                Text.DrawTextCentered(texts[15], card.X + 151, card.Y + 2, CardBlack);
+                Output.DrawTextFlag0(texts[16], card.X + 240, card.Y + 2, CardBlue);
+                _state.EpEarned += 100;
+                _state.EpPossible += 100;
                 NextCard(card);
             }
 
             var doubles = 0;
             // Double agents are counted from bits 0..15 of Doubles.
-            for (var caseNo = 0; caseNo < 16; caseNo++)
+            for (var city = 0; city < 16; city++)
             {
-                if ((_state.Doubles & (1 << caseNo)) != 0)
+                if ((_state.Doubles & (1 << city)) != 0)
                 {
                     doubles++;
                 }
@@ -2840,7 +2838,7 @@ namespace CovertAction.Presentation.Final
 
             Screens.DrawPanel(card.X, card.Y);
             text.Text = member.Name;
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 2, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 2, CardBlack);
 
             var person = member.Who;
             var personRecord = _state.Ps[person];
@@ -2858,9 +2856,9 @@ namespace CovertAction.Presentation.Final
                     _state.Names,
                     person);
                 text.Text += texts[1] + _state.RankNames[member.Rank];
-                Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 72, 0);
+                Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 72, CardBlack);
                 text.Text = _state.Org[personRecord.Org].Name + texts[2] + _state.Ct[personRecord.Loc].Name;
-                Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 80, 0);
+                Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 80, CardBlack);
             }
             _world.Graphics.SetColorMaps(_state.ReportColorMap, _state.ReportColorMap);
 
@@ -2883,7 +2881,7 @@ namespace CovertAction.Presentation.Final
             }
             else
             {
-                if ((personRecord.Intel & 14) == 14) grade++;
+                if ((personRecord.Intel & (KnowsIdentity | KnowsOrganisation | KnowsCity)) == (KnowsIdentity | KnowsOrganisation | KnowsCity)) grade++;
                 if ((personRecord.Intel & KnowsPhoto) != 0) grade++;
             }
             // Person 0 counts as the mastermind. Either an arrest or a turn sets
@@ -2892,7 +2890,7 @@ namespace CovertAction.Presentation.Final
             {
                 _state.CaseFlags |= MastermindArrested;
             }
-            Output.DrawTextFlag0(text.Text, card.X + FacesTop, card.Y + 2, 12);
+            Output.DrawTextFlag0(text.Text, card.X + 24, card.Y + 2, CardRed);
 
             // Possible points are (rank + 3) × 5, so an arrest earns exactly the possible and a
             // turn earns double. Example: rank 2 gives 25 of 25 arrested, or 50 of 25 turned.
@@ -2901,12 +2899,12 @@ namespace CovertAction.Presentation.Final
             var possible = C16.Int(5 * member.Rank + 15);
             if (person == 0)
             {
-                earned = C16.Int(earned * CellsPerRow);
-                possible = C16.Int(possible * CellsPerRow);
+                earned = C16.Int(earned * 4);
+                possible = C16.Int(possible * 4);
             }
             text.Text = texts[6] + ReportNumber(earned);
             text.Text += texts[7] + ReportNumber(possible);
-            Output.DrawTextFlag0(text.Text, card.X + 244, card.Y + 2, 1);
+            Output.DrawTextFlag0(text.Text, card.X + 244, card.Y + 2, CardBlue);
             _state.EpEarned += (short)earned;
             _state.EpPossible += (short)possible;
             NextCard(card);
@@ -2930,7 +2928,7 @@ namespace CovertAction.Presentation.Final
             Screens.DrawPanel(card.X, card.Y);
             _state.EpPossible += 50;
             text.Text = _state.Mc[item].Name;
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 2, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 2, CardBlack);
             text.Text = texts[8];
             if ((_state.ObjectsTakenMask & (1 << item)) != 0)
             {
@@ -2940,10 +2938,10 @@ namespace CovertAction.Presentation.Final
             }
             else
             {
-                Output.DrawTextFlag0(texts[11], card.X + FacesTop, card.Y + 2, CardRed);
+                Output.DrawTextFlag0(texts[11], card.X + 24, card.Y + 2, CardRed);
             }
             text.Text += texts[12];
-            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, 1);
+            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, CardBlue);
             NextCard(card);
         }
 
@@ -2966,19 +2964,19 @@ namespace CovertAction.Presentation.Final
 
             // An event adds 40 × VP to the possible points only, so events the player did not stop
             // lower the rating.
-            var points = C16.Int(BriefingColumns * ev.VP);
+            var points = C16.Int(40 * ev.VP);
             text.Text = ev.Name;
             if ((ev.Status & 8192) == 0)
             {
                 text.Text += texts[13] + _state.Ac[ev.Act].Name;
             }
-            Text.DrawTextCentered(text.Text, card.X + 151, card.Y + 2, 0);
+            Text.DrawTextCentered(text.Text, card.X + 151, card.Y + 2, CardBlack);
             text.Text = texts[14] + ReportNumber(points);
-            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, 4);
+            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, CardDarkRed);
             _state.EpPossible = (short)(_state.EpPossible + points);
             text.Text = "";
             ShowEventMessage(eventNo);
-            Text.DrawWrappedText(BriefingColumns - 8, card.X + BriefingBoxX, card.Y + 16, CardRed);
+            Text.DrawWrappedText(32, card.X + BriefingBoxX, card.Y + 16, CardRed);
             NextCard(card);
         }
 
@@ -2988,13 +2986,13 @@ namespace CovertAction.Presentation.Final
             var text = _state.Txt;
             Screens.DrawPanel(card.X, card.Y);
             text.Text = texts[17] + ReportNumber(doubles) + texts[18];
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 2, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 2, CardBlack);
             text.Text = texts[19];
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 10, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 10, CardBlack);
             text.Text = texts[20];
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + 18, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 18, CardBlack);
             text.Text = texts[21] + ReportNumber(50 * doubles);
-            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, 4);
+            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, CardDarkRed);
             // Each double agent adds 50 possible points and none earned.
             _state.EpPossible = (short)(_state.EpPossible + 50 * doubles);
             NextCard(card);
@@ -3010,12 +3008,12 @@ namespace CovertAction.Presentation.Final
             // result is shown and returned as 0.
             var rating = C16.Div(C16.Int(25 * _state.EpEarned), C16.Div(_state.EpPossible, (short)40));
             if (rating < 0) rating = 0;
-            Output.DrawTextFlag0(texts[22], card.X + RankScale, card.Y + 2, 0);
+            Output.DrawTextFlag0(texts[22], card.X + 100, card.Y + 2, CardBlack);
             text.Text = texts[23] + ReportNumber(rating) + texts[24];
-            Output.DrawTextFlag0(text.Text, card.X + RankScale, card.Y + FacesTop, 0);
+            Output.DrawTextFlag0(text.Text, card.X + 100, card.Y + 24, CardBlack);
             text.Text = texts[25] + ReportNumber(_state.EpEarned);
             text.Text += texts[26] + ReportNumber(_state.EpPossible);
-            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, 1);
+            Output.DrawTextFlag0(text.Text, card.X + 240, card.Y + 2, CardBlue);
             Screens.WaitForKey();
             return rating;
         }
@@ -3045,9 +3043,9 @@ namespace CovertAction.Presentation.Final
                 CellInsideWidth,
                 CellInsideHeight,
                 _state.CGA ? 3 : CellFrame);
-            var masterRecord = _state.Ps[_state.Ac[cell].Who].Face;
-            Screens.DrawFace(masterRecord, x + 45, y + 8);
-            Output.DrawImage(_state.SpriteTable, ClothesOf(masterRecord), x + 35, y + GenderBoxY);
+            var look = _state.Ps[_state.Ac[cell].Who].Face;
+            Screens.DrawFace(look, x + 45, y + 8);
+            Output.DrawImage(_state.SpriteTable, ClothesOf(look), x + 35, y + 33);
             DrawRosterLabel(x, y, cell);
         }
 
@@ -3062,16 +3060,16 @@ namespace CovertAction.Presentation.Final
             }
         }
 
-        public void DrawHeldObjects(int q)
+        public void DrawHeldObjects(int holder)
         {
-            if (q == NoChoice)
+            if (holder == NoChoice)
             {
                 return;
             }
 
             for (var cell = 0; cell < _state.NRoster; cell++)
             {
-                if (_state.Ac[cell].Who != q)
+                if (_state.Ac[cell].Who != holder)
                 {
                     continue;
                 }
@@ -3081,17 +3079,17 @@ namespace CovertAction.Presentation.Final
                 // Icons then stack upward 16 pixels apart from y + 35, each cut from WorkPortX at
                 // Type × 16.
                 var ground = _world.Graphics.GetPixel(0, x + 1, y + 19 - 1);
-                _world.Graphics.FillRect(_state.Rp1, x + 1, y + 19, 16, 32, ground);
+                _world.Graphics.FillRect(_state.Rp1, x + 1, y + 19, IconSize, 32, ground);
                 foreach (var slot in _state.Mc)
                 {
-                    if (slot.Who == q)
+                    if (slot.Who == holder)
                     {
                         _world.Graphics.CopyRect(
                             _state.WorkPortX,
-                            (int)C16.Int(slot.Type * 16),
+                            (int)C16.Int(slot.Type * IconSize),
                             0,
-                            16,
-                            16,
+                            IconSize,
+                            IconSize,
                             _state.Rp1,
                             x + 1,
                             y + 35);
@@ -3128,18 +3126,18 @@ namespace CovertAction.Presentation.Final
             }
         }
 
-        public void DarkenPersonCells(int p)
+        public void DarkenPersonCells(int person)
         {
             for (var cell = 0; cell < _state.NRoster; cell++)
             {
-                if (_state.Ac[cell].Who != p)
+                if (_state.Ac[cell].Who != person)
                 {
                     continue;
                 }
 
                 var (x, y) = CellOrigin(cell);
                 // Colours 2..15 in the picture area become 0, so only colour 1 survives.
-                for (var color = 1; color < 16; color++)
+                for (var color = 1; color < PaletteSize; color++)
                 {
                     if (color != 1)
                     {
@@ -3172,7 +3170,7 @@ namespace CovertAction.Presentation.Final
                     _state.Rp1,
                     x,
                     y + 10,
-                    FacesTop,
+                    24,
                     PictureHeight,
                     BarLight);
                 graphics.FillRect(
@@ -3190,14 +3188,14 @@ namespace CovertAction.Presentation.Final
                     12,
                     BarLight);
                 Output.DrawLine(
-                    x + FacesTop,
+                    x + 24,
                     y + 39,
                     x + 72 - 1,
                     y + 39,
                     BarShade);
                 // Bars are 6 pixels apart from x + 24 to x + 66. Each is a light line with a black
                 // line beside it.
-                for (var bar = FacesTop; bar < 72; bar += 6)
+                for (var bar = 24; bar < 72; bar += 6)
                 {
                     Output.DrawLine(
                         x + bar,

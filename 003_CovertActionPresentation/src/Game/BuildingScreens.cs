@@ -70,7 +70,7 @@ public sealed class BuildingScreens
         {
             // Modes 3, 12 and 99 are cleared here, so the loop shows the normal menu; only modes 1
             // and 4 reach ChooseWhatToDo as a forced choice.
-            if (state.EntryMode is 3 or 12 or 99)
+            if (state.EntryMode is FollowCar or CarTracer or NewCase)
                 state.EntryMode = Walking;
             var city = state.InCity;
             var org = state.AtLoc;
@@ -78,19 +78,19 @@ public sealed class BuildingScreens
             // distance 5 gives 69, and distance 17 or more gives 0.
             state.ClosenessPercent = (short)GameLibrary.Clamp(-(WorldRules.MapDistance(state.Orgs[PlayerAgency].Climate, state.Orgs[org].Climate) * 6 - 99), 0, 99);
             // The player's own agency never shows the building menu.
-            var choice = org == PlayerAgency ? -2 : ChooseWhatToDo(city, org, ref level);
+            var choice = org == PlayerAgency ? HeadquartersVisit : ChooseWhatToDo(city, org, ref level);
             switch (choice)
             {
-                case -2:
+                case HeadquartersVisit:
                     ArriveAtCiaBuilding(org, city);
                     // Any nonzero LeavingBuilding ends the loop; a nonzero Quit ends it too.
-                    state.LeavingBuilding = BreakIn;
+                    state.LeavingBuilding = 1;
                     break;
                 case (int)BuildingChoice.WatchBuilding:
                     WatchBuildingExit(org, city);
                     // A trace or follow moves AtLoc to the opposition; if that is the player's
                     // agency, the building is left.
-                    if (state.AtLoc == PlayerAgency) state.LeavingBuilding = BreakIn;
+                    if (state.AtLoc == PlayerAgency) state.LeavingBuilding = 1;
                     break;
                 case (int)BuildingChoice.BreakIn:
                     BreakInto(org, city);
@@ -119,10 +119,10 @@ public sealed class BuildingScreens
     {
         var words = state.BuildingWords;
         state.Txt.Text = words.YouAreAt;
-        var link = BuildingGlue.FindOrAddLink(state, org, city, Walking);
+        var link = BuildingGlue.FindOrAddLink(state, org, city, 0);
         // The building's name and type show only when bit 4 of the link's clues is set; otherwise
         // a generic phrase is used.
-        if ((BuildingGlue.LinkClues(state, link) & 4) != 0)
+        if ((BuildingGlue.LinkClues(state, link) & BuildingIdentified) != 0)
         {
             state.Txt.Text += state.Orgs[org].Name;
             level = BuildingGlue.AppendBuildingType(state, city, org);
@@ -154,11 +154,11 @@ public sealed class BuildingScreens
             case BreakIn:
                 // Mode 1 returns BuildingChoice.BreakIn, which resolves the break-in that just
                 // ended.
-                return BreakIn;
+                return (int)BuildingChoice.BreakIn;
             case FollowCar:
             case Wiretap:
                 // Mode 4 returns 0, which is PlaceWiretap, so the finished tap is counted.
-                return Walking;
+                return (int)BuildingChoice.PlaceWiretap;
             default:
                 throw new UninitialisedReadException($"the building menu entered with the mode {state.EntryMode}: the original reads a choice it never set");
         }
@@ -171,15 +171,15 @@ public sealed class BuildingScreens
     {
         var words = state.BuildingWords;
         level = GameLibrary.Clamp(level - 2, 0, MostHints);
-        var copy = level;
+        var scene = level;
         state.BuildingPanName.Text = words.BuildingScene;
         // Byte 7 of the name gets the digit '1' to '4'.
-        state.BuildingPanName.Bytes[7] = (byte)(0x31 + copy);
-        state.StatusBarY = TappedBuilding;
-        world.Graphics.SetColorMaps(state.BuildingColorMaps[copy], state.BuildingColorMaps[copy]);
+        state.BuildingPanName.Bytes[7] = (byte)(0x31 + scene);
+        state.StatusBarY = 4;
+        world.Graphics.SetColorMaps(state.BuildingColorMaps[scene], state.BuildingColorMaps[scene]);
         screens.Menus.StartAnimation(state.BuildingPanName.Text, 0, 0);
         // Script variable 10 is alert/16 + 1, kept within 1..4.
-        screens.Animation.SetScriptVar(10, GameLibrary.Clamp(alert / AlertPerHint + 1, 1, BuildingIdentified));
+        screens.Animation.SetScriptVar(10, GameLibrary.Clamp(alert / AlertPerHint + 1, 1, 4));
     }
 
     private void BreakInto(int org, int city)
@@ -188,7 +188,7 @@ public sealed class BuildingScreens
         // return visit resolves the outcome.
         if (state.EntryMode == Walking && state.MissionsPlayed != 0)
         {
-            state.StatusBarY = TappedBuilding;
+            state.StatusBarY = 4;
             plot.PassTime(Hour);
             state.Quit = BreakIn;
             screens.Pictures.LoadPictureSwapped(state.BuildingWords.BreakInPicture, 1);
@@ -219,7 +219,7 @@ public sealed class BuildingScreens
             state.Txt.Text += state.BuildingPanName.Text;
             state.Txt.Text += words.MinutesEnd;
             state.Menu.MenuPauseMode = true;
-            plot.PopupMenuOnCleanScreen(state.Txt.Text, CiaArrivalSuspicion, CiaArrivalSuspicion);
+            plot.PopupMenuOnCleanScreen(state.Txt.Text, 20, 20);
             state.Quit = Wiretap;
             return;
         }
@@ -232,7 +232,7 @@ public sealed class BuildingScreens
         WorldRules.RaiseSuspicion(state, state.AtLoc, state.InCity, WiretapSuspicionPerStep * shared.Value);
         if (person != 0)
         {
-            var link = BuildingGlue.FindOrAddLink(state, org, city, Wiretap);
+            var link = BuildingGlue.FindOrAddLink(state, org, city, TappedBuilding);
             state.Lc[link].Tapped += person;
         }
         plot.PassTime(Hour);
@@ -241,7 +241,7 @@ public sealed class BuildingScreens
     private void Leave()
     {
         var words = state.BuildingWords;
-        state.LeavingBuilding = BreakIn;
+        state.LeavingBuilding = 1;
         // You are followed only when Diff is nonzero and the alert is above 50.
         if (state.Diff == 0 || plot.AppendAlertLevel(state.AtLoc, state.InCity) <= FollowedAbove) return;
         screens.Menus.StartAnimation(words.FollowedScene, 0, 0);
@@ -275,7 +275,7 @@ public sealed class BuildingScreens
                 if (state.Diff == 0)
                 {
                     state.Txt.Text = words.ArriveAtCia;
-                    plot.PopupMenuOnCleanScreen(state.Txt.Text, (int)AlertPerHint, 17);
+                    plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 17);
                     Headquarters.ChiefAdvice();
                 }
             }
@@ -324,7 +324,7 @@ public sealed class BuildingScreens
             state.Txt.Text += words.WatchMenu;
             var choice = plot.PopupMenuOnCleanScreen(state.Txt.Text, 2, 20);
             // -1 means backing out of the stakeout.
-            if (choice == -1) return;
+            if (choice == BackOut) return;
             switch ((WatchChoice)choice)
             {
                 case WatchChoice.Wait:
@@ -356,31 +356,31 @@ public sealed class BuildingScreens
         int person, opposition;
         do
         {
-            var suspicion = 999;
+            var lowestScore = 999;
             opposition = org;
             // Checks organizations 1..15 present in the city. The lowest score is map distance
             // plus a random amount, with more added when no usable person exists or the org is
             // already clued.
-            for (var other = 1; other < AlertPerHint; other++)
+            for (var other = 1; other < 16; other++)
                 if (WorldRules.OrgPresence(state, city, other) != 0)
                 {
-                    var half = WorldRules.MapDistance(state.Orgs[org].Climate, state.Orgs[other].Climate) + GameLibrary.RandomBelow(state.Random, AlertPerHint);
+                    var score = WorldRules.MapDistance(state.Orgs[org].Climate, state.Orgs[other].Climate) + GameLibrary.RandomBelow(state.Random, 16);
                     // At organization 0, distance is ignored and the score is random.
-                    if (org == 0) half = GameLibrary.RandomBelow(state.Random, AlertPerHint);
+                    if (org == NoOrganization) score = GameLibrary.RandomBelow(state.Random, 16);
                     var person2 = plot.FindOrCreatePerson(other, city, 0, false);
-                    if (person2 == -1 || state.Ps[person2].Role == 0) half += GameLibrary.RandomBelow(state.Random, 24);
-                    if ((state.Ct[city].OrgClues & C16.Shl((short)1, other)) != 0) half += GameLibrary.RandomBelow(state.Random, AlertPerHint);
+                    if (person2 == -1 || state.Ps[person2].Role == 0) score += GameLibrary.RandomBelow(state.Random, 24);
+                    if ((state.Ct[city].OrgClues & C16.Shl((short)1, other)) != 0) score += GameLibrary.RandomBelow(state.Random, 16);
                     // The building's own org is never chosen; if no other org is present, the
                     // opposition stays org.
-                    if (half < suspicion && other != org)
+                    if (score < lowestScore && other != org)
                     {
-                        suspicion = half;
+                        lowestScore = score;
                         opposition = other;
                     }
                 }
             // Two times in three, or always at org 0, the person comes from the opposition;
             // otherwise from the building's org.
-            person = GameLibrary.RandomBelow(state.Random, 3) != 0 || org == 0 ? plot.FindOrCreatePerson(opposition, city, 9, false) : plot.FindOrCreatePerson(org, city, 9, false);
+            person = GameLibrary.RandomBelow(state.Random, 3) != 0 || org == NoOrganization ? plot.FindOrCreatePerson(opposition, city, SeenInTheStreet, false) : plot.FindOrCreatePerson(org, city, SeenInTheStreet, false);
             if (person == -1)
                 throw new UninitialisedReadException("the person picked for the stakeout is -1 (the library gave none although one was to be made)");
         } while (state.Ps[person].Alert < 0 || person == 0);
@@ -413,7 +413,7 @@ public sealed class BuildingScreens
         plot.AppendAlertLevel(who.Org, who.Loc);
         state.Txt.Text += words.PeriodLine;
         state.Menu.MenuPauseMode = true;
-        plot.PopupMenuOnCleanScreen(state.Txt.Text, CiaArrivalSuspicion, 100);
+        plot.PopupMenuOnCleanScreen(state.Txt.Text, 20, 100);
         shared.Person = (sbyte)person;
         shared.Value = (sbyte)state.AtLoc;
         shared.Result = (sbyte)(who.Face & 1);

@@ -91,8 +91,8 @@ public sealed class CampaignPart
             screens.DrawPlaceClock();
             // Time spent elsewhere is added, rounded up to whole half-hours: 31 minutes gives 60,
             // and 0 gives 0. Mode 3 with Value 2 and mode 1 with Result bit 2 skip it.
-            if (!(state.EntryMode == 3 && shared.Value == 2
-                || state.EntryMode == 1 && (shared.Result & 2) != 0))
+            if (!(state.EntryMode == FollowCar && shared.Value == 2
+                || state.EntryMode == BreakIn && (shared.Result & 2) != 0))
                 plot.PassTime(C16.Int(C16.UDiv(C16.Unsigned(shared.Elapsed + 29), (ushort)30) * 30));
             state.Begun = 1;
         }

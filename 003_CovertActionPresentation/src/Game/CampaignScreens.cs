@@ -99,12 +99,12 @@ public sealed class CampaignScreens
         Output.DrawLine(156, y + 3, 156, y + 11, PanelColour);
 
         var city = state.Ct[state.InCity];
-        Text.DrawTextCentered(city.Name + state.StrPlaceSeparator + city.Name2, Icons, y + 4, Lettering);
+        Text.DrawTextCentered(city.Name + state.StrPlaceSeparator + city.Name2, 80, y + 4, Lettering);
         world.Graphics.FillRect(state.Rp1, 15, y + 14, 130, 9, PanelColour);
         Output.DrawLine(13, y + 14, 15, y + 14, PanelColour);
         Output.DrawLine(16, y + 15, 16, y + 22, Light);
         Output.DrawLine(146, y + 14, 146, y + 22, PanelColour);
-        Text.DrawTextCentered(CampaignTexts.FormatGameTime(state, state.Gtime), Icons, y + 15, Lettering);
+        Text.DrawTextCentered(CampaignTexts.FormatGameTime(state, state.Gtime), 80, y + 15, Lettering);
         world.Graphics.SetColorMaps(state.ColorMapA, state.ColorMapB);
         state.StatusBarY = StatusBarBottom;
     }
@@ -239,7 +239,7 @@ public sealed class CampaignScreens
             // At the left edge the copy and sprites are pinned at x 0 instead of leaving the
             // screen.
             var left = GameLibrary.Clamp(startX - 5, 0, 999);
-            world.Graphics.CopyRect(state.RpBack, left, startY - maximumJump - 6, Lettering, maximumJump + 12, state.Rp1, left, startY - maximumJump - 6);
+            world.Graphics.CopyRect(state.RpBack, left, startY - maximumJump - 6, 10, maximumJump + 12, state.Rp1, left, startY - maximumJump - 6);
             // The ground image is drawn first, so the raised image overlaps it.
             Output.DrawImage(state.Sprite, heading + 88, left + 1, startY - 4);
             Output.DrawImage(state.Sprite, heading + 80, left + 1, startY - maximumJump - 4);
@@ -304,7 +304,7 @@ public sealed class CampaignScreens
         // Must run first: the 16 images below are cut from the second face sheet left on page 2.
         // They form two rows of eight 8x8 cells at a 9-pixel pitch, in slots 80-95.
         CutFaceSprites();
-        for (var index = 0; index < 16; index++) state.Sprite[80 + index] = world.Graphics.CutImage(2, (index % 8) * 9, 175 + (index / 8) * 9, 8, 8);
+        for (var index = 0; index < IconCount; index++) state.Sprite[Icons + index] = world.Graphics.CutImage(SheetPage, (index % 8) * 9, 175 + (index / 8) * 9, 8, 8);
         world.Graphics.EndImageCuts();
         // -1 means no portrait is currently loaded.
         state.Picface = -1;
@@ -398,7 +398,7 @@ public sealed class CampaignScreens
         state.Txt.Text += state.StrClueMethod;
         state.Txt.Text += state.ClueSources[state.CluePhraseIndex];
         Text.DrawWrappedText(31, 16, 17, PanelColour);
-        if (method == 1) { Screens.DrawPortrait(state.Picface, 264, 18); Output.DrawImage(state.Sprite, 108, 299, 46); }
+        if (method == 1) { Screens.DrawPortrait(state.Picface, 264, 18); Output.DrawImage(state.Sprite, SecondSheetSingles, 299, 46); }
         else Output.DrawImage(state.Sprite, state.CluePhraseIndex + 96, 272, 16);
 
         Output.DrawTextFlag0(state.StrRelatedClues, 16, 66, PanelColour);
@@ -421,7 +421,7 @@ public sealed class CampaignScreens
                 Screens.DrawPanel(indent, row - 2);
                 if (candidate.Info1 >> 8 == 16) CampaignLibrary.ActivityClueText(state.Cl, index, Clues.AppendClueText);
                 else CampaignLibrary.AppendActivityText(state.Txt, state.Cl, state.ActivityPhrases, state.StrCluePeriod, index,
-                    key => CampaignTexts.AppendClueLabel(state, key), (label, subject) => CampaignTexts.AppendClueSubject(state, label, subject));
+                    key => CampaignTexts.AppendClueLabel(state, key), (clueIndex, subject) => CampaignTexts.AppendClueSubject(state, clueIndex, subject));
                 state.Txt.Text += state.StrRelatedClueEnd;
                 related = true;
                 row = Text.DrawWrappedText(32, indent + 8, row, 0) + 4;
@@ -429,7 +429,7 @@ public sealed class CampaignScreens
                 // down, clamped so portrait and tag stay on screen.
                 if (candidate.Info1 >> 8 != 1) continue;
                 Screens.DrawPortrait(state.Ps[state.Ac[candidate.Act].Who].Face, 264, GameLibrary.Clamp(portraitRow, 0, 150));
-                Output.DrawImage(state.Sprite, 108, 299, GameLibrary.Clamp(portraitRow + 24, 0, 176));
+                Output.DrawImage(state.Sprite, SecondSheetSingles, 299, GameLibrary.Clamp(portraitRow + 24, 0, 176));
                 portraitRow += 40;
             }
         }

@@ -134,7 +134,7 @@ public sealed class CityScreens
             if (chosen == null) return;
             choice = chosen.Value;
             Visit(choice);
-        } while (choice > 0 && State.Quit == NoOrganisation);
+        } while (choice > 0 && State.Quit == 0);
     }
 
     /// Settles what the last action began: a jail break, a building the car
@@ -164,7 +164,7 @@ public sealed class CityScreens
             {
                 AddBuilding(State.AtLoc, city, FoundByTracer);
                 State.Txt.Text = State.CityWords.CarTracerBuilding;
-                Plot.PopupMenuOnCleanScreen(State.Txt.Text, 16, VisitTime);
+                Plot.PopupMenuOnCleanScreen(State.Txt.Text, 16, 120);
             }
             else State.EntryMode = Walking;
         }
@@ -184,7 +184,7 @@ public sealed class CityScreens
             // Switching to FollowCar with AtLoc set makes ChoosePlace take Shared.OrgOut as the
             // place, without the menu.
             State.AtLoc = (short)Shared.OrgOut;
-            State.Alerted = NoOrganisation;
+            State.Alerted = 0;
             State.EntryMode = FollowCar;
         }
         if (State.EntryMode == EscapeRaid)
@@ -192,7 +192,7 @@ public sealed class CityScreens
             if (Shared.Person == NoOne) Plot.SurrenderScene();
             // The surrender scene can end the case, so State.Quit is checked before the mode is
             // reset.
-            if (State.Quit != NoOrganisation) return false;
+            if (State.Quit != 0) return false;
             RecoverFromWounds();
             State.EntryMode = Walking;
         }
@@ -222,12 +222,12 @@ public sealed class CityScreens
         // it.
         agent.Clues |= Freed;
         Shared.Target  = C16.Char(State.Sprung);
-        // QuitTheGame equals NoOne, so the jail-break check at the top of the settling cannot fire
+        // Sprung becomes NoOne, so the jail-break check at the top of the settling cannot fire
         // again.
-        State.Sprung   = QuitTheGame;
+        State.Sprung   = NoOne;
         State.Quit     = JailBreakRaid;
         // AtLoc becomes 1, the hotel's menu slot.
-        State.AtLoc    = FirstBuilding - 1;
+        State.AtLoc    = Hotel;
     }
 
     /// Settles the jail raid the mission began: the escape scene when the
@@ -237,8 +237,8 @@ public sealed class CityScreens
     {
         CityScreenWords words = State.CityWords;
         // Shared.Target holds a person index here, the one the jail raid was against.
-        int organisation      = Shared.Target;
-        Person agent          = State.Ps[organisation];
+        int prisoner          = Shared.Target;
+        Person agent          = State.Ps[prisoner];
         // NoOne in Shared.Person means the prisoner got away.
         if (Shared.Person == NoOne)
         {
@@ -246,12 +246,12 @@ public sealed class CityScreens
             Screens.Menus.StartAnimation(words.BustOutScene, 168, 0);
             // An odd Face sets script variable 0 to -1 and an even one to 1.
             Screens.Animation.SetScriptVar(0, (agent.Face & 1) != 0 ? -1 : 1);
-            CampaignTexts.AppendPersonName(State, organisation);
+            CampaignTexts.AppendPersonName(State, prisoner);
             State.Txt.Text += words.Escapes;
             agent.Alert = GotAway;
             agent.Clues |= Freed;
             CampaignLibrary.RemoveLink(State.Lc, State.Nloc, State.Ct, agent.Org, agent.Loc);
-            Plot.QueueMessage(MessageJailBreak, organisation);
+            Plot.QueueMessage(MessageJailBreak, prisoner);
         }
         else
         {
@@ -314,10 +314,10 @@ public sealed class CityScreens
     {
         CityScreenWords words = State.CityWords;
         int organisation      = Shared.Target;
-        State.Alerted         = NoOrganisation;
+        State.Alerted         = 0;
         int agent = Plot.FindOrCreatePerson(organisation, city, 0, false);
         // Only a positive alert is cleared.
-        if (agent != NoOne && State.Ps[agent].Alert > 0) State.Ps[agent].Alert = NoOrganisation;
+        if (agent != NoOne && State.Ps[agent].Alert > 0) State.Ps[agent].Alert = 0;
         if (Shared.Person == NoOne)
         {
             // On difficulty 0 a lost ambush costs only the prose; on any other level it brings the
@@ -327,7 +327,7 @@ public sealed class CityScreens
             {
                 State.AtLoc = (short)organisation;
                 Plot.SurrenderScene();
-                if (State.Quit != NoOrganisation) return false;
+                if (State.Quit != 0) return false;
             }
         }
         else
@@ -354,12 +354,12 @@ public sealed class CityScreens
     private int? ChoosePlace(int city)
     {
         Screens.ClearScreen();
-        State.Pic = BackOut;
+        State.Pic = -1;
         if (State.EntryMode == Walking)
             DrawCityPicture(State.InCity, 240, 140);
         State.Rp1.BPen = PanelColour;
-        // Walking is 0, so this passes no time.
-        Plot.PassTime(Walking);
+        // Zero minutes, so this passes no time.
+        Plot.PassTime(0);
         ListPlaces(city);
         if (State.EntryMode != Walking) return PlaceOfTheMission();
         int choose = Plot.PopupMenuOnCleanScreen(State.Txt.Text, 16, 9);
@@ -375,7 +375,7 @@ public sealed class CityScreens
         {
             Shared.Target = C16.Char(organisation);
             State.Quit = AmbushRaid;
-            State.Alerted = NoOrganisation;
+            State.Alerted = 0;
             Screens.ClearScreen();
             State.Txt.Text = "";
             Screens.LoadProseText(State.CityWords.AmbushProseKey, 16, "", 0);
@@ -400,7 +400,7 @@ public sealed class CityScreens
         // organisation per building line or contact line.
         State.Mindex = FirstBuilding;
         // The loop starts at 1, so organisation 0, which stands for no side, never gets a line.
-        for (int organisation = Airport + 1; organisation < Organisations; organisation++)
+        for (int organisation = 1; organisation < Organisations; organisation++)
         {
             // Flags of 0 only look the site up; NoOne means the organisation has no site in this
             // city.
@@ -495,16 +495,16 @@ public sealed class CityScreens
                 case HotelChoice.Lounge:
                     State.Txt.Text = "";
                     Screens.LoadProseText(words.LoungeProseKey, 32, "", 0);
-                    Plot.PopupMenuOnCleanScreen(State.Txt.Text, 20, ClueRecords);
+                    Plot.PopupMenuOnCleanScreen(State.Txt.Text, 20, 80);
                     // A random clue is added for each activity whose person is in this city and
                     // whose status bit 0x0100 is clear; then suspicion rises by 20.
                     for (int activity = 0; activity < State.NACTIVITY; activity++)
                     {
                         Activity act = State.Ac[activity];
                         if (State.Ps[act.Who].Loc == State.InCity && (act.Status & 0x0100) == 0)
-                            Screens.AddRandomClue(activity, Airport, State.InCity);
+                            Screens.AddRandomClue(activity, NoOrganisation, State.InCity);
                     }
-                    WorldRules.RaiseSuspicion(State, 0, State.InCity, 20);
+                    WorldRules.RaiseSuspicion(State, NoOrganisation, State.InCity, 20);
                     break;
                 case HotelChoice.Save:
                     // The ask-to-save flag is cleared before the save screen runs.
@@ -519,7 +519,7 @@ public sealed class CityScreens
                         // The music bit keeps its value from before the load, and every other
                         // status bit comes from the loaded game.
                         State.Status     = (options & Options.Joystick) | (State.Status & ~Options.Joystick);
-                        Plot.PassTime(Walking);
+                        Plot.PassTime(0);
                     }
                     break;
                 case HotelChoice.Quit:
@@ -527,7 +527,7 @@ public sealed class CityScreens
                     State.Quit = QuitTheGame;
                     break;
             }
-        } while (State.Quit == Walking);
+        } while (State.Quit == 0);
     }
 
     /// Draws the city picture from its picture archive: the file is read once to
@@ -576,9 +576,9 @@ public sealed class CityScreens
     public void LoadPictureMeasure(string name)
     {
         // A zero from the disk check leaves both extents at 0.
-        if (Screens.Menus.CheckForDisk(3, NoOrganisation) == 0)
+        if (Screens.Menus.CheckForDisk(3, 0) == 0)
         {
-            State.PictureExtentX = State.PictureExtentY = NoOrganisation;
+            State.PictureExtentX = State.PictureExtentY = 0;
             // Every path ends with the check for disk 2.
             Screens.Menus.CheckForDisk(2, 1);
             return;
@@ -592,18 +592,18 @@ public sealed class CityScreens
         {
             // The extent is measured along row 0 and column 0 of page 1, up to 160 by 100; on CGA
             // it is the last nonzero pixel, otherwise the run of nonzero pixels from the corner.
-            for (int x = 0; x < Organisations * 10; x++)
-                if (World.Graphics.GetPixel(1, x, 0) != NoOrganisation) State.PictureExtentX = (short)x;
+            for (int x = 0; x < 160; x++)
+                if (World.Graphics.GetPixel(1, x, 0) != 0) State.PictureExtentX = (short)x;
             for (int y = 0; y < 100; y++)
-                if (World.Graphics.GetPixel(1, 0, y) != NoOrganisation) State.PictureExtentY = (short)y;
+                if (World.Graphics.GetPixel(1, 0, y) != 0) State.PictureExtentY = (short)y;
         }
         else
         {
             State.PictureExtentX = 0;
-            while (World.Graphics.GetPixel(1, State.PictureExtentX, 0) != NoOrganisation
-                   && State.PictureExtentX < Organisations * 10) State.PictureExtentX++;
+            while (World.Graphics.GetPixel(1, State.PictureExtentX, 0) != 0
+                   && State.PictureExtentX < 160) State.PictureExtentX++;
             State.PictureExtentY = 0;
-            while (World.Graphics.GetPixel(1, 0, State.PictureExtentY) != NoOrganisation
+            while (World.Graphics.GetPixel(1, 0, State.PictureExtentY) != 0
                    && State.PictureExtentY < 100) State.PictureExtentY++;
         }
     }
@@ -619,12 +619,12 @@ public sealed class CityScreens
 
     public void CloseDataFile()
     {
-        Library.LibraryPictures state = Screens.Pictures;
+        Library.LibraryPictures pictures = Screens.Pictures;
         // A closed archive is skipped, and the handle is reset to NoOne after closing, so a second
         // call does nothing.
-        if (state.ArchiveHandle == NoOne) return;
-        if (World.Files.DosClose(state.ArchiveHandle) != 0) state.FatalError("");
-        state.ArchiveHandle = NoOne;
+        if (pictures.ArchiveHandle == NoOne) return;
+        if (World.Files.DosClose(pictures.ArchiveHandle) != 0) pictures.FatalError("");
+        pictures.ArchiveHandle = NoOne;
     }
 
     /// Travels to another city: list them and travel to the chosen one (a time
@@ -787,9 +787,9 @@ public sealed class CityScreens
     /// Records a building an organisation uses in a city and leaves it reachable.
     private void AddBuilding(int org, int city, int flags)
     {
-        CampaignLibrary.AddLink(State.Lc, State.Ct, State.Nloc, org, city, flags, out int site);
-        // State.Nloc takes the site AddLink returns.
-        State.Nloc = (short)site;
+        CampaignLibrary.AddLink(State.Lc, State.Ct, State.Nloc, org, city, flags, out int linkCount);
+        // State.Nloc takes the link count AddLink returns.
+        State.Nloc = (short)linkCount;
     }
 
     /// The hotel menu's choices, in order.

@@ -243,7 +243,7 @@ public sealed class ClueScreens
             CampaignLibrary.ActivityClueText(state.Cl, clue, screens.Clues.AppendClueText);
             state.Txt.Text += state.StrClueDetailEnd;
             // The next clue starts 4 pixels below where the wrapped text ended.
-            top = screens.Text.DrawWrappedText(32, panel + 8, top, 5) + 4;
+            top = screens.Text.DrawWrappedText(32, panel + 8, top, BlueGrey) + 4;
         }
 
         top = 16;

@@ -36,9 +36,9 @@ public sealed class ClueTexts
         if (state.NACTIVITY - state.Diff * 4 <= member)
         {
             // Decoys: the type comes from the code-clue line picked by the suspect's face.
-            int who = state.Ps[state.Ac[member].Who].Face;
+            int face = state.Ps[state.Ac[member].Who].Face;
             // Face 13 raises tag character 5 by 1 (13 % 6) and character 3 by 1 (13 >> 3 = 1).
-            string decoyTag = WithDigit(WithDigit(state.ClueCodeTagTemplate, 5, who % 6), 3, (who >> 3) % 4);
+            string decoyTag = WithDigit(WithDigit(state.ClueCodeTagTemplate, 5, face % 6), 3, (face >> 3) % 4);
             int decoyStart = state.Txt.Length;
             text.ReadClearedText(
                 state.ClueCodeFileName,
@@ -135,8 +135,8 @@ public sealed class ClueTexts
 
     private string DecoyRoleTag(int clue)
     {
-        int who = state.Ps[state.Ac[state.Cl[clue].Act].Who].Face;
-        return WithDigit(WithDigit(state.DecoyClueTagTemplate, 5, who % 6), 3, (who >> 3) % 4);
+        int face = state.Ps[state.Ac[state.Cl[clue].Act].Who].Face;
+        return WithDigit(WithDigit(state.DecoyClueTagTemplate, 5, face % 6), 3, (face >> 3) % 4);
     }
 
     /// <summary>
@@ -160,6 +160,6 @@ public sealed class ClueTexts
         char[] characters = tag.ToCharArray();
         // The byte cast wraps: a character of 250 plus 10 becomes 4.
         characters[position] = (char)(byte)(characters[position] + amount);
-        return new string(characters.ToArray());
+        return new string(characters);
     }
 }

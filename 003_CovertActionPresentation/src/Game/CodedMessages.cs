@@ -175,8 +175,7 @@ public sealed class CodedMessages
         // Above 15 only the alarm paragraph is read, and no helper is named.
         if (alarm > AlarmThreshold)
         {
-            LibraryText text2 = text;
-            text2.ReadTextWithVars(state.TextFileName, state.MessageTag.Text, 0);
+            text.ReadTextWithVars(state.TextFileName, state.MessageTag.Text, 0);
             return;
         }
 
@@ -187,8 +186,7 @@ public sealed class CodedMessages
         if (state.Ps[sender].Org != helper && state.Ps[receiver].Org != helper)
         {
             state.VariableValues[HelperValue] = state.Orgs[helper].Name;
-            LibraryText text2 = text;
-            text2.ReadRandomVariant(state.TextFileName, state.HelperTag, HelperVariants);
+            text.ReadRandomVariant(state.TextFileName, state.HelperTag, HelperVariants);
         }
     }
 
@@ -267,7 +265,7 @@ public sealed class CodedMessages
         // The low byte comes from character 12 and the high byte from character 13.
         return person >= 0
             ? state.Ps[person].Clues
-            : (short)(TextByte(FillerVariants) | (TextByte(13) << 8));
+            : (short)(TextByte(12) | (TextByte(13) << 8));
     }
 
     /// <summary>
@@ -301,7 +299,7 @@ public sealed class CodedMessages
         {
             int clues = CluesOf(person) | bits;
             char[] repacked = state.TextBeforePersons.ToCharArray();
-            repacked[FillerVariants] = (char)(clues & 255);
+            repacked[12] = (char)(clues & 255);
             repacked[13] = (char)((clues >> 8) & 255);
             // Both bytes are written back so CluesOf reads the new bits.
             state.TextBeforePersons = new string(repacked);

@@ -75,7 +75,7 @@ public sealed class DataFileScreens
             Person who = _state.Ps[_state.Ac[i].Who];
             // The portrait is left out only when the forgotten bit is set and the photo bit is
             // clear.
-            if ((who.Clues & (0b0000_0001 | 0b1000_0000)) != PhotoForgotten) _screens.Screens.DrawPortrait(who.Face, x, y);
+            if ((who.Clues & (PhotoKnown | PhotoForgotten)) != PhotoForgotten) _screens.Screens.DrawPortrait(who.Face, x, y);
             _state.Txt.Text = "";
             if (who.Alert == Arrested) _state.Txt.Text = _state.StrArrested;
             if (who.Alert == InHiding) _state.Txt.Text = _state.StrInHiding;
@@ -107,7 +107,7 @@ public sealed class DataFileScreens
         {
             Person who = _state.Ps[i];
             if (who.Org != org || (who.Role & ActiveRoles) == 0) continue;
-            if (markKnown) who.Clues |= Yellow;
+            if (markKnown) who.Clues |= IdentityKnown;
             _state.Txt.Text = "";
             CampaignTexts.AppendPersonName(_state, i);
             if ((who.Clues & CityKnown) != 0)
@@ -174,10 +174,10 @@ public sealed class DataFileScreens
             _screens.Output.DrawImage(_state.Sprite, PortraitFrameImage, 299, 40);
         }
         y += 10;
-        _screens.Output.DrawLine(x, y - 2, x + PhotoForgotten, y - 2, 12);
+        _screens.Output.DrawLine(x, y - 2, x + 128, y - 2, 12);
         y = DrawRoles(person, x, y);
         y = DrawFate(who.Alert, x, y);
-        _screens.Output.DrawLine(x, y + 8, x + PhotoForgotten, y + 8, 12);
+        _screens.Output.DrawLine(x, y + 8, x + 128, y + 8, 12);
         y += 2;
         y = GameLibrary.Clamp(y + 8, (who.Clues & PhotoKnown) != 0 ? top + 54 : 0, 99);
         if (!inline) DrawMessagesOf(person, x, y);
@@ -268,9 +268,9 @@ public sealed class DataFileScreens
     {
         var labels = new[] { (Arrested, _state.Dossier.UnderArrest), (InHiding, _state.Dossier.InHiding), (Turned, _state.Dossier.Turned) };
         // At most one fate matches; with none, y comes back unchanged.
-        foreach ((int state, string label) in labels)
+        foreach ((int fate, string label) in labels)
         {
-            if (alert != state) continue;
+            if (alert != fate) continue;
             _state.Txt.Text = label;
             y += 8;
             _screens.Output.DrawTextFlag0(_state.Txt.Text, x, y, PanelColour);
@@ -286,11 +286,11 @@ public sealed class DataFileScreens
             _state.Txt.Text = "";
             CampaignTexts.AppendMessageText(_state, synopsis);
             y = _screens.Text.DrawWrappedText(37, x, y, PanelColour);
-            short events = _state.Sn[synopsis].Data;
+            short eventIndex = _state.Sn[synopsis].Data;
             if ((_state.Sn[synopsis].Clues & MessageDecoded) != 0)
             {
                 _state.Txt.Text = _state.Dossier.OpenQuote;
-                _screens.DescribeEvent(events);
+                _screens.DescribeEvent(eventIndex);
                 _state.Txt.Text += _state.Dossier.CloseQuote;
                 y = _screens.Text.DrawWrappedText(36, x + 4, y, 12);
             }
@@ -299,23 +299,23 @@ public sealed class DataFileScreens
                 // An undecoded sent or received message only shows a placeholder, while a meeting
                 // or trip shows its event text cut down to the words its clue bits allow.
                 // Negative data is a message with no event.
-                int kind = events >= 0 ? _state.Ev[events].Status & EventKind : Sent;
+                int kind = eventIndex >= 0 ? _state.Ev[eventIndex].Status & EventKind : Sent;
                 if (kind is Sent or Received)
                 {
-                    _screens.Output.DrawText(_state.Dossier.MessageNotDecoded, x + 4, y, 4);
+                    _screens.Output.DrawText(_state.Dossier.MessageNotDecoded, x + 4, y, Grey);
                     y += 8;
                 }
                 if (kind is Meeting or Trip)
                 {
                     _state.Txt.Text = "";
-                    _screens.DescribeEvent(events);
+                    _screens.DescribeEvent(eventIndex);
                     LibraryTexts.KeepMarkedWords(_state.Txt, _state.Sn[synopsis].Clues, 5, _state.StrEllipsis);
                     y = _screens.Text.DrawWrappedText(36, x + 4, y, 12);
                 }
             }
             if (y >= 192)
             {
-                _screens.Output.DrawText(_state.Dossier.More, 0b0001_0000_0000, 192, 12);
+                _screens.Output.DrawText(_state.Dossier.More, 256, 192, 12);
                 _screens.Screens.WaitForKey();
                 DrawTitledScreen(person);
                 y = 16;
@@ -418,7 +418,7 @@ public sealed class DataFilesMenus
             AppendKnownBuildings(org);
             _state.Menu.MenuPauseMode = true;
             _plot.PopupMenuOnCleanScreen(_state.Txt.Text, 144, 23);
-            _screens.Output.DrawLine(24, 25, 295, 25, 0b100);
+            _screens.Output.DrawLine(24, 25, 295, 25, 4);
             _state.Txt.Text = _state.StrAssociates;
             AppendOrgsAtDistance(org, 8, 12);
             _state.Txt.Text += _state.StrNone;
@@ -650,8 +650,8 @@ public sealed class DataFilesMenus
                 if (WorldRules.OrgPresence(_state, city, o) == 0) continue;
                 int l = CampaignLibrary.AddLink(_state.Lc, _state.Ct, _state.Nloc, o, city, 0, out _);
                 // A link result of -1 means this organisation has no location in the city.
-                if (l == BackOut) continue;
-                if ((_state.Lc[l].Clues & 4) != 0)
+                if (l == -1) continue;
+                if ((_state.Lc[l].Clues & BuildingKnown) != 0)
                 {
                     _state.Txt.Text += _state.Orgs[o].Name;
                     CampaignLibrary.AppendBuildingType(_state.Txt, _state.BuildingKinds, (c, org) => WorldRules.OrgPresence(_state, c, org), city, o);
@@ -691,7 +691,7 @@ public sealed class DataFilesMenus
                 short identity = _state.Cl[c].Info1;
                 // Info1 holds a kind in its high byte and a city index in its low byte; only kind
                 // 8 clues for this city are listed.
-                if (identity >> 8 != CityKnown || (identity & 255) != city) continue;
+                if (identity >> 8 != ClueRules.SubjectCity || (identity & 255) != city) continue;
                 _state.Txt.Text += _state.StrCityClueStart;
                 AppendActivityText(c);
                 _state.Txt.Text += _state.StrCityClueEnd;

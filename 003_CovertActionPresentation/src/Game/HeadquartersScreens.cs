@@ -85,7 +85,7 @@ public sealed class HeadquartersScreens
 
     public void CiaBuildingMenu()
     {
-        if (state.EntryMode == 2)
+        if (state.EntryMode == DecodeMessage)
         {
             // Entry mode 2 marks a return here for decoding. Time is charged even when Value is 0.
             // The mode is reset afterwards so this runs only once per return.
@@ -208,12 +208,12 @@ public sealed class HeadquartersScreens
     private bool AccuseDoubleAgent()
     {
         HeadquartersWords w;
-        short resource;
+        short cityBit;
         w = state.HeadquartersWords;
         // Each city owns one bit of Doubles, and this city's bit is set when its agent is a
         // double.
-        resource = C16.Shl((short)1, state.InCity);
-        if ((state.Doubles & resource) == 0)
+        cityBit = C16.Shl((short)1, state.InCity);
+        if ((state.Doubles & cityBit) == 0)
         {
             state.Txt.Text = w.AgentInnocent;
             plot.PopupMenuOnCleanScreen(state.Txt.Text, SectionBoxX, ConfessionBoxY);
@@ -225,7 +225,7 @@ public sealed class HeadquartersScreens
         state.Txt.Text += w.SearchHisFiles;
         plot.PopupMenuOnCleanScreen(state.Txt.Text, SectionBoxX, ConfessionBoxY);
         // The bit is known to be set here, so subtracting clears just that bit.
-        state.Doubles = C16.Int(state.Doubles - resource);
+        state.Doubles = C16.Int(state.Doubles - cityBit);
         // Up to 3 searches of the agent's files, stopping at the first that yields anything; all
         // three may yield nothing.
         for (int index = 0; index < FilesSearches; index++)
@@ -350,7 +350,7 @@ public sealed class HeadquartersScreens
         // Script variable 0 tells the animation which agent is shown: -1 for female, 1 for male.
         screens.Animation.SetScriptVar(0, femaleAgent ? -1 : 1);
         state.Txt.Text = w.GoingOver;
-        plot.PopupMenuOnCleanScreen(state.Txt.Text, Places, 17);
+        plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 17);
 
         hinted = HintedPerson();
         ListBusiestOrganizations(hinted);
@@ -379,12 +379,12 @@ public sealed class HeadquartersScreens
         // 0 or more is a person.
         if (pick == UndecodedMessage)
         {
-            LibraryTexts.WrapTextBuffer(state.Txt, Places, state.LineEnd);
-            plot.PopupMenuOnCleanScreen(state.Txt.Text, Places, 81);
+            LibraryTexts.WrapTextBuffer(state.Txt, 16, state.LineEnd);
+            plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 81);
         }
         if (pick == NoPerson)
         {
-            plot.PopupMenuOnCleanScreen(state.Txt.Text, Places, 81);
+            plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 81);
         }
     }
 
@@ -473,7 +473,7 @@ public sealed class HeadquartersScreens
         state.Menu.NoHi = true;
         // The summary built by the two list methods is shown first; the text is then replaced by
         // the building suggestion.
-        plot.PopupMenuOnCleanScreen(state.Txt.Text, Places, 81);
+        plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 81);
         screens.Menus.ClearAnimationArea();
         state.Txt.Text = w.TheOrganization;
         state.Txt.Text += state.Orgs[state.Ps[hinted].Org].Name;
@@ -482,8 +482,8 @@ public sealed class HeadquartersScreens
         state.Txt.Text += w.RightHereIn;
         state.Txt.Text += state.Ct[state.InCity].Name;
         state.Txt.Text += w.SuggestGoThere;
-        LibraryTexts.WrapTextBuffer(state.Txt, Places, state.LineEnd);
-        plot.PopupMenuOnCleanScreen(state.Txt.Text, Places, 17);
+        LibraryTexts.WrapTextBuffer(state.Txt, 16, state.LineEnd);
+        plot.PopupMenuOnCleanScreen(state.Txt.Text, 16, 17);
     }
 
     // An undecoded message about a person whose head was seen, but whose
@@ -496,7 +496,7 @@ public sealed class HeadquartersScreens
         for (int index = 0; index < state.NextSyn; index++)
         {
             Synopsis syn = state.Sn[index];
-            int person = syn.Data;
+            int eventIndex = syn.Data;
             if (syn.Type != PlotRules.MessageOfEvent)
             {
                 continue;
@@ -507,12 +507,12 @@ public sealed class HeadquartersScreens
             }
 
             // SeenHead
-            if (person >= 0)
+            if (eventIndex >= 0)
             {
                 // Only an event whose bits 8 to 11 of Status equal one of these two values
                 // qualifies. A negative Data skips this check entirely.
-                int rk = state.Ev[person].Status & 3840;
-                if (rk != 512 && rk != 768)
+                int kind = state.Ev[eventIndex].Status & 3840;
+                if (kind != 512 && kind != 768)
                 {
                     continue;
                 }
@@ -525,15 +525,15 @@ public sealed class HeadquartersScreens
             }
 
             // NoDecodedMessages
-            int rp = syn.Who;
+            int person = syn.Who;
             // The synopsis is skipped once any of the low 15 bits of Rknown is set for its person.
-            if ((state.Ps[rp].Rknown & 32767) != 0)
+            if ((state.Ps[person].Rknown & 32767) != 0)
             {
                 continue;
             }
             w = state.HeadquartersWords;
             state.Txt.Text = w.VitalInfo;
-            CampaignTexts.AppendPersonName(state, rp);
+            CampaignTexts.AppendPersonName(state, person);
             state.Txt.Text += w.NameSpace;
             CampaignTexts.AppendMessageText(state, index);
             state.Txt.Text += w.CheckWithCrypto;
@@ -567,14 +567,14 @@ public sealed class HeadquartersScreens
             // Scores run from 0 to 9: appearance seen 1, connected 1, in the current city 2, any
             // low 15 bits of Rknown set 5. The comparison is strict, so on a tie the earlier
             // person, or the message, stays picked.
-            int rp = 0;
-            rp += (person.Clues & PhotoKnown) != 0 ? 1 : 0;
-            rp += (person.Clues & OrgKnown) != 0 ? 1 : 0;
-            rp += person.Loc == state.InCity ? 2 : 0;
-            rp += (person.Rknown & 32767) != 0 ? 5 : 0;
-            if (rp > score)
+            int points = 0;
+            points += (person.Clues & PhotoKnown) != 0 ? 1 : 0;
+            points += (person.Clues & OrgKnown) != 0 ? 1 : 0;
+            points += person.Loc == state.InCity ? 2 : 0;
+            points += (person.Rknown & 32767) != 0 ? 5 : 0;
+            if (points > score)
             {
-                score = rp;
+                score = points;
                 pick = p;
             }
         }

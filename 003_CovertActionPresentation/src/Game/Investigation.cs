@@ -170,8 +170,8 @@ public sealed class Investigation
             // this person, so later messages need more intel. Retrying an already-read part just
             // draws again. LearnPartOfMessage always sets the drawn bit, so the loop advances.
             while (C16.Div(C16.Int(act.Cover * cover.Intel), (short)96)
-                    > 2 * state.BitCount[message.Clues & 15] + messageClueNumber
-                && (message.Clues & 15) != 15)
+                    > 2 * state.BitCount[message.Clues & MessageKnown] + messageClueNumber
+                && (message.Clues & MessageKnown) != MessageKnown)
             {
                 short part = C16.Shl((short)1, GameLibrary.RandomBelow(state.Random, 4));
 
@@ -187,12 +187,12 @@ public sealed class Investigation
             {
                 Person who2 = state.Ps[message.Who2];
                 // Only the name and organization bits are passed on for the second person.
-                plot.FindOrCreatePerson(who2.Org, who2.Loc, (message.Clues & 2) | (message.Clues & 4), false);
+                plot.FindOrCreatePerson(who2.Org, who2.Loc, (message.Clues & KnowsWho) | (message.Clues & KnowsWhoseOrganization), false);
 
                 // The location bit is passed on only when the message's place is that person's
                 // home.
                 if (message.Loc2 == who2.Loc)
-                    plot.FindOrCreatePerson(who2.Org, who2.Loc, message.Clues & 8, false);
+                    plot.FindOrCreatePerson(who2.Org, who2.Loc, message.Clues & KnowsWhere, false);
             }
         }
     }
@@ -226,13 +226,13 @@ public sealed class Investigation
         state.Txt.Text += words.DotsLine;
 
         /* Timestamp. */
-        if ((part & 1) != 0)
+        if ((part & KnowsWhen) != 0)
         {
             state.Txt.Text += words.On;
             state.Txt.Text += state.MonthNames[state.Pl.Ncase % 12];
             state.Txt.Text += words.DateSpace;
             // Time is in minutes, so Time 2900 gives day 2900 / 1440 + 1 = 3.
-            state.NumberText.Text = ((record.Time / 1440) + 1).ToString();
+            state.NumberText.Text = ((record.Time / MinutesPerDay) + 1).ToString();
             state.Txt.Text += state.NumberText.Text;
         }
 
@@ -241,18 +241,18 @@ public sealed class Investigation
             /* A message involving another agent. */
             Person who2 = state.Ps[record.Who2];
 
-            if ((part & 2) != 0)
+            if ((part & KnowsWho) != 0)
             {
                 // Set before the name is appended, as in the hint. Unlike the hint, it stays set.
-                who2.Clues |= 2;
+                who2.Clues |= KnowsName;
                 CampaignTexts.AppendPersonName(state, record.Who2);
             }
-            if ((part & 4) != 0)
+            if ((part & KnowsWhoseOrganization) != 0)
             {
                 state.Txt.Text += words.OfThe;
                 state.Txt.Text += state.Orgs[who2.Org].Name;
             }
-            if ((part & 8) != 0)
+            if ((part & KnowsWhere) != 0)
             {
                 state.Txt.Text += words.In;
                 state.Txt.Text += state.Ct[record.Loc2].Name;
@@ -260,9 +260,9 @@ public sealed class Investigation
 
             state.Txt.Text += words.LineEnd;
 
-            screens.Output.DrawFramedBox(16, 96, 264, 48, state.CGA ? 4 : 3);
-            state.Rp1.BPen = 3;
-            screens.Text.DrawWrappedText(32, 20, 100, 11);
+            screens.Output.DrawFramedBox(16, 96, 264, 48, state.CGA ? BoxColourCga : BoxColour);
+            state.Rp1.BPen = BoxPen;
+            screens.Text.DrawWrappedText(32, 20, 100, TextColour);
 
             screens.Screens.WaitForKey();
 
@@ -273,13 +273,13 @@ public sealed class Investigation
 
             // Kept in cover.Clues, not in knowledge, so the comparison in SearchPerson sees a
             // change.
-            cover.Clues |= 16;
+            cover.Clues |= EvidenceShown;
         }
         else
         {
             // With no kind bits, these parts are marked read without being shown, and the check
             // below also completes the message.
-            record.Clues |= 14;
+            record.Clues |= SecondPersonBits;
             screens.Screens.WaitForKey();
         }
 
@@ -290,14 +290,14 @@ public sealed class Investigation
         short activityBit = C16.Shl((short)1, ev.Act);
 
         if ((cover.Rknown & activityBit) == 0
-            && ((state.Diff < 1 && distance == 0 && (record.Clues & 15) == 15)
+            && ((state.Diff < 1 && distance == 0 && (record.Clues & MessageKnown) == MessageKnown)
                 || (ev.Status & EventKindBits) == 0))
         {
             cover.Rknown |= activityBit;
             // The knowledge bit moves from the person's current clues into the new knowledge.
-            knowledge |= 0x10;
-            cover.Clues &= ~0x10;
-            record.Clues |= 15;
+            knowledge |= EvidenceShown;
+            cover.Clues &= ~EvidenceShown;
+            record.Clues |= MessageKnown;
         }
     }
 
@@ -318,14 +318,14 @@ public sealed class Investigation
 
             // Whatever the search matched is learned first. Taking it ends the growth for this
             // call, so only that one bit is added.
-            if (searched.Org == home.Org && (knowledge & 4) == 0)
+            if (searched.Org == home.Org && (knowledge & KnowsOrganization) == 0)
             {
-                knowledge |= 4;
+                knowledge |= KnowsOrganization;
                 break;
             }
-            if (searched.City == home.Loc && (knowledge & 8) == 0)
+            if (searched.City == home.Loc && (knowledge & KnowsCity) == 0)
             {
-                knowledge |= 8;
+                knowledge |= KnowsCity;
                 break;
             }
 
@@ -377,7 +377,7 @@ public sealed class Investigation
                 // The name bit is set only while the name is appended, so the hint doesn't record
                 // the name as known.
                 short clues = who.Clues;
-                who.Clues |= 2;
+                who.Clues |= KnowsName;
 
                 state.Txt.Text = "";
                 CampaignTexts.AppendPersonName(state, person);

@@ -76,7 +76,7 @@ public sealed class PlotEngine
         if (campaign.Pic != CleanScreen)
         {
             screens.ClearScreen();
-            PassTime(MessageOfEvent);
+            PassTime(0);
             campaign.Pic = CleanScreen;
         }
 
@@ -86,18 +86,17 @@ public sealed class PlotEngine
     /// <summary><c>PassTime</c> advances the clock an hour at a time.</summary>
     public void PassTime(int minutes)
     {
-        const int hour = 60;
         // Zero minutes only redraws the clock; PopupMenuOnCleanScreen relies on this to refresh it
         // without moving time.
-        if (minutes == MessageOfEvent)
+        if (minutes == 0)
         {
             screens.DrawPlaceClock();
         }
 
-        while (minutes >= hour)
+        while (minutes >= Hour)
         {
-            AdvanceWorldClock(hour, false);
-            minutes -= hour;
+            AdvanceWorldClock(Hour, false);
+            minutes -= Hour;
             // Once more than five messages are logged, each hour also pauses for 30 vertical
             // syncs.
             if (campaign.NextSyn > 5)
@@ -108,7 +107,7 @@ public sealed class PlotEngine
 
         // Any remainder from 1 to 59 minutes advances the clock by a flat 30. For example, 90
         // minutes gives one hour plus 30, and 10 minutes gives 30.
-        if (minutes != MessageOfEvent)
+        if (minutes != 0)
         {
             AdvanceWorldClock(30, false);
         }
@@ -129,13 +128,13 @@ public sealed class PlotEngine
         PlotRules.EventCheck check = PlotRules.EventReady(campaign, q);
         // Every call may show bulletins and queue messages. The counting loops in
         // AdvanceWorldClock therefore also report people coming out of hiding.
-        foreach (int snitch in check.OutOfHiding)
+        foreach (int person in check.OutOfHiding)
         {
             campaign.Txt.Text = campaign.Bulletins.OutOfHidingStart;
-            CampaignTexts.AppendPersonName(campaign, snitch);
+            CampaignTexts.AppendPersonName(campaign, person);
             campaign.Txt.Text += campaign.Bulletins.OutOfHiding;
             ShowBulletin(campaign.Bulletins.SurveillanceTeam);
-            QueueMessage(MessageOutOfHiding, snitch);
+            QueueMessage(MessageOutOfHiding, person);
         }
 
         return check.Result;
@@ -153,7 +152,7 @@ public sealed class PlotEngine
     public int FindOrCreatePerson(int org, int city, int flags, bool announce)
     {
         int person = PlotRules.FindOrCreatePerson(campaign, org, city, flags, out int before);
-        if (person != CleanScreen && announce)
+        if (person != NoCastMember && announce)
         {
             AnnounceNewKnowledge(person, before);
         }
@@ -186,29 +185,29 @@ public sealed class PlotEngine
             // clues are never dropped and the end test can be met.
             newClues |= record.Clues;
             int diff = newClues ^ record.Clues;
-            if ((diff & 16) > 0)
+            if ((diff & Participant) > 0)
             {
-                record.Clues |= 16;
+                record.Clues |= Participant;
                 Announce(person, "", words.Participant);
             }
-            else if ((diff & 2) > 0)
+            else if ((diff & NameKnown) > 0)
             {
                 campaign.Txt.Text = "";
                 CampaignTexts.AppendPersonName(campaign, person);
                 campaign.Txt.Text += words.Identified;
-                record.Clues |= 2;
+                record.Clues |= NameKnown;
                 CampaignTexts.AppendPersonName(campaign, person);
                 campaign.Txt.Text += words.LineBreak;
                 PopupMenuOnCleanScreen(campaign.Txt.Text, 20, 60);
             }
-            else if ((diff & 1) > 0)
+            else if ((diff & PhotoKnown) > 0)
             {
-                record.Clues |= 1;
+                record.Clues |= PhotoKnown;
                 Announce(person, words.Photograph, words.PhotographEnd);
             }
-            else if ((diff & 8) > 0)
+            else if ((diff & CityKnown) > 0)
             {
-                record.Clues |= 8;
+                record.Clues |= CityKnown;
                 campaign.Txt.Text = "";
                 CampaignTexts.AppendPersonName(campaign, person);
                 campaign.Txt.Text += words.Spotted;
@@ -218,9 +217,9 @@ public sealed class PlotEngine
                 // Runs once per newly learned city, since the bit is set only when it was missing.
                 campaign.Active[record.Loc]++;
             }
-            else if ((diff & 4) > 0)
+            else if ((diff & OrgKnown) > 0)
             {
-                record.Clues |= 4;
+                record.Clues |= OrgKnown;
                 campaign.Txt.Text = "";
                 CampaignTexts.AppendPersonName(campaign, person);
                 campaign.Txt.Text += words.Member;
@@ -231,24 +230,24 @@ public sealed class PlotEngine
                 campaign.Orgs[record.Org].Clues |= 1;
                 campaign.OrgCounters[record.Org]++;
             }
-            else if ((diff & 32) > 0)
+            else if ((diff & MoreKnown) > 0)
             {
-                record.Clues |= 32;
+                record.Clues |= MoreKnown;
                 Announce(person, words.AdditionalInformation, words.LineBreak);
             }
-            else if ((diff & 256) > 0)
+            else if ((diff & RankKnown) > 0)
             {
-                record.Clues |= 256;
+                record.Clues |= RankKnown;
                 Announce(person, words.Rank, words.LineBreak);
             }
-            else if ((diff & 512) > 0)
+            else if ((diff & RecruitedWhereKnown) > 0)
             {
-                record.Clues |= 512;
+                record.Clues |= RecruitedWhereKnown;
                 Announce(person, words.RecruitedWhere, words.LineBreak);
             }
-            else if ((diff & 1024) > 0)
+            else if ((diff & RecruitedByWhomKnown) > 0)
             {
-                record.Clues |= 1024;
+                record.Clues |= RecruitedByWhomKnown;
                 Announce(person, words.RecruitedByWhom, words.LineBreak);
             }
         }
@@ -279,7 +278,7 @@ public sealed class PlotEngine
         int person = FindOrCreatePerson(org, city, 0, false);
         // The climate distance between org 1 and this org, times Alerted, divided by 24 in 16-bit
         // arithmetic. Distance 6 with Alerted 8 gives 2.
-        int suspicion = C16.Div(C16.Int(WorldRules.MapDistance(campaign.Orgs[1].Climate, campaign.Orgs[org].Climate) * campaign.Alerted), (short)24);
+        int suspicion = C16.Div(C16.Int(WorldRules.MapDistance(campaign.Orgs[PlayerAgency].Climate, campaign.Orgs[org].Climate) * campaign.Alerted), (short)24);
         if (person != NoCastMember)
         {
             // Averaged with the person's own alert, so alert 30 with 2 gives 16.
@@ -377,17 +376,17 @@ public sealed class PlotEngine
 
         if (ready != 0)
         {
-            int here, think;
+            int chosen, answered;
             // This loop depends on some slot in 0..NEVENT-2 being ready, which a nonzero count
             // stands for; with no slot ready it would not end.
             do
             {
-                here = GameLibrary.RandomBelow(campaign.Random, campaign.NEVENT - 1);
-                think = EventReady(here);
+                chosen = GameLibrary.RandomBelow(campaign.Random, campaign.NEVENT - 1);
+                answered = EventReady(chosen);
             }
-            while (think == CleanScreen);
+            while (answered == CleanScreen);
 
-            PlotRules.ScheduleEvent(campaign, here, think);
+            PlotRules.ScheduleEvent(campaign, chosen, answered);
         }
 
         for (int happening = 0; campaign.NEVENT > happening; happening++)
@@ -419,20 +418,20 @@ public sealed class PlotEngine
     {
         bool hidden = false;
         bool crisis = false;
-        int snitch;
-        while ((snitch = PlotRules.TryHide(campaign, ready, hidden, out crisis)) != CleanScreen)
+        int person;
+        while ((person = PlotRules.TryHide(campaign, ready, hidden, out crisis)) != NoCastMember)
         {
             // The bulletin appears only for someone the player holds a clue on, but the hiding
             // message is always queued.
-            if (campaign.Ps[snitch].Clues != 0)
+            if (campaign.Ps[person].Clues != 0)
             {
                 campaign.Txt.Text = campaign.Bulletins.GoneIntoHidingStart;
-                CampaignTexts.AppendPersonName(campaign, snitch);
+                CampaignTexts.AppendPersonName(campaign, person);
                 campaign.Txt.Text += campaign.Bulletins.GoneIntoHiding;
                 ShowBulletin(campaign.Bulletins.SurveillanceTeam);
             }
 
-            QueueMessage(MessageHiding, snitch);
+            QueueMessage(MessageHiding, person);
             // Later TryHide calls are told that someone has already gone into hiding during this
             // step.
             hidden = true;
@@ -500,7 +499,7 @@ public sealed class PlotEngine
             ReportIntercepts(happening, suspect);
         }
 
-        if ((current.Status & EventKind) == Trip && (campaign.Ps[suspect].Clues & 1) != 0)
+        if ((current.Status & EventKind) == Trip && (campaign.Ps[suspect].Clues & PhotoKnown) != 0)
         {
             ReportReturns(happening, suspect);
         }
@@ -549,7 +548,7 @@ public sealed class PlotEngine
     private void ReportIntercepts(int happening, int suspect)
     {
         Event current = campaign.Ev[happening];
-        Person turned = campaign.Ps[suspect];
+        Person source = campaign.Ps[suspect];
         BulletinWords words = campaign.Bulletins;
         for (int slot = 0; campaign.NextSyn > slot; slot++)
         {
@@ -563,14 +562,14 @@ public sealed class PlotEngine
 
             // Sets MessageComplete and MessageDecoded on the message.
             message.Clues |= MessageComplete;
-            message.Clues |= -32768;
+            message.Clues |= MessageDecoded;
             Person other = campaign.Ps[message.Who2];
-            if (turned.Alert == Turned)
+            if (source.Alert == Turned)
             {
                 campaign.Txt.Text = words.DoubleAgent;
                 // The other party's city (8) and organisation (4) become known, along with their
                 // role in the partner activity.
-                other.Clues |= 12;
+                other.Clues |= CityKnown | OrgKnown;
                 other.Rknown |= C16.Shl((short)1, (sbyte)PlotRules.PartnerMemberOf(campaign, happening));
             }
             else
@@ -578,14 +577,14 @@ public sealed class PlotEngine
                 campaign.Txt.Text = words.WiretapAt;
             }
 
-            campaign.Txt.Text += campaign.Orgs[turned.Org].Name;
+            campaign.Txt.Text += campaign.Orgs[source.Org].Name;
             campaign.Txt.Text += words.Slash;
-            campaign.Txt.Text += campaign.Ct[turned.Loc].Name;
+            campaign.Txt.Text += campaign.Ct[source.Loc].Name;
             campaign.Txt.Text += words.Reveals;
-            if (turned.Alert == Turned)
+            if (source.Alert == Turned)
             {
                 // A turned source is shown only by a pronoun, chosen from bit 0 of Face.
-                campaign.Txt.Text += (turned.Face & 1) != 0 ? words.He : words.She;
+                campaign.Txt.Text += (source.Face & 1) != 0 ? words.He : words.She;
             }
             else
             {
@@ -600,7 +599,7 @@ public sealed class PlotEngine
                 screens.DescribeEvent(happening);
                 other.Rknown |= other.Role;
             }
-            else if (turned.Alert == Turned)
+            else if (source.Alert == Turned)
             {
                 screens.DescribeEvent(happening);
             }
@@ -622,7 +621,7 @@ public sealed class PlotEngine
             }
 
             campaign.Txt.Text = words.AirportFrom;
-            campaign.Txt.Text += campaign.Orgs[1].Name;
+            campaign.Txt.Text += campaign.Orgs[PlayerAgency].Name;
             campaign.Txt.Text += words.Slash;
             campaign.Txt.Text += campaign.Ct[message.Loc].Name;
             campaign.Txt.Text += words.LineBreak;
@@ -632,25 +631,25 @@ public sealed class PlotEngine
             campaign.Txt.Text += words.FullStop;
             ShowBulletin(words.AirportSurveillance);
             // 9 is MessageTrip.
-            message.Clues |= 9;
+            message.Clues |= MessageTrip;
         }
     }
 
     private void ReportDeparture()
     {
-        int snitch = PlotRules.TryDepart(campaign, out int fromwhere);
-        if (snitch == CleanScreen)
+        int person = PlotRules.TryDepart(campaign, out int fromCity);
+        if (person == NoCastMember)
         {
             return;
         }
 
         campaign.Txt.Text = "";
-        CampaignTexts.AppendPersonName(campaign, snitch);
+        CampaignTexts.AppendPersonName(campaign, person);
         campaign.Txt.Text += campaign.Bulletins.DepartedFrom;
-        campaign.Txt.Text += campaign.Ct[fromwhere].Name;
+        campaign.Txt.Text += campaign.Ct[fromCity].Name;
         campaign.Txt.Text += campaign.Bulletins.FullStop;
         ShowBulletin(campaign.Bulletins.AirportSurveillance);
-        QueueMessage(MessageDeparture, (snitch << 8) + fromwhere);
+        QueueMessage(MessageDeparture, (person << 8) + fromCity);
     }
 
     /// <returns><c>True</c> when the exchange was accepted.</returns>
@@ -665,7 +664,7 @@ public sealed class PlotEngine
         }
 
         campaign.Txt.Text = campaign.StrExchangedFor;
-        if (swap != CleanScreen)
+        if (swap != NoCastMember)
         {
             Person released = campaign.Ps[swap];
             CampaignTexts.AppendPersonName(campaign, swap);
@@ -734,7 +733,7 @@ public sealed class PlotEngine
                 break;
             }
 
-            AdvanceWorldClock(60, false);
+            AdvanceWorldClock(Hour, false);
         }
 
         campaign.Sleepy = 0;
@@ -800,7 +799,7 @@ public sealed class PlotEngine
     public void InterrogateSuspect(int person)
     {
         Person captive = campaign.Ps[person];
-        campaign.AtLoc = 1;
+        campaign.AtLoc = PlayerAgency;
         campaign.FaceX = 24;
         campaign.FaceY = 37;
         campaign.Picface = captive.Face;
@@ -838,7 +837,7 @@ public sealed class PlotEngine
         }
 
         // A turned captive keeps their link.
-        if (captive.Org != 1 && !doubleAgent)
+        if (captive.Org != PlayerAgency && !doubleAgent)
         {
             CampaignLibrary.RemoveLink(campaign.Lc, campaign.Nloc, campaign.Ct, captive.Org, captive.Loc);
         }
@@ -864,9 +863,9 @@ public sealed class PlotEngine
         }
 
         PopupMenuOnCleanScreen(campaign.Txt.Text, 16, 21);
-        CampaignLibrary.AddLink(campaign.Lc, campaign.Ct, campaign.Nloc, 1, campaign.InCity, 12, out int addedLink);
+        CampaignLibrary.AddLink(campaign.Lc, campaign.Ct, campaign.Nloc, PlayerAgency, campaign.InCity, 12, out int linkCount);
         // AddLink reports the new location count through its out value.
-        campaign.Nloc = (short)addedLink;
+        campaign.Nloc = (short)linkCount;
         campaign.Txt.Text = "";
         if (!doubleAgent)
         {
@@ -916,10 +915,10 @@ public sealed class PlotEngine
             // activity.
             if (leaderBreaks)
             {
-                short name = campaign.Ac[q].Who;
-                campaign.Ps[name].Clues |= 31;
-                campaign.Ps[name].Rknown |= (short)(campaign.Ps[name].Role & ActiveRoles);
-                screens.DataFiles.DrawPersonDossier(name, 0, 0);
+                short holder = campaign.Ac[q].Who;
+                campaign.Ps[holder].Clues |= 31;
+                campaign.Ps[holder].Rknown |= (short)(campaign.Ps[holder].Role & ActiveRoles);
+                screens.DataFiles.DrawPersonDossier(holder, 0, 0);
                 screens.Screens.WaitForKey();
             }
         }
@@ -941,13 +940,13 @@ public sealed class PlotEngine
     private void PutMessagesTo(int person)
     {
         Person captive = campaign.Ps[person];
-        for (int relay = 0; campaign.NextSyn > relay; relay++)
+        for (int slot = 0; campaign.NextSyn > slot; slot++)
         {
-            Synopsis message = campaign.Sn[relay];
+            Synopsis message = campaign.Sn[slot];
             // && binds tighter than ||, so the clue and difficulty tests form one clause. On
             // difficulty 2 or more, a message with none of its low four clue bits set is skipped,
             // unless the captive is turned.
-            if (message.Type != MessageOfEvent || message.Who != person || (message.Clues & 15) == 0 && campaign.Diff >= 2 && captive.Alert != Turned)
+            if (message.Type != MessageOfEvent || message.Who != person || (message.Clues & MessageComplete) == 0 && campaign.Diff >= 2 && captive.Alert != Turned)
             {
                 continue;
             }
@@ -963,7 +962,7 @@ public sealed class PlotEngine
 
             campaign.Txt.Text = "";
             screens.LoadProseText(campaign.QuestionProseKey, 24, "", 0);
-            CampaignTexts.AppendMessageText(campaign, relay);
+            CampaignTexts.AppendMessageText(campaign, slot);
             campaign.Txt.Text += campaign.StrYouAsk;
             // The captive needs at least twice the difficulty in set bits among the low five clue
             // bits. Difficulty 0 always confesses, and difficulty 2 needs 4 of the 5. A turned
@@ -978,7 +977,7 @@ public sealed class PlotEngine
                 // Saves the 96-pixel strip right of x 224 before the decode screen. Afterwards the
                 // left 224 pixels are filled with colour 5 and the strip is put back.
                 world.Graphics.CopyRect(campaign.Rp1, 224, 0, 96, 200, campaign.RpBack, 224, 0);
-                screens.Messages.ShowMessageDecode(relay);
+                screens.Messages.ShowMessageDecode(slot);
                 world.Graphics.FillRect(campaign.Rp1, 0, 0, 224, 200, 5);
                 world.Graphics.CopyRect(campaign.RpBack, 224, 0, 96, 200, campaign.Rp1, 224, 0);
                 campaign.Animation.SaveWidth = 224;
@@ -1072,7 +1071,7 @@ public sealed class PlotEngine
         // seizure always comes first.
         if ((shared.Result & 1) != 0 && spotted != NoCastMember)
         {
-            for (int plotObject = 0; 4 > plotObject; plotObject++)
+            for (int plotObject = 0; PlotObjects > plotObject; plotObject++)
             {
                 if (campaign.Mc[plotObject].Who == spotted)
                 {
