@@ -106,18 +106,18 @@ public sealed class CryptoWorkstation
     public void DrawCryptoScreen()
     {
         // Each is read through Set, which throws when it was never assigned.
-        int? mostFrequent = null, spareLetter = null, planeLetter = null;
+        int? mostFrequent = null, spareLetter = null, plainLetter = null;
 
         DrawFrame();
         DrawTitle();
         _state.Rp1.FontNr = CipherFont;
         // The counts must exist before the homophone pass and the letter column read them; the
         // letter column then zeroes them for the cipher text's recount.
-        CountLetters(ref planeLetter);
+        CountLetters(ref plainLetter);
 
         // At these levels the most frequent cipher letter is partly replaced by one that never occurs.
         if (_state.CODEdiff == 2 || _state.CODEdiff > 3)
-            AddHomophones(ref mostFrequent, ref spareLetter, ref planeLetter);
+            AddHomophones(ref mostFrequent, ref spareLetter, ref plainLetter);
 
         // The most frequent letter is taken again after the homophones have moved counts; on a tie
         // the lowest letter wins, and with no letters it stays unset, so the head start would
@@ -320,8 +320,8 @@ public sealed class CryptoWorkstation
         // Blacks out the old number before the new count is drawn.
         _world.Graphics.FillRect(_state.Rp1, CountColumnX, ColumnY(cipher), CountWidth, 7, Black);
 
-        short evaluated = ++_state.LetterCount[cipher];
-        Output.DrawTextFlag0(evaluated.ToString(CultureInfo.InvariantCulture),
+        short count = ++_state.LetterCount[cipher];
+        Output.DrawTextFlag0(count.ToString(CultureInfo.InvariantCulture),
             CountColumnX, ColumnY(cipher), ScreenGreen);
     }
 
@@ -353,7 +353,7 @@ public sealed class CryptoWorkstation
         _state.Rp1.FontNr = CipherFont;
 
         // Draws 200 random cells; the message must not be empty.
-        for (int line = 0; line < ScreenHeight; line++)
+        for (int drawn = 0; drawn < 200; drawn++)
         {
             int position = GameLibrary.RandomBelow(_state.Random, message.Length);
             int number = message[position];
@@ -402,14 +402,14 @@ public sealed class CryptoWorkstation
         {
             // These two keys return before the solution check; everything below falls through to
             // it.
-            case 27: _state.CODEQuit = 1; return;
-            case 0x4400: CryptoRules.ResetGuesses(_state); RedrawGuesses(); return;
+            case Keys.Esc: _state.CODEQuit = 1; return;
+            case Keys.F10: CryptoRules.ResetGuesses(_state); RedrawGuesses(); return;
             // 3600 added to the frame count carries 60 into CODERtime, which is one minute on the
             // clock.
-            case 0x3B00: HintScanAnimation(); CryptoRules.RevealHintLetter(_state); RedrawGuesses(); _state.ElapsedSeconds += HintCostSeconds; break;
-            case 0x1000: AskToQuit(); break;
-            case 0x1F00: _state.CODEstatus ^= Options.Sound; break;
-            case 0x1900: Pause(); break;
+            case Keys.F1: HintScanAnimation(); CryptoRules.RevealHintLetter(_state); RedrawGuesses(); _state.ElapsedSeconds += HintCostSeconds; break;
+            case Keys.AltQ: AskToQuit(); break;
+            case Keys.AltS: _state.CODEstatus ^= Options.Sound; break;
+            case Keys.AltP: Pause(); break;
             // 97 is 'a', so this is the letter index; PointerKey encodes a clicked cipher letter
             // the same way.
             default: GuessLetter(key - 97); break;
@@ -443,7 +443,7 @@ public sealed class CryptoWorkstation
             }
 
             int key = Input.ReadKey();
-            bool special = key is 0x1B or 0x1000 or 0x1F00 or 0x1900 or 0x3B00 or 0x4400;
+            bool special = key is Keys.Esc or Keys.AltQ or Keys.AltS or Keys.AltP or Keys.F1 or Keys.F10;
             int letter = key - 97;
             // Any other key is dropped here, so CryptoKeyStep only ever sees these values.
             if (special || (letter >= 0 && letter < _state.AlphabetLen))
@@ -464,7 +464,7 @@ public sealed class CryptoWorkstation
                     return 97 + pointer.Choice;
                 break;
             case PointerAction.Cancel:
-                return 27;
+                return Keys.Esc;
         }
 
         return -1;
@@ -476,13 +476,13 @@ public sealed class CryptoWorkstation
     {
         // The cipher text is tried first, then the letter column's rows.
         if (PointerHit.Cell(x, y, new HitArea(TextLeft, TextTop, CellWidth, TextLineHeight),
-            TextColumns, GuessColor) is var (column, line))
+            TextColumns, MaxMessageLength / TextColumns) is var (column, line))
         {
             return CipherOfMessageCell(line * TextColumns + column);
         }
 
         return PointerHit.Row(x, y, new HitArea(LetterColumnX, ColumnTop, CellWidth, ColumnRowHeight),
-            7, _state.AlphabetLen);
+            ColumnRowHeight, _state.AlphabetLen);
     }
 
     /// <summary>The cipher letter the message cell at an index stands for, or -1 for a cell that stands for
@@ -512,7 +512,7 @@ public sealed class CryptoWorkstation
 
         _state.GuessTable[cipher] = letter ? (char)('A' + guess) : ' ';
 
-        Output.DoSound(45);
+        Output.DoSound(Sounds.LetterSet);
         RedrawGuesses();
     }
 
@@ -595,7 +595,7 @@ public sealed class CryptoWorkstation
             Output.WaitVsync(0);
             Output.DrawTextFlag0(LetterText(character), CellX(column), CellY(row), ScreenGreen);
             port.FontNr = SmallFont;
-            Output.DrawText(LetterText(guess), CellX(column), CellY(row) + 7, GuessColor);
+            Output.DrawText(LetterText(guess), CellX(column), CellY(row) + GuessBelowLetter, GuessColor);
 
             if (++column >= TextColumns)
             {

@@ -296,7 +296,7 @@ public sealed class ElectronicsWorkbench
                     Draw(alarm ? 34 : 50);
                     // Finding a new phone that's working (and no alarm even)
                     // may show a bit of intelligence.
-                    if (!alarm && CountDeadPhone()
+                    if (!alarm && CountWorkingPhone()
                         && (state.Status & Options.Practice) == 0)
                     {
                         WiretapRevealClue(8);
@@ -306,7 +306,7 @@ public sealed class ElectronicsWorkbench
                 {
                     Draw(alarm ? 66 : 82);
                     // Each newly working car tracer updates the completion percentage.
-                    if (!alarm && CountDeadPhone())
+                    if (!alarm && CountWorkingPhone())
                     {
                         ComposeTracerProgress();
                     }
@@ -318,7 +318,7 @@ public sealed class ElectronicsWorkbench
     /// <summary>
     /// Counts one working phone and reports whether the count beats every earlier one.
     /// </summary>
-    private bool CountDeadPhone()
+    private bool CountWorkingPhone()
     {
         state.PhonesOk++;
         if (state.PhonesOk <= state.BestPhones)
@@ -547,8 +547,8 @@ public sealed class ElectronicsWorkbench
         // The puzzle's cursor takes a little more care to move
         // (clip to 0,0 / 5,4 respectively).
         DrawSlot(state.CursorCol, state.CursorRow, false);
-        state.CursorCol = (short)C16.Int(GameLibrary.Clamp(dx + state.CursorCol, 0, 5));
-        state.CursorRow = (short)C16.Int(GameLibrary.Clamp(dy + state.CursorRow, 0, 4));
+        state.CursorCol = C16.Int(GameLibrary.Clamp(dx + state.CursorCol, 0, 5));
+        state.CursorRow = C16.Int(GameLibrary.Clamp(dy + state.CursorRow, 0, 4));
         DrawSlot(state.CursorCol, state.CursorRow, true);
     }
 
@@ -582,7 +582,7 @@ public sealed class ElectronicsWorkbench
     private void Pause()
     {
         world.Graphics.CopyRect(state.Rp1, 0, 0, 320, 200, state.RpBack, 0, 0);
-        world.Graphics.FillRect(state.Rp1, 0, 0, 320, 200, 0);
+        world.Graphics.FillRect(state.Rp1, 0, 0, 320, 200, Black);
         state.Menu.MenuPauseMode = true;
         // Use the quit prompt as a "click any key" plate.
         Menus.QuitPrompt(state.StrPaused, 128, 81);
@@ -677,7 +677,7 @@ public sealed class ElectronicsWorkbench
 
     private void ReadWiresFromPicture()
     {
-        int org = state.CGA ? 3 : 10;
+        int wireColour = state.CGA ? 3 : 10;
         for (int x = 0; x < 40; x++)
         {
             for (int y = 0; y < 25; y++)
@@ -689,7 +689,7 @@ public sealed class ElectronicsWorkbench
                 int b = 0;
                 for (int i = 0; i < 8; i++)
                 {
-                    if (org == world.Graphics.GetPixel(0,
+                    if (wireColour == world.Graphics.GetPixel(0,
                         (2 * state.BUGMoveX[i]) + bx, (2 * state.BUGMoveY[i]) + by))
                     {
                         b += (1 << i);
@@ -733,14 +733,14 @@ public sealed class ElectronicsWorkbench
         state.PopupAnchorY = 100;
         // Intel strength follows the campaign level, not the raised board difficulty. Both are
         // restored afterward, along with the palette phase.
-        short withRandomDifficulty = state.Diff;
+        short boardDifficulty = state.Diff;
         state.Diff = state.BaseLevel;
         world.Graphics.SetColorMaps(state.ColorMapA, state.ColorMapB);
         GatherIntelligence((int)state.AtLoc
             , state.InCity, strength, 1);
         world.Graphics.SetColorMaps(state.BoardColorMap, state.BoardColorMap);
         // Return to the board's difficulty level.
-        state.Diff = withRandomDifficulty;
+        state.Diff = boardDifficulty;
         SelectPalette(state.TickCount & 3);
         world.Graphics.CopyRect(state.RpBack, 0, 0, 320, 200, state.Rp1, 0, 0);
     }
@@ -1191,7 +1191,7 @@ public sealed class ElectronicsWorkbench
         // Minutes are 10 - Alert/5, clamped to 2-10. Alert 12 gives 8 minutes, which is 480 s, and
         // a car tracer halves that to 240.
         int remainingMinutes = GameLibrary.Clamp(10 - (shared.Alert / 5), 2, 10);
-        state.TimeLeft = (short)(remainingMinutes * 60);
+        state.TimeLeft = (short)(remainingMinutes * SecondsPerMinute);
         // Must be read before NextModule is reset just below.
         if (shared.NextModule == 12) // CarTracerPart
         {

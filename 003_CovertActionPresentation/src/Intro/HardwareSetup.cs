@@ -120,8 +120,8 @@ public sealed class HardwareSetup
             _console.SetCursor(AnswerRow, AnswerColumn);
             // Only the low byte of the raw key is compared.
             key = (char)(World.Input.ReadKeyRaw() & 0xFF);
-        } while (key < '1' || key >= GraphicsAnswerColumn + choices);
-        return key - GraphicsAnswerColumn;
+        } while (key < '1' || key >= '1' + choices);
+        return key - '1';
     }
 
     private void DrawTitle()

@@ -176,7 +176,7 @@ public sealed class LibraryAnimation
 
         if (world.Graphics.PageFlipActive(0) != 0 && pan.PanPort.PageNr == 0)
         {
-            world.Graphics.CopyRect(pan.PanSavedScreen, 0, 0, 320, 200, pan.PanScreenCopy, 0, 0);
+            world.Graphics.CopyRect(pan.PanSavedScreen, 0, 0, ScreenWidth, ScreenHeight, pan.PanScreenCopy, 0, 0);
             world.Graphics.ShowPage(pan.PanPort.PageNr);
             pan.PanPort.PageNr ^= 1;
         }
@@ -321,7 +321,7 @@ public sealed class LibraryAnimation
                 // had the background yet. That page gets a whole copy instead of span restoration.
                 if (world.Graphics.PageFlipActive(0) != 0)
                 {
-                    world.Graphics.CopyRect(pan.PanSavedScreen, 0, 0, 320, 200, pan.PanScreenCopy, 0, 0);
+                    world.Graphics.CopyRect(pan.PanSavedScreen, 0, 0, ScreenWidth, ScreenHeight, pan.PanScreenCopy, 0, 0);
                     world.Graphics.CopyRect(pan.PanWorkPort, 0, 0, width, height, picture, 0, 0);
                 }
                 else
@@ -579,7 +579,7 @@ public sealed class LibraryAnimation
         the.X = onStage ? the.OffsetX : (short) 0;
         the.Y = onStage ? the.OffsetY : (short) 0;
         the.Speed = the.StartSpeed = (short) speed;
-        the.Credit = 255;
+        the.Credit = StepCost;
         the.LoopDepth = 0;
         the.ProgramStart = (ushort) programOffset;
         the.Untracked = (short) imageSet;
@@ -714,12 +714,12 @@ public sealed class LibraryAnimation
         // → 128) and the second (256 → 1), not the third (129), then again in the fourth (257 →
         // 2).
         the.Credit += the.Speed;
-        if (the.Credit <= 255)
+        if (the.Credit <= StepCost)
         {
             return;
         }
 
-        the.Credit -= 255;
+        the.Credit -= StepCost;
         while (true)
         {
             var op = (SpriteOp) (sbyte) SpriteByte(the, 0);
@@ -789,7 +789,7 @@ public sealed class LibraryAnimation
                     the.X = the.Parent == PanSprite.NoParent ? the.OffsetX : (short) 0;
                     the.Y = the.Parent == PanSprite.NoParent ? the.OffsetY : (short) 0;
                     the.Speed = the.StartSpeed;
-                    the.Credit = 255;
+                    the.Credit = StepCost;
                     the.LoopDepth = 0;
                     the.Pc = the.ProgramStart;
                     break;
@@ -818,12 +818,12 @@ public sealed class LibraryAnimation
             return false;
         }
 
-        PanFile bytes = PanFile.Read(file);
-        bytes = world.AnimationReplacements?.Find(fileName, bytes) ?? bytes;
-        ReadPanPaletteHeader(bytes);
-        ReadPanPortRecord(bytes);
-        ReadPanBackground(bytes);
-        if (!ReadPanImages(bytes) || !ReadPanScript(bytes))
+        PanFile panFile = PanFile.Read(file);
+        panFile = world.AnimationReplacements?.Find(fileName, panFile) ?? panFile;
+        ReadPanPaletteHeader(panFile);
+        ReadPanPortRecord(panFile);
+        ReadPanBackground(panFile);
+        if (!ReadPanImages(panFile) || !ReadPanScript(panFile))
         {
             pictures.CloseResource(pan.PanHandle);
             return false;

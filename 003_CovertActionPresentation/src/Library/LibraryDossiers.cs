@@ -102,7 +102,7 @@ public sealed class LibraryDossiers( //
 
         buf.Text = campaign.Orgs[org].Name;
         buf.Text += texts.ActionTeam;
-        output.DrawTextFlag0(buf.Text, 80, SubjectCastMember, BlueGrey);
+        output.DrawTextFlag0(buf.Text, 80, 16, BlueGrey);
 
         int h = 32;
         bool noneShown = true;
@@ -149,8 +149,8 @@ public sealed class LibraryDossiers( //
         buf.Truncate(0);
         for (int i = 0; i < 5; i++) buf.Text += texts.Secret;
 
-        output.DrawTextFlag0(buf.Text, LightRed, SubjectCastMember, Yellow);
-        output.DrawTextFlag0(buf.Text, LightRed, 188, Yellow);
+        output.DrawTextFlag0(buf.Text, 12, 16, Yellow);
+        output.DrawTextFlag0(buf.Text, 12, 188, Yellow);
 
         // The last Diff·4 activities are decoys, so only real ones are listed; with Diff 2, the
         // last 8 are left out.
@@ -163,7 +163,7 @@ public sealed class LibraryDossiers( //
 
             // Four columns, 72 pixels apart: x 28, 100, 172, 244. Entry 4 starts a second row 80
             // rows lower.
-            int x = (u & 3) * (FiveFacts + 41) + 28;
+            int x = (u & 3) * 72 + 28;
 
             var agent = campaign.Ps[activity.Who];
 
@@ -227,7 +227,7 @@ public sealed class LibraryDossiers( //
         int top = y;
         // A nonzero y means a compact listing inside another screen. A zero y means the full
         // dossier with its own frame, photo, history line and message log.
-        bool display = top != 0;
+        bool compact = top != 0;
         var buf = state.MessageText;
         var p = campaign.Ps[person];
 
@@ -284,14 +284,14 @@ public sealed class LibraryDossiers( //
         // History: who recruited her, then the nearest city.
         AppendRecruitment(person);
 
-        if (buf.Length > 12 && !display) // no history in the compact listing
+        if (buf.Length > 12 && !compact) // no history in the compact listing
         {
             buf.Text += texts.Period;
             y += 8;
             output.DrawTextFlag0(buf.Text, x, y, Grey);
         }
 
-        if ((p.Clues & PhotoKnown) != 0 && !display)
+        if ((p.Clues & PhotoKnown) != 0 && !compact)
         {
             screens.DrawPortrait(p.Face, 264, 8);
             output.DrawImage(screen.Sprite, PhotoClip, 299, 40);
@@ -303,7 +303,7 @@ public sealed class LibraryDossiers( //
         // portrait, and never below row 99.
         y = GameLibrary.Clamp(y + 8, (p.Clues & PhotoKnown) != 0 ? top + 54 : 0, 99);
 
-        ListMessages(person, x, y, display);
+        ListMessages(person, x, y, compact);
     }
 
     /// <summary>The dossier title: their name over a full-screen frame.</summary>
@@ -374,8 +374,8 @@ public sealed class LibraryDossiers( //
         var buf = state.MessageText;
         var p = campaign.Ps[person];
 
-        // The rules are 128 pixels wide (PhotoForgotten's value).
-        output.DrawLine(x, y - 2, x + PhotoForgotten, y - 2, LightRed);
+        // The rules are 128 pixels wide.
+        output.DrawLine(x, y - 2, x + 128, y - 2, LightRed);
 
         bool roleRevealed = false;
         for (int k = 0; k < campaign.NACTIVITY; k++)
@@ -412,7 +412,7 @@ public sealed class LibraryDossiers( //
             output.DrawTextFlag0(buf.Text, x, y, BlueGrey);
         }
 
-        output.DrawLine(x, y + 8, x + PhotoForgotten, y + 8, LightRed);
+        output.DrawLine(x, y + 8, x + 128, y + 8, LightRed);
         return y;
     }
 
@@ -472,7 +472,7 @@ public sealed class LibraryDossiers( //
                 screens.WaitForKey();
                 DrawDossierFrame(person);
                 // Row 16 is the first text row below the frame.
-                y = SubjectCastMember;
+                y = 16;
             }
             else if (!NextMessage(person, compact, ref synGot, true)) break;
         }
@@ -508,7 +508,7 @@ public sealed class LibraryDossiers( //
 
         screens.DrawScreenFrame(chronology ? texts.ChronologyTitle : texts.NewsTitle, ChronologyField);
 
-        int y = SubjectCastMember;
+        int y = 16;
         for (int n = 0; n < campaign.NextSyn; n++)
         {
             if (campaign.Sn[n].Type == UnusedRecord) continue;
@@ -575,12 +575,12 @@ public sealed class LibraryDossiers( //
                 output.DrawText(texts.ChronologyMore, 256, PageBottom, LightRed);
                 screens.WaitForKey();
                 screens.DrawScreenFrame(chronology ? texts.ChronologyHeader : texts.NewsHeader, ChronologyField);
-                y = SubjectCastMember;
+                y = 16;
             }
         }
 
         // If y is still at the top row, nothing was drawn on this page.
-        if (y == SubjectCastMember) output.DrawText(texts.NoEntries, 12, y, Grey);
+        if (y == 16) output.DrawText(texts.NoEntries, 12, y, Grey);
 
         screens.WaitForKey();
     }
@@ -619,25 +619,25 @@ public sealed class LibraryDossiers( //
 
         // Number of header characters before the clue's text. The first gives the method; activity
         // clues carry one more.
-        int nvar = 1;
+        int headerLength = 1;
         switch (Sar((short)subject, 8))
         {
-            case 1:  // face: the portrait
+            case SubjectFace:  // face: the portrait
                 screen.Picface = campaign.Ps[subjectValue].Face;
                 break;
-            case 2:  // person: the real name
+            case SubjectPerson:  // person: the real name
                 CampaignLibrary.AppendRealName(buf, campaign.Ps, campaign.Orgs, texts.Names, subjectValue);
                 values[PersonValue] = buf.Text.Substring(i);
                 buf.Truncate(i);
                 break;
-            case 4:  // org
+            case SubjectOrg:  // org
                 values[OrgValue] = campaign.Orgs[subjectValue].Name;
                 break;
-            case 8:  // city
+            case SubjectCity:  // city
                 values[CityValue] = campaign.Ct[subjectValue].Name;
                 break;
-            case 16: // clue to activity
-                nvar = 2;
+            case SubjectCastMember: // clue to activity
+                headerLength = 2;
                 int act = campaign.Cl[clue].Act;
                 // Real activities lie below NACTIVITY − Diff·4. For them the tag comes from the
                 // crime number: crime 27 adds 7 to digit 3 and 2 to digit 2.
@@ -670,7 +670,7 @@ public sealed class LibraryDossiers( //
 
         // Read the text past the header before truncating, then put it back in place of the
         // header.
-        string rest = TextFrom(buf, i + nvar);
+        string rest = TextFrom(buf, i + headerLength);
         buf.Truncate(i);
         buf.Text += rest;
     }
@@ -733,19 +733,19 @@ public sealed class LibraryDossiers( //
 
         switch (Sar((short)subject, 8))
         {
-            case 8: buf.Text += campaign.Ct[subjectValue].Name; break;          // city
-            case 4:                                                             // org
+            case SubjectCity: buf.Text += campaign.Ct[subjectValue].Name; break; // city
+            case SubjectOrg:                                                    // org
                 buf.Text += campaign.Orgs[subjectValue].Name;
                 campaign.Orgs[subjectValue].Clues |= 1;
                 break;
-            case 2:                                                             // person: name and alias
+            case SubjectPerson:                                                 // person: name and alias
                 CampaignLibrary.AppendRealName(buf, campaign.Ps, campaign.Orgs, texts.Names, subjectValue);
                 break;
-            case 1:                                                             // face
+            case SubjectFace:                                                   // face
                 buf.Text += texts.ThisFace;
                 screen.Picface = campaign.Ps[subjectValue].Face;
                 break;
-            case 16:                                                            // clue to activity: real or decoy
+            case SubjectCastMember:                                             // clue to activity: real or decoy
                 buf.Text += campaign.Cl[clue].Act < campaign.NACTIVITY - (campaign.Diff << 2)
                     ? texts.CodeNameReal : texts.CodeNameDecoy;
                 break;
@@ -775,8 +775,8 @@ public sealed class LibraryDossiers( //
                 method = SubjectCastMember;
 
             // On the easier levels, a type-2 activity gives its city clue first.
-            if (activity.Ctype == 2 && campaign.Diff < 2 && (activity.Clued & 8) == 0)
-                method = 8;
+            if (activity.Ctype == 2 && campaign.Diff < 2 && (activity.Clued & SubjectCity) == 0)
+                method = SubjectCity;
         }
         while ((activity.Clued & method) != 0);
 
@@ -834,12 +834,11 @@ public sealed class LibraryDossiers( //
 
                 buf.Text += texts.MethodLabel;
                 buf.Text += texts.ClueMethods[texts.ClueMethod];
-                // The constants serve as plain numbers here: 31 columns, starting at x 16.
-                text.DrawWrappedText(FiveFacts, SubjectCastMember, 17, BlueGrey);
+                text.DrawWrappedText(31, 16, 17, BlueGrey);
 
                 // Method 1 shows the face that ExpandClueText stored in Picface; other methods
                 // show sprite 96 plus the method.
-                if (method == 1)
+                if (method == SubjectFace)
                 {
                     screens.DrawPortrait(screen.Picface, 264, 18);
                     output.DrawImage(screen.Sprite, PhotoClip, 299, 46);
@@ -849,11 +848,11 @@ public sealed class LibraryDossiers( //
                     output.DrawImage(screen.Sprite, texts.ClueMethod + MethodImages, 272, 16);
                 }
 
-                output.DrawTextFlag0(texts.RelatedClues, SubjectCastMember, 66, BlueGrey);
+                output.DrawTextFlag0(texts.RelatedClues, 16, 66, BlueGrey);
 
                 // The related clues: same key first, then same subject.
                 int h = 76;
-                int w = 73;
+                int portraitY = 73;
                 bool related = false;
 
                 // Pass 0 lists clues with the same key, pass 1 those with the same subject. A clue
@@ -890,25 +889,25 @@ public sealed class LibraryDossiers( //
 
                             h = text.DrawWrappedText(32, nx + 8, h, 0) + 4;
 
-                            if (Sar(other.Info1, 8) == 1)
+                            if (Sar(other.Info1, 8) == SubjectFace)
                             {
                                 // Face clues stack portraits down the right edge, 40 rows apart.
-                                // The third, at w 153, is clamped to 150, and its clip (177) to
-                                // 176.
-                                screens.DrawPortrait(campaign.Ps[campaign.Ac[other.Act].Who].Face, 264, GameLibrary.Clamp(w, 0, 150));
-                                output.DrawImage(screen.Sprite, PhotoClip, 299, GameLibrary.Clamp(w + 24, 0, 176));
-                                w += 40;
+                                // The third, at portraitY 153, is clamped to 150, and its clip (177)
+                                // to 176.
+                                screens.DrawPortrait(campaign.Ps[campaign.Ac[other.Act].Who].Face, 264, GameLibrary.Clamp(portraitY, 0, 150));
+                                output.DrawImage(screen.Sprite, PhotoClip, 299, GameLibrary.Clamp(portraitY + 24, 0, 176));
+                                portraitY += 40;
                             }
                         }
                     }
                 }
 
-                if (!related) output.DrawTextFlag0(texts.NoneRelated, SubjectCastMember, 72, BlueGrey);
+                if (!related) output.DrawTextFlag0(texts.NoneRelated, 16, 72, BlueGrey);
 
                 screens.WaitForKey();
 
                 // Cleared so a later screen does not show this clue's face.
-                screen.Picface = (short)FreeClue;
+                screen.Picface = -1;
 
                 return;
             }

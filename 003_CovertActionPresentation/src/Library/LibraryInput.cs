@@ -117,13 +117,13 @@ public sealed class LibraryInput
         // Only the direction code is used here; the axis values are thrown away.
         var key = ReadJoystickDir(ref dirx, ref diry) switch
         {
-            DirectionUp or DirectionUpRight or DirectionUpLeft => 0x4800,
-            DirectionDownRight or DirectionDown or DirectionDownLeft => 0x5000,
+            DirectionUp or DirectionUpRight or DirectionUpLeft => Keys.Up,
+            DirectionDownRight or DirectionDown or DirectionDownLeft => Keys.Down,
             _ => -1,
         };
-        if (JoystickButtonDown(0)) key = 13;
+        if (JoystickButtonDown(0)) key = Keys.Return;
         // The second button is checked last, so with both held the result is 27.
-        if (JoystickButtonDown(1)) key = 27;
+        if (JoystickButtonDown(1)) key = Keys.Esc;
         return key;
     }
 
@@ -239,8 +239,8 @@ public sealed class LibraryInput
     /// </summary>
     public int ReadPointerKey() => ReadPointer(static (_, _) => -1).Action switch
     {
-        PointerAction.Accept => 32,
-        PointerAction.Cancel => 27,
+        PointerAction.Accept => Keys.Space,
+        PointerAction.Cancel => Keys.Esc,
         _ => -1,
     };
 

@@ -81,14 +81,14 @@ public sealed class LibraryMenus
 			this.AnimationBegin();
 			return;
 		}
-		AnimationState a = this.state.Animation;
-		this._request.File = a.AnimationFile.Text;
+		AnimationState animation = this.state.Animation;
+		this._request.File = animation.AnimationFile.Text;
 		this._request.U02 = 0;
 		this._request.Screen = 0;
-		this._request.Speed = a.AnimationSpeed;
-		this._request.X = a.AnimationX;
-		this._request.Y = a.AnimationY;
-		this._request.FrameLength = a.AnimationFrameLength;
+		this._request.Speed = animation.AnimationSpeed;
+		this._request.X = animation.AnimationX;
+		this._request.Y = animation.AnimationY;
+		this._request.FrameLength = animation.AnimationFrameLength;
 		this.player.StartAnimation(this._request);
 	}
 
@@ -171,31 +171,31 @@ public sealed class LibraryMenus
 	/// </summary>
 	public bool StartAnimation(string name, int x, int y)
 	{
-		AnimationState a = this.state.Animation;
+		AnimationState animation = this.state.Animation;
 		// The briefing pan skips the disk check. Any other name needs disk 4's file, and a miss
 		// also makes CheckForDisk prompt for the default disk before this returns false.
 		bool use = this.state.Status.HasFlag(Options.Animation) &&
-			(name == a.BriefingPanName || this.CheckForDisk(4, 0) != 0);
+			(name == animation.BriefingPanName || this.CheckForDisk(4, 0) != 0);
 		if (!use)
 		{
 			this.world.Graphics.FillRect(this.state.Rp1, 0, 0, ScreenWidth, ScreenHeight, BoxColor);
-			a.AnimationX = (short)x;
+			animation.AnimationX = (short)x;
 			this.state.Rp1.BPen = BoxColor;
 			return false;
 		}
-		a.AnimationFile.Text = name;
+		animation.AnimationFile.Text = name;
 		// Only the first three characters are compared, and a shorter name is compared whole. The
 		// flag is never cleared here; it lasts until SaveScreenArea clears it.
-		if ((name.Length > 3 ? name.Substring(0, 3) : name) == a.BldPrefix)
+		if ((name.Length > 3 ? name.Substring(0, 3) : name) == animation.BldPrefix)
 		{
-			a.BldAnimationFlag = true;
+			animation.BldAnimationFlag = true;
 		}
-		a.AnimationActive = true;
-		a.AnimationRecordNamed = true;
-		a.AnimationSpeed = -1;
-		a.AnimationX = (short)x;
-		a.AnimationY = (short)y;
-		a.AnimationFrameLength = -1;
+		animation.AnimationActive = true;
+		animation.AnimationRecordNamed = true;
+		animation.AnimationSpeed = -1;
+		animation.AnimationX = (short)x;
+		animation.AnimationY = (short)y;
+		animation.AnimationFrameLength = -1;
 		return true;
 	}
 
@@ -506,13 +506,13 @@ public sealed class LibraryMenus
 					case Keys.Up:
 						if (selected > 0) --selected;
 						break;
-					case 0x1E00: // Alt-A
+					case Keys.AltA:
 						this.SwitchOption(Options.Animation, before);
 						break;
-					case 0x1F00: // Alt-S
+					case Keys.AltS:
 						this.SwitchOption(Options.Sound, before);
 						break;
-					case 0x2400: // Alt-J
+					case Keys.AltJ:
 						this.SwitchOption(Options.Joystick, before);
 						break;
 					case Keys.AltQ:
@@ -528,7 +528,7 @@ public sealed class LibraryMenus
 						break;
 					case Keys.Return:
 					case Keys.Space:
-					case 0x3B00: // F1
+					case Keys.F1:
 						done = true;
 						break;
 				}
@@ -697,7 +697,7 @@ public sealed class LibraryMenus
 	{
 		if (!this.HasChoiceToTake()) return -1;
 		// Rows are 8 px apart, matching the line height.
-		return PointerHit.Row(px, py, this.ChoiceBar(x, y, 0), 8,
+		return PointerHit.Row(px, py, this.ChoiceBar(x, y, 0), LineHeight,
 			this.state.Menu.MenuItemCount);
 	}
 
@@ -706,7 +706,7 @@ public sealed class LibraryMenus
 	private HitArea ChoiceBar(int x, int y, int choice)
 	{
 		int item = this.state.Menu.MenuFirstItem + choice;
-		return new HitArea(x + 3, y + 4 + item * 8,
+		return new HitArea(x + 3, y + 4 + item * LineHeight,
 			this.state.Menu.MenuTextWidth + 3, 9);
 	}
 

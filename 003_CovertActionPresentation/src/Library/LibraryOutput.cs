@@ -107,7 +107,7 @@ public sealed class LibraryOutput
 		// BoxColor 5 gives 5 ^ 8 = 13, which is replaced by 7. Colour 8 gives 0, which also
 		// becomes 7.
 		int ink = color ^ 8;
-		if (ink == 0 || ink == 13) ink = 7;
+		if (ink == 0 || ink == 13) ink = Grey;
 		this.DrawRectOutline(x, y, width, height, ink);
 	}
 

@@ -183,8 +183,8 @@ public sealed class LibrarySaves
             // checked.
             files.Seek(Saves.SlotFileHandle, 1008, 0);
             files.Read(Saves.SlotFileHandle, Saves.SlotBlock);
-            Plot telephone = new();
-            CampaignLayouts.Plot.Load(Saves.SlotBlock, telephone);
+            Plot plot = new();
+            CampaignLayouts.Plot.Load(Saves.SlotBlock, plot);
 
             Span<byte> bytes = stackalloc byte[2];
             files.Seek(Saves.SlotFileHandle, 42, 0);
@@ -195,7 +195,7 @@ public sealed class LibrarySaves
             // Ncase counts months from 1990 and Date is in minutes, so Ncase 27 with Date 4320
             // reads as month index 3, day 4, 1992. A level outside 0-3 adds no word. Each Number
             // call overwrites the digits buffer, but its text is used at once.
-            buffer.Text += Text(SaveText.SlotNameStart) + telephone.Handle + Text(SaveText.SlotNameEnd) + Number(telephone.Rank) + Text(SaveText.SlotRankEnd) + telephone.City.Text + Text(SaveText.ColonSpace) + state.MonthNames[telephone.Ncase % MonthsPerYear] + Text(SaveText.Space) + Number(telephone.Date / MinutesPerDay + 1) + Text(SaveText.CommaSpace) + Number(telephone.Ncase / MonthsPerYear + FirstYear) + Saves.SlotLevel switch { 0 => Text(SaveText.LevelLocal), 1 => Text(SaveText.LevelNational), 2 => Text(SaveText.LevelRegional), 3 => Text(SaveText.LevelGlobal), _ => "" } + Text(SaveText.SlotEnd);
+            buffer.Text += Text(SaveText.SlotNameStart) + plot.Handle + Text(SaveText.SlotNameEnd) + Number(plot.Rank) + Text(SaveText.SlotRankEnd) + plot.City.Text + Text(SaveText.ColonSpace) + state.MonthNames[plot.Ncase % MonthsPerYear] + Text(SaveText.Space) + Number(plot.Date / MinutesPerDay + 1) + Text(SaveText.CommaSpace) + Number(plot.Ncase / MonthsPerYear + FirstYear) + Saves.SlotLevel switch { 0 => Text(SaveText.LevelLocal), 1 => Text(SaveText.LevelNational), 2 => Text(SaveText.LevelRegional), 3 => Text(SaveText.LevelGlobal), _ => "" } + Text(SaveText.SlotEnd);
         }
         else
         {
@@ -283,7 +283,7 @@ public sealed class LibrarySaves
                     }
 
                     state.MessageText.Text += Text(SaveText.PressKey);
-                    menuChoice(state.MessageText, ListBoxX, ReportBoxY);
+                    menuChoice(state.MessageText, ReportBoxX, ReportBoxY);
                 }
             }
         }

@@ -108,7 +108,7 @@ public sealed class LibraryScreens
         Fill(x + 2, y + 2, 46, 45, Black); // inner frame
         int haircut = (look >> 2) & 3;
         // Outside CGA, haircut 3 gets a grey background instead of dark cyan.
-        Fill(x + 3, y + 3, 44, 43, haircut == 3 && screen.GMode != CgaMode ? 7 : DarkCyan);
+        Fill(x + 3, y + 3, 44, 43, haircut == 3 && screen.GMode != CgaMode ? Grey : DarkCyan);
         DrawFace(look, x + 13, y + 3);
 
         if (screen.GMode != CgaMode)
@@ -130,7 +130,7 @@ public sealed class LibraryScreens
     // panel with its shading and the title centred at the top.
     public void DrawScreenFrame(string title, int field)
     {
-        state.Animation.SaveWidth = 320;
+        state.Animation.SaveWidth = ScreenWidth;
         if (screen.CGA)
         {
             // Under CGA the field argument is ignored.
@@ -146,13 +146,13 @@ public sealed class LibraryScreens
         output.DrawLine(0, 0, 0, BottomEdge, Brown);
         output.DrawLine(RightEdge, 0, RightEdge, BottomEdge, Brown);
         Fill(8, 14, PanelWidth, 186, White);
-        output.DrawLine(10, TitleBarImageColor, 312, TitleBarImageColor, Grey);
-        output.DrawLine(312, TitleBarImageColor, 312, BottomEdge, DarkGrey);
+        output.DrawLine(10, 13, 312, 13, Grey);
+        output.DrawLine(312, 13, 312, BottomEdge, DarkGrey);
         int width = text.TextWidth(title);
         // The title is centred on x 240. A 100-pixel title gets a grey box from x 189, 102 wide,
         // with its text at 190.
         Fill(239 - width / 2, 3, width + 2, 9, Grey);
-        output.DrawTextFlag0(title, 240 - width / 2, 4, 0);
+        output.DrawTextFlag0(title, 240 - width / 2, 4, Black);
         state.Rp1.BPen = (short)White;
     }
 
@@ -203,13 +203,13 @@ public sealed class LibraryScreens
 
         // FaceWidth (32) serves here as the first frame's top and as each frame's striped height.
         // Frames start at 32, 96 and 160, and the last reaches 191.
-        for (int night = FaceWidth; night < BottomEdge; night += 64)
+        for (int frameTop = FaceWidth; frameTop < BottomEdge; frameTop += 64)
         {
-            output.DrawLine(23, night + 1, 23, night + 29, LightCyan);
-            output.DrawLine(296, night + 1, 296, night + 29, LightCyan);
+            output.DrawLine(23, frameTop + 1, 23, frameTop + 29, LightCyan);
+            output.DrawLine(296, frameTop + 1, 296, frameTop + 29, LightCyan);
             for (int y = 0; y < FaceWidth; y += 2)
             {
-                output.DrawLine(24, night + y, 295, night + y, LightCyan);
+                output.DrawLine(24, frameTop + y, 295, frameTop + y, LightCyan);
             }
         }
     }

@@ -403,9 +403,9 @@ public sealed class BuildingRaid
                 }
                 else if ((me.Status & ActorFlags.Alert) == 0)
                 {
-                    int className = actor != 0 ? GuardPictures : PlayerPictureBase();
+                    int pictureBase = actor != 0 ? GuardPictures : PlayerPictureBase();
                     int actorFrame = PicturesPerFacing * me.Dir + frame - PicturesPerFacing;
-                    DrawSprite(className + actorFrame, spriteX, spriteY);
+                    DrawSprite(pictureBase + actorFrame, spriteX, spriteY);
                 }
             }
         }
@@ -497,18 +497,18 @@ public sealed class BuildingRaid
 
     private int DrawPortrait(int frame)
     {
-        IGraphicsDriver stream = _world.Graphics;
+        IGraphicsDriver graphics = _world.Graphics;
         if (_raid.ThrowTimer == 0)
         {
             // Standing still shows portrait 9; the running alternation adds one.
             int step = (_raid.PlayerMoving || frame != 0) ? frame : PortraitStanding;
             step += (_raid.Running && (_raid.SneakSteps & 1) != 0) ? 1 : 0;
-            stream.CopyRect(_raid.RpGuys, PortraitStep * step, PortraitY, PortraitWidth, PortraitHeight, _raid.Rp1, 0, 0);
+            graphics.CopyRect(_raid.RpGuys, PortraitStep * step, PortraitY, PortraitWidth, PortraitHeight, _raid.Rp1, 0, 0);
         }
         else
         {
             // ThrowTimer 3, 2 and 1 show portraits 10, 11, 12 and body frames 17, 18, 19.
-            stream.CopyRect(_raid.RpGuys, (13 - _raid.ThrowTimer) * PortraitStep, PortraitY, PortraitWidth, PortraitHeight, _raid.Rp1, 0, 0);
+            graphics.CopyRect(_raid.RpGuys, (13 - _raid.ThrowTimer) * PortraitStep, PortraitY, PortraitWidth, PortraitHeight, _raid.Rp1, 0, 0);
             _raid.ThrowTimer--;
             frame = 19 - _raid.ThrowTimer;
             _raid.SneakSteps = 0;
@@ -523,7 +523,7 @@ public sealed class BuildingRaid
             // Covered rows are (stun − 64) / 2, at least LungeTimer and at most 38. For example,
             // stun 100 covers 18 rows.
             int overStun = GameLibrary.Clamp((stun - 64) / 2, _raid.LungeTimer, 38);
-            stream.FillRect(_raid.Rp1, 1, 39 - overStun, 23, overStun, 7);
+            graphics.FillRect(_raid.Rp1, 1, 39 - overStun, 23, overStun, 7);
         }
 
         if (_raid.MuzzleOn && _raid.MuzzleActor == 0 && _raid.Bullets != 0)
@@ -754,7 +754,7 @@ public sealed class BuildingRaid
     {
         // The burst then lasts 16 passes for Type 1, the agent's gas grenade, and 8 for every
         // other kind, counting up to 0 in BurstFrame.
-        grenade.Time = (short)(grenade.Type == 1 ? -CellPixels : -CellPixels / 2);
+        grenade.Time = (short)(grenade.Type == 1 ? -16 : -8);
         DrawMinimap(RadarLeft, RadarTop);
         if (kind != 1)
         {
@@ -788,9 +788,9 @@ public sealed class BuildingRaid
                 // count LineBlockedCount returns. A standing target with a count of 0 gives 3, so
                 // a frag grenade kills within 13 (40 / 3), and a stun grenade at distance 40 stuns
                 // for at least (160 − 40) / 3 = 40.
-                int walls = (me.Status & ActorFlags.Sneak) != 0 ? 2 : 1;
-                walls += 2 - GuardRules.LineBlockedCount(_raid, (int)grenade.Px, (int)grenade.Py, (int)me.Px, (int)me.Py);
-                if (kind == 0 && 40 / walls > distance)
+                int divisor = (me.Status & ActorFlags.Sneak) != 0 ? 2 : 1;
+                divisor += 2 - GuardRules.LineBlockedCount(_raid, (int)grenade.Px, (int)grenade.Py, (int)me.Px, (int)me.Py);
+                if (kind == 0 && 40 / divisor > distance)
                 {
                     if (id != 0)
                     {
@@ -805,7 +805,7 @@ public sealed class BuildingRaid
 
                 if (kind == 2)
                 {
-                    me.Stun = (short)GameLibrary.Clamp(me.Stun, C16.Div(C16.Int(160 - distance), (short)walls), OutStun);
+                    me.Stun = (short)GameLibrary.Clamp(me.Stun, C16.Div(C16.Int(160 - distance), (short)divisor), OutStun);
                 }
             }
         }
@@ -820,9 +820,9 @@ public sealed class BuildingRaid
 
         var (radarX, radarY) = RadarDot(grenade);
         _world.Graphics.CopyRect(_raid.RpBack, radarX, radarY, 1, 1, _raid.Rp1, radarX, radarY);
-        short step = C16.Int(_raid.MoveX[grenade.Dir] + grenade.Px);
+        short stepX = C16.Int(_raid.MoveX[grenade.Dir] + grenade.Px);
         short stepY = C16.Int(_raid.MoveY[grenade.Dir] + grenade.Py);
-        int cell = RaidState.Cell(step / 16, stepY / 16);
+        int cell = RaidState.Cell(stepX / 16, stepY / 16);
         byte tile = _raid.CellMap[cell];
         // A flight can leave its room only through an open door. Hitting anything else, it backs
         // off two steps and sets Time 1, so it bursts next.
@@ -835,7 +835,7 @@ public sealed class BuildingRaid
         }
         else
         {
-            grenade.Px = step;
+            grenade.Px = stepX;
             grenade.Py = stepY;
         }
 
@@ -989,7 +989,7 @@ public sealed class BuildingRaid
         _raid.BuildingColor = (short)(_raid.CGA ? CgaWallColour : WallColourByOrganisation[_raid.AtLoc % WallColours]);
         if (!_raid.CGA)
         {
-            _world.Graphics.RecolorRect(_raid.RpSprite, 0, 0, 320, 200, PictureWallColour, _raid.BuildingColor);
+            _world.Graphics.RecolorRect(_raid.RpSprite, 0, 0, ScreenWidth, ScreenHeight, PictureWallColour, _raid.BuildingColor);
         }
 
         // The sheet is a 16-pixel grid with one-pixel lines, so each sprite is the 15 × 15 square
@@ -2397,19 +2397,19 @@ public sealed class BuildingRaid
         WriteNotesHeading(person, msg, fact);
         TextBuffer text = _raid.MessageText;
         Synopsis data = _raid.Sn[msg];
-        Person criminal = _raid.Ps[data.Who2];
+        Person partner = _raid.Ps[data.Who2];
         if ((fact & PartyKnown) != 0)
         {
             // Setting the partner's NameKnown first lets AppendPersonName print the name, and the
             // name stays known.
-            criminal.Clues |= NameKnown;
+            partner.Clues |= NameKnown;
             AppendPersonName(data.Who2);
         }
 
         if ((fact & PartyOrgKnown) != 0)
         {
             text.Text += _raid.StrOfThe;
-            text.Text += _raid.Org[criminal.Org].Name;
+            text.Text += _raid.Org[partner.Org].Name;
         }
 
         if ((fact & PartyCityKnown) != 0)
@@ -2778,11 +2778,11 @@ public sealed class BuildingRaid
     {
         1 or 18432 => [Step.Up],
         2 or 18688 => [Step.Right, Step.Up],
-        3 or 19712 => [Step.Right],
+        3 or KeyRight => [Step.Right],
         4 or 20736 => [Step.Down, Step.Right],
         5 or 20480 => [Step.Down],
         6 or 20224 => [Step.Left, Step.Down],
-        7 or 19200 => [Step.Left],
+        7 or KeyLeft => [Step.Left],
         8 or 18176 => [Step.Up, Step.Left],
         _ => [],
     };
@@ -2817,7 +2817,7 @@ public sealed class BuildingRaid
         DrawMinimap(RadarLeft, RadarTop);
         if (!chooseKit)
         {
-            _world.Graphics.FillRect(_raid.Rp1, 0, 0, 320, 200, KitScreenColour);
+            _world.Graphics.FillRect(_raid.Rp1, 0, 0, ScreenWidth, ScreenHeight, KitScreenColour);
             return;
         }
 
@@ -2849,7 +2849,7 @@ public sealed class BuildingRaid
             }
 
             // Enter or Space toggles the item; Escape ends the screen by setting picksLeft to -1.
-            if (key is 13 or 32)
+            if (key is KeyEnter or KeySpace)
             {
                 ToggleItem(pointedItem, ref picksLeft);
             }
@@ -2926,8 +2926,8 @@ public sealed class BuildingRaid
         return press.Action switch
         {
             PointerAction.Point => 0,
-            PointerAction.Accept when press.Choice >= 0 => 32,
-            PointerAction.Cancel => 27,
+            PointerAction.Accept when press.Choice >= 0 => KeySpace,
+            PointerAction.Cancel => KeyEscape,
             _ => -1,
         };
     }
@@ -3132,19 +3132,19 @@ public sealed class BuildingRaid
     {
         GuardRules.FindFrontCell(_raid);
         int cell = RaidState.Cell(_raid.FrontCellX, _raid.FrontCellY);
-        int facing = _raid.CellMap[cell];
-        int pieceType = facing & 63;
+        int frontTile = _raid.CellMap[cell];
+        int pieceType = frontTile & 63;
         bool picTaken = false;
         TextBuffer message = _raid.MessageText;
         message.Text = _raid.StrNothingToPhotograph;
-        if (facing != 255 && (TileBits(pieceType) & TileFlags.Photo) != 0)
+        if (frontTile != 255 && (TileBits(pieceType) & TileFlags.Photo) != 0)
         {
             // Bit 64 marks a piece already photographed.
-            if ((facing & 64) != 0)
+            if ((frontTile & 64) != 0)
             {
                 message.Text = _raid.StrAlreadyPhotographed;
             }
-            else if ((facing & 128) != 0 || (TileBits(pieceType) & TileFlags.Openable) == 0)
+            else if ((frontTile & 128) != 0 || (TileBits(pieceType) & TileFlags.Openable) == 0)
             {
                 message.Text = _raid.TileType(pieceType).PrintedName();
                 message.Text += _raid.StrPhotographed;
@@ -3289,8 +3289,8 @@ public sealed class BuildingRaid
         {
             if ((grenade.Type != -1 && grenade.Time == -9998) || grenade.Time == TrapWaiting)
             {
-                short dotX = C16.Int(C16.Div(C16.Int(3 * grenade.Px), 16) + x);
-                short dotY = C16.Int(C16.Div(C16.Int(3 * grenade.Py), 16) + y);
+                short dotX = C16.Int(C16.Div(C16.Int(RadarScale * grenade.Px), 16) + x);
+                short dotY = C16.Int(C16.Div(C16.Int(RadarScale * grenade.Py), 16) + y);
                 Output.DrawLine(dotX - 1, dotY - 1, dotX + 1, dotY + 1, White);
                 Output.DrawLine(dotX + 1, dotY - 1, dotX - 1, dotY + 1, White);
             }
@@ -3334,7 +3334,7 @@ public sealed class BuildingRaid
     public void DrawStatusPanel()
     {
         _world.Graphics.CopyRect(_raid.RpBack, 176, 0, 144, 100, _raid.Rp1, 176, 0);
-        IGraphicsDriver stream = _world.Graphics;
+        IGraphicsDriver graphics = _world.Graphics;
         int tried = 0;
         // The selected grenade type moves on to one that is still carried.
         while (_raid.Grenades[_raid.Gtype] <= 0)
@@ -3351,7 +3351,7 @@ public sealed class BuildingRaid
         if (tried < 4)
         {
             ScreenPoint ammo = _raid.AmmoBarPos[_raid.Gtype];
-            stream.FillRect(_raid.Rp1,
+            graphics.FillRect(_raid.Rp1,
                 ammo.X - 1, ammo.Y - 1,
                 C16.Int(6 * _raid.Grenades[_raid.Gtype] + 8), 15, LightBlue);
         }
@@ -3361,7 +3361,7 @@ public sealed class BuildingRaid
             // Bugs (item 3) are drawn by count below, not as an icon.
             if ((_raid.Equip & (1 << pack)) != 0 && pack != 3)
             {
-                stream.DrawImagePort(_raid.Rp1, _raid.EquipIconPos[pack].X, _raid.EquipIconPos[pack].Y, _raid.ItemIcons[pack]);
+                graphics.DrawImagePort(_raid.Rp1, _raid.EquipIconPos[pack].X, _raid.EquipIconPos[pack].Y, _raid.ItemIcons[pack]);
             }
         }
 
@@ -3373,25 +3373,25 @@ public sealed class BuildingRaid
         ScreenPoint roundIcon = _raid.RoundIconPos[0];
         for (int round = 0; round < _raid.Bullets; round++)
         {
-            stream.DrawImagePort(_raid.Rp1, 5 * round + roundIcon.X, roundIcon.Y, _raid.ItemIcons[11]);
+            graphics.DrawImagePort(_raid.Rp1, 5 * round + roundIcon.X, roundIcon.Y, _raid.ItemIcons[11]);
         }
 
         roundIcon = _raid.RoundIconPos[1];
         for (int clip = 0; clip < _raid.Clips; clip++)
         {
-            stream.DrawImagePort(_raid.Rp1, 13 * clip + roundIcon.X, roundIcon.Y, _raid.ItemIcons[12]);
+            graphics.DrawImagePort(_raid.Rp1, 13 * clip + roundIcon.X, roundIcon.Y, _raid.ItemIcons[12]);
         }
 
         ScreenPoint bugIcon = _raid.EquipIconPos[3];
         for (int bug = 0; bug < _raid.Bugs; bug++)
         {
             // Bugs are drawn in two columns 9 apart and rows 7 apart, so ten bugs make five rows.
-            stream.DrawImagePort(_raid.Rp1, (bug & 1) * 9 + bugIcon.X, bug / 2 * 7 + bugIcon.Y, _raid.ItemIcons[3]);
+            graphics.DrawImagePort(_raid.Rp1, (bug & 1) * 9 + bugIcon.X, bug / 2 * 7 + bugIcon.Y, _raid.ItemIcons[3]);
         }
 
         for (int wound = 0; wound < _raid.Wounds; wound++)
         {
-            stream.DrawImagePort(_raid.Rp1, 6 * wound + 260, (wound & 1) * 10 + wound + 63, _raid.ItemIcons[13]);
+            graphics.DrawImagePort(_raid.Rp1, 6 * wound + 260, (wound & 1) * 10 + wound + 63, _raid.ItemIcons[13]);
         }
 
         for (int pack = 0; pack < 3; pack++)
@@ -3399,7 +3399,7 @@ public sealed class BuildingRaid
             ScreenPoint ammo = _raid.AmmoBarPos[pack];
             for (int grenade = 0; _raid.Grenades[pack] > grenade; grenade++)
             {
-                stream.DrawImagePort(_raid.Rp1, 6 * grenade + ammo.X, ammo.Y, _raid.ItemIcons[8 + pack]);
+                graphics.DrawImagePort(_raid.Rp1, 6 * grenade + ammo.X, ammo.Y, _raid.ItemIcons[8 + pack]);
             }
         }
 
@@ -3646,7 +3646,7 @@ public sealed class BuildingRaid
 
     public void DrawRoomView(int room)
     {
-        IGraphicsDriver stream = _world.Graphics;
+        IGraphicsDriver graphics = _world.Graphics;
         Output.FillRectCorners(0, 0, ViewWidth, ViewHeight, ViewBlue);
         for (int y = 0; y < ViewHeight; y += 2)
         {
@@ -3666,7 +3666,7 @@ public sealed class BuildingRaid
         {
             for (int row = 0; area.Dy > row; row++)
             {
-                stream.CopyRect(_raid.RpSprite, FloorTileX, FloorTileY, 16, 16, _raid.Rp1, (column << 4) + _raid.BaseX, (row << 4) + _raid.BaseY);
+                graphics.CopyRect(_raid.RpSprite, FloorTileX, FloorTileY, 16, 16, _raid.Rp1, (column << 4) + _raid.BaseX, (row << 4) + _raid.BaseY);
             }
         }
 
@@ -3690,7 +3690,7 @@ public sealed class BuildingRaid
                     }
 
                     ObjectType piece = _raid.TileType(tile & 63);
-                    stream.CopyRect(_raid.RpSprite, piece.SpriteX, spriteY, 16, 16, _raid.Rp1, (column << 4) + _raid.BaseX, (row << 4) + _raid.BaseY);
+                    graphics.CopyRect(_raid.RpSprite, piece.SpriteX, spriteY, 16, 16, _raid.Rp1, (column << 4) + _raid.BaseX, (row << 4) + _raid.BaseY);
                 }
             }
         }
@@ -3698,9 +3698,9 @@ public sealed class BuildingRaid
         Output.DrawRectOutline(_raid.BaseX - 1, _raid.BaseY - 1, width + 1, height + 1, RoomFrame);
         // The room goes to the background page before the title bar is drawn, so sprite restores
         // bring back the room.
-        stream.CopyRect(_raid.Rp1, 0, 0, ViewWidth, ViewHeight, _raid.RpBack, 0, 0);
+        graphics.CopyRect(_raid.Rp1, 0, 0, ViewWidth, ViewHeight, _raid.RpBack, 0, 0);
         Output.DrawRectOutline(26, 0, 143, 18, TitleFrame);
-        stream.FillRect(_raid.Rp1, 27, 1, 141, 16, Blue);
+        graphics.FillRect(_raid.Rp1, 27, 1, 141, 16, Blue);
         Output.DrawTextFlag0(_raid.GameMode == 3 ? _raid.StrStreet : _raid.Rms[_raid.Rm[_raid.InRoom].Type].Name, 32, 2, TitleLetters);
         DrawStatusPanel();
     }
@@ -3779,9 +3779,9 @@ public sealed class BuildingRaid
             case 18488:
             case 18688:
             case 18745:
-            case 19200:
+            case KeyLeft:
             case 19252:
-            case 19712:
+            case KeyRight:
             case 19766:
             case 20224:
             case 20273:
@@ -4423,7 +4423,7 @@ public sealed class BuildingRaid
 
     private void ShowStatusBarColours()
     {
-        IGraphicsDriver stream = _world.Graphics;
+        IGraphicsDriver graphics = _world.Graphics;
         // Colours in the status bar art on RpGuys are swapped only when the state changes, each
         // swap undone by the opposite one.
         if (_raid.DisguiseShown != _raid.Disguised && !_raid.CGA)
@@ -4431,11 +4431,11 @@ public sealed class BuildingRaid
             _raid.DisguiseShown = _raid.Disguised;
             if (_raid.Disguised)
             {
-                stream.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, DisguiseColour, _raid.BuildingColor);
+                graphics.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, DisguiseColour, _raid.BuildingColor);
             }
             else
             {
-                stream.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, _raid.BuildingColor, DisguiseColour);
+                graphics.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, _raid.BuildingColor, DisguiseColour);
             }
         }
 
@@ -4445,11 +4445,11 @@ public sealed class BuildingRaid
             _raid.GasShown = newGassed;
             if (newGassed != 0)
             {
-                stream.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, GasBlue, GasRed);
+                graphics.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, GasBlue, GasRed);
                 return;
             }
 
-            stream.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, GasRed, GasBlue);
+            graphics.RecolorRect(_raid.RpGuys, 0, StatusBarY, StatusBarWidth, StatusBarHeight, GasRed, GasBlue);
         }
     }
 
@@ -4864,8 +4864,8 @@ public sealed class BuildingRaid
         199 or 18176 => 8,
         200 or 18432 => 1,
         201 or 18688 => 2,
-        203 or 19200 => 7,
-        205 or 19712 => 3,
+        203 or KeyLeft => 7,
+        205 or KeyRight => 3,
         207 or 20224 => 6,
         208 or 20480 => 5,
         209 or 20736 => 4,
