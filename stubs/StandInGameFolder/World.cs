@@ -52,8 +52,8 @@ public static class World
             Clues = (short)(org >= 4 ? org : 0),
         }).ToArray();
         byte[] world = [.. Count(Cities), .. Count(Organisations),
-            .. FinalDgroup.RecordBytes(CampaignLayouts.City, 34, cities),
-            .. FinalDgroup.RecordBytes(CampaignLayouts.Org, 36, organisations)];
+            .. FinalDgroup.RecordBytes(CampaignLayouts.City, CampaignLayouts.CitySize, cities),
+            .. FinalDgroup.RecordBytes(CampaignLayouts.Org, CampaignLayouts.OrgSize, organisations)];
         for (int number = 0; number < 3; number++)
         {
             files.Add(WorldFile[..5] + number + WorldFile[6..], world);
@@ -86,9 +86,9 @@ public static class World
         events.Add(new Event { Act = -1, Name = "" });
         var things = Enumerable.Range(0, 4).Select(thing => new MacGuffins { Name = "Stand-in thing", Who = -1 }).ToArray();
         return [.. Count(cast.Length), .. Count(events.Count - 1),
-            .. FinalDgroup.RecordBytes(CampaignLayouts.Activity, 48, cast),
-            .. FinalDgroup.RecordBytes(CampaignLayouts.Event, 44, events),
-            .. FinalDgroup.RecordBytes(CampaignLayouts.MacGuffins, 18, things)];
+            .. FinalDgroup.RecordBytes(CampaignLayouts.Activity, CampaignLayouts.ActivitySize, cast),
+            .. FinalDgroup.RecordBytes(CampaignLayouts.Event, CampaignLayouts.EventSize, events),
+            .. FinalDgroup.RecordBytes(CampaignLayouts.MacGuffins, CampaignLayouts.MacGuffinsSize, things)];
     }
 
     /// <summary>Puts a file name into a table of characters, ended by a zero.</summary>

@@ -38,7 +38,7 @@ public class ChaseTests
         Assert.Equal(a.LocX, b.LocX);
         Assert.Equal(a.LocY, b.LocY);
         Assert.NotEqual(a.MapCells, Built(4321).MapCells);
-        Assert.All(Enumerable.Range(0, 24), y => Assert.True(ChaseMap.Ground(a, 5, y) < ChaseMap.Grounds));
+        Assert.All(Enumerable.Range(0, ChaseState.MapTiles), y => Assert.True(ChaseMap.Ground(a, 5, y) < ChaseMap.Grounds));
     }
 
     [Fact]

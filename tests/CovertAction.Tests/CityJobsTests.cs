@@ -25,7 +25,7 @@ public class CityJobsTests
         // The campaign went on in the first town, where the game was saved.
         Assert.Equal(0, shared.City);
         var saved = new SharedState();
-        SaveFileCodec.LoadHeader(File.ReadAllBytes(Assert.Single(Directory.GetFiles(run.Saves, "*.SV")))[..1008], saved);
+        SaveFileCodec.LoadHeader(File.ReadAllBytes(Assert.Single(Directory.GetFiles(run.Saves, "*.SV")))[..SaveFileCodec.HeaderSize], saved);
         Assert.Equal(0, saved.City);
     }
 

@@ -51,13 +51,13 @@ public class PersistenceTests
         // A saved game, read the way the library lists and loads it.
         Assert.Equal(2, file[42]);
         Plot plot = new();
-        CampaignLayouts.Plot.Load(file.AsSpan(1008), plot);
+        CampaignLayouts.Plot.Load(file.AsSpan(SaveFileCodec.HeaderSize), plot);
         Assert.Equal("Max", plot.Handle);
         SharedState loaded = new() { NextModule = 9 };
         loaded.Campaign.Cast.AddRange([new(), new(), new(), new(), new()]);
-        SaveFileCodec.LoadHeader(file[..1008], loaded);
+        SaveFileCodec.LoadHeader(file[..SaveFileCodec.HeaderSize], loaded);
         Assert.Equal((9, 2, "briefing"), (loaded.NextModule, loaded.Level, loaded.Text.Text));
-        CampaignTablesCodec.Load(file.AsSpan(1008), loaded.NCast, loaded.NEvents, loaded.Campaign);
+        CampaignTablesCodec.Load(file.AsSpan(SaveFileCodec.HeaderSize), loaded.NCast, loaded.NEvents, loaded.Campaign);
         Assert.Equal(["Courier", ""], loaded.Campaign.Cast.Select(a => a.Name));
         Assert.Equal(body, Stored(loaded.Campaign));
 
@@ -77,10 +77,10 @@ public class PersistenceTests
     {
         SharedState shared = new() { NCast = 4, NEvents = 10 };
         byte[] header = SaveFileCodec.Header(shared);
-        long whole = 1008 + CampaignTablesCodec.Size(4, 10);
+        long whole = SaveFileCodec.HeaderSize + CampaignTablesCodec.Size(4, 10);
         Assert.True(SaveFileCodec.IsWhole(header, whole));
         Assert.False(SaveFileCodec.IsWhole(header, whole - 1));
-        Assert.False(SaveFileCodec.IsWhole(header, 1008));
+        Assert.False(SaveFileCodec.IsWhole(header, SaveFileCodec.HeaderSize));
         shared.NEvents = -1;
         Assert.False(SaveFileCodec.IsWhole(SaveFileCodec.Header(shared), whole));
     }
