@@ -107,12 +107,12 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
     /// </summary>
     private static int SourceRowStart(int row) => row is -2 or -1 ? 0 : RowStart(row);
 
-    public void SubCode0208(int argument)
+    public void ResetScreen(int flags)
     {
         // The defaults replace the palette; unless bit 7 is set, the screen is
         // cleared and the picture colours are forgotten.
         _defaultColours.CopyTo(Palette, 0);
-        if ((argument & 0x80) == 0)
+        if ((flags & 0x80) == 0)
         {
             Array.Clear(Pages[0]);
             PictureColours.Reset();
@@ -269,7 +269,7 @@ public sealed class McgaGraphicsDriver : IGraphicsDriver
     /// Copies a page onto the screen pixel by pixel, in the order a 16-bit shift
     /// register visits them, raising <see cref="FrameShown"/> every 533 pixels.
     /// </summary>
-    public void SubGame014b(int page)
+    public void DissolvePageOntoScreen(int page)
     {
         if ((ushort)page == 0)
             return;

@@ -34,7 +34,7 @@ public interface IGraphicsDriver
 
     void ShowPage(int page);
 
-    void SubCode0208(int argument);
+    void ResetScreen(int flags);
 
     void SelectDisplayPage(int page);
 
@@ -52,7 +52,7 @@ public interface IGraphicsDriver
 
     void FreePageBuffer(int page);
 
-    void SubGame014b(int page);
+    void DissolvePageOntoScreen(int page);
 
     bool BeginImageCuts();
 

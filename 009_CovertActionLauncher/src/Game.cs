@@ -251,7 +251,7 @@ public sealed class Game
             // The text page is cleared, and the graphics call below is made, on every way out of
             // the opening, failure included.
             this._link.TextPage = null;
-            this.Graphics.SubCode0208(0);
+            this.Graphics.ResetScreen(0);
         }
     }
 

@@ -193,7 +193,7 @@ public sealed class CarChase
 
 	private void LoadPictures()
 	{
-		_world.Graphics.SubCode0208(0);
+		_world.Graphics.ResetScreen(0);
 		_world.Graphics.SetColorMaps(_state.ColorMapA, _state.ColorMapB);
 		_world.Graphics.SetPalette(_state.PaletteChase);
 		// The gauge sheet's cars are cut first, since the grounds are loaded over the same page.

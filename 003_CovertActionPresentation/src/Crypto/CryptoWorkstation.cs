@@ -70,7 +70,7 @@ public sealed class CryptoWorkstation
     {
         // Stays -1 until the round ends and a next module is chosen.
         _shared.NextModule = -1;
-        _world.Graphics.SubCode0208(0);
+        _world.Graphics.ResetScreen(0);
         _world.Graphics.SetColorMaps(_state.ColorMapStart, _state.ColorMapStart);
 
         // Talent is the two bits 4 and 5 of the skill bits, so 0 to 3.

@@ -1065,7 +1065,7 @@ namespace CovertAction.Presentation.Final
                         graphics.DrawImagePort(destination, 0, 0, images[1 + shown]);
                     }
                     graphics.DrawImagePort(destination, 0, 0, images[1]);
-                    graphics.SubGame014b(IconsPage);
+                    graphics.DissolvePageOntoScreen(IconsPage);
                     graphics.CopyRect(destination, 0, 0, ScreenWidth, ScreenHeight, _state.Rp1, 0, 0);
                     graphics.ShowPage(0);
                 }
@@ -2426,7 +2426,7 @@ namespace CovertAction.Presentation.Final
             var shared = _shared;
             var state = _state;
 
-            _world.Graphics.SubCode0208(0);
+            _world.Graphics.ResetScreen(0);
             state.Rp1.FontNr = TitleFont;
             state.Rp1.BPen = TitleBackground;
             _world.Graphics.SetPalette(state.EgaPalette);

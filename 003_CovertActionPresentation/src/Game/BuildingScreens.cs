@@ -192,7 +192,7 @@ public sealed class BuildingScreens
             plot.PassTime(Hour);
             state.Quit = BreakIn;
             screens.Pictures.LoadPictureSwapped(state.BuildingWords.BreakInPicture, 1);
-            world.Graphics.SubGame014b(1);
+            world.Graphics.DissolvePageOntoScreen(1);
             // Drives 2 and up skip the one-hour wait.
             if (state.Animation.CurrentDrive >= 2) return;
             screens.Output.WaitVsync(Hour);
