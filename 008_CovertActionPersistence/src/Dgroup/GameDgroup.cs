@@ -4,6 +4,7 @@ using CovertAction.Core.Campaign;
 using CovertAction.Core.Graphics;
 using CovertAction.Core.Records;
 using CovertAction.Core.Shared;
+using CovertAction.Msc;
 using CovertAction.Persistence.Layout;
 
 namespace CovertAction.Persistence.Dgroup;

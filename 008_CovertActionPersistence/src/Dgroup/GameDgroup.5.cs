@@ -1,7 +1,0 @@
-using CovertAction.Msc;
-
-namespace CovertAction.Persistence.Dgroup;
-
-public static partial class GameDgroup
-{
-}
