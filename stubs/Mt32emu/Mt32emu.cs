@@ -1,4 +1,4 @@
-// A STAND-IN for the MT-32 emulator binding (namespace Mt32emu) that 007's Mt32Synth calls. The emulator
+// A STAND-IN for the MT-32 emulator binding (namespace Mt32emu) that CovertAction.Audio.Mt32's Mt32Synth calls. The emulator
 // library and its binding can't be had here, and the synthesizer is a device, so this holds only the members
 // Mt32Synth calls. It emulates nothing: without a control and a PCM ROM OpenSynth fails as the emulator does,
 // so Mt32Synth.TryOpen returns null and the Roland choice falls back to the AdLib; with them it opens, takes

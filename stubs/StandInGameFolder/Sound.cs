@@ -1,5 +1,5 @@
 // A STAND-IN for the original game's files, which can't be had here: the four sound drivers, each its name
-// where 005's driver file looks for it and a data segment laid out as 005's driver files and 011's drivers read
+// where CovertAction.Content's driver file looks for it and a data segment laid out as CovertAction.Content's driver files and CovertAction.Audio's drivers read
 // it: the speaker's and the Tandy's a note for every sound and the theme as a short tune, the AdLib's one
 // instrument, a note for every effect and the theme in every song, the Roland's set-up sending nothing.
 using System.Buffers.Binary;
