@@ -458,24 +458,16 @@ public sealed class AdlibSoundDriver : ISoundProgram
             // Step wraps in 16 bits, so FFFCh lowers the sweep by 4 per tick. NoiseStep's shake
             // rides on this base.
             _noiseA.Frequency += _noiseA.Step;
-            if (--_noiseA.Ticks == 0)
-            {
-                if (_noiseB.Ticks == 0)
-                    SilenceChannel(_noiseA.Channel);
-                else if (_noiseA.Channel != _noiseB.Channel)
-                    SilenceChannel(_noiseA.Channel);
-            }
+            // A channel the other noise still sounds on stays keyed.
+            if (--_noiseA.Ticks == 0 && (_noiseB.Ticks == 0 || _noiseA.Channel != _noiseB.Channel))
+                SilenceChannel(_noiseA.Channel);
         }
         if (_noiseB.Ticks != 0)
         {
             _noiseB.Frequency += _noiseB.Step;
-            if (--_noiseB.Ticks == 0)
-            {
-                if (_noiseA.Ticks == 0)
-                    SilenceChannel(_noiseB.Channel);
-                else if (_noiseB.Channel != _noiseA.Channel)
-                    SilenceChannel(_noiseB.Channel);
-            }
+            // A channel the other noise still sounds on stays keyed.
+            if (--_noiseB.Ticks == 0 && (_noiseA.Ticks == 0 || _noiseB.Channel != _noiseA.Channel))
+                SilenceChannel(_noiseB.Channel);
         }
     }
 
