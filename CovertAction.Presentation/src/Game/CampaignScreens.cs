@@ -371,15 +371,15 @@ public sealed class CampaignScreens
     public void AddClue(int org, int city, int member, int method)
     {
         // A member gets at most one clue per method bit. If all clue slots are in use, the clue is
-        // dropped without a screen.
+        // dropped without a screen. Methods above 31 are checked and stored in the low bits, e.g.
+        // 64 becomes 2.
+        if (method > 31) method >>= 5;
         if ((state.Ac[member].Clued & method) != 0) return;
         var clue = Array.FindIndex(state.Cl, clue => clue.Act == -1);
         if (clue == -1) return;
 
         var record = state.Cl[clue];
         record.Sorg = (sbyte)org; record.Sloc = (sbyte)city; record.Act = (short)member;
-        // Methods above 31 are stored in the low bits, e.g. 64 becomes 2.
-        if (method > 31) method >>= 5;
         record.Info1 = (short)ClueRules.MakeClueSubject(state, clue, method);
         record.Key1 = (short)Clues.CastClueCode(member, false);
         state.Ac[member].Clued |= (short)method;
