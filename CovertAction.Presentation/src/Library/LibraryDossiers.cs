@@ -792,6 +792,9 @@ public sealed class LibraryDossiers( //
     public void ShowClueReport(int org, int city, int member, int method)
     {
         var activity = campaign.Ac[member];
+        // Methods above the five fact bits are checked and stored shifted down by 5: 32 becomes 1,
+        // 512 becomes 16.
+        if (method > FiveFacts) method >>= 5;
         if ((activity.Clued & method) != 0) return;
 
         // Uses the first free of the 80 clue slots; if none is free, nothing is recorded or shown.
@@ -806,9 +809,6 @@ public sealed class LibraryDossiers( //
                 clue.Sorg = (sbyte)org;
                 clue.Sloc = (sbyte)city;
                 clue.Act = (short)member;
-                // Methods above the five fact bits are shifted down by 5: 32 becomes 1, 512
-                // becomes 16.
-                if (method > FiveFacts) method >>= 5;
 
                 clue.Info1 = (short)CampaignLibrary.ClueTargetCode(buf, campaign, k, method);
                 clue.Key1 = (short)LookupClueText(member, false);
